@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace Futures.Desktop.Views;
+
+public partial class CampAnalysisView : UserControl
+{
+    /// <summary>
+    /// Plain view with no code-behind logic; all content comes from XAML.
+    /// </summary>
+    public CampAnalysisView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,238 @@
+using System.Data;
+using System.Diagnostics;
+using Futures.Core.Logic;
+using Futures.Core.Models;
+using Futures.Core.Constants;
+using Npgsql;
+using NpgsqlTypes;
+
+namespace Futures.Core.Data;
+
+/// <summary>
+/// Simulated broker service backed by PostgreSQL; account and order persistence uses the database.
+/// </summary>
+public partial class SimulatedBrokerService : IBrokerService
+{
+    public async Task<BrokerOrder> SubmitOrderAsync(
+        string symbol, string productId,
+        OrderSide side, OrderType type, int volume,
+        decimal? price = null,
+        string direction = "0", string strategyName = "ManualTest",
+        string? takeProfitRule = null, string? stopLossRule = null,
+        decimal? slippageTicks = null, string? entryDescription = null)
+    {
+        // Every database call in this method shares this one connection, which is released when
+        // the method returns.
+        await using var conn = _db.CreateConnection();
+        await conn.OpenAsync();
+        await EnsureTablesAsync(conn);
+
+        // 获取或创建账户
+        var sql = "SELECT id, account_id, account_name, balance, frozen, margin, total_pnl, total_commission, status FROM broker_account LIMIT 1";
+        await using var cmd = new NpgsqlCommand(sql, conn);
+        // The reader must be closed before further commands run on this connection, because one
+        // connection can serve only one open reader.
+        await using var reader = await cmd.ExecuteReaderAsync();
+        BrokerAccount? account = null;
+        if (await reader.ReadAsync())
+        {
+            account = new BrokerAccount
+            {
+                Id = reader.GetInt64(0),
+                AccountId = reader.GetString(1),
+                AccountName = reader.GetString(2),
+                Balance = reader.GetDecimal(3),
+                Frozen = reader.GetDecimal(4),
+                Margin = reader.GetDecimal(5),
+                TotalPnL = reader.GetDecimal(6),
+                TotalCommission = reader.IsDBNull(7) ? 0 : reader.GetDecimal(7),
+                Status = reader.GetString(8)
+            };
+        }
+        await reader.CloseAsync();
+
+        // If the account table is empty, a default account with a 5,000,000 balance is created, so
+        // later steps always have an account.
+        if (account == null)
+        {
+            // Create default simulated account
+            var insertSql = @"
+                INSERT INTO broker_account (account_id, account_name, balance, frozen, margin, total_pnl, status)
+                VALUES ('SimNow-001', '仿真账户', 5000000, 0, 0, 0, 'connected')
+                RETURNING id";
+            await using var icmd = new NpgsqlCommand(insertSql, conn);
+            var id = (long)(await icmd.ExecuteScalarAsync()!)!;
+            account = new BrokerAccount
+            {
+                Id = id, AccountId = "SimNow-001", AccountName = "仿真账户",
+                Balance = 5000000m, Frozen = 0, Margin = 0, TotalPnL = 0, Status = "connected"
+            };
+        }
+
+        // Risk control check
+        var shouldReject = await _riskControlService.ShouldRejectOrderAsync();
+        // A risk-control rejection returns before anything is written; the rejected order is never
+        // stored.
+        if (shouldReject)
+        {
+            return new BrokerOrder
+            {
+                Symbol = symbol, ProductId = productId, Side = side, Type = type, Volume = volume,
+                Price = price, Direction = direction, StrategyName = strategyName,
+                Status = BrokerOrderStatus.Rejected, RejectReason = "风控规则触发，系统已禁止报单",
+                CreateTime = DateTime.Now
+            };
+        }
+
+        // Determine fill price
+        var mult = await GetMultiplierAsync(symbol, productId);
+        var tick = TickSizes.GetValueOrDefault(productId, 1m);
+        var fillPrice = price;
+        if (fillPrice == null)
+        {
+            fillPrice = await GetMarketPriceAsync(conn, symbol);
+        }
+
+        // When no price is supplied and no live quote is found, or the price is not positive, the
+        // order is rejected before any margin or account change.
+        if (fillPrice == null || fillPrice <= 0)
+        {
+            return new BrokerOrder
+            {
+                Symbol = symbol, ProductId = productId, Side = side, Type = type, Volume = volume,
+                Direction = direction, StrategyName = strategyName,
+                Status = BrokerOrderStatus.Rejected, RejectReason = $"无法获取 {symbol} 当日实时行情，拒绝成交",
+                CreateTime = DateTime.Now
+            };
+        }
+
+        var value = fillPrice.Value * mult;
+        var marginRate = await GetMarginRateAsync(symbol, productId);
+        var orderMargin = value * marginRate;
+        // Despite its name, estimatedFee is the margin for the whole order and not a commission.
+        // With price 4000, multiplier 10 and rate 0.1, each lot needs 4000 and 5 lots need 20000.
+        var estimatedFee = orderMargin * volume;
+        var feeConfig = await GetFeeConfigAsync(symbol, productId);
+
+        // Market orders are rejected when the simulated account cannot cover the required margin.
+        if (type == OrderType.Market && account.Available < estimatedFee)
+        {
+            return new BrokerOrder
+            {
+                Symbol = symbol, ProductId = productId, Side = side, Type = type, Volume = volume,
+                Price = fillPrice.Value, Direction = direction, StrategyName = strategyName,
+                Status = BrokerOrderStatus.Rejected,
+                RejectReason = $"可用资金不足: 需 {estimatedFee:N2}, 可用 {account.Available:N2}",
+                CreateTime = DateTime.Now
+            };
+        }
+
+        // Slippage
+        var ticksBuffer = slippageTicks ?? 1m;
+        // With the default of one tick and an unlisted product, whose tick size defaults to 1, the
+        // buffer is one price unit.
+        var bufferPrice = ticksBuffer * tick;
+
+        if (type == OrderType.Market)
+        {
+            // Market order immediate fill with slippage
+            if (!await _sessionService.IsTradingTimeAsync(DateTime.Now, productId))
+            {
+                // Outside trading hours a market order is stored as pending at the reference
+                // price: the third argument moves estimatedFee into the frozen amount, and the
+                // second adds nothing to margin.
+                await UpdateAccountMarginAsync(conn, account.Id, 0m, estimatedFee);
+                var pendingOrder = await InsertOrderAsync(
+                    conn, symbol, productId, side, type, volume, 0, fillPrice.Value, 0m,
+                    direction, strategyName, BrokerOrderStatus.Pending, takeProfitRule, stopLossRule, 0m,
+                    estimatedFee, 0m);
+                Trace.WriteLine($"[SimulatedBroker] 非交易时段市价单转挂单 #{pendingOrder.Id} {productId} {side} ×{volume}手 @{fillPrice:N2}");
+                return pendingOrder;
+            }
+
+            // Slippage always moves the fill against the trader: buys fill higher and sells fill
+            // lower, each by ticksBuffer ticks.
+            var fillPriceValue = side == OrderSide.Buy
+                ? fillPrice.Value + bufferPrice
+                : fillPrice.Value - bufferPrice;
+            // If slippage would push a sell to zero or below, the fill falls back to the unslipped
+            // price so the stored fill price stays positive.
+            if (fillPriceValue <= 0)
+                fillPriceValue = fillPrice.Value;
+
+            var actualValue = fillPriceValue * mult;
+            var actualFee = actualValue * marginRate * volume;
+
+            // Check fund (with slippage)
+            if (account.Available < actualFee)
+            {
+                return new BrokerOrder
+                {
+                    Symbol = symbol, ProductId = productId, Side = side, Type = type, Volume = volume,
+                    Price = fillPriceValue, Direction = direction, StrategyName = strategyName,
+                    Status = BrokerOrderStatus.Rejected,
+                    RejectReason = $"可用资金不足(含滑点): 需 {actualFee:N2}, 可用 {account.Available:N2}",
+                    CreateTime = DateTime.Now
+                };
+            }
+
+            // The margin is committed before the commission is deducted and before the order row
+            // is written; these steps run on one connection without a shared transaction.
+            await UpdateAccountMarginAsync(conn, account.Id, actualFee, 0m);
+            var commission = await ComputeFeeAsync(feeConfig, fillPriceValue, mult, volume);
+            if (commission > 0)
+                await DeductCommissionAsync(conn, account.Id, commission, null);
+
+            var order = await InsertOrderAsync(
+                conn, symbol, productId, side, type, volume, volume, fillPriceValue,
+                ticksBuffer, direction, strategyName, BrokerOrderStatus.Filled,
+                takeProfitRule, stopLossRule, commission, 0m, 0m);
+
+            // Also create/update position in trading service
+            try
+            {
+                var entryPlan = new StrategyExecutionPlan
+                {
+                    EntryDescription = entryDescription,
+                    StopLossRule = stopLossRule,
+                    TakeProfitRule = takeProfitRule
+                };
+                await _positionService.OpenPositionAsync(
+                    productId,
+                    productId,
+                    symbol,
+                    direction,
+                    fillPriceValue,
+                    volume,
+                    strategyName,
+                    0,
+                    entryDescription,
+                    entryPlan,
+                    "BUY",
+                    0m,
+                    mult,
+                    marginRate,
+                    commission);
+            }
+            catch (Exception ex)
+            {
+                Trace.WriteLine($"[SimulatedBroker] Position creation failed: {ex.Message}");
+            }
+
+            return order;
+        }
+        else
+        {
+            // Limit orders are persisted only as pending simulated orders.
+            await UpdateAccountMarginAsync(conn, account.Id, 0m, estimatedFee);
+            // The stored price is the caller's price, which may be null. The live price is used
+            // only for the reserved margin amount.
+            var order = await InsertOrderAsync(
+                conn, symbol, productId, side, type, volume, 0, price,
+                0m, direction, strategyName, BrokerOrderStatus.Pending, takeProfitRule, stopLossRule, 0m,
+                estimatedFee, 0m);
+
+            return order;
+        }
+    }
+}
