@@ -197,7 +197,7 @@ public class CombinedAnalysisViewModel : BindableBase, IDisposable
         _ => "#FF9800",
     };
     public IReadOnlyList<MidTermDimension> MidTermDimensions =>
-        _suggestion.MidTermSignal?.Dimensions ?? Array.Empty<MidTermDimension>();
+        (IReadOnlyList<MidTermDimension>?)_suggestion.MidTermSignal?.Dimensions ?? Array.Empty<MidTermDimension>();
     public bool HasMidTermDivergence
     {
         get

@@ -28,7 +28,8 @@ public class LicenseViewModel : BindableBase
         MachineId = license.GetMachineId();
 
         // 初始状态
-        var (trialValid, _, trialExpiry, trialExpired) = license.GetTrialInfo();
+        var (trialValid, _, trialExpiry, trialActive) = license.GetTrialInfo();
+        var trialExpired = trialValid && !trialActive;
         // When the licence is inactive and the trial is neither valid nor expired, no branch
         // matches and the status text stays empty.
         if (license.IsActivated())

@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Logging;
 using Futures.Core.Logging;
-using Futures.Core.Broker;
 using Futures.Core.Models;
 
 namespace Futures.Core.Data;

@@ -324,7 +324,7 @@ public class AutoTradeExecutionService : IAutoTradeExecutionService, IDisposable
                 var order2 = await _brokerService.PlaceOrderAsync(
                     symbol,
                     opp.ProductId,
-                    opp.FuturesDirection == "看多" ? BrokerOrderSide.Long : BrokerOrderSide.Short,
+                    opp.FuturesDirection == "看多" ? BrokerOrderSide.BUY : BrokerOrderSide.SELL,
                     GetOrderType(opp.FuturesEntryTiming),
                     opp.SuggestedVolume,
                     opp.FuturesEntryTiming == "优"

@@ -120,8 +120,8 @@ public class CollectorService : ICollectorService
     /// 下载并安装/更新一个采集器。
     /// 流程：① 下载 zip 到临时文件 → ② 解压到临时目录 → ③ 删除旧目录 → ④ 移入 py_scripts
     /// </summary>
-    public async Task<(bool OK, string Message)> DownloadCollectorAsync(
-        CollectorManifestItem item, IProgress<(long Downloaded, long Total)>? progress = null)
+    public async Task<(bool success, string message)> DownloadCollectorAsync(
+        CollectorManifestItem item, IProgress<(long downloaded, long total)>? progress = null)
     {
         try
         {
@@ -212,7 +212,7 @@ public class CollectorService : ICollectorService
     }
 
     /// <summary>删除已安装的采集器（先杀进程再删目录）。</summary>
-    public (bool OK, string Message) DeleteCollector(string id)
+    public (bool success, string message) DeleteCollector(string id)
     {
         try
         {

@@ -8,7 +8,6 @@ using Dapper;
 using System.Security.Cryptography;
 using System.ComponentModel;
 using System.Threading.Channels;
-using Futures.License;
 
 namespace Futures.Core.Data
 {

@@ -9,10 +9,10 @@ public class DatabaseInitializerService : IDatabaseInitializerService
 {
     /// <summary>
     /// Opens a connection and runs a trivial query, so a bad host, bad credentials or a missing
-    /// database all show up as Success false, with the provider's exception message as Message. On
-    /// success Message is empty.
+    /// database all show up as ok false, with the provider's exception message as message. On
+    /// success message is empty.
     /// </summary>
-    public async Task<(bool Success, string Message)> TestConnectionAsync(
+    public async Task<(bool ok, string message)> TestConnectionAsync(
         string host, int port, string database, string user, string password)
     {
         try
@@ -26,16 +26,16 @@ public class DatabaseInitializerService : IDatabaseInitializerService
         catch (Exception ex)
         {
             // Every exception, including timeouts, is turned into a return value. Callers must
-            // inspect Success, because this method never throws for connection problems.
+            // inspect ok, because this method never throws for connection problems.
             return (false, ex.Message);
         }
     }
 
     /// <summary>
-    /// Returns Initialized true only when all four marker tables exist in public. Success false
+    /// Returns initialized true only when all four marker tables exist in public. ok false
     /// means the check itself could not run.
     /// </summary>
-    public async Task<(bool Success, bool Initialized, string Message)> CheckInitializedAsync(
+    public async Task<(bool ok, bool initialized, string message)> CheckInitializedAsync(
         string host, int port, string database, string user, string password)
     {
         try
@@ -54,8 +54,8 @@ public class DatabaseInitializerService : IDatabaseInitializerService
                     WHERE table_schema='public' AND table_name=@t", conn);
                 cmd.Parameters.AddWithValue("@t", t);
                 var count = Convert.ToInt64(await cmd.ExecuteScalarAsync());
-                // The first missing table ends the check with Success true and Initialized false.
-                // A connection or query failure is reported separately with Success false, so
+                // The first missing table ends the check with ok true and initialized false.
+                // A connection or query failure is reported separately with ok false, so
                 // callers can tell "not set up" apart from "cannot reach".
                 if (count == 0)
                     return (true, false, "");
@@ -75,7 +75,7 @@ public class DatabaseInitializerService : IDatabaseInitializerService
     /// connecting user needs DDL rights on the target database, and TimescaleDB must be installed
     /// on the server for the hypertable scripts to succeed.
     /// </summary>
-    public async Task<(bool Success, string Message)> InitializeCoreSchemaAsync(
+    public async Task<(bool ok, string message)> InitializeCoreSchemaAsync(
         string host, int port, string database, string user, string password)
     {
         try
@@ -127,7 +127,7 @@ public class DatabaseInitializerService : IDatabaseInitializerService
         }
         catch (Exception ex)
         {
-            // A failure partway through leaves the schema partly created. Message carries only the
+            // A failure partway through leaves the schema partly created. message carries only the
             // text of the failing statement's exception.
             return (false, ex.Message);
         }
@@ -333,6 +333,53 @@ public class DatabaseInitializerService : IDatabaseInitializerService
         );
         CREATE INDEX IF NOT EXISTS idx_option_iv_daily_trade_date ON option_iv_daily (trade_date);",
 
+        // 仓单日报
+        @"CREATE TABLE IF NOT EXISTS fut_wsr (
+            id BIGSERIAL PRIMARY KEY,
+            trade_date DATE NOT NULL,
+            symbol VARCHAR(50) NOT NULL,
+            fut_name VARCHAR(100),
+            warehouse VARCHAR(200),
+            wh_id VARCHAR(50),
+            pre_vol BIGINT NOT NULL DEFAULT 0,
+            vol BIGINT NOT NULL DEFAULT 0,
+            vol_chg BIGINT NOT NULL DEFAULT 0,
+            area VARCHAR(100),
+            year VARCHAR(20),
+            grade VARCHAR(100),
+            brand VARCHAR(100),
+            place VARCHAR(200),
+            pd DECIMAL(20,4),
+            is_ct VARCHAR(10),
+            unit VARCHAR(20),
+            exchange VARCHAR(10),
+            created_at TIMESTAMP DEFAULT CURRENT_TIMESTAMP,
+            UNIQUE (trade_date, symbol, warehouse, wh_id)
+        );",
+
+        // 主力合约映射
+        @"CREATE TABLE IF NOT EXISTS fut_mappings (
+            ts_code VARCHAR(50) NOT NULL,
+            trade_date DATE NOT NULL,
+            mapping_ts_code VARCHAR(50),
+            PRIMARY KEY (ts_code, trade_date)
+        );",
+
+        // 行情快照（模拟撮合取价）
+        @"CREATE TABLE IF NOT EXISTS market_data (
+            id BIGSERIAL PRIMARY KEY,
+            symbol VARCHAR(50) NOT NULL,
+            price DECIMAL(20,4),
+            recv_time TIMESTAMP NOT NULL DEFAULT CURRENT_TIMESTAMP
+        );
+        CREATE INDEX IF NOT EXISTS idx_market_data_symbol_time ON market_data (symbol, recv_time DESC);",
+
+        // 最新价
+        @"CREATE TABLE IF NOT EXISTS latest_market_data (
+            symbol VARCHAR(50) PRIMARY KEY,
+            price DECIMAL(20,4)
+        );",
+
         // 系统日志 — TimescaleDB 超表
         @"CREATE TABLE IF NOT EXISTS system_logs (
             id BIGSERIAL,
@@ -344,6 +391,47 @@ public class DatabaseInitializerService : IDatabaseInitializerService
             exception TEXT
         );
         SELECT create_hypertable('system_logs', 'ts', if_not_exists => TRUE);",
+
+        // 仿真账户（SimulatedBrokerService）
+        @"CREATE TABLE IF NOT EXISTS broker_account (
+            id BIGSERIAL PRIMARY KEY,
+            account_id VARCHAR(50) NOT NULL,
+            account_name VARCHAR(100),
+            balance DECIMAL(20,2) DEFAULT 1000000,
+            frozen DECIMAL(20,2) DEFAULT 0,
+            margin DECIMAL(20,2) DEFAULT 0,
+            total_pnl DECIMAL(20,2) DEFAULT 0,
+            total_commission DECIMAL(20,2) DEFAULT 0,
+            status VARCHAR(20) DEFAULT 'connected',
+            update_time TIMESTAMP DEFAULT CURRENT_TIMESTAMP
+        );",
+
+        // 仿真委托（SimulatedBrokerService）
+        @"CREATE TABLE IF NOT EXISTS broker_orders (
+            id BIGSERIAL PRIMARY KEY,
+            symbol VARCHAR(50) NOT NULL,
+            product_id VARCHAR(20) NOT NULL,
+            side VARCHAR(10) NOT NULL,
+            type VARCHAR(10) NOT NULL,
+            volume INT NOT NULL,
+            filled_volume INT DEFAULT 0,
+            price DECIMAL(20,4),
+            filled_price DECIMAL(20,4),
+            slippage_ticks DECIMAL(10,2) DEFAULT 0,
+            commission DECIMAL(20,2) DEFAULT 0,
+            direction VARCHAR(10),
+            strategy_name VARCHAR(100),
+            status VARCHAR(20) DEFAULT 'Pending',
+            reject_reason TEXT,
+            take_profit_rule TEXT DEFAULT '',
+            stop_loss_rule TEXT DEFAULT '',
+            frozen_margin DECIMAL(20,2) DEFAULT 0,
+            fund_required DECIMAL(20,2) DEFAULT 0,
+            entry_description TEXT DEFAULT '',
+            create_time TIMESTAMP DEFAULT CURRENT_TIMESTAMP,
+            fill_time TIMESTAMP,
+            update_time TIMESTAMP DEFAULT CURRENT_TIMESTAMP
+        );",
     };
 
     /// <summary>
@@ -396,15 +484,26 @@ public class DatabaseInitializerService : IDatabaseInitializerService
         // 结算历史
         @"CREATE TABLE IF NOT EXISTS settlement_history (
             id BIGSERIAL PRIMARY KEY,
-            account_id BIGINT NOT NULL,
             settlement_date DATE NOT NULL,
-            prev_equity DECIMAL(20,4) DEFAULT 0,
-            end_equity DECIMAL(20,4) DEFAULT 0,
-            daily_pnl DECIMAL(20,4) DEFAULT 0,
-            commission DECIMAL(20,4) DEFAULT 0,
-            is_settled BOOLEAN DEFAULT false,
-            created_at TIMESTAMP DEFAULT CURRENT_TIMESTAMP,
-            UNIQUE (account_id, settlement_date)
+            account_id BIGINT NOT NULL,
+            account_name VARCHAR(100),
+            opening_equity DECIMAL(20,2) DEFAULT 0,
+            deposit DECIMAL(20,2) DEFAULT 0,
+            withdraw DECIMAL(20,2) DEFAULT 0,
+            trading_pnl DECIMAL(20,2) DEFAULT 0,
+            position_pnl DECIMAL(20,2) DEFAULT 0,
+            total_pnl DECIMAL(20,2) DEFAULT 0,
+            commission DECIMAL(20,2) DEFAULT 0,
+            tax DECIMAL(20,2) DEFAULT 0,
+            margin DECIMAL(20,2) DEFAULT 0,
+            frozen DECIMAL(20,2) DEFAULT 0,
+            closing_equity DECIMAL(20,2) DEFAULT 0,
+            margin_ratio DECIMAL(10,2) DEFAULT 0,
+            risk_level DECIMAL(10,2) DEFAULT 100,
+            status VARCHAR(20) DEFAULT 'pending',
+            create_time TIMESTAMP DEFAULT CURRENT_TIMESTAMP,
+            settle_time TIMESTAMP,
+            UNIQUE (settlement_date, account_id)
         );",
 
         // 自动交易日志
@@ -428,6 +527,70 @@ public class DatabaseInitializerService : IDatabaseInitializerService
             asset_type VARCHAR(10) DEFAULT 'futures',
             created_at TIMESTAMP DEFAULT CURRENT_TIMESTAMP
         );",
+
+        // 已保存期权策略 + 策略腿
+        @"CREATE TABLE IF NOT EXISTS saved_strategies (
+            id SERIAL PRIMARY KEY,
+            name VARCHAR(200) NOT NULL,
+            exchange_id VARCHAR(10) DEFAULT '',
+            product_id VARCHAR(20) DEFAULT '',
+            product_name VARCHAR(100) DEFAULT '',
+            contract_month VARCHAR(20) DEFAULT '',
+            status VARCHAR(20) NOT NULL DEFAULT 'ACTIVE',
+            direction VARCHAR(10) DEFAULT '看多',
+            volume INT DEFAULT 1,
+            multiplier DECIMAL(20,4) DEFAULT 1,
+            entry_price DECIMAL(20,4) DEFAULT 0,
+            current_price DECIMAL(20,4) DEFAULT 0,
+            pnl_absolute DECIMAL(20,4) DEFAULT 0,
+            pnl_percent DECIMAL(20,4) DEFAULT 0,
+            underlying_price DECIMAL(20,4) DEFAULT 0,
+            capital_direction VARCHAR(10) DEFAULT 'BUY',
+            margin_rate DECIMAL(8,4) DEFAULT 0.12,
+            entry_description TEXT DEFAULT '',
+            monetized_greek TEXT DEFAULT '',
+            exit_condition TEXT DEFAULT '',
+            take_profit_rule TEXT DEFAULT '',
+            stop_loss_rule TEXT DEFAULT '',
+            is_take_profit_triggered BOOLEAN DEFAULT false,
+            is_stop_loss_triggered BOOLEAN DEFAULT false,
+            stop_trigger_reason TEXT DEFAULT '',
+            close_reason TEXT DEFAULT '',
+            tp_condition VARCHAR(30) DEFAULT 'none',
+            tp_operator VARCHAR(10) DEFAULT 'gte',
+            tp_threshold DECIMAL(20,4),
+            tp_trailing_activation DECIMAL(10,2),
+            tp_trailing_distance DECIMAL(10,2),
+            sl_condition VARCHAR(30) DEFAULT 'none',
+            sl_operator VARCHAR(10) DEFAULT 'gte',
+            sl_threshold DECIMAL(20,4),
+            sl_trailing_activation DECIMAL(10,2),
+            sl_trailing_distance DECIMAL(10,2),
+            held_fund DECIMAL(20,4) DEFAULT 0,
+            realized_pnl DECIMAL(20,4) DEFAULT 0,
+            is_placed BOOLEAN DEFAULT false,
+            entry_time TIMESTAMP DEFAULT CURRENT_TIMESTAMP,
+            close_time TIMESTAMP,
+            created_at TIMESTAMP DEFAULT CURRENT_TIMESTAMP,
+            updated_at TIMESTAMP DEFAULT CURRENT_TIMESTAMP
+        );
+        CREATE TABLE IF NOT EXISTS saved_strategy_legs (
+            id SERIAL PRIMARY KEY,
+            strategy_id INT NOT NULL REFERENCES saved_strategies(id) ON DELETE CASCADE,
+            leg_index INT NOT NULL DEFAULT 0,
+            symbol VARCHAR(50) NOT NULL,
+            exchange_id VARCHAR(10) DEFAULT '',
+            underlying_symbol VARCHAR(50) DEFAULT '',
+            instrument_name VARCHAR(100) DEFAULT '',
+            quantity INT DEFAULT 1,
+            direction VARCHAR(10) DEFAULT 'BUY',
+            option_type CHAR(1),
+            strike_price DECIMAL(20,4) DEFAULT 0,
+            expiry_date DATE,
+            entry_price DOUBLE PRECISION DEFAULT 0,
+            multiplier DOUBLE PRECISION DEFAULT 1
+        );
+        CREATE INDEX IF NOT EXISTS idx_saved_strategy_legs_strategy ON saved_strategy_legs (strategy_id);",
 
         // 回顾复盘报告
         @"CREATE TABLE IF NOT EXISTS review_report (
@@ -464,20 +627,13 @@ public class DatabaseInitializerService : IDatabaseInitializerService
             live_win_rate DECIMAL(8,3) DEFAULT 0,
             live_avg_pnl DECIMAL(20,4) DEFAULT 0,
             live_profit_factor DECIMAL(20,4) DEFAULT 0,
-            live_total_pnl DECIMAL(20,4) DEFAULT 0,
-            live_avg_holding_hours DECIMAL(20,4) DEFAULT 0,
-            live_avg_slippage DECIMAL(20,4) DEFAULT 0,
             backtest_trades INT DEFAULT 0,
             backtest_win_rate DECIMAL(8,3) DEFAULT 0,
             backtest_avg_pnl DECIMAL(20,4) DEFAULT 0,
             backtest_profit_factor DECIMAL(20,4) DEFAULT 0,
-            backtest_total_pnl DECIMAL(20,4) DEFAULT 0,
-            backtest_avg_holding_hours DECIMAL(20,4) DEFAULT 0,
-            backtest_avg_slippage DECIMAL(20,4) DEFAULT 0,
-            deviation_win_rate DECIMAL(8,3) DEFAULT 0,
-            deviation_avg_pnl DECIMAL(20,4) DEFAULT 0,
-            deviation_total_pnl DECIMAL(20,4) DEFAULT 0,
-            deviation_profit_factor DECIMAL(20,4) DEFAULT 0
+            win_rate_gap DECIMAL(8,3) DEFAULT 0,
+            avg_pnl_gap DECIMAL(20,4) DEFAULT 0,
+            note VARCHAR(500) DEFAULT ''
         );",
     };
 }

@@ -1,4 +1,3 @@
-using Futures.Core.Collector;
 using Futures.Core.Models;
 namespace Futures.Core.Data
 {

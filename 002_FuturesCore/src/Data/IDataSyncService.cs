@@ -1,4 +1,3 @@
-using Futures.Core.Collector;
 
 namespace Futures.Core.Data
 {

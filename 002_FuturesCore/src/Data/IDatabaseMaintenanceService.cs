@@ -1,5 +1,4 @@
 using Futures.Core.Models;
-using Futures.Core.VectorSearch;
 
 namespace Futures.Core.Data
 {
@@ -11,11 +10,11 @@ namespace Futures.Core.Data
         /// <summary>获取全库所有表的统计概览（表大小、行数、维护时间等），用于数据维护界面列表展示</summary>
         Task<List<DatabaseTableInfo>> GetTableOverviewAsync();
         /// <summary>
-        /// Each export or backup returns ok, a message and the written file path, which can be
-        /// null.
+        /// Each export or backup returns ok, the written file path (empty on failure) and an error
+        /// message (empty on success).
         /// </summary>
-        Task<(bool ok, string message, string? filePath)> BackupStructureAsync(string directory);
-        Task<(bool ok, string message, string? filePath)> ExportTableAsync(string tableName, string directory, bool asCsv = false);
+        Task<(bool Ok, string FilePath, string Error)> BackupStructureAsync(string directory);
+        Task<(bool Ok, string FilePath, string Error)> ExportTableAsync(string tableName, string directory, bool asCsv = false);
         /// <summary>
         /// Previews the rows that would be removed when keeping keepDays of data by timeColumn,
         /// before ExecuteCleanupAsync with the same arguments deletes them.

@@ -11,8 +11,8 @@ using Futures.Core.Models;
         /// <summary>
         /// 获取事件雷达数据
         /// </summary>
-        /// <param name="productId">品种ID</param>
+        /// <param name="productFilter">品种ID（null 表示全部品种）</param>
         /// <param name="daysAhead">展望天数（默认7天）</param>
-        Task<List<EventRadarItem>> GetRadarAsync(string productId, int daysAhead = 7);
+        Task<List<EventRadarItem>> GetRadarAsync(string? productFilter, int daysAhead = 7);
     }
 }

@@ -12,7 +12,7 @@ public interface IGreekExposureService
     Task<List<string>> GetProductIdsAsync();
 
     /// <summary>获取有期权的品种列表（ProductId, ProductName），仅含实时或日线有期权数据的品种</summary>
-    Task<List<(string ProductId, string ProductName)>> GetOptionProductsAsync();
+    Task<List<(string ProductId, string Exchange)>> GetOptionProductsAsync();
 
     /// <summary>获取指定品种的合约月份列表（带分离合并标记）</summary>
     Task<List<ContractMonthItem>> GetContractMonthsAsync(string productId);

@@ -1,23 +1,5 @@
 namespace Futures.Core.Data;
 
-/// <summary>可下载功能模块条目</summary>
-public class ModuleManifestItem
-{
-    /// <summary>
-    /// Id, Name, Version and File use null! and must be set by whoever builds the manifest;
-    /// Description defaults to empty.
-    /// </summary>
-    public string Id { get; set; } = null!;
-    public string Name { get; set; } = null!;
-    public string Description { get; set; } = "";
-    public string Version { get; set; } = null!;
-    public string File { get; set; } = null!;
-    /// <summary>
-    /// Size is decimal, so it may hold fractional values.
-    /// </summary>
-    public decimal Size { get; set; }
-}
-
 /// <summary>功能模块下载与管理服务</summary>
 public interface IModuleDownloadService
 {

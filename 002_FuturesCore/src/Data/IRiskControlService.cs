@@ -46,4 +46,10 @@ public interface IRiskControlService
     /// Gate used to decide whether a new order should be refused.
     /// </summary>
     Task<bool> ShouldRejectOrderAsync();
+
+    /// <summary>
+    /// Pre-trade approval of one order: volume and available funds must be positive, no
+    /// reject_order alert may be open, and MaxPosition rules must hold with the order's lots added.
+    /// </summary>
+    OrderRiskCheckResult CheckOrder(string symbol, int volume, decimal available);
 }

@@ -36,7 +36,7 @@ public interface ISectorService
     Task RemoveProductFromSectorAsync(int mappingId);
 
     /// <summary>获取未归类的品种列表（根据资产类型）</summary>
-    Task<List<(string ProductId, string ProductName, string ExchangeName)>> GetUnassignedProductsAsync(string assetType = "Futures");
+    Task<List<(string productId, string exchangeId, string productName)>> GetUnassignedProductsAsync(string assetType = "Futures");
 
     /// <summary>获取品种所属的品类名称（按资产类型）</summary>
     Task<string?> GetSectorNameForProductAsync(string productId, string assetType);

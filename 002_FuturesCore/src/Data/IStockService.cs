@@ -14,7 +14,7 @@ namespace Futures.Core.Data
         /// Save methods return an int count for the batch passed in.
         /// </summary>
         Task<int> SaveStocksAsync(IEnumerable<StockInfo> stocks);
-        Task UpdateSuspendStatusAsync(IEnumerable<(string tsCode, string suspendDate, string suspendType)> suspendData);
+        Task UpdateSuspendStatusAsync(IEnumerable<(string TsCode, string SuspendType, string TradeDate)> suspendData);
         Task<List<StockInfo>> GetSuspendedStocksAsync();
         Task<int> SaveStockDailyAsync(List<StockDailyRecord> records);
         Task<List<StockDailyRecord>> GetStockDailyAsync(string tsCode, int days = 60);

@@ -13,9 +13,9 @@ namespace Futures.Core.Data
         Task<BacktestResult> RunSavedStrategyBacktestAsync(int strategyId, BacktestConfig config);
         Task<CrossVarietySpreadResult> RunSpreadBacktestAsync(BacktestConfig config);
         /// <summary>
-        /// Each pair names a lead and a follow symbol for spread backtests.
+        /// Each pair names two products and a label for spread backtests.
         /// </summary>
-        Task<List<(string Name, string LeadSymbol, string FollowSymbol)>> GetSupportedSpreadPairsAsync();
+        Task<List<(string ProductA, string ProductB, string Label)>> GetSupportedSpreadPairsAsync();
         Task<GridOptimizationResult> RunGridOptimizationAsync(BacktestConfig config);
         Task<WalkForwardResult> RunWalkForwardAsync(BacktestConfig config);
     }

@@ -384,7 +384,7 @@ public class MidTermSignalService : IMidTermSignalService
 
             var latest = spliced[^1];
             var past22 = spliced[^22];
-            var priceChange = (latest.Settlement - past22.Settlement) / past22.Settlement * 100m;
+            var priceChange = (latest.Close - past22.Close) / past22.Close * 100m;
             var currentSymbol = perDate[^1].CurrentMain;
             var sameSeries = perDate.Where(x => x.CurrentMain == currentSymbol).ToList();
             decimal oiChange = 0m;

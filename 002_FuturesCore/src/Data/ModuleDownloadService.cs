@@ -76,9 +76,9 @@ public class ModuleDownloadService : IModuleDownloadService
     }
 
     /// <summary>下载模块 zip 并安装到 modules/ 目录</summary>
-    public async Task<(bool success, string message)> DownloadModuleAsync(
+    public async Task<(bool Success, string Error)> DownloadModuleAsync(
         ModuleManifestItem item,
-        IProgress<(long received, long total)>? progress = null)
+        IProgress<(long Received, long Total)>? progress = null)
     {
         try
         {
@@ -183,7 +183,7 @@ public class ModuleDownloadService : IModuleDownloadService
     }
 
     /// <summary>删除模块文件与目录</summary>
-    public (bool success, string message) DeleteModule(string id)
+    public (bool Success, string Error) DeleteModule(string id)
     {
         try
         {

@@ -131,7 +131,7 @@ public class OpportunityScannerService : IOpportunityScannerService
         };
 
         var topStrategies = _strategyMatcher.Match(marketCondition, 3,
-            requireClosedLoop: false, validateExposure: false);
+            false, false);
 
         if (topStrategies.Count > 0)
         {

@@ -16,7 +16,7 @@ public class OptionGreekSelfComputeService : IOptionGreekSelfComputeService
     static readonly ILogger _logger = LogManager.CreateLogger("OptionGreekSelfCompute");
 
     /// <summary>单合约 Black-Scholes Greeks 计算</summary>
-    public (decimal? delta, decimal? gamma, decimal? iv, decimal? theta, decimal? vega) Compute(
+    public (decimal? Iv, decimal? Delta, decimal? Gamma, decimal? Theta, decimal? Vega) Compute(
         string symbol, decimal strike, char optionType, DateTime expiry,
         decimal premium, decimal underlyingPrice, decimal multiplier = 1)
     {
@@ -33,14 +33,14 @@ public class OptionGreekSelfComputeService : IOptionGreekSelfComputeService
             var r = 0.02; // 默认 2% 无风险利率
 
             var iv = OptionPricingService.ImpliedVolatility(
-                targetPrice: (double)premium, S: S, K: K, tYears: tYears,
-                r: r, type: type, minIv: 0.001, maxIv: 5.0);
+                price: (double)premium, F: S, K: K, T: tYears,
+                r: r, flag: type, sigmaMin: 0.001, sigmaMax: 5.0);
             if (iv == null) return (null, null, null, null, null);
 
             var greeks = OptionPricingService.BlackGreeks(
-                type: type, S: S, K: K, tYears: tYears, r: r, sigma: iv.Value);
+                flag: type, F: S, K: K, T: tYears, r: r, sigma: iv.Value);
 
-            return ((decimal)greeks.Item1, (decimal)greeks.Item2, (decimal)greeks.Item3, (decimal)greeks.Item4, (decimal)iv.Value);
+            return ((decimal)iv.Value, (decimal)greeks.delta, (decimal)greeks.gamma, (decimal)greeks.theta, (decimal)greeks.vega);
         }
         catch (Exception ex)
         {

@@ -1,7 +1,6 @@
 using Dapper;
 using Futures.Core.Logging;
 using Futures.Core.Models;
-using Futures.Core.Interfaces;
 using Microsoft.Extensions.Logging;
 using Npgsql;
 using System.Text.Json;

@@ -100,7 +100,7 @@ public class PythonScriptRunner
         }
     }
 
-    private static string FindPython()
+    internal static string FindPython()
     {
         var candidates = new[]
         {

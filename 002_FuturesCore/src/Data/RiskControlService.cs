@@ -62,6 +62,8 @@ public class RiskControlService : IRiskControlService
         {
             rules.Add(ReadRule(reader));
         }
+        // The reader must be closed before the seeding inserts below run on this connection.
+        await reader.CloseAsync();
 
         // 如果没有规则，初始化默认规则
         if (rules.Count == 0)
@@ -231,6 +233,39 @@ public class RiskControlService : IRiskControlService
         // unboxing cast matches.
         var count = (long)(await cmd.ExecuteScalarAsync() ?? 0L);
         return count > 0;
+    }
+
+    /// <summary>报单前风控审批：手数与可用资金须为正、无拒单告警、加上本单后不超 MaxPosition 限额。</summary>
+    public OrderRiskCheckResult CheckOrder(string symbol, int volume, decimal available)
+    {
+        if (volume <= 0)
+            return new OrderRiskCheckResult { Passed = false, BlockReason = $"报单手数无效: {volume}" };
+        if (available <= 0)
+            return new OrderRiskCheckResult { Passed = false, BlockReason = $"可用资金不足: {available:N2}" };
+
+        // The lookups run on the thread pool, so a caller on a UI thread cannot deadlock on them.
+        return Task.Run(async () =>
+        {
+            if (await ShouldRejectOrderAsync())
+                return new OrderRiskCheckResult { Passed = false, BlockReason = "存在未解除的拒单风控告警，系统已禁止报单" };
+
+            var rules = (await GetRulesAsync()).Where(r => r.IsEnabled && r.RuleType == "MaxPosition").ToList();
+            if (rules.Count == 0) return new OrderRiskCheckResult();
+
+            // The order is checked as one more position on top of the held ones; its product is
+            // taken from a held position of the same symbol, else from the symbol's letters.
+            var positions = await _portfolioService.GetAllPositionsAsync();
+            var productId = positions.FirstOrDefault(p => p.Symbol.Equals(symbol, StringComparison.OrdinalIgnoreCase))?.ProductId
+                ?? new string(symbol.TakeWhile(char.IsLetter).ToArray());
+            var withOrder = positions.Append(new PortfolioPosition { Symbol = symbol, ProductId = productId, Volume = volume }).ToList();
+            foreach (var rule in rules)
+            {
+                var alert = CheckMaxPosition(rule, withOrder);
+                if (alert != null)
+                    return new OrderRiskCheckResult { Passed = false, BlockReason = alert.Message };
+            }
+            return new OrderRiskCheckResult();
+        }).GetAwaiter().GetResult();
     }
 
     // ==================== 规则检查逻辑 ====================
@@ -649,15 +684,26 @@ public class RiskControlService : IRiskControlService
         const string createSql = @"
             CREATE TABLE IF NOT EXISTS settlement_history (
                 id BIGSERIAL PRIMARY KEY,
-                account_id BIGINT NOT NULL,
                 settlement_date DATE NOT NULL,
-                prev_equity DECIMAL(20,4) DEFAULT 0,
-                end_equity DECIMAL(20,4) DEFAULT 0,
-                daily_pnl DECIMAL(20,4) DEFAULT 0,
-                commission DECIMAL(20,4) DEFAULT 0,
-                is_settled BOOLEAN DEFAULT false,
-                created_at TIMESTAMP DEFAULT CURRENT_TIMESTAMP,
-                UNIQUE (account_id, settlement_date)
+                account_id BIGINT NOT NULL,
+                account_name VARCHAR(100),
+                opening_equity DECIMAL(20,2) DEFAULT 0,
+                deposit DECIMAL(20,2) DEFAULT 0,
+                withdraw DECIMAL(20,2) DEFAULT 0,
+                trading_pnl DECIMAL(20,2) DEFAULT 0,
+                position_pnl DECIMAL(20,2) DEFAULT 0,
+                total_pnl DECIMAL(20,2) DEFAULT 0,
+                commission DECIMAL(20,2) DEFAULT 0,
+                tax DECIMAL(20,2) DEFAULT 0,
+                margin DECIMAL(20,2) DEFAULT 0,
+                frozen DECIMAL(20,2) DEFAULT 0,
+                closing_equity DECIMAL(20,2) DEFAULT 0,
+                margin_ratio DECIMAL(10,2) DEFAULT 0,
+                risk_level DECIMAL(10,2) DEFAULT 100,
+                status VARCHAR(20) DEFAULT 'pending',
+                create_time TIMESTAMP DEFAULT CURRENT_TIMESTAMP,
+                settle_time TIMESTAMP,
+                UNIQUE(settlement_date, account_id)
             )";
         await using var createCmd = new NpgsqlCommand(createSql, conn);
         await createCmd.ExecuteNonQueryAsync();

@@ -17,7 +17,7 @@ public static class RolloverSplicer
     /// <remarks>从最新往前回溯：在换月边界比值 = 新主力的「结算价/收盘」÷ 当前主力收盘，
     /// 把之前所有历史价格乘上该比值，使后续值都在"当下主力"为标尺的合成线上；
     /// 最新价（动量计算的终点）始终保留为真实成交价（结果为历史副本）。</remarks>
-    public static List<(DateTime Date, decimal Close, decimal Paper, string Contract)> BuildSplicedSeries(
+    public static List<(DateTime Date, decimal Close, decimal OI, string MainSym)> BuildSplicedSeries(
         List<(DateTime Date, decimal Close, decimal Paper, string Contract)> series,
         Dictionary<DateTime, Dictionary<string, FuturesDailyQuote>> byDate)
     {

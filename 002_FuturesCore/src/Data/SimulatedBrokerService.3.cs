@@ -2,18 +2,11 @@ using System;
 using System.Collections.Concurrent;
 using System.Data.Common;
 using System.Threading.Tasks;
-using DataAccess.Core;
 using Dapper;
-using Futures.Core.Config;
-using Futures.Core.Dapper;
-using Futures.Core.Trading;
 using Futures.Core.Logging;
 using Futures.Core.Helpers;
 using Futures.Core.Models;
-using Futures.Core.Utils;
 using Npgsql;
-using Ordering = Futures.Core.Trading.Ordering;
-using static Futures.Core.Constants.TradingConstants;
 
 namespace Futures.Core.Data
 {

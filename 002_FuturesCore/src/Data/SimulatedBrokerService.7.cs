@@ -1,8 +1,6 @@
 using System.Data;
 using System.Diagnostics;
-using Futures.Core.Logic;
 using Futures.Core.Models;
-using Futures.Core.Constants;
 using Npgsql;
 using NpgsqlTypes;
 
@@ -15,7 +13,7 @@ public partial class SimulatedBrokerService : IBrokerService
 {
     public async Task<BrokerOrder> SubmitOrderAsync(
         string symbol, string productId,
-        OrderSide side, OrderType type, int volume,
+        BrokerOrderSide side, BrokerOrderType type, int volume,
         decimal? price = null,
         string direction = "0", string strategyName = "ManualTest",
         string? takeProfitRule = null, string? stopLossRule = null,
@@ -115,7 +113,7 @@ public partial class SimulatedBrokerService : IBrokerService
         var feeConfig = await GetFeeConfigAsync(symbol, productId);
 
         // Market orders are rejected when the simulated account cannot cover the required margin.
-        if (type == OrderType.Market && account.Available < estimatedFee)
+        if (type == BrokerOrderType.Market && account.Available < estimatedFee)
         {
             return new BrokerOrder
             {
@@ -133,7 +131,7 @@ public partial class SimulatedBrokerService : IBrokerService
         // buffer is one price unit.
         var bufferPrice = ticksBuffer * tick;
 
-        if (type == OrderType.Market)
+        if (type == BrokerOrderType.Market)
         {
             // Market order immediate fill with slippage
             if (!await _sessionService.IsTradingTimeAsync(DateTime.Now, productId))
@@ -152,7 +150,7 @@ public partial class SimulatedBrokerService : IBrokerService
 
             // Slippage always moves the fill against the trader: buys fill higher and sells fill
             // lower, each by ticksBuffer ticks.
-            var fillPriceValue = side == OrderSide.Buy
+            var fillPriceValue = side == BrokerOrderSide.BUY
                 ? fillPrice.Value + bufferPrice
                 : fillPrice.Value - bufferPrice;
             // If slippage would push a sell to zero or below, the fill falls back to the unslipped
@@ -233,6 +231,118 @@ public partial class SimulatedBrokerService : IBrokerService
                 estimatedFee, 0m);
 
             return order;
+        }
+    }
+
+    /// <summary>
+    /// Fills a market order that PlaceOrderAsync has already stored as Pending, the same way the
+    /// market branch of SubmitOrderAsync does: the order price (or the live price) moved by the
+    /// slippage ticks, margin booked, commission deducted, a position opened. The stored row and
+    /// the given order are updated in place. Outside trading hours the order stays Pending with
+    /// its margin frozen, for RefreshAsync to match; without a price or funds it is Rejected.
+    /// </summary>
+    private async Task SimulateFillAsync(BrokerOrder order, BrokerAccount account)
+    {
+        await using var conn = _db.CreateConnection();
+        await conn.OpenAsync();
+
+        async Task RejectAsync(string reason)
+        {
+            await using var rejectCmd = new NpgsqlCommand(@"
+                UPDATE broker_orders SET status = @status, reject_reason = @reason, update_time = CURRENT_TIMESTAMP
+                WHERE id = @id", conn);
+            rejectCmd.Parameters.AddWithValue("@status", BrokerOrderStatus.Rejected.ToString());
+            rejectCmd.Parameters.AddWithValue("@reason", reason);
+            rejectCmd.Parameters.AddWithValue("@id", order.Id);
+            await rejectCmd.ExecuteNonQueryAsync();
+            order.Status = BrokerOrderStatus.Rejected;
+            order.RejectReason = reason;
+        }
+
+        var refPrice = order.Price ?? await GetMarketPriceAsync(conn, order.Symbol);
+        if (refPrice == null || refPrice <= 0)
+        {
+            await RejectAsync($"无法获取 {order.Symbol} 当日实时行情，拒绝成交");
+            return;
+        }
+
+        var mult = await GetMultiplierAsync(order.Symbol, order.ProductId);
+        var marginRate = await GetMarginRateAsync(order.Symbol, order.ProductId);
+
+        if (!await _sessionService.IsTradingTimeAsync(DateTime.Now, order.ProductId))
+        {
+            var frozen = refPrice.Value * mult * marginRate * order.Volume;
+            await UpdateAccountMarginAsync(conn, account.Id, 0m, frozen);
+            await using var pendCmd = new NpgsqlCommand(@"
+                UPDATE broker_orders SET price = @price, frozen_margin = @fm, update_time = CURRENT_TIMESTAMP
+                WHERE id = @id", conn);
+            pendCmd.Parameters.AddWithValue("@price", refPrice.Value);
+            pendCmd.Parameters.AddWithValue("@fm", frozen);
+            pendCmd.Parameters.AddWithValue("@id", order.Id);
+            await pendCmd.ExecuteNonQueryAsync();
+            order.Price = refPrice.Value;
+            order.FrozenMargin = frozen;
+            Trace.WriteLine($"[SimulatedBroker] 非交易时段市价单转挂单 #{order.Id} {order.ProductId} {order.Side} ×{order.Volume}手 @{refPrice:N2}");
+            return;
+        }
+
+        var ticksBuffer = order.SlippageTicks ?? 1m;
+        var bufferPrice = ticksBuffer * TickSizes.GetValueOrDefault(order.ProductId, 1m);
+        var fillPrice = order.Side == BrokerOrderSide.BUY
+            ? refPrice.Value + bufferPrice
+            : refPrice.Value - bufferPrice;
+        if (fillPrice <= 0)
+            fillPrice = refPrice.Value;
+
+        var margin = fillPrice * mult * marginRate * order.Volume;
+        if (account.Available < margin)
+        {
+            await RejectAsync($"可用资金不足(含滑点): 需 {margin:N2}, 可用 {account.Available:N2}");
+            return;
+        }
+
+        await UpdateAccountMarginAsync(conn, account.Id, margin, 0m);
+        var commission = await ComputeFeeAsync(await GetFeeConfigAsync(order.Symbol, order.ProductId), fillPrice, mult, order.Volume);
+        if (commission > 0)
+            await DeductCommissionAsync(conn, account.Id, commission, null);
+
+        await using (var fillCmd = new NpgsqlCommand(@"
+            UPDATE broker_orders
+            SET status = @status, filled_volume = volume, filled_price = @fp, slippage_ticks = @slip,
+                commission = @comm, fill_time = CURRENT_TIMESTAMP, update_time = CURRENT_TIMESTAMP
+            WHERE id = @id", conn))
+        {
+            fillCmd.Parameters.AddWithValue("@status", BrokerOrderStatus.Filled.ToString());
+            fillCmd.Parameters.AddWithValue("@fp", fillPrice);
+            fillCmd.Parameters.AddWithValue("@slip", ticksBuffer);
+            fillCmd.Parameters.AddWithValue("@comm", commission);
+            fillCmd.Parameters.AddWithValue("@id", order.Id);
+            await fillCmd.ExecuteNonQueryAsync();
+        }
+        order.Status = BrokerOrderStatus.Filled;
+        order.FilledVolume = order.Volume;
+        order.FilledPrice = fillPrice;
+        order.SlippageTicks = ticksBuffer;
+        order.Commission = commission;
+        order.FillTime = DateTime.Now;
+
+        try
+        {
+            var entryPlan = new StrategyExecutionPlan
+            {
+                EntryDescription = order.EntryDescription,
+                StopLossRule = order.StopLossRule,
+                TakeProfitRule = order.TakeProfitRule
+            };
+            await _positionService.OpenPositionAsync(
+                order.ProductId, order.ProductId, order.Symbol,
+                order.Direction, fillPrice, order.Volume,
+                order.StrategyName, 0, order.EntryDescription,
+                entryPlan, "BUY", 0m, mult, marginRate, commission);
+        }
+        catch (Exception ex)
+        {
+            Trace.WriteLine($"[SimulatedBroker] Position creation failed: {ex.Message}");
         }
     }
 }

@@ -3,7 +3,6 @@ using System.Text;
 using Npgsql;
 using Futures.Core.Helpers;
 using Futures.Core.Models;
-using Futures.Core.Shinnytech;
 
 namespace Futures.Core.Data;
 
@@ -15,7 +14,7 @@ public partial class SimulatedBrokerService : IBrokerService
     // margin = Σ open 持仓 volume × entry_price × multiplier × margin_rate
     //          + 未平期权策略占用资金(HeldFund)。
     // 返回 broker_account 被更新的行数;无实质变化或读取失败时返回 0。
-    private async Task<int> ReconcileAccountAsync()
+    public async Task<int> ReconcileAccountAsync()
     {
         await using var conn = _db.CreateConnection();
         await conn.OpenAsync();

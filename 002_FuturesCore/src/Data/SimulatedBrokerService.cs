@@ -135,7 +135,7 @@ public partial class SimulatedBrokerService : IBrokerService
         await EnsureTablesAsync(conn);
 
         const string sql = @"
-            INSERT INTO broker_orders (symbol, product_id, side, order_type, volume, filled_volume, price, filled_price, status, direction, strategy_name, commission, frozen_margin, entry_description, slippage_ticks, take_profit_rule, stop_loss_rule)
+            INSERT INTO broker_orders (symbol, product_id, side, type, volume, filled_volume, price, filled_price, status, direction, strategy_name, commission, frozen_margin, entry_description, slippage_ticks, take_profit_rule, stop_loss_rule)
             VALUES (@sym, @pid, @side, @type, @vol, 0, @price, 0, @status, @dir, @sname, 0, 0, @edesc, @slip, @tprule, @slrule)
             RETURNING id";
 
@@ -188,57 +188,6 @@ public partial class SimulatedBrokerService : IBrokerService
         }
 
         return order;
-    }
-
-    public async Task<bool> CancelOrderAsync(long orderId)
-    {
-        await using var conn = _db.CreateConnection();
-        await conn.OpenAsync();
-
-        // 释放该订单占用的保证金（写入时暂存于 frozen_margin 列，不影响持仓持有的 margin）
-        const string lookupSql = "SELECT frozen_margin FROM broker_orders WHERE id = @id AND status IN ('Pending','PartiallyFilled')";
-        await using var lookupCmd = new NpgsqlCommand(lookupSql, conn);
-        lookupCmd.Parameters.AddWithValue("@id", orderId);
-        var marginObj = await lookupCmd.ExecuteScalarAsync();
-        // No matching Pending or PartiallyFilled row gives null, which is treated as 0.
-        var frozenMargin = marginObj is decimal m ? m : 0m;
-
-        const string updateSql = @"
-            UPDATE broker_orders SET status = @status, update_time = CURRENT_TIMESTAMP
-            WHERE id = @id AND status IN ('Pending','PartiallyFilled')";
-
-        await using var cmd = new NpgsqlCommand(updateSql, conn);
-        cmd.Parameters.AddWithValue("@status", BrokerOrderStatus.Cancelled.ToString());
-        cmd.Parameters.AddWithValue("@id", orderId);
-
-        var affected = await cmd.ExecuteNonQueryAsync();
-
-        // 释放冻结保证金（对称释放冻结账本与可用余额，不碰持仓 margin）
-        if (affected > 0 && frozenMargin > 0)
-        {
-            const string accountSql = "SELECT id FROM broker_account LIMIT 1";
-            await using var accCmd = new NpgsqlCommand(accountSql, conn);
-            var accIdObj = await accCmd.ExecuteScalarAsync();
-
-            // The account id is applied only if the query returns an Int64; with no account row
-            // nothing is released.
-            if (accIdObj is long accId)
-            {
-                const string releaseSql = @"
-                    UPDATE broker_account
-                    SET frozen = GREATEST(frozen - @frozen, 0),
-                        balance = balance + @frozen,
-                        update_time = CURRENT_TIMESTAMP
-                    WHERE id = @accId";
-
-                await using var relCmd = new NpgsqlCommand(releaseSql, conn);
-                relCmd.Parameters.AddWithValue("@frozen", frozenMargin);
-                relCmd.Parameters.AddWithValue("@accId", accId);
-                await relCmd.ExecuteNonQueryAsync();
-            }
-        }
-
-        return affected > 0;
     }
 
     /// <summary>
@@ -323,7 +272,7 @@ public partial class SimulatedBrokerService : IBrokerService
         // ── 全腿预配资成功 → 逐腿下单 ──
         foreach (var (leg, price, plannedMargin) in legPlans)
         {
-            // Each leg is written directly as Filled at full quantity, with filled price 0 and the
+            // Each leg is written directly as Filled at full quantity and at the leg price, with the
             // margin planned above, without going through PlaceOrderAsync or its risk check.
             await InsertOrderAsync(conn,
                 symbol:        leg.Symbol!,
@@ -331,17 +280,13 @@ public partial class SimulatedBrokerService : IBrokerService
                 side:          leg.Direction == "SELL" ? BrokerOrderSide.SELL : BrokerOrderSide.BUY,
                 type:          BrokerOrderType.Market,
                 volume:        leg.Quantity,
-                filled:        leg.Quantity,
-                rawPrice:      (decimal?)price,
-                filledPrice:   0m,
+                filledVolume:  leg.Quantity,
+                price:         (decimal?)price,
                 direction:     leg.Direction == "SELL" ? "看空" : "看多",
                 strategyName:  strategy.Name,
                 status:        BrokerOrderStatus.Filled,
-                orderRef:      "",
-                instrumentId:  "",
                 slippageTicks: 0m,
-                bidAskSpread:  0m,
-                margin:        plannedMargin      // 用预估阶段算的资金，不二次算 intrinsic
+                fundRequired:  plannedMargin      // 用预估阶段算的资金，不二次算 intrinsic
             );
         }
 
@@ -478,165 +423,6 @@ public partial class SimulatedBrokerService : IBrokerService
         await _savedStrategyService.CloseWithRealizedAsync(strategyId, reason ?? "manual", realized);
 
         return result;
-    }
-
-    // ==================== 资金核对 ====================
-
-    /// <summary>
-    /// 按订单与持仓账本重建 broker_account.frozen/margin 并写回账户。
-    /// </summary>
-    /// <returns>1=已更新 0=差异超出容差，未更新</returns>
-    public async Task<int> ReconcileFrozenMarginAsync()
-    {
-        const int tol = 1; // 容差
-        await using var conn = _db.CreateConnection();
-        await conn.OpenAsync();
-
-        // 订单账本中的冻结保证金之和
-        decimal frozen;
-        // Index futures and bond futures (IF, IC, IH, IM, T, TF, TS) are left out. Only orders
-        // that have an e_id and are not tied to a saved strategy count as frozen.
-        await using (var cmd = new NpgsqlCommand(@"
-            SELECT COALESCE(SUM(frozen_margin), 0) FROM broker_orders
-            WHERE (product_id NOT IN ('IF','IC','IH','IM','T','TF','TS')
-                   AND NOT (savestrategyid IS NOT NULL AND strategy_name = '期权保证金' AND is_option = FALSE))
-              AND status IN ('Pending','PartiallyFilled','Filled')
-              AND e_id IS NOT NULL AND savestrategyid IS NULL", conn))
-        {
-            frozen = (decimal)(await cmd.ExecuteScalarAsync() ?? 0m);
-        }
-
-        // margin 重建：须与 broker_account.margin 的入账条件一致
-        decimal margin;
-        // Margin is the sum of four parts. The first is filled orders with no open position
-        // sharing their e_id. The second is open positions not already covered by such an order.
-        // The third is frozen margin on filled orders that no open position accounts for. The
-        // fourth is margin_amount on Executed orders. These rules must match the ones used when
-        // margin is booked, or the totals will keep drifting.
-        await using (var marginCmd = new NpgsqlCommand(@"
-            SELECT
-              (SELECT COALESCE(SUM(o.margin), 0) FROM broker_orders o
-                 WHERE (o.product_id NOT IN ('IF','IC','IH','IM','T','TF','TS')
-                        OR (o.savestrategyid IS NOT NULL AND o.strategy_name = '期权保证金' AND o.is_option = FALSE))
-                   AND o.status IN ('Filled','PartiallyFilled')
-                   AND NOT EXISTS (SELECT 1 FROM trading_positions p
-                                   WHERE p.e_id IS NOT NULL AND p.e_id = o.e_id AND p.is_open = true))
-               +
-              (SELECT COALESCE(SUM(p.margin), 0) FROM trading_positions p
-                 WHERE p.is_open = true
-                   AND (p.product_id NOT IN ('IF','IC','IH','IM','T','TF','TS')
-                        OR (p.savestrategyid IS NOT NULL AND p.strategy_name = '期权保证金' AND p.is_option = FALSE))
-                   AND (p.is_paper = true OR p.savestrategyid IS NOT NULL
-                        OR p.e_id IS NULL OR NOT EXISTS
-                           (SELECT 1 FROM broker_orders o
-                            WHERE o.e_id IS NOT NULL AND o.e_id = p.e_id
-                              AND o.status IN ('Filled','PartiallyFilled')
-                              AND o.savestrategyid IS NULL)))
-               +
-              (SELECT COALESCE(SUM(o.frozen_margin), 0) FROM broker_orders o
-                 WHERE (o.product_id NOT IN ('IF','IC','IH','IM','T','TF','TS')
-                        OR (o.savestrategyid IS NOT NULL AND o.strategy_name = '期权保证金' AND o.is_option = FALSE))
-                   AND o.status IN ('Filled','PartiallyFilled')
-                   AND e_id IS NOT NULL AND savestrategyid IS NULL
-                   AND NOT EXISTS (SELECT 1 FROM trading_positions p
-                                   WHERE p.e_id IS NOT NULL AND p.e_id = o.e_id AND p.is_open = true)
-                   AND NOT EXISTS (SELECT 1 FROM trading_positions p
-                                   WHERE p.is_open = true
-                                     AND (p.is_paper = true OR p.savestrategyid IS NOT NULL
-                                          OR (p.e_id IS NOT NULL AND EXISTS
-                                              (SELECT 1 FROM broker_orders o2
-                                               WHERE o2.e_id IS NOT NULL AND o2.e_id = p.e_id
-                                                 AND o2.status IN ('Filled','PartiallyFilled')
-                                                 AND o2.savestrategyid IS NULL))))) + (SELECT COALESCE(SUM(margin_amount), 0) FROM broker_orders
-                                                                                        WHERE (product_id NOT IN ('IF','IC','IH','IM','T','TF','TS')
-                                                                                               OR (savestrategyid IS NOT NULL AND strategy_name = '期权保证金' AND is_option = FALSE))
-                                                                                          AND status = 'Executed'
-                                                                                          AND savestrategyid IS NULL)", conn))
-        {
-            margin = (decimal)(await marginCmd.ExecuteScalarAsync() ?? 0m);
-        }
-
-        await using var tx = await conn.BeginTransactionAsync();
-        await using var sel = new NpgsqlCommand(
-            "SELECT COALESCE(frozen, 0), COALESCE(margin, 0) FROM broker_account LIMIT 1 FOR UPDATE", conn, tx);
-        await using var rd = await sel.ExecuteReaderAsync();
-        decimal oldFrozen = 0m, oldMargin = 0m;
-        if (await rd.ReadAsync()) { oldFrozen = rd.GetDecimal(0); oldMargin = rd.GetDecimal(1); }
-        await rd.CloseAsync();
-        var df = Math.Round(frozen - oldFrozen, 2);
-        var dm = Math.Round(margin - oldMargin, 2);
-        // The account row stays locked with FOR UPDATE from the read until commit or rollback, so
-        // the rebuilt totals cannot interleave with a fill that moves frozen or margin. Only when
-        // both differences pass the tolerance test are frozen and margin overwritten, each floored
-        // at 0. Otherwise the transaction rolls back and 0 is returned, leaving the account
-        // untouched.
-        if (Math.Abs(Math.Round(df * 100 - (decimal)Math.Round(df * 100)) / 100m) <= tol
-            && Math.Abs(Math.Round(dm * 100 - (decimal)Math.Round(dm * 100)) / 100m) <= tol)
-        {
-            await using var upd = new NpgsqlCommand(
-                "UPDATE broker_account SET frozen = GREATEST($1, 0), margin = GREATEST($2, 0), update_time = CURRENT_TIMESTAMP", conn, tx);
-            upd.Parameters.Add(new NpgsqlParameter { Value = frozen });
-            upd.Parameters.Add(new NpgsqlParameter { Value = margin });
-            await upd.ExecuteNonQueryAsync();
-        }
-        else { _logger.LogWarning("ReconcileFrozenMarginAsync 零样本(|Δfrozen|={df}, |Δmargin|={dm})", df, dm);
-            await tx.RollbackAsync(); return 0; }
-        await tx.CommitAsync();
-        _logger.LogInformation("ReconcileFrozenMarginAsync 核对: frozen {old}→{new} (Δ{df}, 可用订单账本{frozen})；margin {oldMar}→{newMar} (Δ{dm}, 可用订单账本{margin})", oldFrozen, frozen, df, frozen, oldMargin, margin, dm, margin);
-        return 1;
-    }
-
-    /// <summary>
-    /// 核对 broker_orders 手续费之和与 broker_account.total_commission；
-    /// frozen/margin/balance 由 <see cref="ReconcileFrozenMarginAsync"/> 处理，此处不改。
-    /// </summary>
-    /// <returns>1=已更新 0=差异超出容差，未更新</returns>
-    public async Task<int> ReconcileAccountAsync()
-    {
-        const int tol = 1; // 容差
-
-        await using var conn = _db.CreateConnection();
-        await conn.OpenAsync();
-
-        // 1. 订单手续费之和
-        decimal orderSum;
-        await using (var eventCmd = new NpgsqlCommand(@"
-            SELECT COALESCE(SUM(
-                     CASE WHEN o.savestrategyid IS NOT NULL THEN COALESCE(NULLIF(o.commission, 0), o.frozen_margin) ELSE 0 END
-                   ), 0)
-            FROM broker_orders o
-            WHERE (o.product_id NOT IN ('IF','IC','IH','IM','T','TF','TS')
-                   OR (o.savestrategyid IS NOT NULL AND o.strategy_name = '期权保证金' AND o.is_option = FALSE))
-              AND o.status IN ('Filled','PartiallyFilled','Executed')", conn))
-        {
-            orderSum = (decimal)(await eventCmd.ExecuteScalarAsync() ?? 0m);
-        }
-
-        await using var tx = await conn.BeginTransactionAsync();
-        decimal oldTopt;
-        // The row lock keeps total_commission from changing between the read and the write.
-        await using (var sel = new NpgsqlCommand("SELECT COALESCE(total_commission, 0) FROM broker_account LIMIT 1 FOR UPDATE", conn, tx))
-        {
-            await using var rd = await sel.ExecuteReaderAsync();
-            if (await rd.ReadAsync()) oldTopt = rd.GetDecimal(0);
-            else oldTopt = 0m;
-        }
-        // A mismatch beyond the tolerance rolls back and returns 0, leaving total_commission
-        // unchanged.
-        var dt = orderSum - oldTopt;
-        if (Math.Abs(Math.Round(dt * 100) - Math.Round(dt * 100)) / 100m <= tol)
-        {
-            await using var upd = new NpgsqlCommand("UPDATE broker_account SET total_commission = $1, update_time = CURRENT_TIMESTAMP", conn, tx);
-            upd.Parameters.Add(new NpgsqlParameter { Value = orderSum });
-            await upd.ExecuteNonQueryAsync();
-        }
-        else { _logger.LogWarning("ReconcileAccountAsync 零样本(|Δtot|={dt})", dt); await tx.RollbackAsync(); return 0; }
-        await tx.CommitAsync();
-
-        _logger.LogInformation(
-            "ReconcileAccountAsync 记账核对: total_commission {oldC}→{newC} (Δ{dt})；资金 frozen/margin/balance 归方案 A（订单账本省户）",
-            oldTopt, orderSum, dt);
-        return 1;
     }
 
     public async Task<List<BrokerOrder>> GetOrdersAsync(BrokerOrderStatus? status = null, int limit = 100)

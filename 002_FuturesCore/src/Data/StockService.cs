@@ -308,6 +308,7 @@ namespace Futures.Core.Data
             var result = new Dictionary<string, string>();
             await using var conn = _db.CreateConnection();
             await conn.OpenAsync();
+            await EnsureStockDailyTableAsync(conn);
             // MAX on trade_date compares strings, since the column is VARCHAR(10). This gives the
             // latest date only while every stored date uses one fixed-width,
             // most-significant-first format.
@@ -330,6 +331,7 @@ namespace Futures.Core.Data
             var result = new List<StockDailyRecord>();
             await using var conn = _db.CreateConnection();
             await conn.OpenAsync();
+            await EnsureStockDailyTableAsync(conn);
             var sql = @"SELECT ts_code, trade_date, open, high, low, close, pre_close, change, pct_chg, vol, amount,
                            vwap, turnover_rate, turnover_rate_f, total_mv, circ_mv, pe_ttm, pb, dividend_yield, volume_ratio
                     FROM stock_daily
@@ -400,6 +402,7 @@ namespace Futures.Core.Data
             var result = new List<StockIndexRecord>();
             await using var conn = _db.CreateConnection();
             await conn.OpenAsync();
+            await EnsureStockIndexDailyTableAsync(conn);
             var sql = @"SELECT ts_code, trade_date, open, high, low, close, pre_close, change, pct_chg, vol, amount
                     FROM stock_index_daily
                     WHERE ts_code = @ts_code
@@ -436,6 +439,7 @@ namespace Futures.Core.Data
         {
             await using var conn = _db.CreateConnection();
             await conn.OpenAsync();
+            await EnsureStockIndexDailyTableAsync(conn);
             var sql = @"SELECT ts_code, trade_date, open, high, low, close, pre_close, change, pct_chg, vol, amount
                     FROM stock_index_daily
                     WHERE ts_code = @ts_code
@@ -537,6 +541,7 @@ namespace Futures.Core.Data
             var result = new List<StockFinancial>();
             await using var conn = _db.CreateConnection();
             await conn.OpenAsync();
+            await EnsureStockFinancialTableAsync(conn);
             var sql = @"SELECT ts_code, end_date, ann_date, eps, bps, roe, gross_margin, net_profit_margin,
                            revenue_yoy, profit_yoy, debt_to_assets,
                            eps_diluted, roa, ebit_margin, ebitda_margin, asset_turnover,

@@ -648,7 +648,7 @@ public class TradingOpportunityService : ITradingOpportunityService
                 : ContractMonthHelper.BuildTqContractCode(exchangeId, productId, data.PrimaryContractMonth!);
 
             var futuresMatches = await _futuresStrategyService.MatchAsync(
-                combined, data, productId, underlyingPrice, maxArbs: 3, primaryContractCode: primaryTqContractCode);
+                combined, data, productId, underlyingPrice, maxResults: 3, contractSymbol: primaryTqContractCode);
 
             if (futuresMatches.Count > 0)
             {
@@ -749,7 +749,7 @@ public class TradingOpportunityService : ITradingOpportunityService
                             plan: optPlan,
                             underlyingPrice: data.UnderlyingPrice > 0 ? data.UnderlyingPrice : underlyingPrice,
                             primaryContractMonth: data.PrimaryContractMonth ?? mainContractMonth,
-                            strategyDirection: opp.OptionsStrategyDirection);
+                            direction: opp.OptionsStrategyDirection);
                     }
                     catch (Exception exPlan)
                     {

@@ -1,7 +1,6 @@
 using Futures.Core.Logging;
 using Microsoft.Extensions.Logging;
 using Futures.Core.Models;
-using Futures.Core.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;

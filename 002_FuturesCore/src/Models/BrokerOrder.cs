@@ -114,4 +114,7 @@ public class BrokerOrder
     /// 开仓方向
     /// </summary>
     public string Direction { get; set; } = "";
+
+    /// <summary>开仓说明（随成交写入持仓）</summary>
+    public string EntryDescription { get; set; } = "";
 }

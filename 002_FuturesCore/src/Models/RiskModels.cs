@@ -63,3 +63,12 @@ public class RiskAlert
         _          => "🔵"
     };
 }
+
+/// <summary>
+/// 报单风控审批结果
+/// </summary>
+public class OrderRiskCheckResult
+{
+    public bool Passed { get; set; } = true;
+    public string BlockReason { get; set; } = "";
+}

@@ -1,12 +1,12 @@
 namespace Futures.Core.Models;
 
 /// <summary>
-/// Completed is zero, so an uninitialized value reads as Completed.
+/// AllEntered is zero, so an uninitialized value reads as AllEntered.
 /// </summary>
 public enum TaskEntryStatus
 {
-    Completed = 0,
-    Partial = 1,
-    Pending = 2,
-    DueSoon = 3,
+    AllEntered = 0,
+    ForecastOnly = 1,
+    Upcoming = 2,
+    NeedEntry = 3,
 }

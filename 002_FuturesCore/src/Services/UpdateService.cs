@@ -164,7 +164,7 @@ namespace Futures.Core.Services
             }
         }
 
-        public (bool success, string error) InstallUpdate(string packagePath)
+        public (bool success, string message) InstallUpdate(string packagePath)
         {
             try
             {

@@ -1,6 +1,5 @@
 using Futures.Core.Data;
 using Futures.Core.Models;
-using Futures.Core.Utils;
 using Microsoft.Extensions.Logging;
 using System.Diagnostics;
 using System.Text.Json;

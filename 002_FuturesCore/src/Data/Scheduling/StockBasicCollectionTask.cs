@@ -25,7 +25,7 @@ public class StockBasicCollectionTask : ScheduledTaskBase
         _tushare = tushare;
     }
 
-    public override async Task<(int SavedCount, string? ErrorMessage)> ExecuteAsync()
+    public override async Task<(int Saved, string? Error)> ExecuteAsync()
     {
         Log("开始采集股票列表（stock_basic）...");
 

@@ -33,7 +33,7 @@ public class StockDailyCollectionTask : ScheduledTaskBase
         _tushare = tushare;
     }
 
-    public override async Task<(int SavedCount, string? ErrorMessage)> ExecuteAsync()
+    public override async Task<(int Saved, string? Error)> ExecuteAsync()
     {
         Log("开始增量采集日线行情...");
 

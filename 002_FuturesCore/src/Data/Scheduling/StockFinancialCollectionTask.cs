@@ -44,7 +44,7 @@ namespace Futures.Core.Data.Scheduling
             _tushare = tushare;
         }
 
-        public override async Task<(int dataCount, string? errorMessage)> ExecuteAsync()
+        public override async Task<(int Saved, string? Error)> ExecuteAsync()
         {
             Log("开始采集财务指标...");
 

@@ -25,7 +25,7 @@ namespace Futures.Core.Data.Scheduling
             _tushare = tushare;
         }
 
-        public override async Task<(int dataCount, string? errorMessage)> ExecuteAsync()
+        public override async Task<(int Saved, string? Error)> ExecuteAsync()
         {
             Log("开始采集指数行情...");
 

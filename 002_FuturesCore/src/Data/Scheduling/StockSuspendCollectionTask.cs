@@ -16,7 +16,7 @@ namespace Futures.Core.Data.Scheduling
             _tushare = tushare;
         }
 
-        public override async Task<(int dataCount, string? errorMessage)> ExecuteAsync()
+        public override async Task<(int Saved, string? Error)> ExecuteAsync()
         {
             // Only today's date is queried; days when the job did not run are never back-filled.
             var today = DateTime.Today.ToString("yyyyMMdd");

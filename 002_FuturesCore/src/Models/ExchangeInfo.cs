@@ -1,0 +1,10 @@
+namespace Futures.Core.Models;
+
+/// <summary>
+/// 交易所
+/// </summary>
+public class ExchangeInfo
+{
+    public string ExchangeId { get; set; } = "";
+    public string DisplayName { get; set; } = "";
+}
