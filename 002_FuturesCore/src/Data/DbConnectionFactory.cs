@@ -43,6 +43,8 @@ public class DbConnectionFactory : IDbConnectionFactory
             {
                 var (ok, message) = await Task.Run(() => _launcher.Start(cfg.PgDataDir));
                 if (!ok) _logger.LogWarning("便携数据库启动失败: {msg}", message);
+                // Pooled connections to an earlier run of the server are dead now.
+                NpgsqlConnection.ClearAllPools();
             }
             if (!_schemaReady)
             {
