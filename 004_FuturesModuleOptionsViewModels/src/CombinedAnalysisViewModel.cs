@@ -2310,7 +2310,8 @@ public class CombinedAnalysisViewModel : BindableBase, IDisposable
 
             // Save strategy summary to SavedStrategy for risk-control panel
             var strategyName = _selectedStrategy?.Strategy.Name ?? "自定义策略";
-            // A save failure is logged only and does not stop the success message below.
+            // A save failure is logged and rethrown, so the outer catch shows 建仓失败 instead of
+            // the success message below.
             try
             {
                 var saved = await BuildSavedStrategyFromPlanAsync();
@@ -2323,6 +2324,7 @@ public class CombinedAnalysisViewModel : BindableBase, IDisposable
             catch (Exception saveEx)
             {
                 _logger.LogWarning("Failed to save strategy: " + saveEx.Message);
+                throw;
             }
 
             var optionDisplay = !string.IsNullOrEmpty(_executionPlan.Leg1Symbol)
@@ -2627,15 +2629,16 @@ public class CombinedAnalysisViewModel : BindableBase, IDisposable
             // Silent timer ticks skip reloading the product list unless nothing is selected.
             if (!silent || _selectedProduct == null)
             {
-                var ids = await _greekService.GetProductIdsAsync();
+                var ids = await _greekService.GetOptionProductsAsync();
                 var preserveId = _selectedProduct?.ProductId;
                 await Application.Current!.Dispatcher.InvokeAsync(() =>
                 {
                     _allProducts.Clear();
                     _allProducts.AddRange(ids.Select(id => new ProductDisplayItem
                     {
-                        ProductId = id,
-                        DisplayName = ProductChineseName.GetShortDisplayLabel(id)
+                        ProductId = id.ProductId,
+                        DisplayName = ProductChineseName.GetShortDisplayLabel(id.ProductId),
+                        ExchangeId = id.Exchange
                     }));
                     ApplySectorFilterToProducts(autoSelect: false);
                     // The previous product is kept by id. Otherwise the first product of the

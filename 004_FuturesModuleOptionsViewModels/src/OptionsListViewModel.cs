@@ -146,7 +146,7 @@ public class OptionsListViewModel : BindableBase, IDisposable
     public ISeries[]? SmileChartSeries
     {
         get => _smileChartSeries;
-        set => SetProperty(ref _smileChartSeries, value);
+        set { if (SetProperty(ref _smileChartSeries, value)) RaisePropertyChanged(nameof(HasChart)); }
     }
 
     public Axis[]? SmileXAxes
