@@ -116,7 +116,9 @@ namespace Futures.Desktop.ViewModels
                 }
                 else
                 {
-                    UpdateStatus = "✅ 已是最新版本 (" + VersionText + ")";
+                    UpdateStatus = string.IsNullOrEmpty(result.LatestVersion)
+                        ? "❌ 检查失败（未获取到版本信息）"
+                        : "✅ 已是最新版本 (" + VersionText + ")";
                 }
             }
             catch (Exception ex)

@@ -173,6 +173,7 @@ public class FirstRunWizardViewModel : BindableBase
                 RaisePropertyChanged(nameof(IsStep3));
                 RaisePropertyChanged(nameof(IsStep4));
                 RaisePropertyChanged(nameof(IsStep5));
+                RaisePropertyChanged(nameof(IsStep6));
                 RaisePropertyChanged(nameof(StepTitle));
                 RaisePropertyChanged(nameof(StepHint));
                 RaisePropertyChanged(nameof(NextButtonText));
@@ -634,8 +635,7 @@ public class FirstRunWizardViewModel : BindableBase
     }
 
     /// <summary>
-    /// This saves only the database and account fields. The data server URL and key are left as
-    /// they were already on disk.
+    /// This saves only the database, account and data server fields.
     /// </summary>
     public void SaveConfigOnly()
     {
@@ -644,15 +644,16 @@ public class FirstRunWizardViewModel : BindableBase
             PgHost = PgHost, PgPort = PgPort, PgDatabase = PgDatabase,
             PgUser = PgUser, PgPassword = PgPassword, PgDataDir = PgDataDir,
             TqUser = TqUser, TqPassword = TqPassword,
+            DataServerUrl = DataServerUrl, DataServerApiKey = DataServerKey,
         };
         var cfg = MergeWithExisting(wizardCfg);
         _configService.Save(cfg);
     }
 
     /// <summary>
-    /// Loads the saved config and overwrites only the database and account fields assigned below,
-    /// so every other setting already on disk is kept. If loading throws, the wizard's own object
-    /// is returned and saved as it is.
+    /// Loads the saved config and overwrites only the database, account and data server fields
+    /// assigned below, so every other setting already on disk is kept. If loading throws, the
+    /// wizard's own object is returned and saved as it is.
     /// </summary>
     private AppConfig MergeWithExisting(AppConfig wizardCfg)
     {
@@ -667,6 +668,8 @@ public class FirstRunWizardViewModel : BindableBase
             existing.PgDataDir = wizardCfg.PgDataDir;
             existing.TqUser = wizardCfg.TqUser;
             existing.TqPassword = wizardCfg.TqPassword;
+            existing.DataServerUrl = wizardCfg.DataServerUrl;
+            existing.DataServerApiKey = wizardCfg.DataServerApiKey;
             return existing;
         }
         catch { return wizardCfg; }

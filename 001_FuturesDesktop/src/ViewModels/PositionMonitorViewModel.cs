@@ -376,6 +376,7 @@ public class PositionMonitorViewModel : BindableBase, IDisposable
 
                 ComputePerformanceStats(closed);
                 BuildEquityCurve(closed);
+                ComputeStrategyGroups();
 
                 LastUpdateText = $"更新: {DateTime.Now:HH:mm:ss}";
                 StatusText = $"持仓 {open.Count} 单 | 触发信号 {TriggeredCount} 单";

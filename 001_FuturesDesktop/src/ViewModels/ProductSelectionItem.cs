@@ -1,8 +1,6 @@
 using Futures.Core.Data;
-using Futures.Core.Database;
 using System.Windows.Threading;
 using Futures.Core.Logging;
-using Futures.Core.Patterns;
 using Futures.Core.Models;
 using LiveChartsCore;
 using LiveChartsCore.Defaults;

@@ -313,7 +313,7 @@ public class RiskDashboardViewModel : BindableBase, IDisposable
                     .Where(p => p.AssetType == AssetType.Futures)
                     .Sum(p => p.PnLAbsolute);
                 OptionsUnrealizedPnL = positions
-                    .Where(p => p.AssetType == AssetType.Options)
+                    .Where(p => p.AssetType == AssetType.Option)
                     .Sum(p => p.PnLAbsolute);
 
                 UnrealizedPnL = FuturesUnrealizedPnL + OptionsUnrealizedPnL;
@@ -474,7 +474,7 @@ public class RiskDashboardViewModel : BindableBase, IDisposable
     {
         // 收集所有期权腿的合约代码
         var legSymbols = positions
-            .Where(p => p.AssetType == AssetType.Options && p.SavedStrategy is not null)
+            .Where(p => p.AssetType == AssetType.Option && p.SavedStrategy is not null)
             .SelectMany(p => p.SavedStrategy!.Legs.Select(l => l.Symbol))
             .Where(s => !string.IsNullOrEmpty(s))
             .Distinct(StringComparer.OrdinalIgnoreCase)
@@ -497,7 +497,7 @@ public class RiskDashboardViewModel : BindableBase, IDisposable
             var row = new PositionDetailRow
             {
                 AssetType = pos.AssetType,
-                Name = pos.AssetType == AssetType.Options ? pos.StrategyName : pos.Symbol,
+                Name = pos.AssetType == AssetType.Option ? pos.StrategyName : pos.Symbol,
                 ProductDisplayName = pos.ProductDisplayName,
                 Direction = pos.Direction,
                 Volume = pos.Volume,
@@ -507,7 +507,7 @@ public class RiskDashboardViewModel : BindableBase, IDisposable
             };
 
             // 期权策略 — 加载各腿详情并附带实时价格
-            if (pos.AssetType == AssetType.Options && pos.SavedStrategy is not null)
+            if (pos.AssetType == AssetType.Option && pos.SavedStrategy is not null)
             {
                 foreach (var leg in pos.SavedStrategy.Legs)
                 {

@@ -91,7 +91,8 @@ public class SchedulerConfigViewModel : BindableBase
     }
 
     /// <summary>
-    /// Writes every row back with SchedulerEnabled forced to true, whatever the loaded file held.
+    /// Writes every row back; the scheduler's global switch and the fields this page does not edit
+    /// keep the values the saved file holds.
     /// </summary>
     private void OnSave()
     {
@@ -100,9 +101,10 @@ public class SchedulerConfigViewModel : BindableBase
 
         try
         {
+            var saved = _configService.LoadConfig();
             var config = new SchedulerConfigRoot
             {
-                SchedulerEnabled = true,
+                SchedulerEnabled = saved.SchedulerEnabled,
                 Tasks = Tasks.Select(item => new ScheduledTaskConfig
                 {
                     Id = item.Id,
@@ -114,6 +116,10 @@ public class SchedulerConfigViewModel : BindableBase
                     ScriptName = string.IsNullOrEmpty(item.ScriptName) ? null : item.ScriptName,
                     Group = string.IsNullOrEmpty(item.Group) ? null : item.Group,
                     Description = string.IsNullOrEmpty(item.Description) ? null : item.Description,
+                    // Not edited on this page: kept as saved (a script's timeout would otherwise
+                    // fall back to the 120 s default).
+                    ScriptArguments = saved.Tasks.Find(t => t.Id == item.Id)?.ScriptArguments,
+                    TimeoutSeconds = saved.Tasks.Find(t => t.Id == item.Id)?.TimeoutSeconds ?? 120,
                 }).ToList()
             };
 

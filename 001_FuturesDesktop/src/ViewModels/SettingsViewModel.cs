@@ -67,14 +67,15 @@ namespace Futures.Desktop.ViewModels
         public string CtpAppId     { get => _config.CtpConfig?.AppId     ?? "";   set { _config.CtpConfig!.AppId     = value; RaisePropertyChanged(); } }
         public string CtpAuthCode  { get => _config.CtpConfig?.AuthCode  ?? "";   set { _config.CtpConfig!.AuthCode  = value; RaisePropertyChanged(); } }
         /// <summary>
-        /// Value is what gets stored in QuoteMode; Display is only shown.
+        /// Key is what gets stored in QuoteMode; Value is only shown. Pairs rather than tuples, so the
+        /// view can bind their properties.
         /// </summary>
-        public IReadOnlyList<(string Value, string Display)> QuoteModeOptions { get; } = new[]
+        public IReadOnlyList<KeyValuePair<string, string>> QuoteModeOptions { get; } = new KeyValuePair<string, string>[]
         {
-            ("TQ", "天勤（本地采集器）"),
-            ("CTP", "CTP（自算 Greeks/IV）"),
-            ("AUTO", "CTP 优先，天勤兜底"),
-            ("DISABLED", "禁用实时（仅日线分析）"),
+            new("TQ", "天勤（本地采集器）"),
+            new("CTP", "CTP（自算 Greeks/IV）"),
+            new("AUTO", "CTP 优先，天勤兜底"),
+            new("DISABLED", "禁用实时（仅日线分析）"),
         };
 
         public ObservableCollection<QuoteSourceEditItem> QuoteSources { get; } = new();
@@ -101,6 +102,9 @@ namespace Futures.Desktop.ViewModels
         private void Load()
         {
             _config = _configService.Load();
+            // A settings file holding "CtpConfig": null would make the CTP setters (and so Save,
+            // through BeforeSave) throw.
+            _config.CtpConfig ??= new CtpConfig();
             // Passing null raises change notification for every property, which is needed because
             // all bound properties read through _config and the whole object has just been
             // replaced.

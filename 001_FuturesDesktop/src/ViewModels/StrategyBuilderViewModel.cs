@@ -529,6 +529,63 @@ namespace Futures.Desktop.ViewModels
         public DelegateCommand LoadSavedStrategyCommand { get; }
         public DelegateCommand DeleteSavedStrategyCommand { get; }
 
+        public StrategyBuilderViewModel(
+            IFuturesDataService dataService,
+            IProductParamService productParamService,
+            IGreekExposureService greekService,
+            ISavedStrategyService savedStrategyService,
+            IBrokerService brokerService)
+        {
+            _dataService = dataService;
+            _productParamService = productParamService;
+            _greekService = greekService;
+            _savedStrategyService = savedStrategyService;
+            _brokerService = brokerService;
+
+            // Sliders start at 1.0x volatility and a ±10% price range.
+            _ivMultiplePct = 100;
+            _heatRangePct = 10;
+            foreach (var preset in OptionPricingService.GetAllPresets())
+                StrategyPresets.Add(preset);
+
+            LoadUnderlyingCommand = new DelegateCommand(async () => await LoadUnderlyingData());
+            ClearLegsCommand = new DelegateCommand(ClearLegs);
+            RefreshRealTimeCommand = new DelegateCommand(async () => await RefreshRealTimePrices());
+            AddCallLegCommand = new DelegateCommand<Futures.Core.Models.OptionChainRow>(async row => await AddLeg(row!, "C"));
+            AddPutLegCommand = new DelegateCommand<Futures.Core.Models.OptionChainRow>(async row => await AddLeg(row!, "P"));
+            AddCallSellLegCommand = new DelegateCommand<Futures.Core.Models.OptionChainRow>(async row => await AddLeg(row!, "C", "SELL"));
+            AddPutSellLegCommand = new DelegateCommand<Futures.Core.Models.OptionChainRow>(async row => await AddLeg(row!, "P", "SELL"));
+            AddFuturesBuyLegCommand = new DelegateCommand(async () => await AddFuturesLeg("BUY"));
+            AddFuturesSellLegCommand = new DelegateCommand(async () => await AddFuturesLeg("SELL"));
+            RemoveLegCommand = new DelegateCommand<StrategyLeg>(leg => RemoveLeg(leg!));
+            IncreaseQuantityCommand = new DelegateCommand<StrategyLeg>(leg => ChangeQuantity(leg!, 1));
+            DecreaseQuantityCommand = new DelegateCommand<StrategyLeg>(leg => ChangeQuantity(leg!, -1));
+            ToggleDirectionCommand = new DelegateCommand<StrategyLeg>(leg => ToggleLegDirection(leg!));
+            SaveStrategyCommand = new DelegateCommand(async () => await SaveStrategy(),
+                () => StrategyLegs.Count > 0 && !string.IsNullOrWhiteSpace(SavedStrategyName));
+            OrderStrategyCommand = new DelegateCommand(async () => await PlaceStrategyOrderAsync(),
+                () => StrategyLegs.Count > 0 && !string.IsNullOrWhiteSpace(SavedStrategyName));
+            RegenerateNameCommand = new DelegateCommand(RegenerateName);
+            ResetIvCommand = new DelegateCommand(ResetIvMultiple, () => IsIvAdjusted);
+            LoadSavedStrategyCommand = new DelegateCommand(async () => await LoadSavedStrategy(), () => SelectedSavedStrategy != null);
+            DeleteSavedStrategyCommand = new DelegateCommand(async () => await DeleteSavedStrategy(), () => SelectedSavedStrategy != null);
+
+            // Each leg added is watched, so editing its entry price, quantity or direction redraws
+            // the chart.
+            StrategyLegs.CollectionChanged += (_, e) =>
+            {
+                foreach (StrategyLeg leg in e.OldItems ?? Array.Empty<StrategyLeg>()) UnsubscribeLeg(leg);
+                foreach (StrategyLeg leg in e.NewItems ?? Array.Empty<StrategyLeg>()) SubscribeLeg(leg);
+            };
+
+            _ = LoadProductsAsync();
+            _ = LoadTradingCalendarAsync();
+            _ = LoadSavedStrategiesAsync();
+
+            _realTimeTimer = new System.Threading.Timer(async _ => await AutoRefresh(),
+                null, TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(30));
+        }
+
         // Timer callback: refreshes live prices of the current strategy legs
         private async Task AutoRefresh()
         {

@@ -1,9 +1,7 @@
 using Futures.Core.Data;
-using Futures.Core.Database;
 using System.Windows.Threading;
 using Futures.Core.Logging;
 using Futures.Core.Models;
-using Futures.Core.Patterns;
 using LiveChartsCore;
 using LiveChartsCore.Defaults;
 using LiveChartsCore.Kernel;

@@ -353,7 +353,11 @@ public class SystemMonitorViewModel : BindableBase, IDisposable
         StatusText = $"正在停止 {script.DisplayName}...";
         try
         {
-            await _monitorService.StopProcessAsync(script);
+            if (!await _monitorService.StopProcessAsync(script))
+            {
+                StatusText = $"停止 {script.DisplayName} 失败";
+                return;
+            }
             await Task.Delay(1000);
             await LoadScriptStatusAsync();
             StatusText = $"已停止 {script.DisplayName}";
@@ -375,7 +379,11 @@ public class SystemMonitorViewModel : BindableBase, IDisposable
         StatusText = $"正在重启 {script.DisplayName}...";
         try
         {
-            await _monitorService.RestartProcessAsync(script);
+            if (!await _monitorService.RestartProcessAsync(script))
+            {
+                StatusText = $"重启 {script.DisplayName} 失败";
+                return;
+            }
             await Task.Delay(3000);
             await LoadScriptStatusAsync();
             StatusText = $"已重启 {script.DisplayName}";

@@ -24,7 +24,11 @@ public class ContractParamService : IContractParamService
     /// object.
     /// </summary>
     private static readonly SemaphoreSlim _initSemaphore = new(1, 1);
-    private static bool _tablesInitialized;
+    /// <summary>
+    /// The databases (by connection string) whose table is set up; the settings can switch the
+    /// database while the program runs.
+    /// </summary>
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, bool> _initializedDatabases = new();
     private readonly IDbConnectionFactory _db;
     private readonly IProductParamService _productParamService;
 
@@ -38,13 +42,13 @@ public class ContractParamService : IContractParamService
     {
         // Fast path without the lock; a reader may see false and take the semaphore, where the
         // flag is checked again before any DDL runs.
-        if (_tablesInitialized) return;
+        if (_initializedDatabases.ContainsKey(conn.ConnectionString)) return;
         await _initSemaphore.WaitAsync();
         try
         {
             // Second check inside the lock, so concurrent first callers run the CREATE and ALTER
-            // statements only once per process.
-            if (_tablesInitialized) return;
+            // statements only once per database.
+            if (_initializedDatabases.ContainsKey(conn.ConnectionString)) return;
             await conn.ExecuteAsync(@"
                 CREATE TABLE IF NOT EXISTS contract_params (
                     contract_id    VARCHAR(30) PRIMARY KEY,
@@ -77,9 +81,9 @@ public class ContractParamService : IContractParamService
                 ALTER TABLE contract_params ADD COLUMN IF NOT EXISTS source         VARCHAR(20) NOT NULL DEFAULT 'manual';
                 ALTER TABLE contract_params ADD COLUMN IF NOT EXISTS update_time    TIMESTAMP DEFAULT CURRENT_TIMESTAMP;
             ");
-            // Set only after both statements succeed; if either throws, the flag stays false and
-            // the next call retries the whole setup.
-            _tablesInitialized = true;
+            // Set only after both statements succeed; if either throws, the database is not
+            // recorded and the next call retries the whole setup.
+            _initializedDatabases[conn.ConnectionString] = true;
         }
         finally { _initSemaphore.Release(); }
     }

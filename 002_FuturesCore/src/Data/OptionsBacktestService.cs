@@ -115,8 +115,10 @@ public class OptionsBacktestService : IOptionsBacktestService
             if (needsFarMonth && farExpiryGroup == null) continue;
             var expiryDate = expiryGroup.Key;
 
-            var futSymbol = FindFuturesSymbolForMonth(futuresSymbols, expiryDate);
-            if (string.IsNullOrEmpty(futSymbol)) continue;
+            var futMonth = FindFuturesSymbolForMonth(futuresSymbols, expiryDate);
+            if (string.IsNullOrEmpty(futMonth)) continue;
+            // The month lookup gives month codes such as 2611; the contract is exchange.product+month.
+            var futSymbol = $"{exchangeId}.{config.ProductId}{futMonth}";
 
             // The futures series covers the whole configured range, not just this trade, so
             // SimulateTrade can run until expiry or the end of the data.

@@ -9,7 +9,11 @@ public class ProductParamService : IProductParamService
 {
     static readonly ILogger _logger = LogManager.CreateLogger("ProductParam");
     static readonly SemaphoreSlim _initSemaphore = new(1, 1);
-    static bool _tablesInitialized;
+    /// <summary>
+    /// The databases (by connection string) whose table is set up; the settings can switch the
+    /// database while the program runs.
+    /// </summary>
+    static readonly System.Collections.Concurrent.ConcurrentDictionary<string, bool> _initializedDatabases = new();
 
     readonly IDbConnectionFactory _db;
 
@@ -19,22 +23,22 @@ public class ProductParamService : IProductParamService
     }
 
     /// <summary>
-    /// Creates and upgrades the table and seeds defaults once per process, using the caller's
+    /// Creates and upgrades the table and seeds defaults once per database, using the caller's
     /// connection, which must already be open. Every public data method opens its own connection
     /// and calls this before touching the table.
     /// </summary>
     private async Task EnsureTableAsync(Npgsql.NpgsqlConnection conn)
     {
-        // Unlocked fast path. After the first run has set the flag, calls skip the semaphore. The
-        // flag is static, so every instance in the process shares one initialization.
-        if (_tablesInitialized) return;
+        // Unlocked fast path. After the first run for this database, calls skip the semaphore. The
+        // set is static, so every instance in the process shares one initialization per database.
+        if (_initializedDatabases.ContainsKey(conn.ConnectionString)) return;
 
         await _initSemaphore.WaitAsync();
         try
         {
             // Checked again under the lock because another caller may have finished initializing
             // while this one was waiting.
-            if (_tablesInitialized) return;
+            if (_initializedDatabases.ContainsKey(conn.ConnectionString)) return;
 
             const string sql = @"
                 CREATE TABLE IF NOT EXISTS product_params (
@@ -71,9 +75,9 @@ public class ProductParamService : IProductParamService
                 await SeedDefaultDataAsync(conn);
             }
 
-            // Set only after every step has succeeded. If any statement throws, the flag stays
-            // false and the next call retries the whole sequence.
-            _tablesInitialized = true;
+            // Set only after every step has succeeded. If any statement throws, the database is
+            // not recorded and the next call retries the whole sequence.
+            _initializedDatabases[conn.ConnectionString] = true;
         }
         finally
         {

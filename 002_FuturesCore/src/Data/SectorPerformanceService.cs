@@ -216,8 +216,8 @@ public class SectorPerformanceService : ISectorPerformanceService
                 return item;
             }
 
-            // 取倒数第 windowDays 个点作为前值（无则取最早）
-            var prev = series[Math.Max(0, series.Count - windowDays)];
+            // 取倒数第 windowDays+1 个点作为前值（无则取最早）
+            var prev = series[Math.Max(0, series.Count - 1 - windowDays)];
             var endQ = series[^1];
 
             // 优先结算价，退化到收盘价

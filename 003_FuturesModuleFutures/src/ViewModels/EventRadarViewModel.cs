@@ -344,8 +344,8 @@ public class EventRadarViewModel : BindableBase
         filtered = StatusFilter switch
         {
             "未录入" => filtered.Where(i => i.Status == EventRadarStatus.NotEntered),
-            "已预测" => filtered.Where(i => i.Status == EventRadarStatus.Predicted),
-            "已发布" => filtered.Where(i => i.Status == EventRadarStatus.Published),
+            "已预测" => filtered.Where(i => i.Status == EventRadarStatus.Forecasted),
+            "已发布" => filtered.Where(i => i.Status == EventRadarStatus.Released),
             _ => filtered
         };
 
@@ -363,7 +363,7 @@ public class EventRadarViewModel : BindableBase
 
         // 排序：未发布优先，紧急优先，高影响优先，然后按时间排序
         var sorted = filtered
-            .OrderBy(i => i.Status == EventRadarStatus.Published ? 1 : 0)
+            .OrderBy(i => i.Status == EventRadarStatus.Released ? 1 : 0)
             .ThenBy(i => i.IsDueSoon ? 0 : 1)
             .ThenBy(i => i.Importance == "高" ? 0 : i.Importance == "中" ? 1 : 2)
             .ThenBy(i => i.EventTime)

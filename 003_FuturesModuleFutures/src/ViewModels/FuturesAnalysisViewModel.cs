@@ -174,7 +174,7 @@ public class FuturesAnalysisViewModel : BindableBase, IDisposable
         _ => "#FF9800"    // 中性 — 橙
     };
     public IReadOnlyList<MidTermDimension> MidTermDimensions
-        => _suggestion.MidTermSignal?.Dimensions ?? Array.Empty<MidTermDimension>();
+        => _suggestion.MidTermSignal?.Dimensions ?? new List<MidTermDimension>();
 
     /// <summary>
     /// True only when the mid-term signal is non-zero and the short-term call is the exact
@@ -1924,32 +1924,32 @@ public class FuturesAnalysisViewModel : BindableBase, IDisposable
 
                 // 远月腿
                 var orderA = _brokerService.PlaceOrderAsync(
-                    contractId: ts.MainContract, productId: productId,
-                    side: legA, type: BrokerOrderType.LIMIT, volume: arbVolume,
-                    plannedPrice: arbPlanPrice, greekDirection: greekA,
+                    symbol: ts.MainContract, productId: productId,
+                    side: legA, type: BrokerOrderType.Limit, volume: arbVolume,
+                    price: arbPlanPrice, direction: greekA,
                     strategyName: $"{strategy.Strategy.Name}({ts.MainContract})",
-                    entryZone: strategy.EntryZone,
-                    volumeRatio: 1m, takeProfit: strategy.TakeProfitRule ?? strategy.TakeProfit,
-                    stopLoss: strategy.StopLossRule ?? strategy.StopLoss);
+                    entryDescription: strategy.EntryZone,
+                    slippageTicks: 1m, takeProfitRule: strategy.TakeProfitRule ?? strategy.TakeProfit,
+                    stopLossRule: strategy.StopLossRule ?? strategy.StopLoss);
                 // 近月腿
                 var orderB = _brokerService.PlaceOrderAsync(
-                    contractId: ts.SubContract, productId: productId,
-                    side: legB, type: BrokerOrderType.LIMIT, volume: arbVolume,
-                    plannedPrice: arbPlanPrice, greekDirection: greekB,
+                    symbol: ts.SubContract, productId: productId,
+                    side: legB, type: BrokerOrderType.Limit, volume: arbVolume,
+                    price: arbPlanPrice, direction: greekB,
                     strategyName: $"{strategy.Strategy.Name}({ts.SubContract})",
-                    entryZone: strategy.EntryZone,
-                    volumeRatio: 1m, takeProfit: strategy.TakeProfitRule ?? strategy.TakeProfit,
-                    stopLoss: strategy.StopLossRule ?? strategy.StopLoss);
+                    entryDescription: strategy.EntryZone,
+                    slippageTicks: 1m, takeProfitRule: strategy.TakeProfitRule ?? strategy.TakeProfit,
+                    stopLossRule: strategy.StopLossRule ?? strategy.StopLoss);
 
                 // Both legs are sent concurrently and their statuses are reported separately.
                 // Nothing here undoes one leg when the other is rejected.
                 var orders = await Task.WhenAll(orderA, orderB);
                 var arbA = orders[0]; var arbB = orders[1];
 
-                var statusA = arbA.Status == BrokerOrderStatus.PENDING ? "⏳已挂单" :
-                              arbA.Status == BrokerOrderStatus.REJECTED ? "❌" + arbA.RejectReason : "✅已成交";
-                var statusB = arbB.Status == BrokerOrderStatus.PENDING ? "⏳已挂单" :
-                              arbB.Status == BrokerOrderStatus.REJECTED ? "❌" + arbB.RejectReason : "✅已成交";
+                var statusA = arbA.Status == BrokerOrderStatus.Pending ? "⏳已挂单" :
+                              arbA.Status == BrokerOrderStatus.Rejected ? "❌" + arbA.RejectReason : "✅已成交";
+                var statusB = arbB.Status == BrokerOrderStatus.Pending ? "⏳已挂单" :
+                              arbB.Status == BrokerOrderStatus.Rejected ? "❌" + arbB.RejectReason : "✅已成交";
 
                 ShowFuturesPendingOrderSuccess = true;
                 FuturesPendingOrderSuccessMessage =
@@ -1975,15 +1975,15 @@ public class FuturesAnalysisViewModel : BindableBase, IDisposable
             // 从策略 EntryZone 解析计划入场价，解析不到时用现价
             decimal planPrice = TryParseEntryPrice(strategy.EntryZone) ?? UnderlyingPrice;
             var pendingOrder = await _brokerService.PlaceOrderAsync(
-                contractId: contractId, productId: productId,
-                side: side, type: BrokerOrderType.LIMIT, volume: volume,
-                plannedPrice: planPrice, greekDirection: greekDirection,
-                strategyName: strategy.Strategy.Name, entryZone: strategy.EntryZone,
-                volumeRatio: 1m,
-                takeProfit: strategy.TakeProfitRule ?? strategy.TakeProfit,
-                stopLoss: strategy.StopLossRule ?? strategy.StopLoss);
+                symbol: contractId, productId: productId,
+                side: side, type: BrokerOrderType.Limit, volume: volume,
+                price: planPrice, direction: greekDirection,
+                strategyName: strategy.Strategy.Name, entryDescription: strategy.EntryZone,
+                slippageTicks: 1m,
+                takeProfitRule: strategy.TakeProfitRule ?? strategy.TakeProfit,
+                stopLossRule: strategy.StopLossRule ?? strategy.StopLoss);
 
-            if (pendingOrder.Status == BrokerOrderStatus.REJECTED)
+            if (pendingOrder.Status == BrokerOrderStatus.Rejected)
             {
                 ShowFuturesPendingOrderSuccess = true;
                 FuturesPendingOrderSuccessMessage = $"❌ 挂单被拒: {pendingOrder.RejectReason}";
@@ -2043,30 +2043,30 @@ public class FuturesAnalysisViewModel : BindableBase, IDisposable
 
                 // 远月腿
                 var orderA = _brokerService.PlaceOrderAsync(
-                    contractId: ts.MainContract, productId: productId,
-                    side: legA, type: BrokerOrderType.MARKET, volume: arbVolume,
-                    plannedPrice: UnderlyingPrice, greekDirection: greekA,
+                    symbol: ts.MainContract, productId: productId,
+                    side: legA, type: BrokerOrderType.Market, volume: arbVolume,
+                    price: UnderlyingPrice, direction: greekA,
                     strategyName: $"{strategy.Strategy.Name}({ts.MainContract})",
-                    entryZone: strategy.EntryZone,
-                    volumeRatio: 1m, takeProfit: strategy.TakeProfitRule ?? strategy.TakeProfit,
-                    stopLoss: strategy.StopLossRule ?? strategy.StopLoss);
+                    entryDescription: strategy.EntryZone,
+                    slippageTicks: 1m, takeProfitRule: strategy.TakeProfitRule ?? strategy.TakeProfit,
+                    stopLossRule: strategy.StopLossRule ?? strategy.StopLoss);
                 // 近月腿
                 var orderB = _brokerService.PlaceOrderAsync(
-                    contractId: ts.SubContract, productId: productId,
-                    side: legB, type: BrokerOrderType.MARKET, volume: arbVolume,
-                    plannedPrice: UnderlyingPrice, greekDirection: greekB,
+                    symbol: ts.SubContract, productId: productId,
+                    side: legB, type: BrokerOrderType.Market, volume: arbVolume,
+                    price: UnderlyingPrice, direction: greekB,
                     strategyName: $"{strategy.Strategy.Name}({ts.SubContract})",
-                    entryZone: strategy.EntryZone,
-                    volumeRatio: 1m, takeProfit: strategy.TakeProfitRule ?? strategy.TakeProfit,
-                    stopLoss: strategy.StopLossRule ?? strategy.StopLoss);
+                    entryDescription: strategy.EntryZone,
+                    slippageTicks: 1m, takeProfitRule: strategy.TakeProfitRule ?? strategy.TakeProfit,
+                    stopLossRule: strategy.StopLossRule ?? strategy.StopLoss);
 
                 var orders = await Task.WhenAll(orderA, orderB);
                 var arbA = orders[0]; var arbB = orders[1];
 
-                var statusA = arbA.Status == BrokerOrderStatus.FILLED ? "✅已成交" :
-                              arbA.Status == BrokerOrderStatus.REJECTED ? "❌" + arbA.RejectReason : "⏳已提交";
-                var statusB = arbB.Status == BrokerOrderStatus.FILLED ? "✅已成交" :
-                              arbB.Status == BrokerOrderStatus.REJECTED ? "❌" + arbB.RejectReason : "⏳已提交";
+                var statusA = arbA.Status == BrokerOrderStatus.Filled ? "✅已成交" :
+                              arbA.Status == BrokerOrderStatus.Rejected ? "❌" + arbA.RejectReason : "⏳已提交";
+                var statusB = arbB.Status == BrokerOrderStatus.Filled ? "✅已成交" :
+                              arbB.Status == BrokerOrderStatus.Rejected ? "❌" + arbB.RejectReason : "⏳已提交";
                 // A leg without a positive fill price shows the current price instead.
                 var priceA = arbA.FilledPrice > 0 ? arbA.FilledPrice : UnderlyingPrice;
                 var priceB = arbB.FilledPrice > 0 ? arbB.FilledPrice : UnderlyingPrice;
@@ -2089,21 +2089,21 @@ public class FuturesAnalysisViewModel : BindableBase, IDisposable
 
             var side = greekDirection == "看多" ? BrokerOrderSide.BUY : BrokerOrderSide.SELL;
             var order = await _brokerService.PlaceOrderAsync(
-                contractId: contractId, productId: productId,
-                side: side, type: BrokerOrderType.MARKET, volume: volume,
-                plannedPrice: UnderlyingPrice, greekDirection: greekDirection,
-                strategyName: strategy.Strategy.Name, entryZone: strategy.EntryZone,
-                volumeRatio: 1m,
-                takeProfit: strategy.TakeProfitRule ?? strategy.TakeProfit,
-                stopLoss: strategy.StopLossRule ?? strategy.StopLoss);
+                symbol: contractId, productId: productId,
+                side: side, type: BrokerOrderType.Market, volume: volume,
+                price: UnderlyingPrice, direction: greekDirection,
+                strategyName: strategy.Strategy.Name, entryDescription: strategy.EntryZone,
+                slippageTicks: 1m,
+                takeProfitRule: strategy.TakeProfitRule ?? strategy.TakeProfit,
+                stopLossRule: strategy.StopLossRule ?? strategy.StopLoss);
 
-            if (order.Status == BrokerOrderStatus.REJECTED)
+            if (order.Status == BrokerOrderStatus.Rejected)
             {
                 ShowFuturesBuySuccess = true;
                 FuturesBuySuccessMessage = $"❌ 下单被拒: {order.RejectReason}";
                 StatusText = $"下单被拒: {order.RejectReason}";
             }
-            else if (order.Status == BrokerOrderStatus.FILLED)
+            else if (order.Status == BrokerOrderStatus.Filled)
             {
                 ShowFuturesBuySuccess = true;
                 FuturesBuySuccessMessage = $"✅ {strategy.Strategy.Name} | 成交价 {order.FilledPrice:F2} × {volume}手 | 订单 #{order.Id}";

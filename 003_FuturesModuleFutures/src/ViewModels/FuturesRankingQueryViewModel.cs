@@ -107,7 +107,7 @@ public class FuturesRankingQueryViewModel : BindableBase
     {
         try
         {
-            var exchanges = await _service.GetExchangesByAssetAsync(AssetType.CommodityFutures);
+            var exchanges = await _service.GetExchangesByAssetAsync(AssetType.Futures);
             await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
             {
                 Exchanges.Clear();
@@ -125,14 +125,14 @@ public class FuturesRankingQueryViewModel : BindableBase
         try
         {
             var date = DateOnly.FromDateTime(SelectedDate);
-            var products = await _service.GetProductsAsync(exchangeId, date, hasData: true);
+            var products = await _service.GetProductsAsync(exchangeId, date, isFutures: true);
             await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
             {
                 var oldProduct = _selectedProduct;
                 Products.Clear();
                 foreach (var p in products)
                 {
-                    var cn = Futures.Core.Models.ProductChineseName.GetChineseName(p);
+                    var cn = global::Futures.Core.Models.ProductChineseName.GetChineseName(p);
                     Products.Add(string.IsNullOrEmpty(cn) ? p.ToUpper() : $"{p.ToUpper()}-{cn}");
                 }
 
@@ -171,7 +171,7 @@ public class FuturesRankingQueryViewModel : BindableBase
         try
         {
             var date = DateOnly.FromDateTime(SelectedDate);
-            var instrumentList = await _service.GetInstrumentsAsync(exchangeId, date, productId, hasData: true);
+            var instrumentList = await _service.GetInstrumentsAsync(exchangeId, date, productId, isFutures: true);
             await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
             {
                 var oldInst = _selectedInstrument;
@@ -211,7 +211,7 @@ public class FuturesRankingQueryViewModel : BindableBase
         try
         {
             var date = DateOnly.FromDateTime(SelectedDate);
-            var allData = await _service.GetRankingsAsync(exchangeId, date, productId, hasData: true);
+            var allData = await _service.GetRankingsAsync(exchangeId, date, productId, isFutures: true);
             // Each GetRankingsAsync call returns the whole product; only rows for the selected
             // instrument feed the cards, while the unfiltered allData is kept for the product-wide
             // analysis further down.
@@ -227,7 +227,7 @@ public class FuturesRankingQueryViewModel : BindableBase
                 var prevDate = date.AddDays(-offset);
                 try
                 {
-                    var prevData = await _service.GetRankingsAsync(exchangeId, prevDate, productId, hasData: true);
+                    var prevData = await _service.GetRankingsAsync(exchangeId, prevDate, productId, isFutures: true);
                     var prevInstrumentData = prevData.Where(e => e.InstrumentId == instrumentId).ToList();
                     if (prevInstrumentData.Count > 0)
                     {

@@ -52,7 +52,7 @@ public class SpreadPairConfigViewModel : BindableBase
     public bool HasSelectedPair
     {
         get => _hasSelectedPair;
-        set => SetProperty(ref _hasSelectedPair, value);
+        set { if (SetProperty(ref _hasSelectedPair, value)) RaisePropertyChanged(nameof(IsEditing)); }
     }
 
     // ====== 编辑表单 ======
@@ -138,8 +138,8 @@ public class SpreadPairConfigViewModel : BindableBase
     }
 
     /// <summary>
-    /// IsEditing depends on two properties, but only IsAddingNew raises a change for it. A change
-    /// to HasSelectedPair alone does not re-evaluate it.
+    /// IsEditing depends on two properties; IsAddingNew and HasSelectedPair both raise a change for
+    /// it.
     /// </summary>
     public bool IsEditing => IsAddingNew || HasSelectedPair;
 
