@@ -240,6 +240,7 @@ public class FirstRunWizardViewModel : BindableBase
             // Every status change re-evaluates the Next button. The ready flag is set right around
             // status updates, so this keeps the button in step with it.
             SetProperty(ref _dbStatus, value);
+            RaisePropertyChanged(nameof(DbStatusColor));
             UpdateDbReady();
         }
     }

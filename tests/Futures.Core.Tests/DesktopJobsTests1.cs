@@ -1,0 +1,151 @@
+using Dapper;
+using Futures.Core.Data;
+using Futures.Core.Models;
+
+namespace Futures.Core.Tests;
+
+/// <summary>
+/// Desktop jobs (issue 7, first share): each through the core service its view-model calls, with
+/// the arguments the view-model passes, on rows the test writes.
+/// </summary>
+public class DesktopJobsTests1
+{
+    private static async Task Exec(IDbConnectionFactory db, string sql, object? args = null)
+    {
+        await using var conn = db.CreateConnection();
+        await conn.ExecuteAsync(sql, args);
+    }
+
+    [Fact]
+    public async Task Backtest_MaCrossoverOnProductQuotes_BuysOnTheCrossAndClosesAtTheEnd()
+    {
+        var db = await TestDb.CreateAsync();
+        var start = DateTime.Today.AddDays(-60);
+        // 25 days down 10 a day, then up 20 a day: MA5 crosses above MA20 once, on day 30 at 3880.
+        var closes = Enumerable.Range(0, 40).Select(i => i < 25 ? 4000m - 10 * i : 3760m + 20 * (i - 24));
+        await Exec(db, "INSERT INTO futures (symbol, exchange_id, product_id) VALUES ('SHFE.rb2705', 'SHFE', 'rb')");
+        await Exec(db, @"INSERT INTO quotes_daily (symbol, trade_date, ""close"", open_interest) VALUES ('SHFE.rb2705', @d, @c, 100)",
+            closes.Select((c, i) => new { d = start.AddDays(i), c }));
+        var products = new ProductParamService(db);
+        await products.SaveAsync(new ProductParam { ProductId = "rb", ProductName = "螺纹钢", Multiplier = 10, FeeType = "fixed", FeeFixed = 3 });
+        var svc = new StrategyBacktestService(new FuturesDataService(db, products), null!, new ContractParamService(db, products));
+        var template = (await svc.GetStrategyTemplatesAsync()).First(t => t.SignalType == "ma_crossover");
+
+        var result = await svc.RunBacktestAsync(new BacktestConfig
+        {
+            ProductId = "rb", StartDate = start, EndDate = DateTime.Today, StrategyName = template.SignalType,
+            InitialCapital = 100000m, PositionSizeFraction = 0.2m, CommissionRate = 0.0003m,
+        });
+
+        var trade = Assert.Single(result.Trades);
+        Assert.Equal((start.AddDays(30), 3880m, 4060m, 5), (trade.EntryTime, trade.EntryPrice, trade.ExitPrice, trade.Volume));
+        // 180 × 5 lots less the product's fixed fee of 3 a lot on entry and exit.
+        Assert.Equal((870m, "end_of_data"), (trade.PnL, trade.ExitReason));
+    }
+
+    [Fact]
+    public async Task OptionsBacktest_BuyCallHeldToExpiry_SettlesAtIntrinsicValue()
+    {
+        var db = await TestDb.CreateAsync();
+        var s = DateTime.Today.AddDays(-60);
+        var e = s.AddDays(45);
+        var month = e.ToString("yyMM");
+        await Exec(db, @"
+            INSERT INTO futures (symbol, exchange_id, product_id) VALUES (@f, 'SHFE', 'cu');
+            INSERT INTO quotes_daily (symbol, trade_date, ""close"") VALUES (@f, @s, 80000), (@f, @mid, 81000), (@f, @e, 83000);
+            INSERT INTO options (symbol, exchange_id, underlying_symbol, product_id, option_type, strike_price, expiry_date, multiplier)
+              SELECT 'SHFE.cu' || @month || 'C' || k, 'SHFE', 'cu' || @month, 'cu', 'C', k, @e, 5 FROM unnest(ARRAY[79000, 80000, 81000]) k;
+            INSERT INTO quotes_option_daily (symbol, trade_date, ""close"") VALUES ('SHFE.cu' || @month || 'C81000', @s, 600);",
+            new { f = "SHFE.cu" + month, s, mid = s.AddDays(10), e, month });
+        var svc = new OptionsBacktestService(new FuturesDataService(db, new ProductParamService(db)));
+        var template = (await svc.GetStrategyTemplatesAsync()).Single(t => t.Name == "买入看涨期权");
+
+        // The view-model's defaults; the second monthly entry finds no expiry 30 days out.
+        var result = await svc.RunBacktestAsync(new OptionsBacktestConfig
+        {
+            ProductId = "cu", StrategyId = template.Id, StartDate = s, EndDate = DateTime.Today,
+            InitialCapital = 1000000m, Volume = 1, MinDaysToExpiry = 30, PositionSizeFraction = 0.10m,
+            CommissionPerLot = 10m, SlippagePerLot = 0.2m, EntryFrequency = "monthly", HoldingMode = "hold_to_expiry",
+            StopLossPct = 0.30m, TakeProfitPct = 0.70m,
+        });
+
+        var trade = Assert.Single(result.OptionsTrades);
+        Assert.Equal(("expiry_settle", "买Call@81000.00"), (trade.ExitReason, trade.LegsDisplay));
+        // Paid (600 + 0.2 slippage) × 5; at expiry the 81000 call is worth 83000 − 81000, × 5.
+        Assert.Equal((3001m, 10000m, 1), (trade.EntryPremium, trade.ExitPremium, result.ExpirySettledCount));
+    }
+
+    [Fact]
+    public async Task ParamPages_ContractOverrideTakesFeeTypeAndFallsBackToProduct_ThenIsDeleted()
+    {
+        var db = await TestDb.CreateAsync();
+        var products = new ProductParamService(db);
+        var contracts = new ContractParamService(db, products);
+        await products.SaveAsync(new ProductParam { ProductId = "zz", ProductName = "自定义", Exchange = "DCE", Multiplier = 7, FeeRate = 0.0001m, FeeMin = 2 });
+        // As the contract page's new row saves it: only the fee type and fixed fee given.
+        await contracts.SaveAsync(new ContractParam { ContractId = "DCE.zz2705", ProductId = "zz", FeeType = "fixed", FeeFixed = 4 });
+
+        var all = await products.GetAllAsync();
+        var fee = await contracts.GetFeeAsync("DCE.zz2705");
+
+        Assert.Contains(all, p => p.ProductId == "rb" && p.Multiplier == 10);
+        Assert.Equal(7, all.Single(p => p.ProductId == "zz").Multiplier);
+        Assert.Equal("DCE.zz2705", Assert.Single(await contracts.GetAllAsync()).ContractId);
+        Assert.Equal(("fixed", 4m, 2m), (fee.FeeType, fee.FeeFixed, fee.FeeMin));
+        Assert.Equal(7, await contracts.GetMultiplierAsync("DCE.zz2705"));
+        await contracts.DeleteAsync("DCE.zz2705");
+        Assert.Empty(await contracts.GetAllAsync());
+    }
+
+    [Fact]
+    public async Task Maintenance_CleanupPreviewCountsRowsPastKeepDays_ExecuteDeletesThem()
+    {
+        var db = await TestDb.CreateAsync();
+        await Exec(db, "INSERT INTO quotes_realtime (symbol, datetime, last_price) VALUES ('SHFE.rb2705', @a, 1), ('SHFE.rb2705', @b, 2), ('SHFE.rb2705', @c, 3)",
+            new { a = DateTime.Now.AddDays(-120), b = DateTime.Now.AddDays(-95), c = DateTime.Now.AddDays(-5) });
+        var svc = new DatabaseMaintenanceService(db);
+
+        var preview = await svc.PreviewCleanupAsync("quotes_realtime", "datetime", 90);
+        var done = await svc.ExecuteCleanupAsync("quotes_realtime", "datetime", 90);
+
+        Assert.True(preview.Success, preview.Error);
+        Assert.Equal(2, preview.AffectedRows);
+        Assert.StartsWith("DELETE FROM \"quotes_realtime\" WHERE \"datetime\" < ", preview.DeleteSql);
+        Assert.True(done.Success, done.Error);
+        await using var conn = db.CreateConnection();
+        Assert.Equal(3m, await conn.ExecuteScalarAsync<decimal>("SELECT SUM(last_price) FROM quotes_realtime"));
+    }
+
+    [Fact]
+    public async Task LogCentre_QueriesLocalDayRangeBySourceAndLevel()
+    {
+        var db = await TestDb.CreateAsync();
+        await Exec(db, @"INSERT INTO system_logs (ts, source, level, category, message) VALUES
+            (@now, 'desktop', 'ERROR', 'DB', 'boom'), (@now, 'collector', 'INFO', 'Q', 'ok'), (@old, 'desktop', 'ERROR', 'DB', 'old')",
+            new { now = DateTime.UtcNow, old = DateTime.UtcNow.AddDays(-10) });
+        var svc = new SystemLogService(db);
+        // As the log centre passes them: local midnights of the last seven days through today, in UTC.
+        DateTime Utc(DateTime local) => new DateTimeOffset(local, TimeZoneInfo.Local.GetUtcOffset(local)).UtcDateTime;
+        var (from, to) = (Utc(DateTime.Today.AddDays(-7)), Utc(DateTime.Today.AddDays(1)));
+
+        Assert.Equal(2, (await svc.QueryAsync(from, to, null, null, 1000)).Count);
+        var error = Assert.Single(await svc.QueryAsync(from, to, null, "ERROR", 1000));
+        Assert.Equal(("desktop", "boom"), (error.Source, error.Message));
+        Assert.Equal("ok", Assert.Single(await svc.QueryAsync(from, to, "collector", null, 1000)).Message);
+        Assert.Equal(new[] { "collector", "desktop" }, await svc.GetSourcesAsync());
+    }
+
+    [Fact]
+    public async Task CampAnalysis_ReadsTheHoldingsOfTheChosenDays()
+    {
+        var holdings = new FutHoldingPersistenceService(await TestDb.CreateAsync());
+        FutHoldingRecord Row(string date, string broker) =>
+            new() { TradeDate = date, Symbol = "rb2705", Broker = broker, Exchange = "SHFE", LongChg = 100, ShortChg = 40 };
+        await holdings.SaveAsync([Row("20261130", "中信期货"), Row("20261201", "中信期货"), Row("20261202", "摩根大通")]);
+
+        var rows = await holdings.GetByDateRangeAsync(new DateOnly(2026, 12, 1), new DateOnly(2026, 12, 2));
+
+        Assert.Equal(new[] { ("20261201", "中信期货"), ("20261202", "摩根大通") }, rows.Select(r => (r.TradeDate, r.Broker)));
+        Assert.Equal((100L, 40L), (rows[0].LongChg!.Value, rows[0].ShortChg!.Value));
+    }
+}
