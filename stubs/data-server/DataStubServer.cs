@@ -9,6 +9,7 @@ using System.Net;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Futures.Stubs.Tushare;
 
 namespace Futures.Stubs.DataServer;
 
