@@ -57,5 +57,8 @@ public class DataSyncTests : IDisposable
 
         Assert.False(result.Success);
         Assert.Contains("401", result.Message);
+        // The product-parameter page's contract sync goes through the same export: a failure must not read as done.
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            new ContractParamSyncService(new DataSyncService(Settings("other-key"), db)).SyncFromTushareAsync(DateOnly.FromDateTime(DateTime.Today)));
     }
 }

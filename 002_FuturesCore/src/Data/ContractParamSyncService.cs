@@ -44,7 +44,7 @@ public class ContractParamSyncService : IContractParamSyncService
         if (!syncResult.Success)
         {
             _logger.LogError("合约参数同步失败: {Msg}", syncResult.Message);
-            result.SkippedInvalid = 0;
+            throw new InvalidOperationException(syncResult.Message);
         }
 
         return result;

@@ -31,24 +31,25 @@ namespace Futures.Core.Data
         /// Async initialization of trading_positions table - ensures it exists.
         /// ⚡ 只执行一次，后续调用立即返回
         /// </summary>
-        private static bool _tablesInitialized;
+        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, bool> _initializedDatabases = new();
         private static readonly SemaphoreSlim _tableInitSemaphore = new SemaphoreSlim(1, 1);
 
         /// <summary>
         /// Double-checked: the unlocked read lets later callers skip the semaphore, and the second
         /// read inside the lock stops a caller that was waiting from running the DDL again. The
-        /// flag is static, so this runs once per process, not once per instance.
+        /// set is static and keyed by database, so this runs once per database, not once per instance
+        /// (the settings can switch the database while the program runs).
         /// </summary>
         private async Task EnsureTablesAsync(NpgsqlConnection conn)
         {
-            if (_tablesInitialized) return;
+            if (_initializedDatabases.ContainsKey(conn.ConnectionString)) return;
             await _tableInitSemaphore.WaitAsync();
             try
             {
-                if (_tablesInitialized) return;
+                if (_initializedDatabases.ContainsKey(conn.ConnectionString)) return;
                 // The flag is set before any DDL runs, so any call that gets past the semaphore
                 // after this point returns at once.
-                _tablesInitialized = true; // 乐观标记
+                _initializedDatabases[conn.ConnectionString] = true; // 乐观标记
 
                 var createSql = @"
                 CREATE TABLE IF NOT EXISTS trading_positions (
