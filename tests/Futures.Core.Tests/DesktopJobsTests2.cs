@@ -149,6 +149,9 @@ public class DesktopJobsTests2
 
         // A random walk is not stationary; hc = 2 × rb + 100 correlates fully.
         Assert.False(adf.IsStationary, adf.Summary);
+        // A series flipping around zero is as stationary as can be: its p-value must be small.
+        var flip = await stats.RunAdfTestAsync(Enumerable.Range(0, 40).Select(i => new FuturesDailyQuote { TradeDate = start.AddDays(i), Close = (i % 2 == 0 ? 10 : -10) + noise.Next(-3, 4) }).ToList());
+        Assert.True(flip.IsStationary && flip.PValue < 0.05 && adf.PValue > flip.PValue, flip.Summary);
         Assert.Equal((40, (double)rb.Min(), (double)rb.Max()), (summary.SampleSize, summary.Min, summary.Max));
         Assert.Empty(aligned["zz"]);
         Assert.Equal(1.0, matrix.Single(c => c.ProductIdA == "rb" && c.ProductIdB == "hc").Correlation, 9);

@@ -925,7 +925,7 @@ namespace Futures.Core.Data
             var coef = new[] { -3.463, -5.998, -29.670 };
             // A logistic curve in tau. At tau = -3.463 it gives 0.5, and more negative statistics
             // give smaller p-values.
-            double pval = 1.0 / (1.0 + Math.Exp(-2.0 * (tau - coef[0]) / coef[1]));
+            double pval = 1.0 / (1.0 + Math.Exp(2.0 * (tau - coef[0]) / coef[1]));
             // The p-value is kept between 1e-10 and 1, so it never reaches exactly 0.
             return Math.Max(0.0000000001, Math.Min(1.0, pval));
         }
