@@ -138,12 +138,12 @@ public class DataServicesTests
         };
 
         var id = await svc.SaveAsync(strategy);
-        strategy.Legs.RemoveAt(1);
+        strategy.Legs[1] = new() { Symbol = "SHFE.cu2601", Direction = "SELL", EntryPrice = 80500, Multiplier = 5 }; // a futures hedge leg
         Assert.Equal(id, await svc.SaveAsync(strategy));
         var back = await svc.GetByIdAsync(id);
 
-        Assert.Equal(("牛市价差", "2601", 'C', "BUY", -30m), (back!.Name, back.ContractMonth, back.Legs.Single().OptionType, back.Legs[0].Direction, back.StopLossSpec.Threshold!.Value));
-        Assert.Equal(1, (await svc.GetAllSummariesAsync()).Single().LegCount);
+        Assert.Equal(("牛市价差", "2601", 'C', '\0', "BUY", -30m), (back!.Name, back.ContractMonth, back.Legs[0].OptionType, back.Legs[1].OptionType, back.Legs[0].Direction, back.StopLossSpec.Threshold!.Value));
+        Assert.Equal(2, (await svc.GetAllSummariesAsync()).Single().LegCount);
         Assert.Null(await svc.GetByIdAsync(id + 1));
     }
 

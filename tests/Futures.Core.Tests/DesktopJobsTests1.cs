@@ -139,6 +139,7 @@ public class DesktopJobsTests1
     public async Task CampAnalysis_ReadsTheHoldingsOfTheChosenDays()
     {
         var holdings = new FutHoldingPersistenceService(await TestDb.CreateAsync());
+        Assert.Empty(await holdings.GetByDateRangeAsync(new DateOnly(2026, 12, 1), new DateOnly(2026, 12, 2))); // nothing synced yet
         FutHoldingRecord Row(string date, string broker) =>
             new() { TradeDate = date, Symbol = "rb2705", Broker = broker, Exchange = "SHFE", LongChg = 100, ShortChg = 40 };
         await holdings.SaveAsync([Row("20261130", "中信期货"), Row("20261201", "中信期货"), Row("20261202", "摩根大通")]);

@@ -58,6 +58,7 @@ public class FutHoldingPersistenceService : IFutHoldingPersistenceService
     {
         await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
+        await EnsureTableAsync(conn);
 
         var sql = @"SELECT trade_date, symbol, broker, exchange, vol, vol_chg, long_hld, long_chg, short_hld, short_chg
                      FROM fut_holding_records

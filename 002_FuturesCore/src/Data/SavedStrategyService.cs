@@ -117,6 +117,12 @@ public class SavedStrategyService : ISavedStrategyService
     private sealed class LegRow : SavedStrategyLeg
     {
         public int StrategyId { get; set; }
+        /// <summary>option_type is NULL for a futures leg, which a char cannot take.</summary>
+        public string? OptionTypeCode
+        {
+            get => OptionType == '\0' ? null : OptionType.ToString();
+            set => OptionType = string.IsNullOrEmpty(value) ? '\0' : value[0];
+        }
     }
 
     // ==================== 查询 ====================
@@ -167,7 +173,7 @@ public class SavedStrategyService : ISavedStrategyService
 
         var legs = await conn.QueryAsync<LegRow>(@"
             SELECT strategy_id AS StrategyId, symbol, exchange_id AS ExchangeId, underlying_symbol AS UnderlyingSymbol,
-                   instrument_name AS InstrumentName, quantity, direction, option_type AS OptionType,
+                   instrument_name AS InstrumentName, quantity, direction, option_type AS OptionTypeCode,
                    strike_price AS StrikePrice, expiry_date AS ExpiryDate, entry_price AS EntryPrice, multiplier
             FROM saved_strategy_legs WHERE strategy_id = ANY(@ids) ORDER BY strategy_id, leg_index",
             new { ids = strategies.Select(s => s.Id).ToArray() });
