@@ -667,6 +667,8 @@ public class CombinedAnalysisViewModel : BindableBase, IDisposable
         var productId = _selectedProduct?.ProductId;
         if (string.IsNullOrEmpty(productId)) return;
 
+        // A load started after this one makes this one's results stale.
+        int version = ++_loadVersion;
         IsLoading = true;
         StatusText = "正在分析 " + productId + " ...";
         try
@@ -675,6 +677,7 @@ public class CombinedAnalysisViewModel : BindableBase, IDisposable
             // Exposure is fetched first because the spot, support/resistance and mid-term queries
             // need its underlying price. The remaining queries then start together.
             var data = await _greekService.GetGreekExposureAsync(productId, contractMonth);
+            if (version != _loadVersion) return;
             _data = data;
 
             var pcrTask = _greekService.GetPcrAsync(productId);
@@ -720,6 +723,7 @@ public class CombinedAnalysisViewModel : BindableBase, IDisposable
             try { midTermSignal = await midTermTask; }
             catch (Exception ex) { _logger.LogWarning(ex, "中线信号获取失败: " + ex.Message); }
 
+            if (version != _loadVersion) return;
             var suggestion = BuildSuggestion(data, pcr, volData, capFlow, hedgeNote, oiSignals, rankingData, termStructure, warehouseNote, spreadSignal, macroNote, spotNote, seatTrendSignal, volCloudProduct, supportResistance, midTermSignal);
 
             await Application.Current!.Dispatcher.InvokeAsync(() =>

@@ -60,11 +60,11 @@ public class DesktopJobsTests1
         var svc = new OptionsBacktestService(new FuturesDataService(db, new ProductParamService(db)));
         var template = (await svc.GetStrategyTemplatesAsync()).Single(t => t.Name == "买入看涨期权");
 
-        // The view-model's defaults; the second monthly entry finds no expiry 30 days out.
+        // The view-model's defaults but two lots; the second monthly entry finds no expiry 30 days out.
         var result = await svc.RunBacktestAsync(new OptionsBacktestConfig
         {
             ProductId = "cu", StrategyId = template.Id, StartDate = s, EndDate = DateTime.Today,
-            InitialCapital = 1000000m, Volume = 1, MinDaysToExpiry = 30, PositionSizeFraction = 0.10m,
+            InitialCapital = 1000000m, Volume = 2, MinDaysToExpiry = 30, PositionSizeFraction = 0.10m,
             CommissionPerLot = 10m, SlippagePerLot = 0.2m, EntryFrequency = "monthly", HoldingMode = "hold_to_expiry",
             StopLossPct = 0.30m, TakeProfitPct = 0.70m,
         });
@@ -73,6 +73,8 @@ public class DesktopJobsTests1
         Assert.Equal(("expiry_settle", "买Call@81000.00"), (trade.ExitReason, trade.LegsDisplay));
         // Paid (600 + 0.2 slippage) × 5; at expiry the 81000 call is worth 83000 − 81000, × 5.
         Assert.Equal((3001m, 10000m, 1), (trade.EntryPremium, trade.ExitPremium, result.ExpirySettledCount));
+        // Per lot, both ways: commission 10 and slippage 0.2.
+        Assert.Equal(2 * (10000m - 3001m) - 2 * 2 * 10.2m, trade.PnL);
     }
 
     [Fact]

@@ -219,10 +219,10 @@ namespace Futures.Desktop.ViewModels
         public string ResultExpirySettled => Result?.ExpirySettledCount.ToString() ?? "--";
         public string ResultEarlyExit => Result?.EarlyExitCount.ToString() ?? "--";
         /// <summary>
-        /// A value of zero or less is shown as premium received, with its absolute value. A
-        /// positive value is shown as premium paid. Example: -1200 displays as "+1,200.00 (收入)".
+        /// Collected credit is positive and shown as premium received; a negative value is shown as
+        /// premium paid, with its absolute value. Example: -1200 displays as "-1,200.00 (支出)".
         /// </summary>
-        public string ResultNetPremium => Result == null ? "--" : (Result.NetPremiumCollected <= 0 ? $"+{Math.Abs(Result.NetPremiumCollected):N2} (收入)" : $"-{Result.NetPremiumCollected:N2} (支出)");
+        public string ResultNetPremium => Result == null ? "--" : (Result.NetPremiumCollected >= 0 ? $"+{Result.NetPremiumCollected:N2} (收入)" : $"-{Math.Abs(Result.NetPremiumCollected):N2} (支出)");
         public string ResultMaxSingleLoss => Result?.MaxSingleTradeLoss.ToString("N2") ?? "--";
         public string ResultBestTrade => Result?.BestTrade.ToString("N2") ?? "--";
         public string ResultWorstTrade => Result?.WorstTrade.ToString("N2") ?? "--";

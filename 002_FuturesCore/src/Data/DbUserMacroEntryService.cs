@@ -332,7 +332,8 @@ VALUES (@Id, @Title, @EventTime, @Importance, @PreviousValue, @ForecastValue, @A
         {
             Id = row.id,
             Title = row.title ?? "",
-            EventTime = row.event_time,
+            // timestamptz reads back as UTC; entries are matched to events by local date.
+            EventTime = ((DateTime)row.event_time).ToLocalTime(),
             Importance = row.importance ?? "中",
             PreviousValue = row.previous_value as string,
             ForecastValue = row.forecast_value as string,

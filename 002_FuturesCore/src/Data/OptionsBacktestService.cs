@@ -151,9 +151,9 @@ public class OptionsBacktestService : IOptionsBacktestService
 
             var volume = ResolveVolume(config, legs, underlyingAtEntry!);
             // Each lot is charged on both entry and exit, hence the factor 2. Example: four legs
-            // of Qty 1 and slippage 1 give 1 × 4 × 2 = 8.
-            var slippageTotal = config.SlippagePerLot * legs.Sum(l => l.Qty) * 2;
-            var commissionTotal = config.CommissionPerLot * legs.Sum(l => l.Qty) * 2;
+            // of Qty 1, one lot and slippage 1 give 1 × 4 × 2 × 1 = 8.
+            var slippageTotal = config.SlippagePerLot * legs.Sum(l => l.Qty) * 2 * volume;
+            var commissionTotal = config.CommissionPerLot * legs.Sum(l => l.Qty) * 2 * volume;
 
             decimal entryNetPremium = 0;
             foreach (var leg in legs)
@@ -485,7 +485,7 @@ public class OptionsBacktestService : IOptionsBacktestService
             }
 
             var unrealized = MarkValue(legs, quoteIndex, curDate, curUnderlying);
-            var unrealizedNet = unrealized - entryNetPremium * volume - commissionTotal - slippageTotal;
+            var unrealizedNet = unrealized * volume - entryNetPremium * volume - commissionTotal - slippageTotal;
             // The denominator is floored at 1 so that zero-premium combinations cannot divide by
             // zero. Example: a net premium of 0 gives a denominator of 1.
             var denom = Math.Max(Math.Abs(entryNetPremium), 1m);
@@ -514,6 +514,8 @@ public class OptionsBacktestService : IOptionsBacktestService
             exitReason = "end_of_data";
         }
 
+        // Marks are for one set of legs; the position holds volume sets.
+        exitMarkValue *= volume;
         // Volume is floored at 1 here so the per-lot figures never divide by zero.
         var exitPremium = exitMarkValue / Math.Max(volume, 1);
         var pnlRaw = exitMarkValue - entryNetPremium * volume - commissionTotal - slippageTotal;

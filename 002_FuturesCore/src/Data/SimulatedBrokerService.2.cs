@@ -186,16 +186,16 @@ public partial class SimulatedBrokerService : IBrokerService
         NpgsqlConnection conn, long accountId,
         decimal marginAdd, decimal frozenAdd)
     {
-        // The whole row update, including the frozen increment, is conditional on balance >=
-        // @margin. If funds are short, neither margin nor frozen moves. The affected-row count is
-        // not read.
+        // Both the margin and the frozen amount are taken out of the balance, and the whole row
+        // update is conditional on balance >= @margin + @frozen. If funds are short, neither margin
+        // nor frozen moves. The affected-row count is not read.
         var sql = @"
             UPDATE broker_account
-            SET balance = balance - @margin,
+            SET balance = balance - @margin - @frozen,
                 margin = margin + @margin,
                 frozen = frozen + @frozen,
                 update_time = CURRENT_TIMESTAMP
-            WHERE id = @aid AND balance >= @margin";
+            WHERE id = @aid AND balance >= @margin + @frozen";
 
         await using var cmd = new NpgsqlCommand(sql, conn);
         cmd.Parameters.AddWithValue("@margin", marginAdd);

@@ -58,7 +58,7 @@ namespace Futures.Core.Data
             // When nothing is to be released, the account row is not written.
             if (releaseAmount > 0)
             {
-                const string updateAccountSql = "UPDATE broker_account SET frozen = frozen - @amt, update_time = CURRENT_TIMESTAMP WHERE id = @aid";
+                const string updateAccountSql = "UPDATE broker_account SET frozen = frozen - @amt, balance = balance + @amt, update_time = CURRENT_TIMESTAMP WHERE id = @aid";
                 await using var updateAccountCmd = new NpgsqlCommand(updateAccountSql, conn, tx);
                 updateAccountCmd.Parameters.AddWithValue("@amt", releaseAmount);
                 updateAccountCmd.Parameters.AddWithValue("@aid", account.Id);

@@ -20,8 +20,8 @@ namespace Futures.Core.Data
             var productId = position.ProductId;
             var volume = position.Volume;
             var direction = position.Direction;
-            // A 看多 (long) position closes by selling; every other direction closes by buying.
-            var side = direction == "看多" ? BrokerOrderSide.SELL : BrokerOrderSide.BUY;
+            // A 看多 or BUY (long) position closes by selling; every other direction closes by buying.
+            var side = direction is "看多" or "BUY" ? BrokerOrderSide.SELL : BrokerOrderSide.BUY;
 
             //是否在交易时段(休市/无夜盘时段不允许平仓)
             if (!await _sessionService.IsTradingTimeAsync(DateTime.Now, productId))
@@ -104,7 +104,7 @@ namespace Futures.Core.Data
             var marginToRelease = contractValue * volume;
             var posEntryMargin = position.EntryPrice * feeMultiplier * volume;
             var posExitMargin = price * feeMultiplier * volume;
-            var direction2 = direction == "看多" ? 1m : -1m;
+            var direction2 = direction is "看多" or "BUY" ? 1m : -1m;
             // Long positions use +1 and shorts −1. For example, a long of 2 lots at entry 3400
             // with multiplier 10, exited at 3499, gives (69980 − 68000) × 1 = 1980.
             var accountPnl = (posExitMargin - posEntryMargin) * direction2;

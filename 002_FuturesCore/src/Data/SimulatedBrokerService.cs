@@ -627,34 +627,8 @@ public partial class SimulatedBrokerService : IBrokerService
 
     public async Task<BrokerOrder> ClosePositionAsync(TradingPosition position)
     {
-        // A BUY position is closed with SELL; every other direction is closed with BUY.
-        var side = position.Direction == "BUY"
-            ? BrokerOrderSide.SELL
-            : BrokerOrderSide.BUY;
-
-        await using var conn = _db.CreateConnection();
-        await conn.OpenAsync();
-
-        // 平仓单沿用开仓单的方向与策略名
-        const string lookupSql = "SELECT direction, strategy_name FROM broker_orders WHERE id=@pid LIMIT 1";
-        await using var lookupCmd = new NpgsqlCommand(lookupSql, conn);
-        lookupCmd.Parameters.AddWithValue("@pid", position.Id);
-        await using var lookupReader = await lookupCmd.ExecuteReaderAsync();
-        var closeDir = "";
-        var closeStrat = "";
-        if (await lookupReader.ReadAsync())
-        {
-            closeDir = lookupReader.GetString(0);
-            closeStrat = lookupReader.GetString(1);
-        }
-
-        // The position's current price is sent as the price, so the margin estimate and funds
-        // check use it. Being a market order, it fills at once.
-        return await PlaceOrderAsync(
-            position.Symbol, position.ProductId,
-            side, BrokerOrderType.Market,
-            position.Volume, position.CurrentPrice,
-            closeDir, closeStrat);
+        // 平仓走仿真平仓：平掉该持仓、释放保证金并结算盈亏与手续费（见 SimulatedOrderAsync）
+        return await SimulatedOrderAsync(position);
     }
 
     // ==================== 内部方法 ====================
