@@ -40,8 +40,8 @@ public class DataSyncTests : IDisposable
 
         Assert.Contains(first, r => r.Success && r.Rows == 1 && r.Message.StartsWith("期货仓单"));
         using var http = new HttpClient();
-        http.DefaultRequestHeaders.Add("X-Api-Key", "member-key");
-        var rows = JsonNode.Parse(await http.GetStringAsync($"http://127.0.0.1:{_server.Port}/api/table/fut_wsr"))!["rows"]!.AsArray();
+        http.DefaultRequestHeaders.Add("apikey", "member-key");
+        var rows = JsonNode.Parse(await http.GetStringAsync($"http://127.0.0.1:{_server.Port}/rest/v1/fut_wsr"))!.AsArray();
         var row = Assert.Single(rows)!;
         Assert.Equal((DateTime.Today.AddDays(-2).ToString("yyyy-MM-dd"), 15L), (row["trade_date"]!.GetValue<string>(), row["vol"]!.GetValue<long>()));
     }

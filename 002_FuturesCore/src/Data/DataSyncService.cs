@@ -9,9 +9,9 @@ using Npgsql;
 namespace Futures.Core.Data;
 
 /// <summary>
-/// 本地 → 数据服务器导出：按表读取本地行，分批 POST 到
-///   {DataServerUrl}/api/upsert/{表名}，请求头 X-Api-Key: {DataServerApiKey}，
-///   请求体 {"key":["主键列",...],"rows":[{列:值,...},...]}（服务器按主键列合并重复行，应答 {"upserted":n}）。
+/// 本地 → Supabase 导出：按表读取本地行，经其 REST 接口分批 UPSERT：POST
+///   {DataServerUrl}/rest/v1/{表名}?on_conflict={主键列,...}，请求头 apikey 与 Authorization: Bearer
+///   均为 DataServerApiKey，Prefer: resolution=merge-duplicates（按主键列合并重复行），请求体为行的 JSON 数组。
 /// 日期列以 "yyyy-MM-dd" 传送，本地自增 id 列不传。DataServerUrl 与 DataServerApiKey 都配置后才启用。
 /// </summary>
 public class DataSyncService : IDataSyncService
@@ -128,25 +128,22 @@ public class DataSyncService : IDataSyncService
         try
         {
             var rows = await ReadRowsAsync(table, where, args);
-            var url = $"{cfg.DataServerUrl!.TrimEnd('/')}/api/upsert/{Uri.EscapeDataString(table)}";
+            var url = $"{cfg.DataServerUrl!.TrimEnd('/')}/rest/v1/{Uri.EscapeDataString(table)}?on_conflict={Uri.EscapeDataString(string.Join(",", keyColumns))}";
             int sent = 0;
             foreach (var batch in rows.Chunk(BatchSize))
             {
-                var body = new JsonObject
-                {
-                    ["key"] = new JsonArray(keyColumns.Select(k => (JsonNode?)JsonValue.Create(k)).ToArray()),
-                    ["rows"] = new JsonArray(batch.Select(r => (JsonNode?)r).ToArray()),
-                };
+                var body = new JsonArray(batch.Select(r => (JsonNode?)r).ToArray());
                 using var request = new HttpRequestMessage(HttpMethod.Post, url)
                 {
                     Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json"),
                 };
-                request.Headers.Add("X-Api-Key", cfg.DataServerApiKey);
+                request.Headers.Add("apikey", cfg.DataServerApiKey);
+                request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + cfg.DataServerApiKey);
+                request.Headers.Add("Prefer", "resolution=merge-duplicates,return=minimal");
                 using var response = await _http.SendAsync(request);
-                var text = await response.Content.ReadAsStringAsync();
                 if (!response.IsSuccessStatusCode)
-                    return new DataSyncResult { Success = false, Rows = sent, Message = $"{label} 导出失败: HTTP {(int)response.StatusCode} {text}" };
-                sent += JsonNode.Parse(text)?["upserted"]?.GetValue<int>() ?? batch.Length;
+                    return new DataSyncResult { Success = false, Rows = sent, Message = $"{label} 导出失败: HTTP {(int)response.StatusCode} {await response.Content.ReadAsStringAsync()}" };
+                sent += batch.Length;
             }
             _logger.LogInformation("{label} 导出 {rows} 条 → {table}", label, sent, table);
             return new DataSyncResult { Success = true, Rows = sent, Message = $"{label} 已导出 {sent} 条" };
