@@ -1,3 +1,4 @@
+using Futures.Core.Data;
 using Futures.Module.Options.ViewModels;
 using Futures.Module.Options.Views;
 using Futures.Module.Shared.Navigation;
@@ -17,6 +18,8 @@ public class OptionsModule : IModule
     /// </summary>
     public void RegisterTypes(IContainerRegistry containerRegistry)
     {
+        // The one service only this module's view-models use.
+        containerRegistry.RegisterSingleton<IVolatilityAnalysisService, VolatilityAnalysisService>();
         containerRegistry.Register<CombinedAnalysisViewModel, CombinedAnalysisViewModel>();
         containerRegistry.Register<OptionsListViewModel, OptionsListViewModel>();
         containerRegistry.Register<VolatilityAnalysisViewModel, VolatilityAnalysisViewModel>();

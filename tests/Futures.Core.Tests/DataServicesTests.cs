@@ -1,10 +1,7 @@
-using System.Net;
-using System.Text.Json.Nodes;
 using Dapper;
 using Futures.Core.Data;
 using Futures.Core.Models;
 using Futures.Core.Services;
-using Futures.Stubs.DataServer;
 
 namespace Futures.Core.Tests;
 
@@ -256,28 +253,14 @@ public class DataServicesTests
         Assert.Equal((10, 1000, 10), (FuturesStrategyService.GetContractMultiplier("SHFE.rb2601"), FuturesStrategyService.GetContractMultiplier("au"), FuturesStrategyService.GetContractMultiplier("zz")));
     }
 
+    /// <summary>The export itself, against the data-server stand-in, is in DataSyncTests.</summary>
     [Fact]
-    public async Task DataSync_PostsKeyedRowsToDataServer_NotConfiguredReportsIt()
+    public async Task DataSync_WithNoDataServerSet_ReportsItNotConfigured()
     {
-        var db = await DbAsync(@"INSERT INTO quotes_daily (symbol, trade_date, ""close"") VALUES ('SHFE.rb2601', @d1, 3500), ('SHFE.rb2601', @d2, 3510)",
-            new { d1 = D1, d2 = D2 });
-        using var server = new DataStubServer("k-1", null, IPAddress.Loopback, 0);
-        var config = new ConfigService(Path.Combine(Path.GetTempPath(), "futures_" + Guid.NewGuid().ToString("N")));
-        var sync = new DataSyncService(config, db);
+        var sync = new DataSyncService(new ConfigService(Path.Combine(Path.GetTempPath(), "futures_" + Guid.NewGuid().ToString("N"))), null!);
+
         Assert.False(sync.IsEnabled);
-        Assert.False((await sync.SyncFutDailyAsync(DateOnly.FromDateTime(D1), DateOnly.FromDateTime(D2))).Success);
-
-        config.Save(new AppConfig { DataServerUrl = $"http://127.0.0.1:{server.Port}/", DataServerApiKey = "k-1" });
-        var from = DateOnly.FromDateTime(D1);
-        await sync.SyncFutDailyAsync(from, from.AddDays(1));
-        var result = await sync.SyncFutDailyAsync(from, from.AddDays(1));
-
-        Assert.Equal((true, 2), (result.Success, result.Rows));
-        using var http = new HttpClient();
-        http.DefaultRequestHeaders.Add("X-Api-Key", "k-1");
-        var rows = JsonNode.Parse(await http.GetStringAsync($"http://127.0.0.1:{server.Port}/api/table/quotes_daily"))!["rows"]!.AsArray();
-        Assert.Equal(new[] { D1.ToString("yyyy-MM-dd"), D2.ToString("yyyy-MM-dd") }, rows.Select(r => (string)r!["trade_date"]!));
-        Assert.Same(result, sync.LastResults.Single());
+        Assert.All(await sync.SyncAllAsync(), r => Assert.True(!r.Success && r.Message.StartsWith("未配置")));
     }
 
     [Fact]

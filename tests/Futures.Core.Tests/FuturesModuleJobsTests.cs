@@ -67,7 +67,7 @@ public class FuturesModuleJobsTests : IDisposable
 
         var order = await broker.PlaceOrderAsync(
             symbol: "SHFE.rb2601", productId: "rb", side: BrokerOrderSide.BUY, type: BrokerOrderType.Limit, volume: 2,
-            price: 3500m, direction: "BUY", strategyName: "趋势跟踪-多头", entryDescription: "3480-3520",
+            price: 3500m, direction: "看多", strategyName: "趋势跟踪-多头", entryDescription: "3480-3520",
             slippageTicks: 1m, takeProfitRule: "止盈 3700", stopLossRule: "止损 3400");
 
         Assert.Equal(BrokerOrderStatus.Pending, order!.Status);

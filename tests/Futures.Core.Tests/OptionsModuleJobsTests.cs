@@ -89,7 +89,7 @@ public class OptionsModuleJobsTests
     }
 
     [Fact]
-    public async Task VolatilityCloud_ProductsGroupedBySectorWithDeltaBucketCells()
+    public async Task VolatilityCloudAndHeatmap_ProductsGroupedBySectorWithDeltaBucketCells()
     {
         var db = await TestDb.CreateAsync();
         await SeedAsync(db, "SHFE", "cu2703", 70100m, CuStrikes);
@@ -105,25 +105,10 @@ public class OptionsModuleJobsTests
         var atm = month.Cells.Single(c => c.Label == "50");
         // The ATM cell averages call and put and adds their open interest.
         Assert.Equal((70000m, 20.5m, 1.0m, 200L, 20L), (atm.StrikePrice, atm.IvToday, atm.DeltaIv, atm.OpenInterest, atm.OpenInterestChange));
-    }
-
-    [Fact]
-    public async Task OptionsHeatmap_SectorBlocksTakeAreaByOpenInterest()
-    {
-        var db = await TestDb.CreateAsync();
-        await SeedAsync(db, "SHFE", "cu2703", 70100m, CuStrikes);
-        await SeedAsync(db, "DCE", "m2705", 3000m, [2950m, 3000m, 3050m]);
-        var cloud = await new VolatilityCloudService(new SectorService(db), db, new RealtimePriceCache(db)).GetCloudDataAsync();
-
-        // As the view-model lays out the sector level: weight = open interest of every cell.
-        var items = cloud.Select(s => (id: $"sector:{s.SectorName}",
-            v: Math.Max(s.Products.Sum(p => p.Months.Sum(m => m.Cells.Sum(c => (double)c.OpenInterest))), 0.001))).ToList();
-        var layout = TreemapHelper.Squarify(items, 800, 600);
-
-        Assert.Equal([("sector:金属", 600.0), ("sector:农副", 400.0)], items.Select(i => (i.id, i.v)));
-        Assert.Equal(items.Select(i => i.id), layout.Select(r => r.Id));
-        Assert.Equal(800.0 * 600 * 600 / 1000, layout[0].Width * layout[0].Height, 3);
-        Assert.Equal(800.0 * 600 * 400 / 1000, layout[1].Width * layout[1].Height, 3);
+        // The options heatmap lays out the same data: a sector's area on 800 × 600 is its share of open interest.
+        var layout = TreemapHelper.Squarify(cloud.Select(s => ($"sector:{s.SectorName}",
+            (double)s.Products.Sum(p => p.Months.Sum(m => m.Cells.Sum(c => c.OpenInterest))))).ToList(), 800, 600);
+        Assert.Equal([("sector:金属", 600.0), ("sector:农副", 400.0)], layout.Select(r => (r.Id, Math.Round(r.Width * r.Height / 480, 3))));
     }
 
     [Fact]

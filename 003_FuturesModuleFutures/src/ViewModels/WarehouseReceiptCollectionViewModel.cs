@@ -52,13 +52,15 @@ public class WarehouseReceiptCollectionViewModel : BindableBase
     private async Task LoadAsync()
     {
         var productId = SelectedProductItem?.ProductId;
-        if (string.IsNullOrEmpty(productId) || IsLoading) return;
+        if (string.IsNullOrEmpty(productId)) return;
         try
         {
             IsLoading = true;
             StatusText = $"正在加载 {productId} 仓单...";
             var signal = await _service.GetSignalAsync(productId);
             var history = await _service.GetHistoryAsync(productId);
+            // A product picked while this one loaded has its own load; only the latest one shows.
+            if (productId != SelectedProductItem?.ProductId) return;
             SignalText = signal.Note;
             Records.Clear();
             foreach (var r in history.OrderByDescending(r => r.TradeDate))

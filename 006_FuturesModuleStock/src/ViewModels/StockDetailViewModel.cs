@@ -27,6 +27,7 @@ public class StockDetailViewModel : BindableBase, INavigationParameterReceiver
 
     /// <summary>The code whose data is on screen; actions apply to it, not to the text box.</summary>
     private string _loadedCode = "";
+    private int _loadVersion;
 
     private string _tsCode = "";
     public string TsCode { get => _tsCode; set => SetProperty(ref _tsCode, value); }
@@ -90,6 +91,7 @@ public class StockDetailViewModel : BindableBase, INavigationParameterReceiver
         code = code.Trim().ToUpperInvariant();
         if (code.Length == 0) return;
         _loadedCode = code;
+        var version = ++_loadVersion;
         IsLoading = true; StatusText = $"正在加载 {code}...";
         DailyRows.Clear(); Signals.Clear(); Financials.Clear(); Alerts.Clear();
         ValuationText = "";
@@ -102,6 +104,8 @@ public class StockDetailViewModel : BindableBase, INavigationParameterReceiver
 
             // Bars come oldest first, so the indicator arrays line up with them by index.
             var bars = await _marketService.GetStockDailyAsync(code, DailyDays);
+            // Bars and reports may come from Tushare slowly; a load started meanwhile owns the page.
+            if (version != _loadVersion) return;
             var closes = bars.Select(b => (double)b.Close).ToList();
             var (ma5, ma10, ma20) = StockIndicatorCalculator.MovingAverages(closes);
             var rsi = StockIndicatorCalculator.RSI(closes);
@@ -111,7 +115,9 @@ public class StockDetailViewModel : BindableBase, INavigationParameterReceiver
             var latest = bars.LastOrDefault();
             ValuationText = StockIndicatorCalculator.JudgeValuation(latest?.PeTtm, latest?.Pb);
 
-            foreach (var f in await _marketService.GetFinancialAsync(code)) Financials.Add(f);
+            var financials = await _marketService.GetFinancialAsync(code);
+            if (version != _loadVersion) return;
+            foreach (var f in financials) Financials.Add(f);
             StatusText = $"{code} {StockName} | 日线 {bars.Count} 条";
         }
         catch (Exception ex) { _logger.LogError(ex, "Load error: " + ex.Message); StatusText = "加载失败: " + ex.Message; }
