@@ -67,9 +67,11 @@ public class CoreServicesTests
     }
 
     [Fact]
-    public void Licence_RefusesMadeUpCodeAndHasNoTrialWithoutFile()
+    public void Licence_RefusesMadeUpCodeAndAnyTrialWithoutAVerifiedFile()
     {
-        var licence = new LicenseManager(TempDir());
+        var dir = Directory.CreateDirectory(TempDir()).FullName;
+        var licence = new LicenseManager(dir);
+        Assert.False(licence.GetTrialInfo().Found); // no file
 
         var (ok, message, info) = licence.Activate("ABCD-1234-EFGH-5678");
 
@@ -77,7 +79,10 @@ public class CoreServicesTests
         Assert.NotEmpty(message);
         Assert.Null(info);
         Assert.False(licence.IsActivated());
+        // A hand-written trial file is not a trial.
+        File.WriteAllText(Path.Combine(dir, "trial.json"), $$"""{"period_start":"{{DateTime.UtcNow.AddDays(-1):O}}","period_end":"{{DateTime.UtcNow.AddDays(30):O}}","signature":"x"}""");
         Assert.False(licence.GetTrialInfo().Found);
         Assert.Equal(0, licence.TrialRemainingDays());
+        Assert.False(licence.IsUsable());
     }
 }

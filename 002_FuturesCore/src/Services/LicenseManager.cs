@@ -41,8 +41,10 @@ public class LicenseManager : ILicenseManager
     }
 
     /// <summary>
-    /// Period from config/trial.json ({"period_start", "period_end"}, UTC); ActiveForma is true while
-    /// now lies inside the period. No file or an unreadable one: not found.
+    /// Period from config/trial.json ({"period_start", "period_end", "signature"}, UTC); ActiveForma is
+    /// true while now lies inside the period. No file, an unreadable one, or one whose signature can't
+    /// be verified (like an activation code, a trial period needs the vendor's key, which this program
+    /// does not hold): not found.
     /// </summary>
     public (bool Found, DateTime PeriodStart, DateTime PeriodEnd, bool ActiveForma) GetTrialInfo()
     {
@@ -51,7 +53,7 @@ public class LicenseManager : ILicenseManager
             var path = Path.Combine(_configDir, "trial.json");
             if (!File.Exists(path)) return (false, default, default, false);
             var trial = JsonSerializer.Deserialize<TrialFile>(File.ReadAllText(path));
-            if (trial == null || trial.PeriodEnd <= trial.PeriodStart) return (false, default, default, false);
+            if (trial == null || trial.PeriodEnd <= trial.PeriodStart || !VerifyTrial(trial)) return (false, default, default, false);
             var now = DateTime.UtcNow;
             return (true, trial.PeriodStart, trial.PeriodEnd, now >= trial.PeriodStart && now < trial.PeriodEnd);
         }
@@ -76,6 +78,9 @@ public class LicenseManager : ILicenseManager
     /// The vendor's verification key is not part of this program, so no code can be verified.
     /// </summary>
     private static LicenseInfo? Verify(string? activationCode) => null;
+
+    /// <summary>For the same reason no trial file's signature can be verified.</summary>
+    private static bool VerifyTrial(TrialFile trial) => false;
 
     /// <summary>Activation code kept in license.json ({"activation_code"}), if any.</summary>
     private string? ReadStoredCode()
@@ -111,5 +116,6 @@ public class LicenseManager : ILicenseManager
     {
         [JsonPropertyName("period_start")] public DateTime PeriodStart { get; set; }
         [JsonPropertyName("period_end")] public DateTime PeriodEnd { get; set; }
+        [JsonPropertyName("signature")] public string? Signature { get; set; }
     }
 }
