@@ -38,6 +38,8 @@ public partial class App : PrismApplication
 
         _configService = new ConfigService();
         _configService.EnsureEncrypted();
+        // The strategy variants the weight editor saved, for the editor and the backtest templates.
+        CustomStrategyStore.Load();
 
         base.OnStartup(e);
     }
@@ -89,7 +91,6 @@ public partial class App : PrismApplication
         containerRegistry.RegisterSingleton<IWarehouseReceiptService, WarehouseReceiptService>();
         containerRegistry.RegisterSingleton<IWarehouseReceiptPersistenceService, WarehouseReceiptPersistenceService>();
         containerRegistry.RegisterSingleton<IVolatilityCloudService, VolatilityCloudService>();
-        containerRegistry.RegisterSingleton<IVolatilityAnalysisService, VolatilityAnalysisService>();
         containerRegistry.RegisterSingleton<ISeatTrendService, SeatTrendService>();
         containerRegistry.RegisterSingleton<ISpotBasisService, SpotBasisService>();
         containerRegistry.RegisterSingleton<ITechnicalSrService, TechnicalSrService>();
@@ -252,6 +253,18 @@ public partial class App : PrismApplication
         StartService("AutoTradeExecution", () => Container.Resolve<IAutoTradeExecutionService>().Start());
         StartService("StockPriceAlert", () => Container.Resolve<IStockPriceAlertService>().StartMonitoring());
         StartService("DataCollectionScheduler", () => Container.Resolve<IDataCollectionSchedulerService>().Start());
+
+        // What the services leave to the start: the default spread pairs on a first start, and the
+        // weekly review report that fell due while the program was closed.
+        try
+        {
+            await Container.Resolve<ISpreadPairConfigService>().InitializeDefaultsAsync();
+            await Container.Resolve<ITradeReviewReportService>().GenerateWeeklyIfDueAsync();
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Start-up catch-up failed: {Message}", ex.Message);
+        }
     }
 
     private static void StartService(string name, Action start)

@@ -539,8 +539,8 @@ namespace Futures.Desktop.ViewModels
         private static async Task<string?> PickDirectoryAsync()
         {
             // Returns the chosen folder, or an empty string when the dialog is dismissed. Callers
-            // treat null and empty alike as a cancel.
-            return await Task.Run(() =>
+            // treat null and empty alike as a cancel. The dialog needs the UI (STA) thread.
+            return await Application.Current.Dispatcher.InvokeAsync(() =>
             {
                 var dlg = new OpenFolderDialog { Title = "选择备份/导出目录", Multiselect = false };
                 return dlg.ShowDialog() == true ? dlg.FolderName : "";

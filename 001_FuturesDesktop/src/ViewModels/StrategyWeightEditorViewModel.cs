@@ -246,11 +246,11 @@ public class StrategyWeightEditorViewModel : BindableBase
     }
 
     /// <summary>
-    /// Custom ids count down from -1, so the first variant created in a session gets -1, the next
-    /// -2, and so on. The static field is shared by every editor instance, which keeps ids unique
-    /// within the process.
+    /// Custom ids count down from below the lowest id of the variants loaded at start (or from -1),
+    /// so a new variant never takes the id of a saved one. The static field is shared by every
+    /// editor instance, which keeps ids unique within the process.
     /// </summary>
-    private static int _nextCustomId = -1;
+    private static int _nextCustomId = Math.Min(-1, FuturesStrategy.CustomVariants.Select(s => s.Id).DefaultIfEmpty(-1).Min());
 }
 
 public class EditableStrategyItem : BindableBase
