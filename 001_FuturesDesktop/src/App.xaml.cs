@@ -144,6 +144,24 @@ public partial class App : PrismApplication
         modules.Add(new FuturesModule());
         modules.Add(new OptionsModule());
         modules.Add(new StockModule());
+
+        // Modules the module manager installed into modules/ ("重启后生效"): each IModule of an
+        // assembly that is not loaded already.
+        var loaded = modules.Select(m => m.GetType().Assembly.GetName().Name).ToHashSet();
+        foreach (var path in new ModuleManagerService().GetInstalledModuleAssemblies())
+        {
+            try
+            {
+                if (!loaded.Add(System.Reflection.AssemblyName.GetAssemblyName(path).Name)) continue;
+                foreach (var type in System.Reflection.Assembly.LoadFrom(path).GetTypes()
+                             .Where(t => typeof(IModule).IsAssignableFrom(t) && t is { IsAbstract: false, IsInterface: false }))
+                    modules.Add((IModule)Activator.CreateInstance(type)!);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Module {Path} not loaded: {Message}", path, ex.Message);
+            }
+        }
     }
 
     protected override Window? CreateShell()
