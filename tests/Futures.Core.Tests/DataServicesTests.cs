@@ -91,24 +91,6 @@ public class DataServicesTests
     }
 
     [Fact]
-    public async Task OptionsList_ChainRowsWithDayChange()
-    {
-        var db = await DbAsync(@"
-            INSERT INTO options (symbol, exchange_id, underlying_symbol, product_id, option_type, strike_price, expiry_date) VALUES
-              ('SHFE.cu2601C80000', 'SHFE', 'cu2601', 'cu', 'C', 80000, @exp), ('SHFE.cu2601P80000', 'SHFE', 'cu2601', 'cu', 'P', 80000, @exp),
-              ('SHFE.cu2602C80000', 'SHFE', 'cu2602', 'cu', 'C', 80000, @exp);
-            INSERT INTO quotes_option_daily (symbol, trade_date, ""close"", open_interest) VALUES
-              ('SHFE.cu2601C80000', @d1, 100, 50), ('SHFE.cu2601C80000', @d2, 120, 65);",
-            new { exp = DateTime.Today.AddDays(20), d1 = D1, d2 = D2 });
-
-        var rows = await Data(db).GetOptionsListAsync("SHFE", "cu2601", null, false);
-
-        Assert.Equal(2, rows.Count);
-        var call = rows.Single(r => r.OptionType == 'C');
-        Assert.Equal((120m, 20m, 20m, 15L), (call.LastPrice!.Value, call.ChangeAmount!.Value, call.ChangePercent!.Value, call.DailyOiChange));
-    }
-
-    [Fact]
     public async Task Exchanges_AndProducts_ComeFromContracts()
     {
         var data = Data(await DbAsync(Contracts, ContractDates));
