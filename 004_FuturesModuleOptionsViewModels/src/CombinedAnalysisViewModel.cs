@@ -872,6 +872,13 @@ public class CombinedAnalysisViewModel : BindableBase, IDisposable
         string futuresDirection;
         var suggestion = new CombinedSuggestion();
         suggestion.MidTermSignal = midTermSignal;
+        suggestion.FuturesHedgingNote = hedgeNote ?? "";
+        suggestion.TermStructureNote = termStructure?.Note ?? "";
+        suggestion.WarehouseReceiptNote = warehouseNote ?? "";
+        suggestion.SpreadAnalysisNote = spreadSignal?.Note ?? "";
+        suggestion.MacroCalendarNote = macroNote ?? "";
+        suggestion.SpotBasisNote = spotNote ?? "";
+        suggestion.SeatTrendNote = seatTrendSignal?.Note ?? "";
 
         var reasoningParts = new List<string>();
         reasoningParts.Add("╔════════════════════════════════════╗");
@@ -1211,9 +1218,9 @@ public class CombinedAnalysisViewModel : BindableBase, IDisposable
         var condition = new MarketCondition
         {
             Direction = suggestion.Direction,
-            IvPercentile = _volData?.CurrentIv != null ? _volData.IvPercentile : null,
-            IvRegime = _volData?.Regime ?? "",
-            IvTrend = _suggestion?.VolCloudIvTrend ?? "",
+            IvPercentile = volData.CurrentIv != null ? volData.IvPercentile : null,
+            IvRegime = volData.Regime,
+            IvTrend = suggestion.VolCloudIvTrend,
             ConfidenceLevel = strongSignalCount,
             NetGEX = data.TotalNetGEX,
             NetDEX = data.TotalNetDEX,

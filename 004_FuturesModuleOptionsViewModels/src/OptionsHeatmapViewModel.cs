@@ -348,10 +348,8 @@ public class OptionsHeatmapViewModel : BindableBase
             // keeps the pooled mean exact.
             var (dd, dv, po, pc, pvc) = AggregateProduct(p);
             o += po; c += pc; vc += pvc;
-            // These add per-child means, not sums; the final divide by the total count c then does
-            // not equal the pooled cell mean unless each child has one cell.
-            if (!double.IsNaN(dd)) d += dd;
-            if (!double.IsNaN(dv)) v += dv;
+            if (!double.IsNaN(dd)) d += dd * pc;
+            if (!double.IsNaN(dv)) v += dv * pvc;
         }
         // NaN when no cell in any product had a value, which the formatters show as "--".
         return (c > 0 ? d / c : double.NaN,
@@ -365,8 +363,8 @@ public class OptionsHeatmapViewModel : BindableBase
         {
             var (dd, dv, mo, mc, mvc) = AggregateMonth(m);
             o += mo; c += mc; vc += mvc;
-            if (!double.IsNaN(dd)) d += dd;
-            if (!double.IsNaN(dv)) v += dv;
+            if (!double.IsNaN(dd)) d += dd * mc;
+            if (!double.IsNaN(dv)) v += dv * mvc;
         }
         return (c > 0 ? d / c : double.NaN,
                 vc > 0 ? v / vc : double.NaN, o, c, vc);

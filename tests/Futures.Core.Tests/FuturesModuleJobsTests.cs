@@ -263,8 +263,12 @@ public class FuturesModuleJobsTests : IDisposable
         await sectors.AddProductToSectorAsync(await sectors.CreateSectorAsync("测试黑色"), "rb", "SHFE");
 
         var items = await new VolatilityHeatmapService(sectors, db).GetHeatmapDataAsync();
+        var listed = (await Data(db).GetFuturesListAsync("SHFE", null, false)).Single(r => r.Symbol == "SHFE.rb2601");
 
         var rb = Assert.Single(items);
-        Assert.Equal(("SHFE.rb2601", "测试黑色", -0.83, 8.33), (rb.Symbol, rb.Sector, rb.ChangeRate, Math.Round(rb.ColorStrength, 2)));
+        // As in the futures list: the live 3570 is newer than yesterday's row, so it is set against
+        // that row's settlement 3650 (−2.19 %), not its pre-settlement.
+        Assert.Equal(("SHFE.rb2601", "测试黑色", -2.19, 21.92), (rb.Symbol, rb.Sector, rb.ChangeRate, Math.Round(rb.ColorStrength, 2)));
+        Assert.Equal(Math.Round(listed.ChangePercent!.Value * 100, 2), (decimal)rb.ChangeRate);
     }
 }

@@ -126,10 +126,9 @@ public class DbMacroCalendarService : IMacroCalendarService
                 // 每日事件特殊处理：每天生成一次
                 if (rule.DayRule.Contains("每日"))
                 {
-                    // Daily rules expand over the whole window directly, so they are handled once
-                    // per month in the outer loop; a window spanning two months therefore adds
-                    // each daily event twice.
-                    for (var day = now; day <= endDate; day = day.AddDays(1))
+                    // Daily rules expand over the part of the window in this month, so a window
+                    // spanning two months adds each day once.
+                    for (var day = now > monthStart ? now : monthStart; day <= endDate && day <= monthEnd; day = day.AddDays(1))
                     {
                         // 检查是否在当前季节内
                         if (!IsWithinSeason(rule.DayRule, day.Month))
@@ -163,6 +162,11 @@ public class DbMacroCalendarService : IMacroCalendarService
                     continue;
                 }
 
+                // Season is checked against the month being generated, not against the resolved
+                // event date.
+                if (!IsWithinSeason(rule.DayRule, month))
+                    continue;
+
                 var eventTime = ResolveDayRule(rule.DayRule, monthStart, year, month);
 
                 // 每周事件：确保在 now 之后找到下一个实例
@@ -175,10 +179,6 @@ public class DbMacroCalendarService : IMacroCalendarService
                     {
                         eventTime = eventTime.AddDays(7);
                     }
-                    // Season is checked against the month being generated, not against the
-                    // resolved event date.
-                    if (!IsWithinSeason(rule.DayRule, month))
-                        continue;
                 }
 
                 // 应用具体发布时间
@@ -343,6 +343,11 @@ public class DbMacroCalendarService : IMacroCalendarService
 
     private static bool IsWithinSeason(string rule, int month)
     {
+        // A month list such as "(1/4/7/10月)" accepts only the listed months.
+        var listMatch = Regex.Match(rule, @"\((\d+(?:/\d+)*)\s*月\)");
+        if (listMatch.Success)
+            return listMatch.Groups[1].Value.Split('/').Select(int.Parse).Contains(month);
+
         // Matches a season suffix such as "(11月-3月)"; without one the rule applies all year. When
         // start is greater than end the season wraps the year end, so 11 to 3 accepts November
         // through March.

@@ -25,7 +25,7 @@ public class VolatilityHeatmapService : IVolatilityHeatmapService
         var productSectorMap = await _sectorService.GetAllProductSectorMappingAsync();
 
         // 直接从 futures 表获取合约列表，用 LATERAL 子查询取最新价格
-        // 结算价用前一交易日
+        // 基准结算价与期货列表同一规则：实时报价晚于最新日线时用该日线的结算价，否则用其昨结
         await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
 
@@ -35,18 +35,18 @@ public class VolatilityHeatmapService : IVolatilityHeatmapService
                 f.exchange_id,
                 f.product_id,
                 lq.last_price,
-                ld.pre_settlement
+                CASE WHEN lq.datetime >= ld.trade_date + @cutoff THEN ld.settlement ELSE ld.pre_settlement END AS pre_settlement
             FROM futures f
             LEFT JOIN LATERAL (
-                SELECT last_price FROM quotes_realtime
+                SELECT datetime, last_price FROM quotes_realtime
                 WHERE symbol = f.symbol AND last_price IS NOT NULL
                   AND datetime >= NOW() - INTERVAL '7 days'
                 ORDER BY datetime DESC
                 LIMIT 1
             ) lq ON TRUE
             LEFT JOIN LATERAL (
-                SELECT pre_settlement FROM quotes_daily
-                WHERE symbol = f.symbol AND pre_settlement IS NOT NULL
+                SELECT trade_date, settlement, pre_settlement FROM quotes_daily
+                WHERE symbol = f.symbol
                   AND trade_date >= CURRENT_DATE - INTERVAL '45 days'
                 ORDER BY trade_date DESC
                 LIMIT 1
@@ -57,8 +57,9 @@ public class VolatilityHeatmapService : IVolatilityHeatmapService
             ORDER BY f.symbol";
 
         // The query returns only contracts with a positive realtime price from the last 7 days;
-        // pre_settlement may be null when no daily row in the last 45 days has one.
-        var results = await conn.QueryAsync(sqlQuery, commandTimeout: 60);
+        // pre_settlement may be null when the latest daily row in the last 45 days lacks the one
+        // the rule picks.
+        var results = await conn.QueryAsync(sqlQuery, new { cutoff = FuturesDataService.DailyCloseCutoff }, commandTimeout: 60);
 
         foreach (var row in results)
         {

@@ -21,7 +21,7 @@ public class FuturesDataService : IFuturesDataService
     /// <summary>
     /// 夜盘从 21:00 开始属于下一交易日：晚于 "日线交易日 + 17 小时" 的实时报价才算比日线更新。
     /// </summary>
-    private static readonly TimeSpan DailyCloseCutoff = TimeSpan.FromHours(17);
+    internal static readonly TimeSpan DailyCloseCutoff = TimeSpan.FromHours(17);
 
     private static readonly Dictionary<string, string> ExchangeNames = new(StringComparer.OrdinalIgnoreCase)
     {

@@ -720,8 +720,8 @@ public class GreekExposureService : IGreekExposureService
         // Current IV is the plain mean of each symbol's latest IV in the last two hours, across
         // all strikes. If there is no data the value stays null and no percentile or regime is
         // produced.
-        if (currentIv is double civ && civ > 0)
-            result.CurrentIv = Math.Round((decimal)civ, 4);
+        if (currentIv is not (null or DBNull) && Convert.ToDecimal(currentIv) is var civ && civ > 0)
+            result.CurrentIv = Math.Round(civ, 4);
 
         // Get historical IV range (past 30 days) - combined snapshot + realtime
         var histSql = $@"
@@ -1115,10 +1115,10 @@ public class GreekExposureService : IGreekExposureService
             dailyCmd.Parameters.AddWithValue("@contractMonth", contractMonth);
 
         var prevObj = await dailyCmd.ExecuteScalarAsync();
-        // Only a long result is accepted. Any other type leaves the previous total at 0, and the
-        // note then reports no comparison data.
-        if (prevObj is long prevValue)
-            prevTotalOI = prevValue;
+        // The sum comes back as numeric. With no earlier day it is 0, and the note then reports no
+        // comparison data.
+        if (prevObj is not (null or DBNull))
+            prevTotalOI = Convert.ToInt64(prevObj);
 
         var notes = new List<string>();
         if (prevTotalOI > 0)

@@ -188,6 +188,11 @@ public class MacroCalendarService : IMacroCalendarService
                         eventDate = eventDate.AddDays(7);
                 }
 
+                // A month list such as "(1/4/7/10月)" limits the rule to the listed months.
+                var monthList = Regex.Match(rule.DayRule, @"\((\d+(?:/\d+)*)\s*月\)");
+                if (monthList.Success && !monthList.Groups[1].Value.Split('/').Select(int.Parse).Contains(month))
+                    continue;
+
                 // The date must fall in the requested window and inside the month being processed.
                 // Each rule can therefore add at most one event per month, and a window that spans
                 // two months can add one event from each month.
@@ -332,7 +337,7 @@ public class MacroCalendarService : IMacroCalendarService
         // "16-18日" 格式
         var rangeMatch = Regex.Match(rule, @"(\d+)[-~](\d+)");
         // Only the first number of the first range is used. "9-12日" gives the 9th.
-        // "15-18日(1/4/7/10月)" gives the 15th of every month, because the month list is not read.
+        // "15-18日(1/4/7/10月)" gives the 15th; the caller keeps it only in the listed months.
         // "1-2日/16-17日" gives the 1st.
         if (rangeMatch.Success)
         {

@@ -637,7 +637,7 @@ public class VolatilityAnalysisService : IVolatilityAnalysisService
         cmd.Parameters.AddWithValue("@exch", exchangeId);
 
         var result = await cmd.ExecuteScalarAsync();
-        return result is DateTime dt ? dt : (DateTime?)null;
+        return result is DateOnly d ? d.ToDateTime(TimeOnly.MinValue) : (DateTime?)null;
     }
 
     /// <summary>
@@ -666,7 +666,7 @@ public class VolatilityAnalysisService : IVolatilityAnalysisService
         // 补齐不足count天的边界
         while (dates.Count < count)
         {
-            var last = dates.Count > 0 ? dates[^1] : today.AddDays(-1);
+            var last = dates.Count > 0 ? dates[^1] : today.Date;
             dates.Add(last.AddDays(-1));
         }
 

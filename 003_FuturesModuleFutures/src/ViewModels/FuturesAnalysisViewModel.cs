@@ -993,12 +993,16 @@ public class FuturesAnalysisViewModel : BindableBase, IDisposable
     private async Task PollPriceAsync()
     {
         var month = _selectedContractMonth?.MonthCode;
-        if (string.IsNullOrEmpty(month)) return;
+        var product = _selectedProduct;
+        if (string.IsNullOrEmpty(month) || product == null) return;
         try
         {
-            // The month code is used as the price key. A null or non-positive price leaves
-            // UnderlyingPrice unchanged.
-            var price = await _priceCache.GetLastPriceAsync(month);
+            // The price cache is keyed by the full symbol, built as the mapping view-model builds
+            // its codes: "SHFE.rb2601", with CZCE and CFFEX product codes upper-cased
+            // ("CZCE.AP601"). A null or non-positive price leaves UnderlyingPrice unchanged.
+            var exchange = product.ExchangeId.ToUpperInvariant();
+            var code = exchange is "CZCE" or "CFFEX" ? product.ProductId.ToUpperInvariant() : product.ProductId.ToLowerInvariant();
+            var price = await _priceCache.GetLastPriceAsync($"{exchange}.{code}{month}");
             if (price is { } p && p > 0)
             {
                 await Application.Current.Dispatcher.InvokeAsync(() =>
