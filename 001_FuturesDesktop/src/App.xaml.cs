@@ -137,6 +137,8 @@ public partial class App : PrismApplication
         containerRegistry.Register<ScheduledTaskBase, StockFinancialCollectionTask>();
         containerRegistry.Register<ScheduledTaskBase, StockIndexCollectionTask>();
         containerRegistry.Register<ScheduledTaskBase, StockSuspendCollectionTask>();
+        containerRegistry.Register<ScheduledTaskBase, WarehouseReceiptCollectionTask>();
+        containerRegistry.Register<ScheduledTaskBase, FutHoldingCollectionTask>();
     }
 
     protected override void ConfigureModuleCatalog(IList<IModule> modules)
