@@ -101,10 +101,17 @@ public class DataCollectionSchedulerService : IDataCollectionSchedulerService, I
     public async Task RunOnceAsync()
     {
         Log("手动触发一次全量采集...");
-        // Runs every task in sequence, ignoring days, times and Enabled flags.
+        // Runs every enabled task in sequence, ignoring days and times; a task without a config
+        // entry counts as enabled.
         LastCollectionTime = DateTime.Now;
+        var config = _configService.LoadConfig();
         foreach (var task in _tasks)
         {
+            if (config.Tasks.FirstOrDefault(t => t.Id.Equals(task.TaskName, StringComparison.OrdinalIgnoreCase)) is { Enabled: false })
+            {
+                LogTaskSkipped(task.TaskName, "已禁用");
+                continue;
+            }
             await ExecuteSingleTaskAsync(task);
         }
         Log("===== 全量采集完成 =====");
@@ -162,6 +169,7 @@ public class DataCollectionSchedulerService : IDataCollectionSchedulerService, I
         // Config is reloaded on each tick so edits to days and times take effect without
         // restarting.
         var config = _configService.LoadConfig();
+        if (!config.SchedulerEnabled) { Log("⏭ 调度器总开关已关闭，跳过定时任务"); return; }
         var matchedTasks = new List<ScheduledTaskBase>();
 
         foreach (var task in _tasks)
