@@ -189,13 +189,14 @@ public class StockMarketService : IStockMarketService
         // Only an end date is sent; the number of reports comes from the limit parameter rather
         // than a date range.
         var endDate = DateTime.Now.ToString("yyyyMMdd");
+        // The API's documented names, as StockFinancialCollectionTask requests them.
         var fields = new[]
         {
             "ts_code", "end_date", "ann_date", "eps", "bps", "roe",
-            "gross_margin", "net_profit_margin", "revenue_yoy", "profit_yoy",
-            "debt_to_assets", "eps_diluted", "roa", "ebit_margin", "ebitda_margin",
-            "asset_turnover", "inventory_turnover", "current_ratio", "quick_ratio",
-            "cash_ratio", "ocf_to_revenue", "debt_to_equity", "cf_ratio"
+            "grossprofit_margin", "netprofit_margin", "or_yoy", "netprofit_yoy",
+            "debt_to_assets", "dt_eps", "roa", "ebit_of_gr",
+            "assets_turn", "inv_turn", "current_ratio", "quick_ratio",
+            "cash_ratio", "ocf_to_or", "debt_to_eqt", "ocf_to_shortdebt"
         };
 
         var result = await _tushare.QueryAsync("fina_indicator", new Dictionary<string, object>
@@ -216,23 +217,22 @@ public class StockMarketService : IStockMarketService
                 Eps = GetNullableDecimal(r, "eps"),
                 Bps = GetNullableDecimal(r, "bps"),
                 Roe = GetNullableDecimal(r, "roe"),
-                GrossMargin = GetNullableDecimal(r, "gross_margin"),
-                NetProfitMargin = GetNullableDecimal(r, "net_profit_margin"),
-                RevenueYoy = GetNullableDecimal(r, "revenue_yoy"),
-                ProfitYoy = GetNullableDecimal(r, "profit_yoy"),
+                GrossMargin = GetNullableDecimal(r, "grossprofit_margin"),
+                NetProfitMargin = GetNullableDecimal(r, "netprofit_margin"),
+                RevenueYoy = GetNullableDecimal(r, "or_yoy"),
+                ProfitYoy = GetNullableDecimal(r, "netprofit_yoy"),
                 DebtToAssets = GetNullableDecimal(r, "debt_to_assets"),
-                EpsDiluted = GetNullableDecimal(r, "eps_diluted"),
+                EpsDiluted = GetNullableDecimal(r, "dt_eps"),
                 Roa = GetNullableDecimal(r, "roa"),
-                EbitMargin = GetNullableDecimal(r, "ebit_margin"),
-                EbitdaMargin = GetNullableDecimal(r, "ebitda_margin"),
-                AssetTurnover = GetNullableDecimal(r, "asset_turnover"),
-                InventoryTurnover = GetNullableDecimal(r, "inventory_turnover"),
+                EbitMargin = GetNullableDecimal(r, "ebit_of_gr"),
+                AssetTurnover = GetNullableDecimal(r, "assets_turn"),
+                InventoryTurnover = GetNullableDecimal(r, "inv_turn"),
                 CurrentRatio = GetNullableDecimal(r, "current_ratio"),
                 QuickRatio = GetNullableDecimal(r, "quick_ratio"),
                 CashRatio = GetNullableDecimal(r, "cash_ratio"),
-                OcfToRevenue = GetNullableDecimal(r, "ocf_to_revenue"),
-                DebtToEquity = GetNullableDecimal(r, "debt_to_equity"),
-                CfRatio = GetNullableDecimal(r, "cf_ratio")
+                OcfToRevenue = GetNullableDecimal(r, "ocf_to_or"),
+                DebtToEquity = GetNullableDecimal(r, "debt_to_eqt"),
+                CfRatio = GetNullableDecimal(r, "ocf_to_shortdebt")
             })
             .OrderByDescending(x => x.EndDate)
             .ToList();

@@ -477,10 +477,11 @@ namespace Futures.Core.Data
             if (records.Count == 0) return 0;
             await using var conn = _db.CreateConnection();
             await conn.OpenAsync();
+            // Outside the transaction: concurrent saves must see the table once it is created.
+            await EnsureStockFinancialTableAsync(conn);
             await using var tx = await conn.BeginTransactionAsync();
             try
             {
-                await EnsureStockFinancialTableAsync(conn);
                 int count = 0;
                 foreach (var r in records)
                 {
@@ -621,8 +622,17 @@ namespace Futures.Core.Data
             await cmd.ExecuteNonQueryAsync();
         }
 
+        /// <summary>
+        /// The databases (by connection string) whose stock_financial table is set up. The
+        /// financial collection saves several stocks at once, and concurrent CREATE TABLE IF NOT
+        /// EXISTS collide on a new database, so the table is created once, under the semaphore.
+        /// </summary>
+        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, bool> _financialTableReady = new();
+        private static readonly SemaphoreSlim _financialTableLock = new(1, 1);
+
         private static async Task EnsureStockFinancialTableAsync(NpgsqlConnection conn)
         {
+            if (_financialTableReady.ContainsKey(conn.ConnectionString)) return;
             var sql = @"CREATE TABLE IF NOT EXISTS stock_financial (
             id SERIAL PRIMARY KEY,
             ts_code VARCHAR(20) NOT NULL,
@@ -651,8 +661,15 @@ namespace Futures.Core.Data
             created_at TIMESTAMP DEFAULT NOW(),
             UNIQUE(ts_code, end_date)
         )";
-            await using var cmd = new NpgsqlCommand(sql, conn);
-            await cmd.ExecuteNonQueryAsync();
+            await _financialTableLock.WaitAsync();
+            try
+            {
+                if (_financialTableReady.ContainsKey(conn.ConnectionString)) return;
+                await using var cmd = new NpgsqlCommand(sql, conn);
+                await cmd.ExecuteNonQueryAsync();
+                _financialTableReady[conn.ConnectionString] = true;
+            }
+            finally { _financialTableLock.Release(); }
         }
 
         // -- Mapping helpers ----------------------------------------------------

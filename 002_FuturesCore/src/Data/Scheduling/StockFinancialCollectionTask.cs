@@ -22,18 +22,20 @@ namespace Futures.Core.Data.Scheduling
         private const int BatchSize = 5;
 
         /// <summary>
-        /// fina_indicator 只用需要的字段，减轻数据量
+        /// fina_indicator 只用需要的字段，减轻数据量（接口文档的字段名）。毛利率是 grossprofit_margin
+        /// （gross_margin 是毛利金额），EBIT 率是 ebit_of_gr，现金流量比率是 ocf_to_shortdebt；
+        /// 接口没有 EBITDA 率，EbitdaMargin 留空。
         /// </summary>
         private static readonly string[] Fields =
         [
             "ts_code", "end_date", "ann_date",
             "eps", "bps", "roe",
-            "gross_margin", "net_profit_margin",
-            "revenue_yoy", "profit_yoy", "debt_to_assets",
-            "eps_diluted", "roa", "ebit_margin", "ebitda_margin",
-            "asset_turnover", "inventory_turnover",
+            "grossprofit_margin", "netprofit_margin",
+            "or_yoy", "netprofit_yoy", "debt_to_assets",
+            "dt_eps", "roa", "ebit_of_gr",
+            "assets_turn", "inv_turn",
             "current_ratio", "quick_ratio", "cash_ratio",
-            "ocf_to_revenue", "debt_to_equity", "cf_ratio"
+            "ocf_to_or", "debt_to_eqt", "ocf_to_shortdebt"
         ];
 
         private static readonly Microsoft.Extensions.Logging.ILogger _logger = Logging.LogManager.CreateLogger("StockFinancialTask");
@@ -97,23 +99,22 @@ namespace Futures.Core.Data.Scheduling
                                 Eps = GetNullableDecimal(r, "eps"),
                                 Bps = GetNullableDecimal(r, "bps"),
                                 Roe = GetNullableDecimal(r, "roe"),
-                                GrossMargin = GetNullableDecimal(r, "gross_margin"),
-                                NetProfitMargin = GetNullableDecimal(r, "net_profit_margin"),
-                                RevenueYoy = GetNullableDecimal(r, "revenue_yoy"),
-                                ProfitYoy = GetNullableDecimal(r, "profit_yoy"),
+                                GrossMargin = GetNullableDecimal(r, "grossprofit_margin"),
+                                NetProfitMargin = GetNullableDecimal(r, "netprofit_margin"),
+                                RevenueYoy = GetNullableDecimal(r, "or_yoy"),
+                                ProfitYoy = GetNullableDecimal(r, "netprofit_yoy"),
                                 DebtToAssets = GetNullableDecimal(r, "debt_to_assets"),
-                                EpsDiluted = GetNullableDecimal(r, "eps_diluted"),
+                                EpsDiluted = GetNullableDecimal(r, "dt_eps"),
                                 Roa = GetNullableDecimal(r, "roa"),
-                                EbitMargin = GetNullableDecimal(r, "ebit_margin"),
-                                EbitdaMargin = GetNullableDecimal(r, "ebitda_margin"),
-                                AssetTurnover = GetNullableDecimal(r, "asset_turnover"),
-                                InventoryTurnover = GetNullableDecimal(r, "inventory_turnover"),
+                                EbitMargin = GetNullableDecimal(r, "ebit_of_gr"),
+                                AssetTurnover = GetNullableDecimal(r, "assets_turn"),
+                                InventoryTurnover = GetNullableDecimal(r, "inv_turn"),
                                 CurrentRatio = GetNullableDecimal(r, "current_ratio"),
                                 QuickRatio = GetNullableDecimal(r, "quick_ratio"),
                                 CashRatio = GetNullableDecimal(r, "cash_ratio"),
-                                OcfToRevenue = GetNullableDecimal(r, "ocf_to_revenue"),
-                                DebtToEquity = GetNullableDecimal(r, "debt_to_equity"),
-                                CfRatio = GetNullableDecimal(r, "cf_ratio")
+                                OcfToRevenue = GetNullableDecimal(r, "ocf_to_or"),
+                                DebtToEquity = GetNullableDecimal(r, "debt_to_eqt"),
+                                CfRatio = GetNullableDecimal(r, "ocf_to_shortdebt")
                             }).ToList();
 
                             var saved = await StockService.SaveFinancialAsync(financials);
@@ -140,10 +141,9 @@ namespace Futures.Core.Data.Scheduling
                     }
                 }
 
-                Log($"✅ 财务指标采集完成，保存 {totalSaved} 条，失败 {totalFailed}");
-                // Returns only the saved row count; per-stock failures are logged but never
-                // reported as an error message.
-                return (totalSaved, null);
+                Log($"财务指标采集完成，保存 {totalSaved} 条，失败 {totalFailed}");
+                // Per-stock failures are reported as the error, alongside the rows that were saved.
+                return (totalSaved, totalFailed > 0 ? $"{totalFailed} 只股票采集失败" : null);
             }
             catch (Exception ex)
             {
