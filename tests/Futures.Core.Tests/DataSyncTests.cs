@@ -51,6 +51,7 @@ public class DataSyncTests : IDisposable
     {
         var db = await TestDb.CreateAsync();
         await new WarehouseReceiptPersistenceService(db).SaveEntriesAsync([Receipt(1, 12)]);
+        await new ContractParamService(db, new ProductParamService(db)).SaveAsync(new ContractParam { ContractId = "SHFE.cu2609", ProductId = "cu" });
 
         var result = await new DataSyncService(Settings("other-key"), db).SyncWarehouseAsync(
             DateOnly.FromDateTime(DateTime.Today.AddDays(-7)), DateOnly.FromDateTime(DateTime.Today));

@@ -365,6 +365,40 @@ public class DatabaseInitializerService : IDatabaseInitializerService
             PRIMARY KEY (ts_code, trade_date)
         );",
 
+        // 期货会员持仓排名（FutHoldingPersistenceService / RankingPersistenceService）
+        @"CREATE TABLE IF NOT EXISTS fut_holding_records (
+            id SERIAL PRIMARY KEY,
+            trade_date VARCHAR(20) NOT NULL,
+            symbol VARCHAR(50) NOT NULL,
+            broker VARCHAR(200) NOT NULL,
+            exchange VARCHAR(20) NOT NULL,
+            vol BIGINT,
+            vol_chg BIGINT,
+            long_hld BIGINT,
+            long_chg BIGINT,
+            short_hld BIGINT,
+            short_chg BIGINT,
+            created_at TIMESTAMP DEFAULT NOW(),
+            UNIQUE(trade_date, symbol, broker, exchange)
+        );",
+
+        // 合约参数（ContractParamService）
+        @"CREATE TABLE IF NOT EXISTS contract_params (
+            contract_id    VARCHAR(30) PRIMARY KEY,
+            product_id     VARCHAR(20) NOT NULL,
+            contract_name  VARCHAR(50) NOT NULL DEFAULT '',
+            multiplier     INT,
+            margin_rate    DECIMAL(5,4),
+            fee_type       VARCHAR(10),
+            fee_rate       DECIMAL(10,6),
+            fee_fixed      DECIMAL(10,2),
+            fee_min        DECIMAL(10,2),
+            effective_from DATE,
+            effective_to   DATE,
+            source         VARCHAR(20) NOT NULL DEFAULT 'manual',
+            update_time    TIMESTAMP DEFAULT CURRENT_TIMESTAMP
+        );",
+
         // 行情快照（模拟撮合取价）
         @"CREATE TABLE IF NOT EXISTS market_data (
             id BIGSERIAL PRIMARY KEY,
