@@ -27,7 +27,7 @@ public class DataBrowserService : IDataBrowserService
         return rows.AsList();
     }
 
-    /// <summary>仅接受 SELECT / WITH 开头的语句（否则抛 InvalidOperationException）；空值显示为空串</summary>
+    /// <summary>仅接受 SELECT / WITH 开头的语句（否则抛 InvalidOperationException），在只读事务中执行（其中的写操作被数据库拒绝）；空值显示为空串</summary>
     public async Task<(string[] columns, List<string[]> rows, int elapsedMs)> QueryAsync(string sql, int limit = 500)
     {
         var text = (sql ?? "").Trim().TrimEnd(';').Trim();
@@ -38,7 +38,11 @@ public class DataBrowserService : IDataBrowserService
         var sw = Stopwatch.StartNew();
         await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
-        await using var cmd = new Npgsql.NpgsqlCommand(text, conn);
+        // Never committed: disposing the transaction ends it.
+        await using var tx = await conn.BeginTransactionAsync();
+        await using (var readOnly = new Npgsql.NpgsqlCommand("SET TRANSACTION READ ONLY", conn, tx))
+            await readOnly.ExecuteNonQueryAsync();
+        await using var cmd = new Npgsql.NpgsqlCommand(text, conn, tx);
         await using var reader = await cmd.ExecuteReaderAsync();
         var columns = Enumerable.Range(0, reader.FieldCount).Select(reader.GetName).ToArray();
         var rows = new List<string[]>();

@@ -12,7 +12,7 @@ namespace Futures.Core.Services
     ///   - version.json      （版本元数据，见 UpdateInfo）
     ///   - zip 格式的更新包
     /// 客户端：启动时检查 version.json，如 latestVersion 大于当前版本则下载更新包，
-    /// 解压后由自更新脚本等待主程序退出、覆盖安装目录（保留 config/pgdata/log）并重新启动。
+    /// 解压后由自更新脚本等待主程序退出、覆盖安装目录（保留 config/pgdata/logs）并重新启动。
     /// </summary>
     public class UpdateService : IUpdateService
     {
@@ -207,8 +207,8 @@ namespace Futures.Core.Services
                     ")",
                     "",
                     "echo Copying update files...",
-                    "rem Exclude config/pgdata/log so customer settings, license and database are kept",
-                    "robocopy \"%STAGING%\" \"%APP%\" /E /IS /IT /XD config pgdata log /NFL /NDL /NJH /NJS /R:1 /W:1",
+                    "rem Exclude config/pgdata/logs so customer settings, license and database are kept",
+                    "robocopy \"%STAGING%\" \"%APP%\" /E /IS /IT /XD config pgdata logs /NFL /NDL /NJH /NJS /R:1 /W:1",
                     "if not errorlevel 8 (",
                     "  echo Update complete, restarting...",
                     "  start \"\" \"%EXE%\"",
