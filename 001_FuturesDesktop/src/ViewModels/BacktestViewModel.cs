@@ -706,6 +706,7 @@ namespace Futures.Desktop.ViewModels
                     EndDate = EndDate,
                     StrategyName = SelectedTemplate?.SignalType ?? "ma_crossover",
                     StrategyId = SelectedTemplate?.Parameters?.TryGetValue("strategyId", out var sid) == true && sid is int id ? id : 0,
+                    Parameters = SelectedTemplate?.Parameters ?? new(),
                     InitialCapital = InitialCapital,
 
                     // 参数配置区

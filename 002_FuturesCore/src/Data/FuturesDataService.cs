@@ -438,17 +438,17 @@ public class FuturesDataService : IFuturesDataService
         return rows.AsList();
     }
 
-    /// <summary>品种未到期期货合约的月份，按到期日排序</summary>
-    public async Task<List<string>> GetFuturesContractMonthsByProductAsync(string exchangeId, string productId)
+    /// <summary>品种未到期（showExpired 时含已到期）期货合约的月份，按到期日排序</summary>
+    public async Task<List<string>> GetFuturesContractMonthsByProductAsync(string exchangeId, string productId, bool showExpired = false)
     {
         await using var conn = await OpenAsync();
         var rows = await conn.QueryAsync<string>(@"
             SELECT m FROM (
                 SELECT SUBSTRING(symbol FROM '(\d{3,4})$') AS m, MIN(expiry_date) AS e FROM futures
                 WHERE UPPER(exchange_id) = UPPER(@exchangeId) AND LOWER(product_id) = LOWER(@productId)
-                  AND (expiry_date IS NULL OR expiry_date >= @today)
+                  AND (@showExpired OR expiry_date IS NULL OR expiry_date >= @today)
                 GROUP BY 1) t
-            WHERE m IS NOT NULL ORDER BY e NULLS LAST, m", new { exchangeId, productId, today = DateTime.Today });
+            WHERE m IS NOT NULL ORDER BY e NULLS LAST, m", new { exchangeId, productId, showExpired, today = DateTime.Today });
         return rows.AsList();
     }
 

@@ -45,7 +45,7 @@ public interface IFuturesDataService
     /// matching the contract kind.
     /// </summary>
     Task<List<string>> GetContractMonthsByProductAsync(string exchangeId, string productId);
-    Task<List<string>> GetFuturesContractMonthsByProductAsync(string exchangeId, string productId);
+    Task<List<string>> GetFuturesContractMonthsByProductAsync(string exchangeId, string productId, bool showExpired = false);
     Task<List<OptionContract>> GetOptionsByUnderlyingAsync(string underlyingSymbol);
     Task<List<OptionContract>> GetOptionsByProductMonthAsync(string exchangeId, string productId, string contractMonth);
     /// <summary>

@@ -674,7 +674,7 @@ public class OptionsBacktestService : IOptionsBacktestService
     {
         try
         {
-            var symbols = await _dataService.GetFuturesContractMonthsByProductAsync(exchangeId, productId);
+            var symbols = await _dataService.GetFuturesContractMonthsByProductAsync(exchangeId, productId, showExpired: true);
             // An empty result or a failed load yields an empty list. FindFuturesSymbolForMonth
             // then returns null and every entry is skipped.
             if (symbols.Count > 0) return symbols;

@@ -240,9 +240,8 @@ public class PlanBacktestService : IPlanBacktestService
         string exitReason, int volume, string note)
     {
         var direction = request.Direction == "看空" ? -1 : 1;
-        // Despite the name, this is the total price PnL for the volume. The contract multiplier is
-        // not applied here, though fixed fees do use it.
-        var pnlPerUnit = (exitPrice - entry) * volume * direction;
+        // Despite the name, this is the total PnL in money for the volume: price move × multiplier.
+        var pnlPerUnit = (exitPrice - entry) * volume * direction * (request.Multiplier > 0 ? request.Multiplier : 1);
         var commission = CalcRoundTripCommission(request, entry, volume);
         trades.Add(new BacktestTrade
         {
@@ -264,10 +263,10 @@ public class PlanBacktestService : IPlanBacktestService
     private static decimal CalcRoundTripCommission(PlanBacktestRequest request, decimal entry, int volume)
     {
         var fee = request.FeeConfig;
-        if (fee == null || fee.IsNone)
-            return entry * volume * request.CommissionRate * 2m;
-
         int mult = request.Multiplier > 0 ? request.Multiplier : 1;
+        if (fee == null || fee.IsNone)
+            return entry * mult * volume * request.CommissionRate * 2m;
+
         return fee.CalculateFeePerLot(entry * mult) * volume * 2m; // 开+平
     }
 }

@@ -211,8 +211,7 @@ public class StrategyBacktestService : IStrategyBacktestService
                 var feeOverride = await _contractParamService.GetFeeAsync(symbol);
                 if (feeOverride != null)
                     config.FeeConfig = feeOverride;
-                // The multiplier is only read in CalcRoundTripCommission when a FeeConfig is
-                // present; PnL itself is in price units times lots.
+                // PnL, fees and the capital taken back are in money: price × lots × multiplier.
                 config.Multiplier = await _contractParamService.GetMultiplierAsync(symbol);
             }
             catch (Exception ex)
@@ -274,9 +273,7 @@ public class StrategyBacktestService : IStrategyBacktestService
     private static List<BacktestTrade> ApplyMaCrossover(
         List<FuturesDailyQuote> quotes, BacktestConfig config, BacktestResult result)
     {
-        // Periods are fixed here and do not come from the template Parameters, which apply to the
-        // other apply methods too.
-        int fast = 5, slow = 20;
+        int fast = Param(config, "fast", 5), slow = Param(config, "slow", 20);
         var closes = quotes.Select(q => q.Close ?? 0m).ToList();
         var maFast = SimpleMovingAverage(closes, fast);
         var maSlow = SimpleMovingAverage(closes, slow);
@@ -337,7 +334,7 @@ public class StrategyBacktestService : IStrategyBacktestService
     private static List<BacktestTrade> ApplyRsi(
         List<FuturesDailyQuote> quotes, BacktestConfig config, BacktestResult result)
     {
-        int period = 14, oversold = 30, overbought = 70;
+        int period = Param(config, "period", 14), oversold = Param(config, "oversold", 30), overbought = Param(config, "overbought", 70);
         var closes = quotes.Select(q => q.Close ?? 0m).ToList();
         var rsi = ComputeRsi(closes, period);
 
@@ -383,7 +380,7 @@ public class StrategyBacktestService : IStrategyBacktestService
     private static List<BacktestTrade> ApplyMacd(
         List<FuturesDailyQuote> quotes, BacktestConfig config, BacktestResult result)
     {
-        int fast = 12, slow = 26, signal = 9;
+        int fast = Param(config, "fast", 12), slow = Param(config, "slow", 26), signal = Param(config, "signal", 9);
         var closes = quotes.Select(q => q.Close ?? 0m).ToList();
         var macdLine = ComputeMacd(closes, fast, slow);
         // The signal line is an SMA of MACD, not an EMA. It needs signal consecutive non-null MACD
@@ -435,8 +432,8 @@ public class StrategyBacktestService : IStrategyBacktestService
     private static List<BacktestTrade> ApplyBollinger(
         List<FuturesDailyQuote> quotes, BacktestConfig config, BacktestResult result)
     {
-        int period = 20;
-        double stddev = 2.0;
+        int period = Param(config, "period", 20);
+        double stddev = Param(config, "stddev", 2.0);
         var closes = quotes.Select(q => q.Close ?? 0m).ToList();
         // The bands use population standard deviation (divide by period), the usual convention for
         // Bollinger bands.
@@ -514,6 +511,7 @@ public class StrategyBacktestService : IStrategyBacktestService
         decimal highestPrice = 0m;
         decimal lowestPrice = decimal.MaxValue;
         int entryBarIndex = 0;
+        bool partialTpDone = false;
 
         // Starts at bar 40, yet ma60 is still null until bar 59. DeriveEnhancedScores only
         // dereferences ma5, ma10, ma20 and rsi, and the null check covers ma5, ma20 and rsi; ma10
@@ -597,6 +595,7 @@ public class StrategyBacktestService : IStrategyBacktestService
                     highestPrice = price;
                     lowestPrice = price;
                     entryBarIndex = i;
+                    partialTpDone = false;
                 }
             }
             else
@@ -623,11 +622,10 @@ public class StrategyBacktestService : IStrategyBacktestService
                 {
                     CloseTradeEx(quotes, i, ref capital, ref current, trades, config, result, dynamicExitPrice, exitReason);
                 }
-                else if (config.PartialTpFraction > 0 && config.PartialTp1Pct > 0)
+                else if (!partialTpDone && config.PartialTpFraction > 0 && config.PartialTp1Pct > 0)
                 {
                     // This is only a trigger flag: it is non-zero once price reaches entry × (1 ±
-                    // PartialTp1Pct). It can fire again on later bars, so the position can shrink
-                    // repeatedly while price stays beyond the level.
+                    // PartialTp1Pct). The partial exit fires once per trade.
                     decimal curPnLPct = current.Direction == "看多"
                         ? (currentPrice >= current.EntryPrice * (1 + config.PartialTp1Pct) ? config.PartialTp1Pct : decimal.Zero)
                         : (currentPrice <= current.EntryPrice * (1 - config.PartialTp1Pct) ? config.PartialTp1Pct : decimal.Zero);
@@ -640,10 +638,8 @@ public class StrategyBacktestService : IStrategyBacktestService
                         int reduceVol = (int)(current.Volume * config.PartialTpFraction);
                         if (reduceVol > 0)
                         {
-                            // Profit uses (exit - entry) for every direction, so a short that hits
-                            // its target records a loss here. The same formula is used in
-                            // CloseTradeEx and in the PnLPercent below.
-                            decimal partialProfit = (currentPrice - current.EntryPrice) * reduceVol;
+                            partialTpDone = true;
+                            decimal partialProfit = GrossPnl(config, current, currentPrice, reduceVol);
                             // The commission charged on the partial exit is the full round trip on
                             // the entry price for the reduced lots. The later full close then
                             // charges only for the remaining Volume, so fees are never double
@@ -658,7 +654,7 @@ public class StrategyBacktestService : IStrategyBacktestService
                                 ExitPrice = currentPrice,
                                 Volume = reduceVol,
                                 PnL = partialProfit - partialComm,
-                                PnLPercent = current.EntryPrice > 0 ? (currentPrice - current.EntryPrice) / current.EntryPrice * 100 : 0,
+                                PnLPercent = current.EntryPrice > 0 ? (currentPrice - current.EntryPrice) * Side(current) / current.EntryPrice * 100 : 0,
                                 StrategyName = current.StrategyName,
                                 ExitReason = "partial_tp1",
                                 Note = $"第一目标止盈{config.PartialTp1Pct * 100:F0}%，部分平仓{reduceVol}手"
@@ -666,10 +662,10 @@ public class StrategyBacktestService : IStrategyBacktestService
                             result.TotalCommission += partialComm;
                             trades.Add(partialTrade);
                             current.Volume -= reduceVol;
-                            // Capital gets back the notional of the reduced lots, mirroring the
-                            // price × volume deducted at entry. Commission is only reported, never
-                            // deducted from capital.
-                            capital += currentPrice * reduceVol;
+                            // Capital gets back the price × volume deducted at entry for the reduced
+                            // lots plus their profit. Commission is only reported, never deducted
+                            // from capital.
+                            capital += current.EntryPrice * reduceVol + partialProfit;
                             // When the partial close takes the whole position, the trade is
                             // dropped without a closing record. The extremes are reset so the next
                             // entry starts fresh.
@@ -1210,8 +1206,8 @@ public class StrategyBacktestService : IStrategyBacktestService
                 {
                     cumPnl += p;
                     if (cumPnl > peak) peak = cumPnl;
-                    // As in ComputeMetrics, drawdown is relative to peak cumulative PnL and stays
-                    // 0 until PnL has been positive.
+                    // Drawdown is relative to peak cumulative PnL and stays 0 until PnL has been
+                    // positive.
                     double dd = peak > 0 ? (peak - cumPnl) / peak : 0;
                     if (dd > maxDd) maxDd = dd;
                 }
@@ -1341,7 +1337,7 @@ public class StrategyBacktestService : IStrategyBacktestService
                                 double pfScore = Math.Min((double)res.ProfitFactor, 5.0) / 5.0 * 2.0 * pfW;
                                 double wrScore = Math.Min((double)res.WinRate / 100.0, 1.0) * 2.0 * wrW;
                                 double calmarScore = Math.Min(res.CalmarRatio, 3.0) / 3.0 * 2.0 * calmarW;
-                                // MaxDrawdown here is a fraction of peak PnL, so values above 1
+                                // MaxDrawdown here is a fraction of peak equity, so values above 1
                                 // floor this term at 0.
                                 double ddScore = Math.Max(0, 1.0 - (double)res.MaxDrawdown) * 2.0 * ddW;
                                 double tradeScore = Math.Min(res.TotalTrades / 50.0, 1.0) * 2.0 * tradeW;
@@ -1502,17 +1498,16 @@ public class StrategyBacktestService : IStrategyBacktestService
 
         // 按时间排序积累盈亏
         var sorted = trades.OrderBy(t => t.ExitTime ?? t.EntryTime).ToList();
-        double cumPnl = 0;
-        double peak = 0;
+        double equity = (double)config.InitialCapital;
+        double peak = equity;
         double maxDd = 0;
 
         foreach (var t in sorted)
         {
-            cumPnl += (double)t.PnL;
-            if (cumPnl > peak) peak = cumPnl;
-            // Drawdown is measured relative to peak cumulative PnL, not to capital. While
-            // cumulative PnL has never been positive, peak stays 0 and drawdown reads 0.
-            double dd = peak > 0 ? (peak - cumPnl) / peak : 0;
+            equity += (double)t.PnL;
+            if (equity > peak) peak = equity;
+            // Drawdown is measured on equity (initial capital plus cumulative PnL) from its peak.
+            double dd = peak > 0 ? (peak - equity) / peak : 0;
             if (dd > maxDd) maxDd = dd;
         }
 
@@ -1563,10 +1558,8 @@ public class StrategyBacktestService : IStrategyBacktestService
         {
             // 年化收益率估算
             double annualizedReturn = avgReturn * 252;
-            // The Calmar ratio uses the per-trade average percentage return times 252 against a
-            // fractional drawdown, so the two sides are in different units: percent versus a 0..1
-            // ratio.
-            result.CalmarRatio = annualizedReturn / (double)Math.Abs(result.MaxDrawdown);
+            // The return is in percent, so the fractional drawdown is taken in percent too.
+            result.CalmarRatio = annualizedReturn / ((double)Math.Abs(result.MaxDrawdown) * 100);
         }
 
         // 斯特林比率
@@ -1710,17 +1703,28 @@ public class StrategyBacktestService : IStrategyBacktestService
     private static decimal CalcRoundTripCommission(BacktestConfig config, decimal entryPrice, int volume)
     {
         var fc = config.FeeConfig;
-        // Without a fee profile, commission is rate × notional × 2 legs. Example: 4000 × 3 lots ×
-        // 0.0001 × 2 = 2.4.
+        int multiplier = config.Multiplier > 0 ? config.Multiplier : 1;
+        // Without a fee profile, commission is rate × notional × 2 legs. Example: 4000 × 10 × 3
+        // lots × 0.0001 × 2 = 24.
         if (fc == null || fc.IsNone)
-            return entryPrice * volume * config.CommissionRate * 2m;
+            return entryPrice * multiplier * volume * config.CommissionRate * 2m;
 
         // 按合约价值计算每手手续费
-        int multiplier = config.Multiplier > 0 ? config.Multiplier : 1;
         decimal tradeValue = entryPrice * multiplier;
         decimal feePerLot = fc.CalculateFeePerLot(tradeValue);
         return feePerLot * volume * 2m; // 开平仓各一次
     }
+
+    /// <summary>盈亏方向：看空为 -1，其余为 1</summary>
+    private static int Side(BacktestTrade trade) => trade.Direction == "看空" ? -1 : 1;
+
+    /// <summary>毛盈亏（金额）：按方向的价差 × 手数 × 合约乘数</summary>
+    private static decimal GrossPnl(BacktestConfig config, BacktestTrade trade, decimal exitPrice, int volume)
+        => (exitPrice - trade.EntryPrice) * Side(trade) * volume * (config.Multiplier > 0 ? config.Multiplier : 1);
+
+    /// <summary>模板参数（config.Parameters）中的数值，缺省时取 fallback</summary>
+    private static T Param<T>(BacktestConfig config, string key, T fallback)
+        => config.Parameters.TryGetValue(key, out var v) ? (T)Convert.ChangeType(v, typeof(T)) : fallback;
 
     private static void CloseTradeFixed(
         List<FuturesDailyQuote> quotes, int idx, ref decimal capital,
@@ -1731,16 +1735,16 @@ public class StrategyBacktestService : IStrategyBacktestService
         // The exit price falls back from close to settlement to entry. The callers pass closes
         // already mapped to 0 for missing values, but this reads the raw quote.
         decimal exitPrice = quotes[idx].Close ?? quotes[idx].Settlement ?? current.EntryPrice;
-        decimal grossPnl = (exitPrice - current.EntryPrice) * current.Volume;
+        decimal grossPnl = GrossPnl(config, current, exitPrice, current.Volume);
         decimal commission = CalcRoundTripCommission(config, current.EntryPrice, current.Volume);
         current.ExitTime = quotes[idx].TradeDate;
         current.ExitPrice = exitPrice;
         current.PnL = grossPnl - commission;
-        current.PnLPercent = current.EntryPrice > 0 ? (exitPrice - current.EntryPrice) / current.EntryPrice * 100 : 0;
+        current.PnLPercent = current.EntryPrice > 0 ? (exitPrice - current.EntryPrice) * Side(current) / current.EntryPrice * 100 : 0;
         current.ExitReason = "signal_close";
-        // Capital gets back the exit notional, not PnL. Commission is tracked in TotalCommission
-        // but never taken from capital, so FinalCapital is gross of fees.
-        capital += exitPrice * current.Volume;
+        // Capital gets back the entry notional plus the gross PnL. Commission is tracked in
+        // TotalCommission but never taken from capital, so FinalCapital is gross of fees.
+        capital += current.EntryPrice * current.Volume + grossPnl;
         result.TotalCommission += commission;
         trades.Add(current);
         current = null;
@@ -1755,14 +1759,14 @@ public class StrategyBacktestService : IStrategyBacktestService
         var lastQ = quotes[^1];
         // Closes at the last bar in the series, whatever index the loop stopped at.
         decimal exitPrice = lastQ.Close ?? lastQ.Settlement ?? current.EntryPrice;
-        decimal grossPnl = (exitPrice - current.EntryPrice) * current.Volume;
+        decimal grossPnl = GrossPnl(config, current, exitPrice, current.Volume);
         decimal commission = CalcRoundTripCommission(config, current.EntryPrice, current.Volume);
         current.ExitTime = lastQ.TradeDate;
         current.ExitPrice = exitPrice;
         current.PnL = grossPnl - commission;
-        current.PnLPercent = current.EntryPrice > 0 ? (exitPrice - current.EntryPrice) / current.EntryPrice * 100 : 0;
+        current.PnLPercent = current.EntryPrice > 0 ? (exitPrice - current.EntryPrice) * Side(current) / current.EntryPrice * 100 : 0;
         current.ExitReason = "end_of_data";
-        capital += exitPrice * current.Volume;
+        capital += current.EntryPrice * current.Volume + grossPnl;
         result.TotalCommission += commission;
         trades.Add(current);
         current = null;
@@ -1774,16 +1778,14 @@ public class StrategyBacktestService : IStrategyBacktestService
         BacktestConfig config, BacktestResult result, decimal exitPrice, string exitReason)
     {
         if (current == null) return;
-        // PnL is (exit - entry) × volume regardless of Direction, so short trades are recorded
-        // with the sign of a long.
-        decimal grossPnl = (exitPrice - current.EntryPrice) * current.Volume;
+        decimal grossPnl = GrossPnl(config, current, exitPrice, current.Volume);
         decimal commission = CalcRoundTripCommission(config, current.EntryPrice, current.Volume);
         current.ExitTime = quotes[idx].TradeDate;
         current.ExitPrice = exitPrice;
         current.PnL = grossPnl - commission;
-        current.PnLPercent = current.EntryPrice > 0 ? (exitPrice - current.EntryPrice) / current.EntryPrice * 100 : 0;
+        current.PnLPercent = current.EntryPrice > 0 ? (exitPrice - current.EntryPrice) * Side(current) / current.EntryPrice * 100 : 0;
         current.ExitReason = exitReason;
-        capital += exitPrice * current.Volume;
+        capital += current.EntryPrice * current.Volume + grossPnl;
         result.TotalCommission += commission;
         trades.Add(current);
         current = null;

@@ -41,6 +41,9 @@ namespace Futures.Core.Models
         /// <summary>策略 ID</summary>
         public int StrategyId { get; set; } = 0;
 
+        /// <summary>所选模板的参数，如 fast/slow、period（缺省时用各策略的默认值）</summary>
+        public Dictionary<string, object> Parameters { get; set; } = new();
+
         /// <summary>手续费配置</summary>
         public FeeConfig? FeeConfig { get; set; }
 
