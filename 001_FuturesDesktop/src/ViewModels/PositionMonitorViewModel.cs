@@ -596,7 +596,13 @@ public class PositionMonitorViewModel : BindableBase, IDisposable
 
         try
         {
-            await _brokerService.ClosePositionAsync(pos);
+            var order = await _brokerService.ClosePositionAsync(pos);
+            if (order.Status == BrokerOrderStatus.Rejected)
+            {
+                StatusText = $"平仓被拒 #{pos.Id}: {order.RejectReason}";
+                _logger.LogWarning($"Close rejected #{pos.Id}: {order.RejectReason}");
+                return;
+            }
             // Reloads everything after the broker call, so the position moves from open to closed
             // in both lists. The status is set after the reload so the reload cannot overwrite it.
             await LoadPositionsAsync();

@@ -131,9 +131,16 @@ public class AutoStopService : IAutoStopService, IDisposable
                         // per cycle.
                         var broker = _brokerServiceFactory();
                         // 通过 Broker 关闭持仓
-                        await broker.ClosePositionAsync(pos);
+                        var order = await broker.ClosePositionAsync(pos);
+                        // A close the broker rejected (e.g. the product's session is shut) is a failure.
+                        if (order.Status == BrokerOrderStatus.Rejected)
+                        {
+                            _logger.LogWarning("❌ 自动{reason}被拒 #{posId}: {rejectReason}", reasonDisplay, pos.Id, order.RejectReason);
+                            OnAutoClose?.Invoke(pos.Id, reason, false);
+                            continue;
+                        }
                         // The ID is recorded only after the broker call succeeds. A position whose
-                        // close failed stays in the portfolio passed to the risk rules.
+                        // close failed or was rejected stays in the portfolio passed to the risk rules.
                         closedFuturesIds.Add(pos.Id);
                         OnAutoClose?.Invoke(pos.Id, reason, true);
                         _logger.LogInformation("✅ 自动{reason}成功 #{posId}", reasonDisplay, pos.Id);
