@@ -7,6 +7,7 @@ using Futures.Core.Data.Scheduling;
 using Futures.Core.Logging;
 using Futures.Core.Services;
 using Futures.Core.Tushare;
+using Futures.Desktop.Services;
 using Futures.Desktop.ViewModels;
 using Futures.Desktop.Views;
 using Futures.Module.Futures;
@@ -29,6 +30,7 @@ public partial class App : PrismApplication
     private static readonly ILogger _logger = LogManager.CreateLogger("App");
 
     private ConfigService _configService = null!;
+    private ITrayNotificationService? _trayNotificationService;
 
     protected override void OnStartup(StartupEventArgs e)
     {
@@ -53,6 +55,7 @@ public partial class App : PrismApplication
     {
         containerRegistry.RegisterInstance<IConfigService>(_configService);
         containerRegistry.RegisterSingleton<INavigationService, NavigationService>();
+        containerRegistry.RegisterSingleton<ITrayNotificationService, TrayNotificationService>();
         containerRegistry.RegisterSingleton<TushareApiClient>();
 
         // Settings, database, licence, update
@@ -218,8 +221,35 @@ public partial class App : PrismApplication
     protected override void OnInitialized()
     {
         base.OnInitialized();
+        SubscribeTrayNotifications();
         _ = StartBackgroundServicesAsync();
         _ = CheckForUpdateOnStartAsync();
+    }
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        _trayNotificationService?.Dispose();
+        base.OnExit(e);
+    }
+
+    /// <summary>
+    /// The tray shows what the background services raise: risk alerts, the opportunity scan's hot
+    /// opportunities and mid-term reversals, and stock price alerts. The events come from worker
+    /// threads, so each is passed to the UI thread.
+    /// </summary>
+    private void SubscribeTrayNotifications()
+    {
+        var tray = _trayNotificationService = Container.Resolve<ITrayNotificationService>();
+        void OnUi(Action show) => Dispatcher.BeginInvoke(show);
+
+        Container.Resolve<IRiskControlService>().OnAlertTriggered += alert => OnUi(() => tray.ShowAlert(alert));
+        var opportunities = Container.Resolve<ITradingOpportunityService>();
+        opportunities.HotOpportunitiesDetected += (_, hot) => OnUi(() => tray.ShowOpportunityAlert(
+            "🔥 强烈关注机会", $"{hot.Count} 个品种: " + string.Join("、", hot.Select(o => $"{o.ProductName}{o.FuturesDirection}")), hot));
+        opportunities.MidTermReversalsDetected += (_, reversals) => OnUi(() => tray.ShowMidTermReversalAlert(
+            "中线方向反转", string.Join("\n", reversals.Select(r => r.AlertText)), reversals));
+        Container.Resolve<IStockPriceAlertService>().OnAlertTriggered += trigger => OnUi(() => tray.ShowInfoAlert(
+            "股价提醒", trigger.Message, "StockDetail"));
     }
 
     /// <summary>
