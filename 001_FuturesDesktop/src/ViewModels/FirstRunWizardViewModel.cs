@@ -58,9 +58,9 @@ public class FirstRunWizardViewModel : BindableBase
             await Application.Current.Dispatcher.InvokeAsync(() =>
             {
                 RecommendedCollectors.Clear();
-                // Only collectors in the "realtime" group are kept, at most the first three in the
+                // Only collectors in the 实时采集 group are kept, at most the first three in the
                 // order the service returns them.
-                foreach (var c in collectors.Where(c => c.Group == "realtime").Take(3))
+                foreach (var c in collectors.Where(c => c.Group == "实时采集").Take(3))
                 {
                     // Server ids are matched to local script entry names without regard to case. A
                     // local match supplies the display name and description, and otherwise the
@@ -147,7 +147,7 @@ public class FirstRunWizardViewModel : BindableBase
         BackCommand = new DelegateCommand(GoBack, () => CurrentStep > 1);
         TestConnectionCommand = new DelegateCommand(async () => await TestConnectionAsync(), () => !_isTesting);
         InitializeCommand = new DelegateCommand(async () => await InitializeAsync(), () => !_isInitializing && _connectionOk);
-        SelectPackageCommand = new DelegateCommand(SelectPackage);
+        SelectPackageCommand = new DelegateCommand(async () => await SelectPackageAsync());
         // Finish needs a ready database and a non-blank account user and password. GoNext on the
         // last step calls Finish() directly without checking this condition.
         FinishCommand = new DelegateCommand(Finish, () => _dbReady && _accountReady);
@@ -542,16 +542,36 @@ public class FirstRunWizardViewModel : BindableBase
     public void SetPassword(string password) => TqPassword = password;
     public void SetPgPassword(string password) => PgPassword = password;
 
-    private void SelectPackage()
+    /// <summary>
+    /// The chosen package is imported at once into the database step 2 made ready. The maintenance
+    /// service connects through the saved settings, so the wizard's settings are saved first.
+    /// </summary>
+    private async Task SelectPackageAsync()
     {
         var dlg = new OpenFileDialog
         {
             Title = "选择初始数据包 (.backup)",
             Filter = "数据备份包 (*.backup)|*.backup|所有文件 (*.*)|*.*"
         };
-        // Only the path is stored. Nothing shown here imports the package, and IsImportingPackage
-        // is never set.
-        if (dlg.ShowDialog() == true) PackagePath = dlg.FileName;
+        if (dlg.ShowDialog() != true) return;
+        PackagePath = dlg.FileName;
+        if (!_dbReady) { PackageStatus = "❌ 数据库未就绪，无法导入数据包"; return; }
+
+        IsImportingPackage = true;
+        PackageStatus = "⏳ 正在导入数据包...";
+        try
+        {
+            SaveConfigOnly();
+            var result = await Task.Run(() => _maintenance.ImportDataPackageAsync(PackagePath));
+            PackageStatus = result.Success
+                ? $"✅ 导入完成: {result.TablesImported} 张表 / {result.TotalRowsImported:N0} 行"
+                : $"❌ 导入失败: {(result.Error != "" ? result.Error : string.Join("; ", result.Warnings))}";
+        }
+        catch (Exception ex)
+        {
+            PackageStatus = $"❌ 导入失败: {ex.Message}";
+        }
+        finally { IsImportingPackage = false; }
     }
 
     private void Finish()
