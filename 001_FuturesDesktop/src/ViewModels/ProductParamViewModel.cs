@@ -372,6 +372,11 @@ public class ProductParamViewModel : BindableBase
             IsLoading = true;
             StatusText = "重置中...";
             var defaults = ProductParamService.GetDefaultProductParams();
+            // Products not among the defaults (the custom ones) are deleted, then the defaults saved.
+            var defaultIds = defaults.Select(d => d.ProductId).ToHashSet();
+            foreach (var p in await _productParamService.GetAllAsync())
+                if (!defaultIds.Contains(p.ProductId))
+                    await _productParamService.DeleteAsync(p.ProductId);
             await _productParamService.SaveBatchAsync(defaults);
             // Reload so the grid shows what was stored.
             await LoadAsync();
