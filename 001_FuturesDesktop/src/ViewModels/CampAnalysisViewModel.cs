@@ -238,10 +238,6 @@ public class CampAnalysisViewModel : BindableBase
         _persistence = persistence;
         _configService = configService;
 
-        // Camps are loaded once here; call LoadCampDefinitions again after settings change for new
-        // keywords to take effect.
-        LoadCampDefinitions();
-
         // The command awaits the analysis, unlike the compare-mode setter.
         AnalyzeCommand = new DelegateCommand(async () => await AnalyzeAsync());
     }
@@ -250,7 +246,7 @@ public class CampAnalysisViewModel : BindableBase
     {
         var config = _configService.Load();
         // Keyword arrays are copied so later edits to the config object do not change matching
-        // until this method runs again.
+        // until this method runs again (at the start of the next analysis).
         _campDefinitions = config.CampSettings.ToDictionary(kv => kv.Key, kv => kv.Value.ToArray());
     }
 
@@ -273,6 +269,8 @@ public class CampAnalysisViewModel : BindableBase
         HasDisagreement = false;
         try
         {
+            // Camps are loaded for each analysis, so keywords saved on Camp settings apply.
+            LoadCampDefinitions();
             StatusText = SelectedCompareMode == CompareMode.Single
                 ? "正在查询数据..."
                 : $"正在查询 {GetCompareModeLabel(SelectedCompareMode)} 数据...";
@@ -299,11 +297,12 @@ public class CampAnalysisViewModel : BindableBase
                 if (SelectedCompareMode == CompareMode.DayOverDay)
                 {
                     p1Start = endDate;      p1End = endDate;
-                    // Day over day compares end date with the calendar day before it; a
-                    // non-trading day there gives an empty period 2.
-                    p2Start = endDate.AddDays(-1); p2End = endDate.AddDays(-1);
+                    // Day over day compares the end date with the latest earlier date holding
+                    // records (the previous trading day, across weekends and holidays).
+                    var prevDate = await _persistence.GetLatestTradeDateBeforeAsync(endDate) ?? endDate.AddDays(-1);
+                    p2Start = prevDate; p2End = prevDate;
                     p1Label = endDate.ToString("MM-dd");
-                    p2Label = endDate.AddDays(-1).ToString("MM-dd");
+                    p2Label = prevDate.ToString("MM-dd");
                 }
                 else // WeekOverWeek
                 {

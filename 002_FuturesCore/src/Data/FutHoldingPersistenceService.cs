@@ -91,6 +91,18 @@ public class FutHoldingPersistenceService : IFutHoldingPersistenceService
         }).ToList();
     }
 
+    public async Task<DateOnly?> GetLatestTradeDateBeforeAsync(DateOnly date)
+    {
+        await using var conn = _db.CreateConnection();
+        await conn.OpenAsync();
+        await EnsureTableAsync(conn);
+
+        var latest = await conn.ExecuteScalarAsync<string?>(
+            "SELECT MAX(trade_date) FROM fut_holding_records WHERE trade_date < @date",
+            new { date = date.ToString("yyyyMMdd") });
+        return latest == null ? null : DateOnly.ParseExact(latest, "yyyyMMdd");
+    }
+
     private static async Task EnsureTableAsync(Npgsql.NpgsqlConnection conn)
     {
         var ddl = @"CREATE TABLE IF NOT EXISTS fut_holding_records (

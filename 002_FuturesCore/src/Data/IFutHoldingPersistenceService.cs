@@ -20,5 +20,10 @@ using System.Threading.Tasks;
         /// 按日期范围查询已存储的持仓数据
         /// </summary>
         Task<List<FutHoldingRecord>> GetByDateRangeAsync(DateOnly startDate, DateOnly endDate, string? exchange = null);
+
+        /// <summary>
+        /// 早于指定日期、有持仓数据的最近交易日（无则 null）
+        /// </summary>
+        Task<DateOnly?> GetLatestTradeDateBeforeAsync(DateOnly date);
     }
 }
