@@ -1267,7 +1267,7 @@ namespace Futures.Desktop.ViewModels
         }
 
         /// <summary>以标的期货当前价添加期货头寸到策略面板。</summary>
-        private async Task AddFuturesLeg(string direction)
+        private async Task AddFuturesLeg(string direction, int quantity = 1)
         {
             // A futures leg also needs an active futures symbol, because the leg trades that
             // contract at the current underlying price.
@@ -1302,7 +1302,7 @@ namespace Futures.Desktop.ViewModels
                     Symbol = UnderlyingFuturesSymbol,
                     OptionType = 'F',                  // Type futures marker
                     StrikePrice = UnderlyingPrice,     // Futures strike price = current price
-                    Quantity = 1,
+                    Quantity = quantity,
                     Direction = direction,             // Buy/Sell
                     EntryPrice = (double)UnderlyingPrice,
                     Multiplier = multiplier,
@@ -1449,28 +1449,10 @@ namespace Futures.Desktop.ViewModels
 
                 var row = OptionChain[strikeIdx];
 
-                // Futures legs are added synchronously and carry a multiplier of 1, unlike
-                // AddFuturesLeg, which looks the multiplier up.
+                // Futures legs go through AddFuturesLeg, which looks the contract multiplier up.
                 if (presetLeg.OptionType == 'F')
                 {
-                    // Futures leg: build the StrategyLeg directly from the underlying futures symbol
-                    var stLeg = new StrategyLeg
-                    {
-                        Symbol = UnderlyingFuturesSymbol,
-                        OptionType = 'F',
-                        StrikePrice = UnderlyingPrice,
-                        Quantity = presetLeg.Ratio,
-                        Direction = presetLeg.Direction,
-                        EntryPrice = (double)UnderlyingPrice,
-                        Multiplier = 1,
-                        InstrumentName = $"{SelectedProduct?.ProductId} Future",
-                        UnderlyingSymbol = SelectedProduct?.ProductId ?? "",
-                        CurrentPrice = (double)UnderlyingPrice,
-                    };
-                    StrategyLegs.Add(stLeg);
-                    // Called per futures leg. Option legs raise their own notification from
-                    // AddLegFromPresetAsync once the count is complete.
-                    NotifyLegsChanged();
+                    _ = AddFuturesLeg(presetLeg.Direction, presetLeg.Ratio);
                 }
                 else
                 {
