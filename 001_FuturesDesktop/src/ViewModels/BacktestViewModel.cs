@@ -983,11 +983,11 @@ namespace Futures.Desktop.ViewModels
                 await writer.WriteLineAsync("品种," + (Result.Config?.ProductId ?? "未知"));
                 await writer.WriteLineAsync($"总交易数,{Result.TotalTrades}");
                 await writer.WriteLineAsync($"胜率,{Result.WinRate:F2}%");
-                await writer.WriteLineAsync($"净利润,{Result.TotalPnL:N2}");
+                await writer.WriteLineAsync($"净利润,{Result.TotalPnL:F2}");
                 await writer.WriteLineAsync($"最大回撤,{Result.MaxDrawdown * 100m:F2}%");
                 await writer.WriteLineAsync($"夏普比率,{Result.SharpeRatio:F4}");
                 await writer.WriteLineAsync($"盈亏比,{Result.ProfitFactor:F2}");
-                await writer.WriteLineAsync($"最终权益,{Result.FinalCapital:N2}");
+                await writer.WriteLineAsync($"最终权益,{Result.FinalCapital:F2}");
                 await writer.WriteLineAsync("");
                 await writer.WriteLineAsync("序号,入场时间,离场时间,方向,入场价,离场价,数量,盈亏,盈亏%,策略,离场原因");
 
@@ -1246,8 +1246,8 @@ namespace Futures.Desktop.ViewModels
 
                     for (int i = 0; i < tradeCount; i++)
                     {
-                        int tradeIdx = Math.Max(i - 1, 0);
-                        var time = trades[tradeIdx].ExitTime!.Value;
+                        // Point i is the cumulative P&L after trade i, at that trade's exit time.
+                        var time = trades[i].ExitTime!.Value;
                         McEquityLower5.Add(new DateTimePoint(time, percentilePaths[i].P5));
                         McEquityLower25.Add(new DateTimePoint(time, percentilePaths[i].P25));
                         McEquityMedian.Add(new DateTimePoint(time, percentilePaths[i].P50));
