@@ -221,7 +221,6 @@ public partial class App : PrismApplication
     protected override void OnInitialized()
     {
         base.OnInitialized();
-        SubscribeTrayNotifications();
         _ = StartBackgroundServicesAsync();
         _ = CheckForUpdateOnStartAsync();
     }
@@ -296,6 +295,8 @@ public partial class App : PrismApplication
     private async Task StartBackgroundServicesAsync()
     {
         await DatabaseReadiness.WaitAsync();
+        // Back on the UI thread, where the tray icon is made; subscribed before the services start.
+        StartService("TrayNotifications", SubscribeTrayNotifications);
         StartService("AutoStop", () => Container.Resolve<IAutoStopService>().Start());
         StartService("SignalAutoClose", () => Container.Resolve<ISignalAutoCloseService>().Start());
         StartService("AutoTradeExecution", () => Container.Resolve<IAutoTradeExecutionService>().Start());
