@@ -597,7 +597,7 @@ public class PositionMonitorViewModel : BindableBase, IDisposable
         try
         {
             var order = await _brokerService.ClosePositionAsync(pos);
-            if (order.Status == BrokerOrderStatus.Rejected)
+            if (order?.Status == BrokerOrderStatus.Rejected)
             {
                 StatusText = $"平仓被拒 #{pos.Id}: {order.RejectReason}";
                 _logger.LogWarning($"Close rejected #{pos.Id}: {order.RejectReason}");

@@ -133,7 +133,7 @@ public class AutoStopService : IAutoStopService, IDisposable
                         // 通过 Broker 关闭持仓
                         var order = await broker.ClosePositionAsync(pos);
                         // A close the broker rejected (e.g. the product's session is shut) is a failure.
-                        if (order.Status == BrokerOrderStatus.Rejected)
+                        if (order?.Status == BrokerOrderStatus.Rejected)
                         {
                             _logger.LogWarning("❌ 自动{reason}被拒 #{posId}: {rejectReason}", reasonDisplay, pos.Id, order.RejectReason);
                             OnAutoClose?.Invoke(pos.Id, reason, false);
