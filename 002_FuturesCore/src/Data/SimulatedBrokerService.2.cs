@@ -112,10 +112,11 @@ public partial class SimulatedBrokerService : IBrokerService
         var sql = @"
             INSERT INTO broker_orders
                 (symbol, product_id, side, type, volume, filled_volume, price, filled_price,
-                 slippage_ticks, commission, direction, strategy_name, status, take_profit_rule, stop_loss_rule, frozen_margin, fund_required, create_time, update_time)
+                 slippage_ticks, commission, direction, strategy_name, status, take_profit_rule, stop_loss_rule, frozen_margin, fund_required, create_time, update_time, fill_time)
             VALUES
                 (@sym, @pid, @side, @type, @vol, @fvol, @price, @fprice,
-                 @slip, @comm, @dir, @sname, @status, @tpr, @slr, @fm, @fund, CURRENT_TIMESTAMP, CURRENT_TIMESTAMP)
+                 @slip, @comm, @dir, @sname, @status, @tpr, @slr, @fm, @fund, CURRENT_TIMESTAMP, CURRENT_TIMESTAMP,
+                 CASE WHEN @status = 'Filled' THEN CURRENT_TIMESTAMP END)
             RETURNING id, create_time";
 
         await using var cmd = new NpgsqlCommand(sql, conn);
@@ -152,8 +153,8 @@ public partial class SimulatedBrokerService : IBrokerService
         // command.
         await reader.CloseAsync();
 
-        // For an order inserted as Filled, the fill time is taken to be the database create_time,
-        // and FilledPrice mirrors the order price.
+        // For an order inserted as Filled, the fill time is the database create_time (stored in
+        // fill_time too), and FilledPrice mirrors the order price.
         return new BrokerOrder
         {
             Id = id,

@@ -112,19 +112,19 @@ public partial class SimulatedBrokerService : IBrokerService
         var account = await GetAccountAsync();
         // When price is null, as for a market order without a price, orderValue and the estimated
         // margin are 0, so the funds check always passes.
-        var orderValue = (price ?? 0) * volume;
+        var orderValue = (price ?? 0) * volume * await GetMultiplierAsync(symbol, productId);
 
         // 按合约级保证金比例（缺省回退品种级→硬编码12%）
         var marginRate = await GetMarginRateAsync(symbol, productId);
         var estimatedMargin = orderValue * marginRate;
-        // For example, price 3500 × 2 lots × 0.12 = 840 required against Available.
+        // For example, price 3500 × multiplier 10 × 2 lots × 0.12 = 8400 required against Available.
         if (account.Available < estimatedMargin)
         {
             throw new InvalidOperationException($"可用资金不足: 需保证金 {estimatedMargin:N2}, 可用 {account.Available:N2}");
         }
 
         // Basic risk check
-        var riskResult = _riskControlService.CheckOrder(symbol, volume, account.Balance - account.Margin);
+        var riskResult = _riskControlService.CheckOrder(symbol, volume, account.Available);
         if (!riskResult.Passed)
         {
             throw new InvalidOperationException($"风控审批未通过: {riskResult.BlockReason}");
@@ -134,9 +134,15 @@ public partial class SimulatedBrokerService : IBrokerService
         await conn.OpenAsync();
         await EnsureTablesAsync(conn);
 
+        // A limit order freezes its estimate at once (out of the balance); its cancel or fill
+        // releases what the row records. Market orders are funded by SimulateFillAsync.
+        var frozenMargin = type == BrokerOrderType.Market ? 0m : estimatedMargin;
+        if (frozenMargin > 0)
+            await UpdateAccountMarginAsync(conn, account.Id, 0m, frozenMargin);
+
         const string sql = @"
             INSERT INTO broker_orders (symbol, product_id, side, type, volume, filled_volume, price, filled_price, status, direction, strategy_name, commission, frozen_margin, entry_description, slippage_ticks, take_profit_rule, stop_loss_rule)
-            VALUES (@sym, @pid, @side, @type, @vol, 0, @price, 0, @status, @dir, @sname, 0, 0, @edesc, @slip, @tprule, @slrule)
+            VALUES (@sym, @pid, @side, @type, @vol, 0, @price, 0, @status, @dir, @sname, 0, @fm, @edesc, @slip, @tprule, @slrule)
             RETURNING id";
 
         await using var cmd = new NpgsqlCommand(sql, conn);
@@ -153,9 +159,8 @@ public partial class SimulatedBrokerService : IBrokerService
         cmd.Parameters.AddWithValue("@slip", (object?)slippageTicks ?? DBNull.Value);
         cmd.Parameters.AddWithValue("@tprule", takeProfitRule);
         cmd.Parameters.AddWithValue("@slrule", stopLossRule);
+        cmd.Parameters.AddWithValue("@fm", frozenMargin);
 
-        // The order row is stored with frozen_margin 0, even though the returned object carries
-        // the estimated margin in FrozenMargin.
         var id = (long)(await cmd.ExecuteScalarAsync())!;
 
         var order = new BrokerOrder
@@ -173,7 +178,7 @@ public partial class SimulatedBrokerService : IBrokerService
             Direction = direction,
             StrategyName = strategyName,
             CreateTime = DateTime.UtcNow,
-            FrozenMargin = estimatedMargin,
+            FrozenMargin = frozenMargin,
             EntryDescription = entryDescription,
             SlippageTicks = slippageTicks,
             TakeProfitRule = takeProfitRule,

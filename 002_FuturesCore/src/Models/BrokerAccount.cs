@@ -22,8 +22,8 @@ public class BrokerAccount
     /// <summary>保证金</summary>
     public decimal Margin { get; set; }
 
-    /// <summary>可用资金 = 余额 - 冻结 - 保证金</summary>
-    public decimal Available => Balance - Frozen - Margin;
+    /// <summary>可用资金 = 余额（冻结资金与保证金在占用时已从余额扣出）</summary>
+    public decimal Available => Balance;
 
     /// <summary>累计平仓盈亏</summary>
     public decimal TotalPnL { get; set; }
@@ -39,8 +39,8 @@ public class BrokerAccount
     public string BalanceText => $"余额 {Balance:N2}";
 
     /// <summary>
-    /// Available is derived from balance minus frozen minus margin and is not clamped. It shows a
-    /// negative figure when frozen funds and margin exceed the balance.
+    /// Available is the balance itself, the free funds: the broker moves frozen funds and margin
+    /// out of the balance when it takes them, so they are not subtracted again.
     /// </summary>
     public string AvailableText => $"可用 {Available:N2}";
 
