@@ -271,6 +271,7 @@ public partial class App : PrismApplication
         StartService("AutoTradeExecution", () => Container.Resolve<IAutoTradeExecutionService>().Start());
         StartService("StockPriceAlert", () => Container.Resolve<IStockPriceAlertService>().StartMonitoring());
         StartService("DataCollectionScheduler", () => Container.Resolve<IDataCollectionSchedulerService>().Start());
+        StartService("DailySettlement", () => Container.Resolve<IDailySettlementService>().Start());
 
         // What the services leave to the start: the default spread pairs on a first start, and the
         // weekly review report that fell due while the program was closed.

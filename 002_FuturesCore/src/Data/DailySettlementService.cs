@@ -10,18 +10,54 @@ public class DailySettlementService : IDailySettlementService
     private readonly IDbConnectionFactory _db;
     private readonly ITradingPositionService _positionService;
     private readonly IBrokerService _brokerService;
+    private readonly IProductSessionService _sessionService;
     private static readonly ILogger _logger = LogManager.CreateLogger("Settlement");
 
     private static readonly decimal DefaultCommissionRate = 0.0001m;
+    private static readonly TimeSpan CheckInterval = TimeSpan.FromMinutes(5);
+    private Timer? _timer;
 
     public DailySettlementService(
         ITradingPositionService positionService,
         IBrokerService brokerService,
-        IDbConnectionFactory db)
+        IDbConnectionFactory db,
+        IProductSessionService sessionService)
     {
         _positionService = positionService;
         _brokerService = brokerService;
         _db = db;
+        _sessionService = sessionService;
+    }
+
+    /// <summary>
+    /// 收盘后结算：启动时即结算程序关闭期间已收盘的交易日，运行中每 5 分钟检查一次。
+    /// </summary>
+    public void Start()
+    {
+        if (_timer != null) return;
+        _timer = new Timer(async _ => await SettleLastClosedDayAsync(), null, TimeSpan.Zero, CheckInterval);
+        _logger.LogInformation("启动 — 每个交易日 15:00 收盘后结算");
+    }
+
+    /// <summary>
+    /// Settles the latest trading day whose 15:00 close has passed; a day already settled keeps
+    /// its record. A trading day is one whose 10:00 is trading time (the trading calendar, or
+    /// weekdays where the calendar has no rows).
+    /// </summary>
+    private async Task SettleLastClosedDayAsync()
+    {
+        try
+        {
+            var day = DateTime.Now.Hour >= 15 ? DateTime.Today : DateTime.Today.AddDays(-1);
+            while (!await _sessionService.IsTradingTimeAsync(day.AddHours(10), ""))
+                day = day.AddDays(-1);
+            var account = await _brokerService.GetAccountAsync();
+            await SettleAsync(day, account.Id);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, $"收盘后结算失败: {ex.Message}");
+        }
     }
 
     public async Task<SettlementRecord> SettleAsync(DateTime tradeDate, long accountId)
@@ -30,11 +66,16 @@ public class DailySettlementService : IDailySettlementService
         await conn.OpenAsync();
         await EnsureTableAsync(conn);
 
+        // A date already settled returns its record rather than inserting a second one.
+        var existing = await GetSettlementAsync(tradeDate, accountId);
+        if (existing != null) return existing;
+
         // Opening equity is the closing equity of the latest settlement strictly before this date.
-        // With no earlier row the account starts from 0, and deposits and withdrawals are stored
-        // as 0.
+        // With no earlier row it is the account's equity (balance + margin + frozen), and deposits
+        // and withdrawals are stored as 0.
+        var account = await _brokerService.GetAccountAsync();
         var previous = await GetPreviousSettlementAsync(conn, tradeDate, accountId);
-        decimal openingEquity = previous?.ClosingEquity ?? 0m;
+        decimal openingEquity = previous?.ClosingEquity ?? account.Balance + account.Margin + account.Frozen;
 
         var openPositions = await _positionService.GetOpenPositionsAsync();
         // Prices must be refreshed before valuing, because the PnL uses each position's
@@ -82,7 +123,6 @@ public class DailySettlementService : IDailySettlementService
             commission = turnover * DefaultCommissionRate;
         }
 
-        var account = await _brokerService.GetAccountAsync();
         decimal margin = account.Margin;
         decimal frozen = account.Frozen;
 
@@ -95,8 +135,8 @@ public class DailySettlementService : IDailySettlementService
         decimal marginRatio = closingEquity > 0 ? margin / closingEquity * 100 : 0;
         decimal riskLevel = 100 - marginRatio;
 
-        // UNIQUE(settlement_date, account_id) allows one row per account and day. Settling the
-        // same date twice makes this insert throw.
+        // UNIQUE(settlement_date, account_id) allows one row per account and day; a settled date
+        // returned early above.
         await using var cmd = new NpgsqlCommand(@"
             INSERT INTO settlement_history
                 (settlement_date, account_id, account_name,

@@ -10,6 +10,11 @@ using System.Threading.Tasks;
     public interface IDailySettlementService
     {
         /// <summary>
+        /// 启动收盘后自动结算：每个交易日 15:00 收盘后、尚无记录时结算一次（含程序关闭期间收盘的交易日）
+        /// </summary>
+        void Start();
+
+        /// <summary>
         /// 收盘后结算：逐品种查行情、算盈亏、更新持仓和账户
         /// </summary>
         Task<SettlementRecord> SettleAsync(DateTime tradeDate, long accountId);
