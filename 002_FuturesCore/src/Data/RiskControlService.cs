@@ -389,18 +389,18 @@ public class RiskControlService : IRiskControlService
     private async Task<RiskAlert?> CheckMaxLossPerDayAsync(RiskRule rule, BrokerAccount account, List<PortfolioPosition> positions)
     {
         var today = DateTime.Today;
-        var recent = await GetRecentSettlementsAsync(account.Id, 1);
+        // The latest settlement before today, so a Monday or a day after a holiday opens at the
+        // previous trading day's close; today's own settlement, once made, is skipped.
+        var previous = (await GetRecentSettlementsAsync(account.Id, 2)).FirstOrDefault(s => s.SettlementDate < today);
 
         decimal prevEquity;
-        // Only a record dated exactly yesterday counts. Any older latest record, such as after a
-        // non-trading day, uses the fallback below.
-        if (recent.Count > 0 && recent[0].SettlementDate == today.AddDays(-1))
+        if (previous != null)
         {
-            prevEquity = recent[0].ClosingEquity;
+            prevEquity = previous.ClosingEquity;
         }
         else
         {
-            // 无昨日结算记录：用当前账户快照近似为期初权益
+            // 无今日之前的结算记录：用当前账户快照近似为期初权益
             prevEquity = account.Balance + account.Margin + account.Frozen;
         }
 
