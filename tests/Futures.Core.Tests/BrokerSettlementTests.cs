@@ -70,6 +70,8 @@ public class BrokerSettlementTests
         Assert.True(close.Commission > 0);
         Assert.Equal(fill.Commission + close.Commission, account.TotalCommission);
         Assert.Equal(account.TotalCommission, settled.Commission);
+        // A first settlement closes at the account's equity, not at the day's PnL on top of it.
+        Assert.Equal(account.Balance + account.Margin + account.Frozen, settled.ClosingEquity);
     }
 
     [Fact]

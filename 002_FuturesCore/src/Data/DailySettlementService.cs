@@ -71,8 +71,8 @@ public class DailySettlementService : IDailySettlementService
         if (existing != null) return existing;
 
         // Opening equity is the closing equity of the latest settlement strictly before this date.
-        // With no earlier row it is the account's equity (balance + margin + frozen), and deposits
-        // and withdrawals are stored as 0.
+        // With no earlier row it starts from the account's equity (balance + margin + frozen), and
+        // deposits and withdrawals are stored as 0.
         var account = await _brokerService.GetAccountAsync();
         var previous = await GetPreviousSettlementAsync(conn, tradeDate, accountId);
         decimal openingEquity = previous?.ClosingEquity ?? account.Balance + account.Margin + account.Frozen;
@@ -114,6 +114,9 @@ public class DailySettlementService : IDailySettlementService
         }
 
         decimal commission = await GetTodayCommissionAsync(conn, tradeDate);
+        // The account's equity already holds the day's closed PnL and booked commission, so a first
+        // settlement opens at the equity before them.
+        if (previous == null) openingEquity -= tradingPnL - commission;
         // Zero or a negative sum, including the zero returned when the query fails, means no
         // recorded commission. The charge is then estimated from turnover, e.g. a turnover of
         // 1,000,000 gives 1,000,000 × 0.0001 = 100.
