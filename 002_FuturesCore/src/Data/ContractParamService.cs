@@ -38,18 +38,8 @@ public class ContractParamService : IContractParamService
         _productParamService = productParamService;
     }
 
-    private async Task EnsureTableAsync(NpgsqlConnection conn)
-    {
-        // Fast path without the lock; a reader may see false and take the semaphore, where the
-        // flag is checked again before any DDL runs.
-        if (_initializedDatabases.ContainsKey(conn.ConnectionString)) return;
-        await _initSemaphore.WaitAsync();
-        try
-        {
-            // Second check inside the lock, so concurrent first callers run the CREATE and ALTER
-            // statements only once per database.
-            if (_initializedDatabases.ContainsKey(conn.ConnectionString)) return;
-            await conn.ExecuteAsync(@"
+    /// <summary>The table's DDL, also run by the core schema; later columns are added below.</summary>
+    internal const string TableDdl = @"
                 CREATE TABLE IF NOT EXISTS contract_params (
                     contract_id    VARCHAR(30) PRIMARY KEY,
                     product_id     VARCHAR(20) NOT NULL,
@@ -64,7 +54,20 @@ public class ContractParamService : IContractParamService
                     effective_to   DATE,
                     source         VARCHAR(20) NOT NULL DEFAULT 'manual',
                     update_time    TIMESTAMP DEFAULT CURRENT_TIMESTAMP
-                )");
+                )";
+
+    private async Task EnsureTableAsync(NpgsqlConnection conn)
+    {
+        // Fast path without the lock; a reader may see false and take the semaphore, where the
+        // flag is checked again before any DDL runs.
+        if (_initializedDatabases.ContainsKey(conn.ConnectionString)) return;
+        await _initSemaphore.WaitAsync();
+        try
+        {
+            // Second check inside the lock, so concurrent first callers run the CREATE and ALTER
+            // statements only once per database.
+            if (_initializedDatabases.ContainsKey(conn.ConnectionString)) return;
+            await conn.ExecuteAsync(TableDdl);
             // CREATE TABLE IF NOT EXISTS leaves an existing table untouched, so columns added
             // later are applied here; each ADD COLUMN IF NOT EXISTS is a no-op when the column is
             // already there.

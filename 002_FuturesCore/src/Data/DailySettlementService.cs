@@ -312,13 +312,8 @@ public class DailySettlementService : IDailySettlementService
         return turnover;
     }
 
-    /// <summary>
-    /// Runs before every query so the table exists on first use. IF NOT EXISTS makes it a no-op
-    /// afterward, but it does not alter an existing table's columns.
-    /// </summary>
-    private static async Task EnsureTableAsync(NpgsqlConnection conn)
-    {
-        await using var cmd = new NpgsqlCommand(@"
+    /// <summary>The table's DDL, also run by the core schema and by the risk rules before they read it.</summary>
+    internal const string TableDdl = @"
             CREATE TABLE IF NOT EXISTS settlement_history (
                 id BIGSERIAL PRIMARY KEY,
                 settlement_date DATE NOT NULL,
@@ -341,7 +336,15 @@ public class DailySettlementService : IDailySettlementService
                 create_time TIMESTAMP DEFAULT CURRENT_TIMESTAMP,
                 settle_time TIMESTAMP,
                 UNIQUE(settlement_date, account_id)
-            )", conn);
+            )";
+
+    /// <summary>
+    /// Runs before every query so the table exists on first use. IF NOT EXISTS makes it a no-op
+    /// afterward, but it does not alter an existing table's columns.
+    /// </summary>
+    private static async Task EnsureTableAsync(NpgsqlConnection conn)
+    {
+        await using var cmd = new NpgsqlCommand(TableDdl, conn);
         await cmd.ExecuteNonQueryAsync();
     }
 

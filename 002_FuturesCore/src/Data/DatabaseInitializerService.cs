@@ -366,38 +366,10 @@ public class DatabaseInitializerService : IDatabaseInitializerService
         );",
 
         // 期货会员持仓排名（FutHoldingPersistenceService / RankingPersistenceService）
-        @"CREATE TABLE IF NOT EXISTS fut_holding_records (
-            id SERIAL PRIMARY KEY,
-            trade_date VARCHAR(20) NOT NULL,
-            symbol VARCHAR(50) NOT NULL,
-            broker VARCHAR(200) NOT NULL,
-            exchange VARCHAR(20) NOT NULL,
-            vol BIGINT,
-            vol_chg BIGINT,
-            long_hld BIGINT,
-            long_chg BIGINT,
-            short_hld BIGINT,
-            short_chg BIGINT,
-            created_at TIMESTAMP DEFAULT NOW(),
-            UNIQUE(trade_date, symbol, broker, exchange)
-        );",
+        FutHoldingPersistenceService.TableDdl,
 
         // 合约参数（ContractParamService）
-        @"CREATE TABLE IF NOT EXISTS contract_params (
-            contract_id    VARCHAR(30) PRIMARY KEY,
-            product_id     VARCHAR(20) NOT NULL,
-            contract_name  VARCHAR(50) NOT NULL DEFAULT '',
-            multiplier     INT,
-            margin_rate    DECIMAL(5,4),
-            fee_type       VARCHAR(10),
-            fee_rate       DECIMAL(10,6),
-            fee_fixed      DECIMAL(10,2),
-            fee_min        DECIMAL(10,2),
-            effective_from DATE,
-            effective_to   DATE,
-            source         VARCHAR(20) NOT NULL DEFAULT 'manual',
-            update_time    TIMESTAMP DEFAULT CURRENT_TIMESTAMP
-        );",
+        ContractParamService.TableDdl,
 
         // 行情快照（模拟撮合取价）
         @"CREATE TABLE IF NOT EXISTS market_data (
@@ -516,29 +488,7 @@ public class DatabaseInitializerService : IDatabaseInitializerService
         );",
 
         // 结算历史
-        @"CREATE TABLE IF NOT EXISTS settlement_history (
-            id BIGSERIAL PRIMARY KEY,
-            settlement_date DATE NOT NULL,
-            account_id BIGINT NOT NULL,
-            account_name VARCHAR(100),
-            opening_equity DECIMAL(20,2) DEFAULT 0,
-            deposit DECIMAL(20,2) DEFAULT 0,
-            withdraw DECIMAL(20,2) DEFAULT 0,
-            trading_pnl DECIMAL(20,2) DEFAULT 0,
-            position_pnl DECIMAL(20,2) DEFAULT 0,
-            total_pnl DECIMAL(20,2) DEFAULT 0,
-            commission DECIMAL(20,2) DEFAULT 0,
-            tax DECIMAL(20,2) DEFAULT 0,
-            margin DECIMAL(20,2) DEFAULT 0,
-            frozen DECIMAL(20,2) DEFAULT 0,
-            closing_equity DECIMAL(20,2) DEFAULT 0,
-            margin_ratio DECIMAL(10,2) DEFAULT 0,
-            risk_level DECIMAL(10,2) DEFAULT 100,
-            status VARCHAR(20) DEFAULT 'pending',
-            create_time TIMESTAMP DEFAULT CURRENT_TIMESTAMP,
-            settle_time TIMESTAMP,
-            UNIQUE (settlement_date, account_id)
-        );",
+        DailySettlementService.TableDdl,
 
         // 自动交易日志
         @"CREATE TABLE IF NOT EXISTS auto_trade_log (

@@ -103,9 +103,8 @@ public class FutHoldingPersistenceService : IFutHoldingPersistenceService
         return latest == null ? null : DateOnly.ParseExact(latest, "yyyyMMdd");
     }
 
-    private static async Task EnsureTableAsync(Npgsql.NpgsqlConnection conn)
-    {
-        var ddl = @"CREATE TABLE IF NOT EXISTS fut_holding_records (
+    /// <summary>The table's DDL, also run by the core schema.</summary>
+    internal const string TableDdl = @"CREATE TABLE IF NOT EXISTS fut_holding_records (
             id SERIAL PRIMARY KEY,
             trade_date VARCHAR(20) NOT NULL,
             symbol VARCHAR(50) NOT NULL,
@@ -121,6 +120,8 @@ public class FutHoldingPersistenceService : IFutHoldingPersistenceService
             UNIQUE(trade_date, symbol, broker, exchange)
         )";
 
-        await conn.ExecuteAsync(ddl);
+    private static async Task EnsureTableAsync(Npgsql.NpgsqlConnection conn)
+    {
+        await conn.ExecuteAsync(TableDdl);
     }
 }

@@ -681,31 +681,7 @@ public class RiskControlService : IRiskControlService
         await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
 
-        const string createSql = @"
-            CREATE TABLE IF NOT EXISTS settlement_history (
-                id BIGSERIAL PRIMARY KEY,
-                settlement_date DATE NOT NULL,
-                account_id BIGINT NOT NULL,
-                account_name VARCHAR(100),
-                opening_equity DECIMAL(20,2) DEFAULT 0,
-                deposit DECIMAL(20,2) DEFAULT 0,
-                withdraw DECIMAL(20,2) DEFAULT 0,
-                trading_pnl DECIMAL(20,2) DEFAULT 0,
-                position_pnl DECIMAL(20,2) DEFAULT 0,
-                total_pnl DECIMAL(20,2) DEFAULT 0,
-                commission DECIMAL(20,2) DEFAULT 0,
-                tax DECIMAL(20,2) DEFAULT 0,
-                margin DECIMAL(20,2) DEFAULT 0,
-                frozen DECIMAL(20,2) DEFAULT 0,
-                closing_equity DECIMAL(20,2) DEFAULT 0,
-                margin_ratio DECIMAL(10,2) DEFAULT 0,
-                risk_level DECIMAL(10,2) DEFAULT 100,
-                status VARCHAR(20) DEFAULT 'pending',
-                create_time TIMESTAMP DEFAULT CURRENT_TIMESTAMP,
-                settle_time TIMESTAMP,
-                UNIQUE(settlement_date, account_id)
-            )";
-        await using var createCmd = new NpgsqlCommand(createSql, conn);
+        await using var createCmd = new NpgsqlCommand(DailySettlementService.TableDdl, conn);
         await createCmd.ExecuteNonQueryAsync();
 
         // Newest first, so index 0 is the latest settlement.
