@@ -341,12 +341,20 @@ public class DbMacroCalendarService : IMacroCalendarService
         return productLabel + result;
     }
 
+    /// <summary>
+    /// A month list such as "(1/4/7/10月)" accepts only the listed months; null when the rule has
+    /// none.
+    /// </summary>
+    internal static bool? IsInMonthList(string rule, int month)
+    {
+        var listMatch = Regex.Match(rule, @"\((\d+(?:/\d+)*)\s*月\)");
+        return listMatch.Success ? listMatch.Groups[1].Value.Split('/').Select(int.Parse).Contains(month) : null;
+    }
+
     private static bool IsWithinSeason(string rule, int month)
     {
-        // A month list such as "(1/4/7/10月)" accepts only the listed months.
-        var listMatch = Regex.Match(rule, @"\((\d+(?:/\d+)*)\s*月\)");
-        if (listMatch.Success)
-            return listMatch.Groups[1].Value.Split('/').Select(int.Parse).Contains(month);
+        if (IsInMonthList(rule, month) is { } listed)
+            return listed;
 
         // Matches a season suffix such as "(11月-3月)"; without one the rule applies all year. When
         // start is greater than end the season wraps the year end, so 11 to 3 accepts November

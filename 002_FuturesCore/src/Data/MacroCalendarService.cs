@@ -189,8 +189,7 @@ public class MacroCalendarService : IMacroCalendarService
                 }
 
                 // A month list such as "(1/4/7/10月)" limits the rule to the listed months.
-                var monthList = Regex.Match(rule.DayRule, @"\((\d+(?:/\d+)*)\s*月\)");
-                if (monthList.Success && !monthList.Groups[1].Value.Split('/').Select(int.Parse).Contains(month))
+                if (DbMacroCalendarService.IsInMonthList(rule.DayRule, month) == false)
                     continue;
 
                 // The date must fall in the requested window and inside the month being processed.
