@@ -90,6 +90,23 @@ public class StockModuleJobsTests
     }
 
     [Fact]
+    public async Task PriceAlert_FiresOncePerCrossingBar()
+    {
+        var db = await TestDb.CreateAsync();
+        var stocks = new StockService(db);
+        StockDailyRecord Bar(int daysAgo, decimal close) => new() { TsCode = "600000.SH", TradeDate = Day(daysAgo), Close = close };
+        await stocks.SaveStockDailyAsync([Bar(2, 9.8m), Bar(1, 10.2m)]);
+        using var alerts = new StockPriceAlertService(db, stocks);
+        await alerts.AddAlertAsync(new StockPriceAlert { TsCode = "600000.SH", Direction = "above", ThresholdPrice = 10m });
+
+        Assert.Single(await alerts.CheckAndTriggerAsync());
+        Assert.Empty(await alerts.CheckAndTriggerAsync()); // the next check, no new bar
+        // Later bars fall back below and cross again, closing at the same price.
+        await stocks.SaveStockDailyAsync([Bar(-1, 9.9m), Bar(-2, 10.2m)]);
+        Assert.Single(await alerts.CheckAndTriggerAsync());
+    }
+
+    [Fact]
     public async Task MarketOverview_ShowsTheLatestDayOfEachIndex()
     {
         var stocks = new StockService(await TestDb.CreateAsync());

@@ -158,6 +158,10 @@ public class StockPriceAlertService : IStockPriceAlertService, IDisposable
 
                     var latest = daily[^1];
                     var currentPrice = latest.Close;
+                    // A bar dated no later than the last trigger that closed at the recorded price
+                    // is the bar that fired, so one crossing fires once and a later bar may fire again.
+                    if (alert.LastTriggerTime.HasValue && alert.LastTriggerPrice == currentPrice &&
+                        string.CompareOrdinal(latest.TradeDate, alert.LastTriggerTime.Value.ToString("yyyyMMdd")) <= 0) continue;
 
                     bool shouldTrigger = false;
                     // Any direction other than "above" is treated as a downward alert.
@@ -165,8 +169,7 @@ public class StockPriceAlertService : IStockPriceAlertService, IDisposable
                     {
                         // Fires only on a crossing: the latest close at or above the threshold
                         // while the previous close was below it. With one day of data it fires
-                        // whenever the latest close is at or above it. Because data is daily, the
-                        // same crossing matches on every 30 second check until a new day arrives.
+                        // whenever the latest close is at or above it.
                         var prevClose = daily.Count >= 2 ? daily[^2].Close : (decimal?)null;
                         shouldTrigger = currentPrice >= alert.ThresholdPrice &&
                             (!prevClose.HasValue || prevClose.Value < alert.ThresholdPrice);
