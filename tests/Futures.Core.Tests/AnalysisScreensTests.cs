@@ -89,4 +89,20 @@ public class AnalysisScreensTests
 
         Assert.Equal([1, 4, 7, 10], months.Order());
     }
+
+    [Fact]
+    public async Task MacroCalendar_MonthlyRuleTakesItsDaysWithoutTheMonthSuffix()
+    {
+        var db = await TestDb.CreateAsync();
+        await new MacroDbInitializer(db.CreateConnection().ConnectionString).InitializeAsync();
+        var rules = new DbMacroEventRuleService(db);
+        await rules.CreateAsync(new MacroEventRuleEntity { Title = "测试月份列表", DayRule = "每月20日(1/7月)" });
+        await rules.CreateAsync(new MacroEventRuleEntity { Title = "测试月份季节", DayRule = "每月20日(11月-3月)" });
+
+        var events = await new DbMacroCalendarService(db).GetEventsByProductAsync("", 366);
+        IEnumerable<string> Days(string title) => events.Where(e => e.Title == title).Select(e => e.EventTime.ToString("MM-dd")).Distinct().Order();
+
+        Assert.Equal(["01-20", "07-20"], Days("测试月份列表"));
+        Assert.Equal(["01-20", "02-20", "03-20", "11-20", "12-20"], Days("测试月份季节"));
+    }
 }

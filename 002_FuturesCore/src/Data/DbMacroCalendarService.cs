@@ -421,11 +421,11 @@ public class DbMacroCalendarService : IMacroCalendarService
         }
 
         // Only gates the "每月" branch; any digit in the rule satisfies it. The day list itself
-        // comes from the broader match below, which also picks up digits inside a season suffix.
+        // comes from the broader match below, on the rule without its "(…月)" month suffix.
         var dayListMatch = Regex.Match(rule, @"(\d+)(?:/(\d+))*");
         if (rule.Contains("每月") && dayListMatch.Success)
         {
-            var days = Regex.Matches(rule, @"(\d+)日?")
+            var days = Regex.Matches(Regex.Replace(rule, @"\([^)]*月[^)]*\)", ""), @"(\d+)日?")
                 .Select(m => int.Parse(m.Groups[1].Value))
                 .Where(d => d >= 1 && d <= 31)
                 .OrderBy(d => d)
