@@ -119,6 +119,22 @@ public class DesktopJobsTests1
     }
 
     [Fact]
+    public async Task DataPackage_EmptyStringInANotNullColumnImportsAsEmptyString()
+    {
+        var source = await TestDb.CreateAsync();
+        await new ContractParamService(source, new ProductParamService(source)).SaveAsync(new ContractParam { ContractId = "DCE.zz2705", ProductId = "zz", ContractName = "" });
+        var package = await new DatabaseMaintenanceService(source).CreateDataPackageAsync(
+            Path.Combine(Path.GetTempPath(), "futures_" + Guid.NewGuid().ToString("N")), [new DataPackageSelectionItem { TableName = "contract_params", IsSelected = true }]);
+        var target = await TestDb.CreateAsync();
+
+        var imported = await new DatabaseMaintenanceService(target).ImportDataPackageAsync(package.FilePath);
+
+        Assert.Empty(imported.Warnings);
+        await using var conn = target.CreateConnection();
+        Assert.Equal("", await conn.ExecuteScalarAsync<string>("SELECT contract_name FROM contract_params WHERE contract_id = 'DCE.zz2705'"));
+    }
+
+    [Fact]
     public async Task LogCentre_QueriesLocalDayRangeBySourceAndLevel()
     {
         var db = await TestDb.CreateAsync();

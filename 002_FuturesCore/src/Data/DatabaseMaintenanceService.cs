@@ -875,7 +875,9 @@ public class DatabaseMaintenanceService : IDatabaseMaintenanceService
                     }
                     else
                     {
-                        vals[i] = EscapeCsv(Convert.ToString(dataReader.GetValue(i)) ?? "");
+                        // 非 NULL 的空字符串同样写带引号的 ""，COPY 读回空字符串而非 NULL
+                        var v = Convert.ToString(dataReader.GetValue(i)) ?? "";
+                        vals[i] = v.Length == 0 ? "\"\"" : EscapeCsv(v);
                     }
                 }
                 sb.AppendLine(string.Join(",", vals));
