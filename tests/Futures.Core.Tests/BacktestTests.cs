@@ -5,8 +5,8 @@ using Futures.Core.Models;
 namespace Futures.Core.Tests;
 
 /// <summary>
-/// Backtests (issue 16): futures templates through IStrategyBacktestService with the config the
-/// Backtest page builds, and the options backtest, on daily quotes the test writes.
+/// Backtests (issues 16 and 22): futures templates through IStrategyBacktestService with the
+/// config the Backtest page builds, and the options backtest, on daily quotes the test writes.
 /// </summary>
 public class BacktestTests
 {
@@ -57,16 +57,16 @@ public class BacktestTests
     [Fact]
     public async Task RunOfLosses_DrawsDownEquity()
     {
-        // rb sawtooth on a fall: each MA(5,20) buy is sold 135 lower, 4 lots × 10 plus 24 of fees.
+        // rb sawtooth on a fall: each MA(5,20) buy is sold 135 lower, one lot × 10 plus 6 of fees.
         var svc = await FuturesAsync("rb", 10, i => 4000m - 5 * i + 20 * Math.Min(i % 20, 20 - i % 20), 80);
         var template = (await svc.GetStrategyTemplatesAsync()).Single(t => t.Name == "MA Crossover (5,20)");
 
         var result = await svc.RunBacktestAsync(Config("rb", template));
 
-        Assert.Equal(new[] { -5424m, -5424m, -5424m }, result.Trades.Select(t => t.PnL));
-        Assert.Equal(3 * 5424m / 100000m, result.MaxDrawdown);
-        // Average trade return, -3.432 %, × 252 over the drawdown in percent, 16.272.
-        Assert.Equal(-53.15, Math.Round(result.CalmarRatio, 2));
+        Assert.Equal(new[] { -1356m, -1356m, -1356m }, result.Trades.Select(t => t.PnL));
+        Assert.Equal(3 * 1356m / 100000m, result.MaxDrawdown);
+        // Average trade return, about -3.432 %, × 252 over the drawdown in percent, 4.068.
+        Assert.Equal(-212.62, Math.Round(result.CalmarRatio, 2));
     }
 
     [Fact]
@@ -113,5 +113,58 @@ public class BacktestTests
         Assert.Equal(("expiry_settle", "买Call@80000.00", 83000m), (trade.ExitReason, trade.LegsDisplay, trade.ExitUnderlying));
         // The 80000 call is worth 83000 − 80000 at expiry, × 5.
         Assert.Equal(15000m, trade.ExitPremium);
+    }
+
+    [Fact]
+    public async Task OptionsBacktest_CzceOptionSettlesAgainstItsUnderlying_NotTheExpiryMonth()
+    {
+        var db = await TestDb.CreateAsync();
+        var s = DateTime.Today.AddDays(-60);
+        var e = s.AddDays(45);
+        // As on CZCE: the options expire the month before their future's (SR611 options expire in
+        // October), and months have three digits; the expiry month's future stays at 6000.
+        var own = e.AddMonths(1).ToString("yyMM")[1..];
+        var other = e.ToString("yyMM")[1..];
+        await using (var conn = db.CreateConnection())
+            await conn.ExecuteAsync(@"
+                INSERT INTO futures (symbol, exchange_id, product_id, expiry_date) VALUES (@o, 'CZCE', 'SR', @e), (@f, 'CZCE', 'SR', @fe);
+                INSERT INTO quotes_daily (symbol, trade_date, ""close"") VALUES (@o, @s, 6000), (@o, @e, 6000), (@f, @s, 6000), (@f, @e, 6400);
+                INSERT INTO options (symbol, exchange_id, underlying_symbol, product_id, option_type, strike_price, expiry_date, multiplier)
+                  SELECT 'CZCE.SR' || @own || 'C' || k, 'CZCE', 'SR' || @own, 'SR', 'C', k, @e, 10 FROM unnest(ARRAY[5900, 6000, 6100]) k;
+                INSERT INTO quotes_option_daily (symbol, trade_date, ""close"") VALUES ('CZCE.SR' || @own || 'C6100', @s, 80);",
+                new { o = "CZCE.SR" + other, f = "CZCE.SR" + own, s, e, fe = e.AddDays(30), own });
+        var svc = new OptionsBacktestService(new FuturesDataService(db, new ProductParamService(db)));
+        var template = (await svc.GetStrategyTemplatesAsync()).Single(t => t.Name == "买入看涨期权");
+
+        var result = await svc.RunBacktestAsync(new OptionsBacktestConfig
+        {
+            ProductId = "SR", StrategyId = template.Id, StartDate = s, EndDate = DateTime.Today,
+            InitialCapital = 1000000m, Volume = 1, MinDaysToExpiry = 30, PositionSizeFraction = 0.10m,
+            CommissionPerLot = 10m, SlippagePerLot = 0.2m, EntryFrequency = "monthly", HoldingMode = "hold_to_expiry",
+            StopLossPct = 0.30m, TakeProfitPct = 0.70m,
+        });
+
+        var trade = Assert.Single(result.OptionsTrades);
+        Assert.Equal(("expiry_settle", "买Call@6100.00", 6400m), (trade.ExitReason, trade.LegsDisplay, trade.ExitUnderlying));
+        // The 6100 call is worth 6400 − 6100 at expiry, × 10.
+        Assert.Equal(3000m, trade.ExitPremium);
+    }
+
+    [Fact]
+    public async Task Lots_SizedOnNotionalWithMultiplier_CapitalGivenBackAsTaken()
+    {
+        // rb falls 10 a day to 3810, then rises 20 a day: RSI(14) buys at 3860 and sells at 3970.
+        var svc = await FuturesAsync("rb", 10, i => i < 20 ? 4000m - 10 * i : 3810m + 20 * (i - 19), 40);
+        var template = (await svc.GetStrategyTemplatesAsync()).Single(t => t.Name == "RSI 超买超卖 (14)");
+        var config = Config("rb", template);
+        config.InitialCapital = 1000000m;
+
+        var result = await svc.RunBacktestAsync(config);
+
+        // 1,000,000 × 0.2 / (3860 × 10) = 5.2: 5 lots; 110 × 5 × 10 less 3 a lot each way.
+        var trade = Assert.Single(result.Trades);
+        Assert.Equal((3860m, 3970m, 5, 5470m), (trade.EntryPrice, trade.ExitPrice, trade.Volume, trade.PnL));
+        // What the entry took from capital comes back at the exit, with the gross P&L.
+        Assert.Equal(1000000m + 5500m, result.FinalCapital);
     }
 }

@@ -38,9 +38,10 @@ public class DesktopJobsTests1
         });
 
         var trade = Assert.Single(result.Trades);
-        Assert.Equal((start.AddDays(30), 3880m, 4060m, 5), (trade.EntryTime, trade.EntryPrice, trade.ExitPrice, trade.Volume));
-        // 180 × 5 lots × the multiplier 10 less the product's fixed fee of 3 a lot on entry and exit.
-        Assert.Equal((8970m, "end_of_data"), (trade.PnL, trade.ExitReason));
+        Assert.Equal((start.AddDays(30), 3880m, 4060m, 1), (trade.EntryTime, trade.EntryPrice, trade.ExitPrice, trade.Volume));
+        // One lot (20000 of capital is half of one lot's 38800): 180 × the multiplier 10 less the
+        // product's fixed fee of 3 on entry and exit.
+        Assert.Equal((1794m, "end_of_data"), (trade.PnL, trade.ExitReason));
     }
 
     [Fact]

@@ -115,10 +115,13 @@ public class OptionsBacktestService : IOptionsBacktestService
             if (needsFarMonth && farExpiryGroup == null) continue;
             var expiryDate = expiryGroup.Key;
 
-            var futMonth = FindFuturesSymbolForMonth(futuresSymbols, expiryDate);
-            if (string.IsNullOrEmpty(futMonth)) continue;
-            // The month lookup gives month codes such as 2611; the contract is exchange.product+month.
-            var futSymbol = $"{exchangeId}.{config.ProductId}{futMonth}";
+            // Commodity options carry their own future (al2611, SR611), which need not be the
+            // expiry month's: exchange options expire the month before delivery. Index options
+            // carry the index code, so their future is the expiry month's (codes such as 2611).
+            var underlying = expiryGroup.First().UnderlyingSymbol;
+            var futSymbol = underlying.Any(char.IsLetter) ? $"{exchangeId}.{underlying}"
+                : FindFuturesSymbolForMonth(futuresSymbols, expiryDate) is { } futMonth ? $"{exchangeId}.{config.ProductId}{futMonth}" : null;
+            if (futSymbol == null) continue;
 
             // The futures series covers the whole configured range, not just this trade, so
             // SimulateTrade can run until expiry or the end of the data.
@@ -676,7 +679,7 @@ public class OptionsBacktestService : IOptionsBacktestService
         {
             var symbols = await _dataService.GetFuturesContractMonthsByProductAsync(exchangeId, productId, showExpired: true);
             // An empty result or a failed load yields an empty list. FindFuturesSymbolForMonth
-            // then returns null and every entry is skipped.
+            // then returns null and every index-option entry is skipped.
             if (symbols.Count > 0) return symbols;
         }
         catch (Exception ex)
@@ -691,7 +694,7 @@ public class OptionsBacktestService : IOptionsBacktestService
     {
         if (symbols.Count == 0) return null;
         // Matches a four-digit year-month token, two digits each, inside the symbol. When nothing
-        // matches, the first listed contract is used.
+        // matches, there is no future for the month and the date is skipped.
         var monthToken = expiry.ToString("yyMM");
         foreach (var symbol in symbols)
         {
@@ -699,7 +702,7 @@ public class OptionsBacktestService : IOptionsBacktestService
                 return symbol;
         }
 
-        return symbols[0];
+        return null;
     }
 
     /// <summary>加载组合里每条期权腿自身的日线序列。</summary>

@@ -295,10 +295,10 @@ public class StrategyBacktestService : IStrategyBacktestService
             if (buySignal && current == null)
             {
                 decimal price = closes[i];
-                // Sizing uses notional price × lots against current capital. At least one lot is
-                // always bought, so capital can go negative on a small account. A zero close would
-                // throw on division and end the run in the outer catch.
-                int v = (int)(capital * config.PositionSizeFraction / price);
+                // Sizing uses notional price × multiplier × lots against current capital. At least
+                // one lot is always bought, even when one lot's notional exceeds that share. A zero
+                // close would throw on division and end the run in the outer catch.
+                int v = (int)(capital * config.PositionSizeFraction / (price * config.Multiplier));
                 if (v < 1) v = 1;
                 capital -= price * v;
                 volume = v;
@@ -349,7 +349,7 @@ public class StrategyBacktestService : IStrategyBacktestService
             if (rsi[i] < oversold && current == null)
             {
                 decimal price = closes[i];
-                int v = (int)(capital * config.PositionSizeFraction / price);
+                int v = (int)(capital * config.PositionSizeFraction / (price * config.Multiplier));
                 if (v < 1) v = 1;
                 capital -= price * v;
                 current = new BacktestTrade
@@ -401,7 +401,7 @@ public class StrategyBacktestService : IStrategyBacktestService
             if (buySignal && current == null)
             {
                 decimal price = closes[i];
-                int v = (int)(capital * config.PositionSizeFraction / price);
+                int v = (int)(capital * config.PositionSizeFraction / (price * config.Multiplier));
                 if (v < 1) v = 1;
                 capital -= price * v;
                 current = new BacktestTrade
@@ -454,7 +454,7 @@ public class StrategyBacktestService : IStrategyBacktestService
             if (buySignal && current == null)
             {
                 decimal price = closes[i];
-                int v = (int)(capital * config.PositionSizeFraction / price);
+                int v = (int)(capital * config.PositionSizeFraction / (price * config.Multiplier));
                 if (v < 1) v = 1;
                 capital -= price * v;
                 current = new BacktestTrade
@@ -565,7 +565,7 @@ public class StrategyBacktestService : IStrategyBacktestService
                 if (bestScore >= threshold)
                 {
                     decimal price = closes[i];
-                    int v = (int)(capital * config.PositionSizeFraction / price);
+                    int v = (int)(capital * config.PositionSizeFraction / (price * config.Multiplier));
                     if (v < 1) v = 1;
                     capital -= price * v;
                     string direction = isBullish ? "看多" : "看空";
