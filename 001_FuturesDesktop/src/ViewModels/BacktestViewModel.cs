@@ -804,16 +804,16 @@ namespace Futures.Desktop.ViewModels
         {
             DrawdownPoints.Clear();
             var exitTrades = result.Trades.Where(t => t.ExitTime.HasValue).OrderBy(t => t.ExitTime!.Value).ToList();
-            double cumulative = 0;
-            // Peak starts at MinValue so the first cumulative value becomes the peak.
-            double peak = double.MinValue;
+            // Drawdown is measured on equity, initial capital plus cumulative P&L, as the
+            // service's maximum drawdown is; the peak starts at the initial capital.
+            double cumulative = (double)result.Config.InitialCapital;
+            double peak = cumulative;
             foreach (var t in exitTrades)
             {
                 cumulative += (double)t.PnL;
                 if (cumulative > peak) peak = cumulative;
-                // Drawdown is measured as a percentage of the running peak, and only while that
-                // peak is positive. For example, peak 2000 and cum 1500 give -25. While the
-                // cumulative P&L has never been above zero, the value is 0.
+                // Drawdown is a percentage of the running peak equity. For example, peak 102000
+                // and equity 96900 give -5.
                 double drawdown = peak > 0 ? (cumulative - peak) / peak * 100 : 0;
                 DrawdownPoints.Add(new DateTimePoint(t.ExitTime!.Value, drawdown));
             }
@@ -1156,6 +1156,7 @@ namespace Futures.Desktop.ViewModels
                 var trades = Result.Trades.Where(t => t.ExitTime.HasValue).OrderBy(t => t.ExitTime!.Value).ToList();
                 var pnls = trades.Select(t => (double)t.PnL).ToArray();
                 int tradeCount = pnls.Length;
+                double capital = (double)Result.Config.InitialCapital;
 
                 // 在后台线程运行模拟
                 var (nAllPaths, finalEquities, maxDDs) = await Task.Run(() =>
@@ -1171,10 +1172,10 @@ namespace Futures.Desktop.ViewModels
                     {
                         var path = new double[tradeCount];
                         double cum = 0;
-                        // Peak starts at 0 rather than at the first value. A path that is never
-                        // above zero keeps peak at 0 and reports no drawdown, which also avoids
-                        // dividing by zero.
-                        double peak = 0;
+                        // The path is cumulative P&L; drawdown is measured on equity, initial
+                        // capital plus cum, as the backtest's maximum drawdown is, so the peak
+                        // starts at the initial capital.
+                        double peak = capital;
                         double maxDDsim = 0;
 
                         for (int i = 0; i < tradeCount; i++)
@@ -1182,11 +1183,11 @@ namespace Futures.Desktop.ViewModels
                             double randomPnl = pnls[McRandom.Next(tradeCount)];
                             cum += randomPnl;
                             path[i] = cum;
-                            if (cum > peak) peak = cum;
-                            // The drawdown is relative to the running peak. For example, peak 1000
-                            // and cum 700 give (1000 - 700) / 1000 = 0.3, which is later shown as
-                            // 30%.
-                            double dd = peak > 0 ? (peak - cum) / peak : 0;
+                            if (capital + cum > peak) peak = capital + cum;
+                            // The drawdown is relative to the running peak equity. For example,
+                            // peak 102000 and equity 96900 give (102000 - 96900) / 102000 = 0.05,
+                            // which is later shown as 5%.
+                            double dd = peak > 0 ? (peak - capital - cum) / peak : 0;
                             if (dd > maxDDsim) maxDDsim = dd;
                         }
 

@@ -8,8 +8,8 @@ using Futures.Core.Services;
 namespace Futures.Desktop.ViewModels;
 
 /// <summary>
-/// Keeps camp keyword lists in memory and writes them to config only on Save, so the analysis page
-/// only sees changes once reopened.
+/// Keeps camp keyword lists in memory and writes them to config only on Save; the camp analysis
+/// reads the saved keywords at its next analysis.
 /// </summary>
 public class CampSettingsViewModel : BindableBase
 {
@@ -81,6 +81,6 @@ public class CampSettingsViewModel : BindableBase
         config.CampSettings = CampItems.ToDictionary(c => c.CampName, c => c.Keywords.ToList());
         _configService.Save(config);
         IsModified = false;
-        StatusText = "✅ 阵营配置已保存，重新打开阵营分析页面生效";
+        StatusText = "✅ 阵营配置已保存，下次分析时生效";
     }
 }
