@@ -75,7 +75,20 @@ public class BrokerSettlementTests
     }
 
     [Fact]
-    public async Task TwoSettlements_FirstFromAccountEquity_SecondOpensAtFirstClose()
+    public async Task MarketOrder_PriceOnlyInRealtimeQuotes_FillsAtIt()
+    {
+        var db = await TestDb.CreateAsync();
+        await Exec(db, Quote, new { now = DateTime.Now, price = 3600m });
+        var broker = Broker(db, Positions(db));
+
+        var order = await broker.PlaceOrderAsync("SHFE.rb2601", "rb", BrokerOrderSide.BUY, BrokerOrderType.Market, 1, null, "看多", "趋势");
+
+        // Bought one tick above the quote.
+        Assert.Equal((BrokerOrderStatus.Filled, (decimal?)3601m), (order.Status, order.FilledPrice));
+    }
+
+    [Fact]
+    public async Task TwoSettlements_FirstFromAccountEquity_HeldPositionAddsNothingOnSecond()
     {
         var db = await TestDb.CreateAsync();
         var positions = Positions(db);
@@ -92,12 +105,59 @@ public class BrokerSettlementTests
         var friday = await settlement.SettleAsync(new DateTime(2025, 3, 7), account.Id);
         var again = await settlement.SettleAsync(new DateTime(2025, 3, 7), account.Id);
 
-        // Floating +2000, commission estimated from the turnover 3500 × 10 × 2 × 0.0001 = 7.
+        // Floating +2000; the position was not opened on Thursday, so no commission is estimated.
         Assert.Equal((4_993_000m, 7000m), (account.Balance, account.Margin));
-        Assert.Equal((5_000_000m, 5_001_993m), (thursday.OpeningEquity, thursday.ClosingEquity));
-        Assert.Equal(thursday.ClosingEquity, friday.OpeningEquity);
+        Assert.Equal((5_000_000m, 0m, 5_002_000m), (thursday.OpeningEquity, thursday.Commission, thursday.ClosingEquity));
+        // No price move: Friday adds nothing and closes at the account's equity again; its figures add up.
+        Assert.Equal((5_002_000m, 0m, 5_002_000m), (friday.OpeningEquity, friday.PositionPnL, friday.ClosingEquity));
+        Assert.Equal(friday.OpeningEquity + friday.TotalPnL - friday.Commission, friday.ClosingEquity);
         // Settling a settled day again gives back its record.
         Assert.Equal(friday.Id, again.Id);
+    }
+
+    [Fact]
+    public async Task Start_SettlesTheEndedDay_WithItsNightFill()
+    {
+        var db = await TestDb.CreateAsync();
+        var positions = Positions(db);
+        await positions.GetOpenPositionsAsync();
+        // Last night at 21:30 m was bought at 2751 and sold at 2789: +380, commission 3.
+        var night = DateTime.Today.AddDays(-1).AddHours(21.5);
+        await Exec(db, @"
+            INSERT INTO broker_orders (symbol, product_id, side, type, volume, filled_volume, filled_price, commission, status, fill_time)
+              VALUES ('DCE.m2605', 'm', 'SELL', 'Market', 1, 1, 2789, 3, 'Filled', @night);
+            INSERT INTO trading_positions (product_id, symbol, strategy_id, strategy_name, direction, entry_price, volume, multiplier, status, entry_time, close_time, close_price)
+              VALUES ('m', 'DCE.m2605', 0, '趋势', 'BUY', 2751, 1, 10, 'closed', @night, @night, 2789)", new { night });
+        var broker = Broker(db, positions);
+        var account = await broker.GetAccountAsync();
+        var settlement = new DailySettlementService(positions, broker, db, new OpenMarket());
+
+        settlement.Start();
+        SettlementRecord? settled = null;
+        for (var i = 0; i < 300 && (settled = await settlement.GetSettlementAsync(night, account.Id)) == null; i++)
+            await Task.Delay(100);
+
+        // Yesterday, ended, holds its night fill; today, whose night is still to come, is not settled.
+        Assert.Equal((380m, 3m), (settled?.TradingPnL, settled?.Commission));
+        Assert.Null(await settlement.GetSettlementAsync(DateTime.Today, account.Id));
+    }
+
+    [Fact]
+    public async Task DayWithoutFillsOrCloses_ChargedNoCommission()
+    {
+        var db = await TestDb.CreateAsync();
+        var positions = Positions(db);
+        await positions.GetOpenPositionsAsync();
+        // Both opened on Thursday, one closed then: Friday has no fill and no close.
+        await Exec(db, @"INSERT INTO trading_positions (product_id, symbol, strategy_id, strategy_name, direction, entry_price, volume, multiplier, status, entry_time, close_time, close_price)
+            VALUES ('rb', 'SHFE.rb2601', 0, '趋势', 'BUY', 3500, 1, 10, 'open', @thu, NULL, NULL),
+                   ('rb', 'SHFE.rb2601', 0, '趋势', 'BUY', 3500, 1, 10, 'closed', @thu, @thu, 3600)", new { thu = new DateTime(2025, 3, 6, 10, 0, 0) });
+        var broker = Broker(db, positions);
+        var account = await broker.GetAccountAsync();
+
+        var friday = await new DailySettlementService(positions, broker, db, new OpenMarket()).SettleAsync(new DateTime(2025, 3, 7), account.Id);
+
+        Assert.Equal(0m, friday.Commission);
     }
 
     [Fact]
@@ -112,7 +172,7 @@ public class BrokerSettlementTests
         while (friday.DayOfWeek != DayOfWeek.Friday) friday = friday.AddDays(-1);
         var broker = Broker(db, positions);
         var account = await broker.GetAccountAsync();
-        // Friday closes 100 lots 600 above entry: 5,000,000 + 600,000 − 350 estimated commission.
+        // Friday closes 100 lots 600 above entry: 5,000,000 + 600,000, no fill and so no commission.
         var settled = await new DailySettlementService(positions, broker, db, new OpenMarket()).SettleAsync(friday, account.Id);
 
         // By today the price is back at entry: equity 5,000,000, 10.7 % below Friday's close.
@@ -121,7 +181,7 @@ public class BrokerSettlementTests
         var risk = new RiskControlService(portfolio, null!, () => broker, null!, db);
         var alerts = await risk.CheckRulesAsync(account.Id);
 
-        Assert.Equal(5_599_650m, settled.ClosingEquity);
+        Assert.Equal(5_600_000m, settled.ClosingEquity);
         var alert = Assert.Single(alerts);
         Assert.Equal(("MaxLossPerDay", 10.71m), (alert.RuleType, Math.Round(alert.CurrentValue, 2)));
     }

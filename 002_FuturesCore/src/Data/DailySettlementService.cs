@@ -30,17 +30,18 @@ public class DailySettlementService : IDailySettlementService
     }
 
     /// <summary>
-    /// 收盘后结算：启动时即结算程序关闭期间已收盘的交易日，运行中每 5 分钟检查一次。
+    /// 交易日结束后结算：启动时即结算程序关闭期间已结束的交易日，运行中每 5 分钟检查一次。
     /// </summary>
     public void Start()
     {
         if (_timer != null) return;
         _timer = new Timer(async _ => await SettleLastClosedDayAsync(), null, TimeSpan.Zero, CheckInterval);
-        _logger.LogInformation("启动 — 每个交易日 15:00 收盘后结算");
+        _logger.LogInformation("启动 — 每个交易日结束后（含夜盘）结算");
     }
 
     /// <summary>
-    /// Settles the latest trading day whose 15:00 close has passed; a day already settled keeps
+    /// Settles the latest trading day that has ended, i.e. the latest before today, so its night
+    /// session's fills and closes (picked by calendar date) are in; a day already settled keeps
     /// its record. A trading day is one whose 10:00 is trading time (the trading calendar, or
     /// weekdays where the calendar has no rows).
     /// </summary>
@@ -48,7 +49,7 @@ public class DailySettlementService : IDailySettlementService
     {
         try
         {
-            var day = DateTime.Now.Hour >= 15 ? DateTime.Today : DateTime.Today.AddDays(-1);
+            var day = DateTime.Today.AddDays(-1);
             while (!await _sessionService.IsTradingTimeAsync(day.AddHours(10), ""))
                 day = day.AddDays(-1);
             var account = await _brokerService.GetAccountAsync();
@@ -122,9 +123,14 @@ public class DailySettlementService : IDailySettlementService
         // 1,000,000 gives 1,000,000 × 0.0001 = 100.
         if (commission <= 0)
         {
-            decimal turnover = EstimateTurnover(openPositions, closedPositions);
+            decimal turnover = EstimateTurnover(openPositions, closedPositions, tradeDate);
             commission = turnover * DefaultCommissionRate;
         }
+        // After an earlier settlement the day's position PnL is the change since it: what takes the
+        // previous closing to the account's equity now (balance + margin + frozen + floating PnL at
+        // the refreshed prices), so a held position is not counted again.
+        if (previous != null)
+            positionPnL = account.Balance + account.Margin + account.Frozen + positionPnL - openingEquity - tradingPnL + commission;
 
         decimal margin = account.Margin;
         decimal frozen = account.Frozen;
@@ -299,16 +305,15 @@ public class DailySettlementService : IDailySettlementService
     }
 
     /// <summary>
-    /// Notional at entry price: price × multiplier × volume over every open and closed position,
-    /// whatever its close date.
+    /// Notional at entry price: price × multiplier × volume over the positions opened or closed on
+    /// the date, so a day without either is charged nothing.
     /// </summary>
-    private static decimal EstimateTurnover(List<TradingPosition> openPositions, List<TradingPosition> closedPositions)
+    private static decimal EstimateTurnover(List<TradingPosition> openPositions, List<TradingPosition> closedPositions, DateTime tradeDate)
     {
         decimal turnover = 0;
-        foreach (var p in openPositions)
-            turnover += p.EntryPrice * p.Multiplier * p.Volume;
-        foreach (var p in closedPositions)
-            turnover += p.EntryPrice * p.Multiplier * p.Volume;
+        foreach (var p in openPositions.Concat(closedPositions))
+            if (p.EntryTime.Date == tradeDate.Date || p.CloseTime?.Date == tradeDate.Date)
+                turnover += p.EntryPrice * p.Multiplier * p.Volume;
         return turnover;
     }
 

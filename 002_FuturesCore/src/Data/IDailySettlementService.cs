@@ -10,7 +10,7 @@ using System.Threading.Tasks;
     public interface IDailySettlementService
     {
         /// <summary>
-        /// 启动收盘后自动结算：每个交易日 15:00 收盘后、尚无记录时结算一次（含程序关闭期间收盘的交易日）
+        /// 启动自动结算：每个交易日结束后（含夜盘，即次日起）、尚无记录时结算一次（含程序关闭期间结束的交易日）
         /// </summary>
         void Start();
 

@@ -541,8 +541,12 @@ public class RiskControlService : IRiskControlService
         }
         else if (pos.TradingPosition != null)
         {
-            // The broker is resolved fresh from the factory, like in CheckRulesAsync.
-            await _brokerServiceFactory().ClosePositionAsync(pos.TradingPosition);
+            // The broker is resolved fresh from the factory, like in CheckRulesAsync. A close the
+            // broker rejected (e.g. the product's session is shut) is a failure, logged by the caller
+            // with its reason.
+            var order = await _brokerServiceFactory().ClosePositionAsync(pos.TradingPosition);
+            if (order?.Status == BrokerOrderStatus.Rejected)
+                throw new InvalidOperationException(order.RejectReason);
             StopRuleEvaluator.ClearCache(pos.Id);
         }
     }

@@ -224,9 +224,30 @@ public partial class SimulatedBrokerService : IBrokerService
         var sql2 = "SELECT price FROM latest_market_data WHERE symbol = @sym";
         await using var cmd2 = new NpgsqlCommand(sql2, conn);
         cmd2.Parameters.AddWithValue("@sym", symbol);
-        // This returns null when the fallback table has no row either, so callers must handle a
-        // missing price.
-        return await cmd2.ExecuteScalarAsync() as decimal?;
+        if (await cmd2.ExecuteScalarAsync() is decimal latest)
+            return latest;
+
+        // Neither table has a row: the realtime quotes, matched as the positions' price refresh
+        // (TradingPositionService.RefreshPricesAsync) matches a symbol: quotes_realtime by suffix,
+        // by the exchange variants and by the code before the last dot, then quotes_option_realtime
+        // by the symbol itself. This returns null when none has a positive price, so callers must
+        // handle a missing price.
+        int dotIdx = symbol.LastIndexOf('.');
+        var lookups = new List<(string Table, string Op, string Value)> { ("quotes_realtime", "LIKE", "%" + symbol) };
+        foreach (var candidate in TradingPositionService.GenerateCandidateSymbols(symbol))
+            lookups.Add(("quotes_realtime", "=", candidate));
+        if (dotIdx > 0)
+            lookups.Add(("quotes_realtime", "LIKE", "%" + symbol.Substring(0, dotIdx)));
+        lookups.Add(("quotes_option_realtime", "=", symbol));
+        foreach (var (table, op, value) in lookups)
+        {
+            var sql3 = $"SELECT last_price FROM {table} WHERE symbol {op} @sym ORDER BY datetime DESC LIMIT 1";
+            await using var cmd3 = new NpgsqlCommand(sql3, conn);
+            cmd3.Parameters.AddWithValue("@sym", value);
+            if (await cmd3.ExecuteScalarAsync() is decimal quote && quote > 0)
+                return quote;
+        }
+        return null;
     }
 
     /// <summary>
