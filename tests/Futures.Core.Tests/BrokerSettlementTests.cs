@@ -39,6 +39,13 @@ public class BrokerSettlementTests
         (product_id, symbol, strategy_id, strategy_name, direction, entry_price, volume, multiplier, margin_rate, status)
         VALUES ('rb', 'SHFE.rb2601', 0, '趋势', 'BUY', 3500, @vol, 10, 0.10, 'open')";
 
+    /// <summary>m bought at 2751 and sold at 2789 at @t: +380, commission 3.</summary>
+    private const string NightTrade = @"
+        INSERT INTO broker_orders (symbol, product_id, side, type, volume, filled_volume, filled_price, commission, status, fill_time)
+          VALUES ('DCE.m2605', 'm', 'SELL', 'Market', 1, 1, 2789, 3, 'Filled', @t);
+        INSERT INTO trading_positions (product_id, symbol, strategy_id, strategy_name, direction, entry_price, volume, multiplier, status, entry_time, close_time, close_price)
+          VALUES ('m', 'DCE.m2605', 0, '趋势', 'BUY', 2751, 1, 10, 'closed', @t, @t, 2789)";
+
     private const string Quote = "INSERT INTO quotes_realtime (symbol, datetime, last_price) VALUES ('SHFE.rb2601', @now, @price)";
 
     [Fact]
@@ -121,13 +128,9 @@ public class BrokerSettlementTests
         var db = await TestDb.CreateAsync();
         var positions = Positions(db);
         await positions.GetOpenPositionsAsync();
-        // Last night at 21:30 m was bought at 2751 and sold at 2789: +380, commission 3.
+        // Last night at 21:30.
         var night = DateTime.Today.AddDays(-1).AddHours(21.5);
-        await Exec(db, @"
-            INSERT INTO broker_orders (symbol, product_id, side, type, volume, filled_volume, filled_price, commission, status, fill_time)
-              VALUES ('DCE.m2605', 'm', 'SELL', 'Market', 1, 1, 2789, 3, 'Filled', @night);
-            INSERT INTO trading_positions (product_id, symbol, strategy_id, strategy_name, direction, entry_price, volume, multiplier, status, entry_time, close_time, close_price)
-              VALUES ('m', 'DCE.m2605', 0, '趋势', 'BUY', 2751, 1, 10, 'closed', @night, @night, 2789)", new { night });
+        await Exec(db, NightTrade, new { t = night });
         var broker = Broker(db, positions);
         var account = await broker.GetAccountAsync();
         var settlement = new DailySettlementService(positions, broker, db, new OpenMarket());
@@ -140,6 +143,24 @@ public class BrokerSettlementTests
         // Yesterday, ended, holds its night fill; today, whose night is still to come, is not settled.
         Assert.Equal((380m, 3m), (settled?.TradingPnL, settled?.Commission));
         Assert.Null(await settlement.GetSettlementAsync(DateTime.Today, account.Id));
+    }
+
+    [Fact]
+    public async Task NightTradeAfterFridayMidnight_InMondaySettlement()
+    {
+        var db = await TestDb.CreateAsync();
+        var positions = Positions(db);
+        await positions.GetOpenPositionsAsync();
+        var broker = Broker(db, positions);
+        var account = await broker.GetAccountAsync();
+        var settlement = new DailySettlementService(positions, broker, db, new OpenMarket());
+        await settlement.SettleAsync(new DateTime(2025, 3, 7), account.Id);
+        // Friday's night session goes on to Saturday 00:30, a day with no settlement of its own.
+        await Exec(db, NightTrade, new { t = new DateTime(2025, 3, 8, 0, 30, 0) });
+
+        var monday = await settlement.SettleAsync(new DateTime(2025, 3, 10), account.Id);
+
+        Assert.Equal((380m, 3m), (monday.TradingPnL, monday.Commission));
     }
 
     [Fact]

@@ -95,13 +95,16 @@ public class DailySettlementService : IDailySettlementService
             _logger.LogInformation($"Position #{p.Id} {p.Symbol}: entry={p.EntryPrice} cur={p.CurrentPrice} pnl={pnl:F2}");
         }
 
+        // The day's closes and fills are those dated after the previous settlement's date up to this
+        // date (this date alone for a first settlement), so a night session's trades after midnight
+        // on a non-trading day, or a day left unsettled, fall in exactly one settlement.
+        var from = previous?.SettlementDate.Date ?? tradeDate.Date.AddDays(-1);
         var closedPositions = await _positionService.GetClosedPositionsAsync();
         decimal tradingPnL = 0m;
         foreach (var p in closedPositions)
         {
-            // Only positions closed on the settlement's calendar date count toward trading PnL.
             // Rows without a close time are ignored.
-            if (p.CloseTime.HasValue && p.CloseTime.Value.Date == tradeDate.Date)
+            if (p.CloseTime.HasValue && p.CloseTime.Value.Date > from && p.CloseTime.Value.Date <= tradeDate.Date)
             {
                 decimal dirMult = p.Direction is "看多" or "BUY" ? 1m : -1m;
                 // A missing or non-positive close price falls back to the current price. If that
@@ -114,7 +117,7 @@ public class DailySettlementService : IDailySettlementService
             }
         }
 
-        decimal commission = await GetTodayCommissionAsync(conn, tradeDate);
+        decimal commission = await GetTodayCommissionAsync(conn, from, tradeDate);
         // The account's equity already holds the day's closed PnL and booked commission, so a first
         // settlement opens at the equity before them.
         if (previous == null) openingEquity -= tradingPnL - commission;
@@ -123,7 +126,7 @@ public class DailySettlementService : IDailySettlementService
         // 1,000,000 gives 1,000,000 × 0.0001 = 100.
         if (commission <= 0)
         {
-            decimal turnover = EstimateTurnover(openPositions, closedPositions, tradeDate);
+            decimal turnover = EstimateTurnover(openPositions, closedPositions, from, tradeDate);
             commission = turnover * DefaultCommissionRate;
         }
         // After an earlier settlement the day's position PnL is the change since it: what takes the
@@ -280,17 +283,18 @@ public class DailySettlementService : IDailySettlementService
     }
 
     /// <summary>
-    /// Sums filled broker order commission for the date. Any database error is logged and treated
+    /// Sums filled broker order commission dated after from up to the date. Any database error is logged and treated
     /// as 0, so settlement continues with an estimate.
     /// </summary>
-    private static async Task<decimal> GetTodayCommissionAsync(NpgsqlConnection conn, DateTime tradeDate)
+    private static async Task<decimal> GetTodayCommissionAsync(NpgsqlConnection conn, DateTime from, DateTime tradeDate)
     {
         try
         {
             await using var cmd = new NpgsqlCommand(@"
                 SELECT COALESCE(SUM(commission), 0)
                 FROM broker_orders
-                WHERE status = 'Filled' AND fill_time::date = @date", conn);
+                WHERE status = 'Filled' AND fill_time::date > @from AND fill_time::date <= @date", conn);
+            cmd.Parameters.AddWithValue("@from", from);
             cmd.Parameters.AddWithValue("@date", tradeDate.Date);
             var result = await cmd.ExecuteScalarAsync();
             // COALESCE makes an empty day return 0 rather than null. Any non-decimal result is
@@ -305,14 +309,14 @@ public class DailySettlementService : IDailySettlementService
     }
 
     /// <summary>
-    /// Notional at entry price: price × multiplier × volume over the positions opened or closed on
-    /// the date, so a day without either is charged nothing.
+    /// Notional at entry price: price × multiplier × volume over the positions opened or closed after
+    /// from up to the date, so a day without either is charged nothing.
     /// </summary>
-    private static decimal EstimateTurnover(List<TradingPosition> openPositions, List<TradingPosition> closedPositions, DateTime tradeDate)
+    private static decimal EstimateTurnover(List<TradingPosition> openPositions, List<TradingPosition> closedPositions, DateTime from, DateTime tradeDate)
     {
         decimal turnover = 0;
         foreach (var p in openPositions.Concat(closedPositions))
-            if (p.EntryTime.Date == tradeDate.Date || p.CloseTime?.Date == tradeDate.Date)
+            if (p.EntryTime.Date > from && p.EntryTime.Date <= tradeDate.Date || p.CloseTime?.Date > from && p.CloseTime?.Date <= tradeDate.Date)
                 turnover += p.EntryPrice * p.Multiplier * p.Volume;
         return turnover;
     }
