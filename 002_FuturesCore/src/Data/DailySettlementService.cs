@@ -99,12 +99,13 @@ public class DailySettlementService : IDailySettlementService
         // date (this date alone for a first settlement), so a night session's trades after midnight
         // on a non-trading day, or a day left unsettled, fall in exactly one settlement.
         var from = previous?.SettlementDate.Date ?? tradeDate.Date.AddDays(-1);
+        bool InWindow(DateTime? time) => time?.Date > from && time?.Date <= tradeDate.Date;
         var closedPositions = await _positionService.GetClosedPositionsAsync();
         decimal tradingPnL = 0m;
         foreach (var p in closedPositions)
         {
             // Rows without a close time are ignored.
-            if (p.CloseTime.HasValue && p.CloseTime.Value.Date > from && p.CloseTime.Value.Date <= tradeDate.Date)
+            if (InWindow(p.CloseTime))
             {
                 decimal dirMult = p.Direction is "看多" or "BUY" ? 1m : -1m;
                 // A missing or non-positive close price falls back to the current price. If that
@@ -126,7 +127,7 @@ public class DailySettlementService : IDailySettlementService
         // 1,000,000 gives 1,000,000 × 0.0001 = 100.
         if (commission <= 0)
         {
-            decimal turnover = EstimateTurnover(openPositions, closedPositions, from, tradeDate);
+            decimal turnover = EstimateTurnover(openPositions, closedPositions, InWindow);
             commission = turnover * DefaultCommissionRate;
         }
         // After an earlier settlement the day's position PnL is the change since it: what takes the
@@ -309,14 +310,14 @@ public class DailySettlementService : IDailySettlementService
     }
 
     /// <summary>
-    /// Notional at entry price: price × multiplier × volume over the positions opened or closed after
-    /// from up to the date, so a day without either is charged nothing.
+    /// Notional at entry price: price × multiplier × volume over the positions opened or closed in
+    /// the settlement's window, so a day without either is charged nothing.
     /// </summary>
-    private static decimal EstimateTurnover(List<TradingPosition> openPositions, List<TradingPosition> closedPositions, DateTime from, DateTime tradeDate)
+    private static decimal EstimateTurnover(List<TradingPosition> openPositions, List<TradingPosition> closedPositions, Func<DateTime?, bool> inWindow)
     {
         decimal turnover = 0;
         foreach (var p in openPositions.Concat(closedPositions))
-            if (p.EntryTime.Date > from && p.EntryTime.Date <= tradeDate.Date || p.CloseTime?.Date > from && p.CloseTime?.Date <= tradeDate.Date)
+            if (inWindow(p.EntryTime) || inWindow(p.CloseTime))
                 turnover += p.EntryPrice * p.Multiplier * p.Volume;
         return turnover;
     }
