@@ -34,6 +34,21 @@ public class BacktestTests
         Parameters = template.Parameters,
     };
 
+    /// <summary>The single trade of a monthly buy-call backtest held to expiry, the page's other fields at their defaults.</summary>
+    private static async Task<OptionsBacktestTrade> BuyCallAsync(IDbConnectionFactory db, string product, DateTime start)
+    {
+        var svc = new OptionsBacktestService(new FuturesDataService(db, new ProductParamService(db)));
+        var template = (await svc.GetStrategyTemplatesAsync()).Single(t => t.Name == "买入看涨期权");
+        var result = await svc.RunBacktestAsync(new OptionsBacktestConfig
+        {
+            ProductId = product, StrategyId = template.Id, StartDate = start, EndDate = DateTime.Today,
+            InitialCapital = 1000000m, Volume = 1, MinDaysToExpiry = 30, PositionSizeFraction = 0.10m,
+            CommissionPerLot = 10m, SlippagePerLot = 0.2m, EntryFrequency = "monthly", HoldingMode = "hold_to_expiry",
+            StopLossPct = 0.30m, TakeProfitPct = 0.70m,
+        });
+        return Assert.Single(result.OptionsTrades);
+    }
+
     [Fact]
     public async Task ShortTrade_GainsWhenPriceFalls_InMoney()
     {
@@ -98,18 +113,9 @@ public class BacktestTests
                   SELECT 'SHFE.cu' || @month || 'C' || k, 'SHFE', 'cu' || @month, 'cu', 'C', k, @e, 5 FROM unnest(ARRAY[78000, 79000, 80000]) k;
                 INSERT INTO quotes_option_daily (symbol, trade_date, ""close"") VALUES ('SHFE.cu' || @month || 'C80000', @s, 600);",
                 new { f = "SHFE.cu" + month, s, e, live = DateTime.Today.AddDays(200), month });
-        var svc = new OptionsBacktestService(new FuturesDataService(db, new ProductParamService(db)));
-        var template = (await svc.GetStrategyTemplatesAsync()).Single(t => t.Name == "买入看涨期权");
 
-        var result = await svc.RunBacktestAsync(new OptionsBacktestConfig
-        {
-            ProductId = "cu", StrategyId = template.Id, StartDate = s, EndDate = DateTime.Today,
-            InitialCapital = 1000000m, Volume = 1, MinDaysToExpiry = 30, PositionSizeFraction = 0.10m,
-            CommissionPerLot = 10m, SlippagePerLot = 0.2m, EntryFrequency = "monthly", HoldingMode = "hold_to_expiry",
-            StopLossPct = 0.30m, TakeProfitPct = 0.70m,
-        });
+        var trade = await BuyCallAsync(db, "cu", s);
 
-        var trade = Assert.Single(result.OptionsTrades);
         Assert.Equal(("expiry_settle", "买Call@80000.00", 83000m), (trade.ExitReason, trade.LegsDisplay, trade.ExitUnderlying));
         // The 80000 call is worth 83000 − 80000 at expiry, × 5.
         Assert.Equal(15000m, trade.ExitPremium);
@@ -133,18 +139,9 @@ public class BacktestTests
                   SELECT 'CZCE.SR' || @own || 'C' || k, 'CZCE', 'SR' || @own, 'SR', 'C', k, @e, 10 FROM unnest(ARRAY[5900, 6000, 6100]) k;
                 INSERT INTO quotes_option_daily (symbol, trade_date, ""close"") VALUES ('CZCE.SR' || @own || 'C6100', @s, 80);",
                 new { o = "CZCE.SR" + other, f = "CZCE.SR" + own, s, e, fe = e.AddDays(30), own });
-        var svc = new OptionsBacktestService(new FuturesDataService(db, new ProductParamService(db)));
-        var template = (await svc.GetStrategyTemplatesAsync()).Single(t => t.Name == "买入看涨期权");
 
-        var result = await svc.RunBacktestAsync(new OptionsBacktestConfig
-        {
-            ProductId = "SR", StrategyId = template.Id, StartDate = s, EndDate = DateTime.Today,
-            InitialCapital = 1000000m, Volume = 1, MinDaysToExpiry = 30, PositionSizeFraction = 0.10m,
-            CommissionPerLot = 10m, SlippagePerLot = 0.2m, EntryFrequency = "monthly", HoldingMode = "hold_to_expiry",
-            StopLossPct = 0.30m, TakeProfitPct = 0.70m,
-        });
+        var trade = await BuyCallAsync(db, "SR", s);
 
-        var trade = Assert.Single(result.OptionsTrades);
         Assert.Equal(("expiry_settle", "买Call@6100.00", 6400m), (trade.ExitReason, trade.LegsDisplay, trade.ExitUnderlying));
         // The 6100 call is worth 6400 − 6100 at expiry, × 10.
         Assert.Equal(3000m, trade.ExitPremium);
