@@ -745,7 +745,7 @@ namespace Futures.Desktop.ViewModels
                     BuildDrawdownCurve(result);
                     BuildPnLDistribution(result);
                     BuildMonthlyReturns(result);
-                    BuildSensitivityHeatmap();
+                    BuildSensitivityHeatmap(result);
                     BuildDimensionAttribution(result);
 
                     // Raising a property change on a command does not re-query its CanExecute.
