@@ -104,6 +104,7 @@ public class CampAnalysisViewModel : BindableBase
     private readonly IFutHoldingPersistenceService _persistence;
     private readonly IConfigService _configService;
     private Dictionary<string, string[]> _campDefinitions = new();
+    private readonly Dictionary<ObservableCollection<CampCardRow>, List<CampCardRow>> _fullRows = new();
 
     // Display: universal product code pattern (strip trailing month digits)
     // e.g., "rb2605" -> "rb", "SRMA605" -> "SRMA"
@@ -421,6 +422,7 @@ public class CampAnalysisViewModel : BindableBase
     private List<CampCardRow> AggregateRecords(List<FutHoldingRecord> records)
     {
         // Filter to the most recent date in the dataset
+        if (records.Count == 0) return new List<CampCardRow>();
         var latestDate = records.Max(r => r.TradeDate);
         // Only the latest trade date in the set is kept, so a multi-day range or a week-long
         // period yields that one day's changes, not a sum over the days.
@@ -538,6 +540,9 @@ public class CampAnalysisViewModel : BindableBase
             }
         }
 
+        _fullRows[InstitutionProducts] = InstitutionProducts.ToList();
+        _fullRows[FamilyProducts] = FamilyProducts.ToList();
+        _fullRows[ForeignProducts] = ForeignProducts.ToList();
         ApplySortAndRatios(InstitutionProducts);
         ApplySortAndRatios(FamilyProducts);
         ApplySortAndRatios(ForeignProducts);
@@ -551,7 +556,8 @@ public class CampAnalysisViewModel : BindableBase
         if (rows.Count == 0) return;
 
         // Sort by absolute net change descending
-        var sorted = rows.OrderByDescending(r => r.AbsNetChg).ToList();
+        var sorted = (_fullRows.TryGetValue(rows, out var all) ? all : rows.ToList())
+            .OrderByDescending(r => r.AbsNetChg).ToList();
         rows.Clear();
 
         // Apply Top N filter (sorted already by |net| desc)
@@ -560,7 +566,7 @@ public class CampAnalysisViewModel : BindableBase
         int maxCount = SelectedTopN > 0 ? SelectedTopN : int.MaxValue;
         foreach (var row in sorted)
         {
-            // Rows past the limit are removed from the collection, not hidden.
+            // Rows past the limit are left out here; _fullRows keeps them for a larger TopN.
             if (count >= maxCount) break;
             row.RankNo = rank++;
             rows.Add(row);
