@@ -21,12 +21,14 @@ public class LogCenterViewModel : BindableBase
 
     private readonly ISystemLogService _logService;
 
+    private int _loadVersion;
+
     private DateTime _startDate = DateTime.Today.AddDays(-7);
     public DateTime StartDate
     {
         get => _startDate;
-        // Every change to a filter starts a new query without awaiting it, so overlapping queries
-        // can finish in any order and the last one to finish wins the list.
+        // Every change to a filter starts a new query without awaiting it; overlapping queries
+        // can finish in any order, but only the most recently started one updates the list.
         set { if (SetProperty(ref _startDate, value)) LoadLogsAsync(); }
     }
 
@@ -126,6 +128,7 @@ public class LogCenterViewModel : BindableBase
     /// </summary>
     private async System.Threading.Tasks.Task LoadLogsAsync()
     {
+        var version = System.Threading.Interlocked.Increment(ref _loadVersion);
         IsLoading = true;
         StatusText = $"正在加载 {StartDate:yyyy-MM-dd} ~ {EndDate:yyyy-MM-dd} 的日志...";
         try
@@ -145,6 +148,7 @@ public class LogCenterViewModel : BindableBase
 
             await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
             {
+                if (version != System.Threading.Volatile.Read(ref _loadVersion)) return;
                 LogEntries.Clear();
                 foreach (var e in entries)
                     LogEntries.Add(e);
@@ -156,11 +160,13 @@ public class LogCenterViewModel : BindableBase
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "加载日志失败: {Msg}", ex.Message);
-            StatusText = $"加载日志失败: {ex.Message}";
+            if (version == System.Threading.Volatile.Read(ref _loadVersion))
+                StatusText = $"加载日志失败: {ex.Message}";
         }
         finally
         {
-            IsLoading = false;
+            if (version == System.Threading.Volatile.Read(ref _loadVersion))
+                IsLoading = false;
         }
     }
 
