@@ -646,8 +646,8 @@ namespace Futures.Desktop.ViewModels
                 {
                     // 格式化为带 1 位小数的百分比文本
                     Labeler = value => $"{value:F1}%",
-                    // 设置 Y 轴范围：-2% ~ +2%（适度留白）
-                    MinLimit = -2.0,
+                    // 设置 Y 轴范围：至少 -2% ~ +2%（适度留白），回撤更深时向下扩展
+                    MinLimit = Math.Min(-2.0, DrawdownPoints.Select(p => p.Value ?? 0.0).DefaultIfEmpty(0.0).Min()),
                     MaxLimit = 2.0,
                     // 轴标签样式（与权益曲线一致）
                     LabelsPaint = new SolidColorPaint(SKColors.Gray),
