@@ -299,7 +299,7 @@ public class RiskDashboardViewModel : BindableBase, IDisposable
             var rules = await rulesTask;
 
             // 回到 UI 线程更新 ObservableCollection
-            await Application.Current.Dispatcher.InvokeAsync(async () =>
+            await await Application.Current.Dispatcher.InvokeAsync(async () =>
             {
                 // 账户资金
                 Balance = account.Balance;
