@@ -120,10 +120,15 @@ public class SchedulerLogViewModel : BindableBase
                 foreach (var d in dates)
                     AvailableDates.Add(d);
 
-                // Assigning the same date as before raises no change, so the logs are not reloaded
-                // in that case.
+                // Assigning the same date as before raises no change, so the logs are reloaded
+                // explicitly in that case.
                 if (AvailableDates.Count > 0)
-                    SelectedDate = AvailableDates[0];
+                {
+                    if (SelectedDate == AvailableDates[0])
+                        _ = LoadLogsAsync();
+                    else
+                        SelectedDate = AvailableDates[0];
+                }
                 else
                 {
                     StatusText = "暂无日志记录";
