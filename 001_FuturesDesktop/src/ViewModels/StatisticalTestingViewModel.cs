@@ -311,7 +311,7 @@ namespace Futures.Desktop.ViewModels
                         {
                             Values = SeasonalOriginal,
                             Mapping = (point, index) => new Coordinate(index, point.Value),
-                            Stroke = null, GeometrySize = 0, Fill = null
+                            Stroke = new SolidColorPaint(SKColors.DodgerBlue), GeometrySize = 0, Fill = null
                         }
                     ];
                     SeasonalTrendSeries =
@@ -320,7 +320,7 @@ namespace Futures.Desktop.ViewModels
                         {
                             Values = SeasonalTrend,
                             Mapping = (point, index) => new Coordinate(index, point.Value),
-                            Stroke = null, GeometrySize = 0, Fill = null
+                            Stroke = new SolidColorPaint(SKColors.Orange), GeometrySize = 0, Fill = null
                         }
                     ];
                     SeasonalResidualSeries =
@@ -329,7 +329,7 @@ namespace Futures.Desktop.ViewModels
                         {
                             Values = SeasonalResidual,
                             Mapping = (point, index) => new Coordinate(index, point.Value),
-                            Stroke = null, GeometrySize = 0, Fill = null
+                            Stroke = new SolidColorPaint(SKColors.SeaGreen), GeometrySize = 0, Fill = null
                         }
                     ];
 
