@@ -169,7 +169,7 @@ public class StrategyPnLViewModel : BindableBase, IDisposable
 
             // The realised profit is shown with a sign only when it is not 0.
             StatusText = closeResult.RealizedPnL != 0
-                ? $"已平仓策略「{row.Name}」 已实现盈亏 {closeResult.RealizedPnL:+0;-0;0:N2}，释放占用 {closeResult.ReleasedFund:N2}"
+                ? $"已平仓策略「{row.Name}」 已实现盈亏 {closeResult.RealizedPnL:+#,##0.00;-#,##0.00;0.00}，释放占用 {closeResult.ReleasedFund:N2}"
                 : $"已平仓策略「{row.Name}」";
             await RefreshAsync(silent: true);
         }
