@@ -280,7 +280,9 @@ public class AutoStopService : IAutoStopService, IDisposable
         finally
         {
             // Release happens in finally so that a failed cycle never blocks every later tick.
-            _semaphore.Release();
+            // Dispose may have run while this cycle was awaiting; the semaphore is then gone.
+            try { _semaphore.Release(); }
+            catch (ObjectDisposedException) { }
         }
     }
 
