@@ -511,16 +511,16 @@ public class AutoTradeExecutionService : IAutoTradeExecutionService, IDisposable
             var equity = account.Balance + account.Margin;
             var allOpenPlaced = await _savedStrategyService.GetOpenPlacedStrategiesAsync();
             var currentHeld = allOpenPlaced.Sum(s => s.HeldFund);
-            // This uses the plan's per-leg quantities before scaling by SuggestedVolume. A BUY leg
+            // This uses the plan's per-leg quantities scaled by SuggestedVolume, as placed. A BUY leg
             // costs price × multiplier × quantity. A SELL leg takes the larger of that premium and
             // underlying × multiplier × margin rate × quantity. Example: a SELL leg at 20 with
             // multiplier 10 and quantity 1 has a premium of 200. With underlying 3000 and margin
             // rate 0.1, the margin is 3000 × 10 × 0.1 × 1 = 3000, so the leg counts as 3000.
             var newFund = plan.Legs.Sum(l =>
             {
-                var pv = (decimal)l.EntryPrice * (decimal)l.Multiplier * (decimal)l.Quantity;
+                var pv = (decimal)l.EntryPrice * (decimal)l.Multiplier * (decimal)(l.Quantity * plan.SuggestedVolume);
                 if (l.Direction == "BUY") return pv;
-                var uv = plan.UnderlyingPrice * (decimal)l.Multiplier * plan.MarginRate * (decimal)l.Quantity;
+                var uv = plan.UnderlyingPrice * (decimal)l.Multiplier * plan.MarginRate * (decimal)(l.Quantity * plan.SuggestedVolume);
                 return Math.Max(pv, uv);
             });
             // Example: with equity 100,000 the cap is 50,000. If 45,000 is already held and the
@@ -780,7 +780,9 @@ public class AutoTradeExecutionService : IAutoTradeExecutionService, IDisposable
         }
         finally
         {
-            _semaphore.Release();
+            // Dispose may have run while this tick was awaiting; the semaphore is then gone.
+            try { _semaphore.Release(); }
+            catch (ObjectDisposedException) { }
         }
     }
 
@@ -794,7 +796,7 @@ public class AutoTradeExecutionService : IAutoTradeExecutionService, IDisposable
         {
             var now = DateTime.Now;
             var activeOrders = (await _brokerService.GetActiveOrdersAsync())
-                .Where(o => !string.IsNullOrEmpty(o.StrategyName) && o.StrategyName.Contains(AutoTag))
+                .Where(o => IsAutoEntryOrder(o))
                 .ToList();
 
             if (activeOrders.Count == 0) return;
@@ -1682,15 +1684,6 @@ public class AutoTradeExecutionService : IAutoTradeExecutionService, IDisposable
             await cmd.ExecuteNonQueryAsync();
         }
 
-        // The unique index applies only to 'place' rows. Two place rows can never share a dedup
-        // key, even if the check in LogNewAsync races. Other actions rely only on that check.
-        await using (var dedupIdx = new NpgsqlCommand(@"
-            CREATE UNIQUE INDEX IF NOT EXISTS ux_auto_trade_log_place_dedup
-            ON auto_trade_log (dedup_key) WHERE action = 'place'", conn))
-        {
-            await dedupIdx.ExecuteNonQueryAsync();
-        }
-
         var alterStatements = new[]
         {
             "ADD COLUMN IF NOT EXISTS execution_id BIGINT NOT NULL DEFAULT 0",
@@ -1707,6 +1700,16 @@ public class AutoTradeExecutionService : IAutoTradeExecutionService, IDisposable
         {
             await using var addCmd = new NpgsqlCommand($"ALTER TABLE auto_trade_log {clause}", conn);
             await addCmd.ExecuteNonQueryAsync();
+        }
+
+        // The unique index applies only to 'place' rows with a key (older rows got the '' default).
+        // Two place rows can never share a dedup key, even if the check in LogNewAsync races.
+        // Other actions rely only on that check.
+        await using (var dedupIdx = new NpgsqlCommand(@"
+            CREATE UNIQUE INDEX IF NOT EXISTS ux_auto_trade_log_place_dedup
+            ON auto_trade_log (dedup_key) WHERE action = 'place' AND dedup_key <> ''", conn))
+        {
+            await dedupIdx.ExecuteNonQueryAsync();
         }
     }
 
