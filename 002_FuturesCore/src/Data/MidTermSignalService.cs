@@ -324,7 +324,7 @@ public class MidTermSignalService : IMidTermSignalService
                 return null;
 
             var perDateMain = new Dictionary<DateTime, string>();
-            var symbolsToFetch = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var symbolsToFetch = new HashSet<string>(StringComparer.Ordinal);
             // Rows are processed in date order. A date that repeats keeps the last mapping seen
             // for it.
             foreach (var rec in history.OrderBy(x => x.TradeDate))
