@@ -219,7 +219,7 @@ public class OpportunityScannerService : IOpportunityScannerService
                 {
                     symbol = symbols[0];
                 }
-                else if (legText.Contains("远月") || legText.Contains("买入"))
+                else if (legText.Contains("远月") || (legText.Contains("买入") && !legText.Contains("近月")))
                 {
                     symbol = symbols[^1]; // 最远到期（最后一个 = 最远）
                 }
