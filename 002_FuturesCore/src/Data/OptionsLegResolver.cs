@@ -503,7 +503,7 @@ public class OptionsLegResolver : IOptionsLegResolver
     /// <summary>
     /// 计算建议张数：按第一条腿的方向区分买方与卖方
     ///
-    /// 卖方（第一条腿为 SELL）：
+    /// 卖方或期货腿（第一条腿为 SELL 或期货）：
     ///     张数 = 账户权益 × 开仓比例 / (标的价 × 乘数 × MarginRate)
     /// 买方：
     ///     张数 = 账户权益 × 开仓比例 / (单张权利金 × 乘数)
@@ -517,14 +517,14 @@ public class OptionsLegResolver : IOptionsLegResolver
             if (plan.HasUnresolvedLegs || plan.Legs.Count == 0) return;
 
             // Legs[0] is the futures leg when one was injected, so strategies 3, 4 and 17 size
-            // from a futures leg; a SELL futures leg uses the margin formula.
+            // from a futures leg; a futures leg, long or short, uses the margin formula.
             var primary = plan.Legs[0];
 
             // ---- 主流程: 构建一个 "perContractCost" 表示每张所需资金 ----
             decimal perContractCost;
-            if (primary.Direction == "SELL")
+            if (primary.Direction == "SELL" || primary.OptionType == 'F')
             {
-                // 卖方期权 — 保证金按标的市值 × MarginRate
+                // 卖方期权或期货腿 — 保证金按标的市值 × MarginRate
                 perContractCost = plan.UnderlyingPrice * (decimal)primary.Multiplier * plan.MarginRate;
             }
             else
