@@ -230,14 +230,14 @@ public class OptionsStrategyMatcher : IOptionsStrategyMatcher
         // 真实行权价集合，邻近 OTM 四舍五入到最近的实际可选行权价
         var realStrikes = data.Rows.Select(r => r.StrikePrice).Distinct().OrderBy(s => s).ToList();
         // With an empty chain the target is returned unchanged. On an exact tie in distance, the
-        // lower strike wins because the list is ascending and OrderBy is stable.
+        // strike farther from ATM wins, so upper targets round up and lower targets round down.
         decimal NearestStrike(decimal val) => realStrikes.Count == 0
-            ? val : realStrikes.OrderBy(s => Math.Abs(s - val)).First();
+            ? val : realStrikes.OrderBy(s => Math.Abs(s - val)).ThenByDescending(s => Math.Abs(s - atmStrike)).First();
         // 从 data.Rows 派生，避免与实际行权价间隔不匹配
         decimal otm1Up = NearestStrike(atmStrike + minSpacing * 0.5m);
         decimal otm1Down = NearestStrike(atmStrike - minSpacing * 0.5m);
-        // Example: ATM 3000 with step 50 gives a target of 3075. That tie resolves to 3050, the
-        // lower strike.
+        // Example: ATM 3000 with step 50 gives a target of 3075. That tie resolves to 3100, the
+        // strike farther from ATM.
         decimal otm3Up = NearestStrike(atmStrike + minSpacing * 1.5m);
         decimal otm3Down = NearestStrike(atmStrike - minSpacing * 1.5m);
 
@@ -429,8 +429,8 @@ public class OptionsStrategyMatcher : IOptionsStrategyMatcher
                 plan.StopLossRule = $"标的价格在卖出腿附近小幅震荡亏损达 30% 止损";
                 break;
             case 32: case 34: plan.MonetizedGreek = "Theta (区间内时间价值收益)";
-                plan.StrikeLeg1 = $"{atmStrike - minSpacing:F2} (买入)"; plan.StrikeLeg2 = $"{otm1Down:F2} (卖出)";
-                plan.StrikeLeg3 = $"{otm1Up:F2} (卖出)"; plan.StrikeLeg4 = $"{atmStrike + minSpacing:F2} (买入)";
+                plan.StrikeLeg1 = $"{otm3Down:F2} (买入)"; plan.StrikeLeg2 = $"{otm1Down:F2} (卖出)";
+                plan.StrikeLeg3 = $"{otm1Up:F2} (卖出)"; plan.StrikeLeg4 = $"{otm3Up:F2} (买入)";
                 plan.EntryDescription = $"买入 {plan.StrikeLeg1} + 卖出 {plan.StrikeLeg2} + 卖出 {plan.StrikeLeg3} + 买入 {plan.StrikeLeg4}";
                 plan.ExitCondition = "Theta 衰减，标的价格在中间区间";
                 plan.TakeProfitRule = "权利金回收 60%+ 时止盈";
@@ -651,11 +651,12 @@ public class OptionsStrategyMatcher : IOptionsStrategyMatcher
                 // low end of the chain, is kept because the sort is stable.
                 step = diffs.GroupBy(d => d).OrderByDescending(g => g.Count()).First().Key;
                 
-                // Smart rounding: snap to the nearest clean multiple
+                // Smart rounding: snap to the nearest clean multiple only when that value is a real gap
                 var cleanSteps = new decimal[] { 1, 2, 5, 10, 20, 25, 50, 100, 200, 500, 1000, 2000, 5000, 10000 };
-                // Example: a mode of 48 snaps to 50. A mode of 22.5 is equally far from 20 and 25,
-                // and the earlier entry, 20, wins.
-                step = cleanSteps.OrderBy(n => Math.Abs(n - step)).First();
+                // Example: a mode of 48 snaps to 50 when 50 is also a listed gap. A mode of 22.5 is
+                // equally far from 20 and 25, and the earlier entry, 20, is the candidate.
+                var cleanStep = cleanSteps.OrderBy(n => Math.Abs(n - step)).First();
+                if (diffs.Contains(cleanStep)) step = cleanStep;
             }
         }
 
