@@ -95,9 +95,10 @@ public static class PlainLanguageSummarizer
             if (numMatch.Success && decimal.TryParse(
                     numMatch.Value.Replace(",", ""), out var slPrice) && slPrice > 0)
             {
-                // N0 rounds to whole units, so 3512.5 is shown as 3,513. The "跌破" wording is used
-                // whatever the direction.
-                timingText += $"，跌破{slPrice:N0}止损";
+                // N0 rounds to whole units, so 3512.5 is shown as 3,513. "涨破" is used for 看空 and
+                // "跌破" for any other direction.
+                var slVerb = direction == "看空" ? "涨破" : "跌破";
+                timingText += $"，{slVerb}{slPrice:N0}止损";
             }
         }
 
