@@ -36,8 +36,8 @@ public class ProductMacroWeightService : IProductMacroWeightService
 
     private ProductMacroWeightStore LoadStore()
     {
-        // Any read or parse failure is logged and treated as an empty store, so a corrupt file
-        // behaves like no file.
+        // Any read or parse failure is logged and rethrown, so a corrupt file is never taken
+        // for an empty store.
         try
         {
             lock (FileLock)
@@ -45,8 +45,7 @@ public class ProductMacroWeightService : IProductMacroWeightService
                 if (File.Exists(StoreFile))
                 {
                     var json = File.ReadAllText(StoreFile);
-                    // A JSON literal null deserializes to null, which also falls back to an empty
-                    // store.
+                    // A JSON literal null deserializes to null, which falls back to an empty store.
                     return JsonSerializer.Deserialize<ProductMacroWeightStore>(json) ?? new ProductMacroWeightStore();
                 }
             }
@@ -54,6 +53,7 @@ public class ProductMacroWeightService : IProductMacroWeightService
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "加载失败: {Error}", ex.Message);
+            throw;
         }
         return new ProductMacroWeightStore();
     }
@@ -78,6 +78,7 @@ public class ProductMacroWeightService : IProductMacroWeightService
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "保存失败: {Error}", ex.Message);
+            throw;
         }
     }
 
@@ -238,7 +239,7 @@ public class ProductMacroWeightService : IProductMacroWeightService
         // ─── 黑色系 ───
         AddSpecific("中国粗钢产量数据",       "rb", -1, 0.8, "产量下降→利多螺纹");
         AddSpecific("中国粗钢产量数据",       "hc", -1, 0.8, "产量下降→利多热卷");
-        AddSpecific("中国粗钢产量数据",       "i",  -1, 0.6, "产量下降→利空铁矿（需求减少）");
+        AddSpecific("中国粗钢产量数据",       "i",  1, 0.6, "产量下降→利空铁矿（需求减少）");
         AddSpecific("中国房地产开发数据",     "rb", 1, 0.9, "新开工好转→利多螺纹");
         AddSpecific("中国房地产开发数据",     "hc", 1, 0.8, "新开工好转→利多热卷");
         AddSpecific("中国房地产开发数据",     "fg", 1, 0.8, "新开工好转→利多玻璃");
