@@ -383,6 +383,14 @@ public class ProductParamService : IProductParamService
             ["sa"] = 3m, ["ur"] = 5m, ["pf"] = 3m,
             ["pk"] = 4m, ["ap"] = 5m, ["cj"] = 3m,
             ["sf"] = 3m, ["sm"] = 3m, ["sh"] = 0.5m, ["px"] = 1m,
+            // 原油
+            ["sc"] = 20m,
+            // 中金所股指
+            ["if"] = 23m, ["ic"] = 23m, ["ih"] = 23m, ["im"] = 23m,
+            // 国债
+            ["t"] = 3m, ["tf"] = 3m, ["ts"] = 3m,
+            // 动力煤
+            ["zc"] = 150m,
         };
 
         // ── 比例手续费（ bps，运行时 /10000）──
@@ -393,14 +401,8 @@ public class ProductParamService : IProductParamService
             ["pb"] = 0.4m, ["ni"] = 1m, ["sn"] = 1m,
             // 能化
             ["ru"] = 0.45m, ["ao"] = 1m, ["br"] = 0.2m,
-            ["sc"] = 20m, ["nr"] = 0.2m, ["lu"] = 0.1m,
+            ["nr"] = 0.2m, ["lu"] = 0.1m,
             ["bc"] = 0.1m,
-            // 中金所股指
-            ["if"] = 23m, ["ic"] = 23m, ["ih"] = 23m, ["im"] = 23m,
-            // 国债
-            ["t"] = 3m, ["tf"] = 3m, ["ts"] = 3m,
-            // 动力煤
-            ["zc"] = 150m,
         };
 
         foreach (var p in list)
