@@ -44,7 +44,7 @@ public class ProductSessionService : IProductSessionService {
         var set = await GetNoNightSetAsync();
         lock (_cacheLock) {
             // GetNoNightSetAsync 返回的集合忽略大小写
-            return !set.Contains(productId);
+            return !set.Contains(NormalizeProductId(productId) ?? productId);
         }
     }
 
