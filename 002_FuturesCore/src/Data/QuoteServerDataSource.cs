@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
@@ -79,8 +80,8 @@ namespace Futures.Core.Data
                 string? line = await reader.ReadLineAsync();
 
                 // Only a positive decimal counts as a price. Blank, unparsable, zero or negative
-                // replies all yield null. Parsing uses the current culture.
-                if (!string.IsNullOrWhiteSpace(line) && decimal.TryParse(line, out decimal price) && price > 0)
+                // replies all yield null. Parsing uses the invariant culture.
+                if (!string.IsNullOrWhiteSpace(line) && decimal.TryParse(line, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal price) && price > 0)
                 {
                     return price;
                 }
