@@ -45,7 +45,7 @@ public class RankingAnalysisService : IRankingAnalysisService
             }
 
             result.ExchangeId = exchangeId;
-            // Stored upper-case and used for the LIKE pattern, so symbols in the table are
+            // Stored upper-case and used for the symbol pattern, so symbols in the table are
             // expected in upper case.
             result.ProductId = productId.ToUpperInvariant();
 
@@ -238,7 +238,7 @@ public class RankingAnalysisService : IRankingAnalysisService
     {
         var sql = @"
             SELECT MAX(trade_date::DATE) FROM fut_holding_records
-            WHERE exchange = @eid AND symbol LIKE @pat";
+            WHERE exchange = @eid AND symbol SIMILAR TO @pat";
         // With before set this returns the latest trading day strictly earlier than it, which is
         // the previous day.
         if (before.HasValue)
@@ -246,9 +246,9 @@ public class RankingAnalysisService : IRankingAnalysisService
 
         await using var cmd = new NpgsqlCommand(sql, conn);
         cmd.Parameters.AddWithValue("@eid", exchangeId);
-        // The symbol is matched by prefix, so contract rows for the product are all included; a
-        // short code such as "a" also matches any symbol starting with "a".
-        cmd.Parameters.AddWithValue("@pat", productId + "%");
+        // The symbol is matched as the product code alone or followed by a contract number, so
+        // contract rows for the product are all included and other products sharing a prefix are not.
+        cmd.Parameters.AddWithValue("@pat", productId + "([0-9]%)?");
         if (before.HasValue)
             cmd.Parameters.AddWithValue("@before", before.Value);
 
@@ -273,11 +273,11 @@ public class RankingAnalysisService : IRankingAnalysisService
             SELECT trade_date, symbol, broker, exchange,
                    vol, vol_chg, long_hld, long_chg, short_hld, short_chg
             FROM fut_holding_records
-            WHERE exchange = @eid AND symbol LIKE @pat
+            WHERE exchange = @eid AND symbol SIMILAR TO @pat
               AND trade_date = @dateStr
             ORDER BY COALESCE(long_hld, 0) DESC", conn);
         cmd.Parameters.AddWithValue("@eid", exchangeId);
-        cmd.Parameters.AddWithValue("@pat", productId + "%");
+        cmd.Parameters.AddWithValue("@pat", productId + "([0-9]%)?");
         // trade_date is matched as a yyyyMMdd string here and read back with GetString, while
         // GetLatestDateAsync casts it to DATE.
         cmd.Parameters.AddWithValue("@dateStr", date.ToString("yyyyMMdd"));
@@ -305,8 +305,8 @@ public class RankingAnalysisService : IRankingAnalysisService
 
     private static string MapExchange(string productId)
     {
-        var shfe = new[] { "au", "ag", "cu", "al", "zn", "pb", "ni", "sn", "rb", "hc", "ss", "wr", "ru", "bu", "fu", "sp", "ao", "br", "sc", "lu", "nr", "bc", "ec" };
-        var ine = Array.Empty<string>();
+        var shfe = new[] { "au", "ag", "cu", "al", "zn", "pb", "ni", "sn", "rb", "hc", "ss", "wr", "ru", "bu", "fu", "sp", "ao", "br" };
+        var ine = new[] { "sc", "lu", "nr", "bc", "ec" };
         var dce = new[] { "a", "b", "m", "y", "p", "c", "cs", "jd", "lh", "i", "j", "jm", "l", "pp", "v", "eg", "eb", "pg", "rr", "fb", "bb" };
         var czce = new[] { "sr", "cf", "cy", "ta", "ma", "fg", "sa", "rm", "oi", "rs", "wh", "pm", "jr", "lr", "ri", "sf", "sm", "zc", "ur", "ap", "cj", "pf", "pk", "px", "sh" };
         var gfex = new[] { "si", "lc", "gf" };
