@@ -109,7 +109,8 @@ public class RankingPersistenceService : IRankingPersistenceService
         string exchangeId, DateOnly date, string? productId = null, bool? isFutures = null)
     {
         var rows = await QueryTushareRowsAsync(exchangeId, date, productId, isFutures);
-        return ConvertToCffexEntries(rows, exchangeId, date);
+        return ConvertToCffexEntries(rows, exchangeId, date)
+            .Where(e => isFutures == null || e.IsFutures == isFutures.Value).ToList();
     }
 
     private async Task<List<FutHoldingRecord>> QueryTushareRowsAsync(
@@ -239,7 +240,7 @@ public class RankingPersistenceService : IRankingPersistenceService
         await conn.OpenAsync();
 
         // The product is the leading run of letters of each symbol, in the case stored. Symbols
-        // that start with a digit yield NULL. The isFutures argument does not filter the result.
+        // that start with a digit yield NULL. The isFutures argument filters the result by product.
         var sql = "SELECT DISTINCT SUBSTRING(symbol FROM '^[A-Za-z]+') FROM fut_holding_records WHERE exchange = @eid AND trade_date = @dateStr";
 
         sql += " ORDER BY 1";
@@ -250,7 +251,7 @@ public class RankingPersistenceService : IRankingPersistenceService
             dateStr = date.ToString("yyyyMMdd")
         });
 
-        return result.AsList();
+        return result.Where(p => isFutures == null || IsFuturesSymbol(p ?? "") == isFutures.Value).ToList();
     }
 
     public async Task<List<string>> GetInstrumentsAsync(
@@ -259,8 +260,8 @@ public class RankingPersistenceService : IRankingPersistenceService
         await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
 
-        // The same prefix match as in the ranking query, so a short product code also lists
-        // contracts of longer codes that start with it.
+        // The same prefix match as in the ranking query, then symbols whose letters continue past
+        // the product code are dropped, so contracts of longer codes are not listed.
         var sql = "SELECT DISTINCT symbol FROM fut_holding_records WHERE exchange = @eid AND trade_date = @dateStr AND symbol LIKE @pat ORDER BY symbol";
 
         var result = await conn.QueryAsync<string>(sql, new
@@ -270,7 +271,7 @@ public class RankingPersistenceService : IRankingPersistenceService
             pat = productId + "%"
         });
 
-        return result.AsList();
+        return result.Where(s => s.Length == productId.Length || !char.IsLetter(s[productId.Length])).ToList();
     }
 
     // ── 辅助 ──
