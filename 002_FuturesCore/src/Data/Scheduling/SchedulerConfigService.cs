@@ -117,8 +117,17 @@ public class SchedulerConfigService : ISchedulerConfigService
         lock (_lock)
         {
             // Uses the unmerged load, so an update saves only the tasks already in the file plus
-            // this one; missing defaults are still added on the next LoadConfig.
-            var config = LoadConfigInternal();
+            // this one; missing defaults are still added on the next LoadConfig. If the file cannot
+            // be read, the update is not saved and the file is left untouched.
+            SchedulerConfigRoot config;
+            try
+            {
+                config = LoadConfigInternal();
+            }
+            catch
+            {
+                return;
+            }
             var index = config.Tasks.FindIndex(t =>
                 t.Id.Equals(updated.Id, StringComparison.OrdinalIgnoreCase));
             // Replaces the whole entry, so every field of the existing task is overwritten by the
@@ -297,7 +306,7 @@ public class SchedulerConfigService : ISchedulerConfigService
     /// <summary>内部读取（不加锁，供加锁方法调用）</summary>
     private SchedulerConfigRoot LoadConfigInternal()
     {
-        // Unlike LoadConfig, this neither writes a default file nor logs read errors.
+        // Unlike LoadConfig, this never writes a default file; read errors are logged and rethrown.
         if (!File.Exists(_configPath))
             return CreateDefaultConfig();
 
@@ -307,9 +316,10 @@ public class SchedulerConfigService : ISchedulerConfigService
             return JsonSerializer.Deserialize<SchedulerConfigRoot>(json, JsonOptions)
                    ?? CreateDefaultConfig();
         }
-        catch
+        catch (Exception ex)
         {
-            return CreateDefaultConfig();
+            _logger.LogError(ex, "Load error: {Message}", ex.Message);
+            throw;
         }
     }
 
