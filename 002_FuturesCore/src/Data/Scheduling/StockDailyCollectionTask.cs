@@ -83,8 +83,8 @@ public class StockDailyCollectionTask : ScheduledTaskBase
                             startDate = DateTime.Now.AddMonths(-1).ToString("yyyyMMdd");
                         }
 
-                        // 起始日期 >= 今天 → 已是最新，跳过
-                        if (string.Compare(startDate, today, StringComparison.Ordinal) >= 0)
+                        // 起始日期 > 今天 → 已是最新，跳过
+                        if (string.Compare(startDate, today, StringComparison.Ordinal) > 0)
                             return;
 
                         var records = await _tushare.QueryAsync(
