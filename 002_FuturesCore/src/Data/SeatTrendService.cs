@@ -36,7 +36,7 @@ public class SeatTrendService : ISeatTrendService
 
         try
         {
-            // The product is upper-cased because stored symbols are matched by prefix with LIKE,
+            // The product is upper-cased because stored symbols are matched with a regular expression,
             // which is case-sensitive in PostgreSQL.
             var pid = productId.ToUpperInvariant();
             await using var conn = _db.CreateConnection();
@@ -142,8 +142,8 @@ public class SeatTrendService : ISeatTrendService
         // dropped before parsing. Because of this the list can hold fewer than the requested
         // count.
         var dates = (await conn.QueryAsync<string>(
-            "SELECT DISTINCT trade_date FROM fut_holding_records WHERE exchange = @eid AND symbol LIKE @pat ORDER BY trade_date DESC LIMIT @cnt",
-            new { eid = exchangeId, pat = productId + "%", cnt = count })).Where(s => !string.IsNullOrWhiteSpace(s) && s.Length == 8).ToList();
+            "SELECT DISTINCT trade_date FROM fut_holding_records WHERE exchange = @eid AND symbol ~ @pat ORDER BY trade_date DESC LIMIT @cnt",
+            new { eid = exchangeId, pat = "^" + productId + "[0-9]", cnt = count })).Where(s => !string.IsNullOrWhiteSpace(s) && s.Length == 8).ToList();
         return dates.Select(s => DateOnly.ParseExact(s, "yyyyMMdd").ToDateTime(TimeOnly.MinValue)).ToList();
     }
 
@@ -153,10 +153,10 @@ public class SeatTrendService : ISeatTrendService
         var rows = await conn.QueryAsync<string>(@"
             SELECT broker
             FROM fut_holding_records
-            WHERE exchange = @eid AND symbol LIKE @pat AND trade_date = @dateStr
+            WHERE exchange = @eid AND symbol ~ @pat AND trade_date = @dateStr
             ORDER BY ABS(COALESCE(long_hld, 0) - COALESCE(short_hld, 0)) DESC
             LIMIT @topN",
-            new { eid = exchangeId, pat = productId + "%", dateStr = date.ToString("yyyyMMdd"), topN });
+            new { eid = exchangeId, pat = "^" + productId + "[0-9]", dateStr = date.ToString("yyyyMMdd"), topN });
         return rows.AsList();
     }
 
@@ -166,10 +166,10 @@ public class SeatTrendService : ISeatTrendService
         // A broker with no row on a given date yields 0 here. Gaps therefore show up as large
         // swings that count toward the trend.
         return await conn.ExecuteScalarAsync<long>(@"
-            SELECT COALESCE(long_hld, 0) - COALESCE(short_hld, 0) AS net_long
+            SELECT COALESCE(SUM(COALESCE(long_hld, 0) - COALESCE(short_hld, 0)), 0)::bigint AS net_long
             FROM fut_holding_records
-            WHERE exchange = @eid AND symbol LIKE @pat AND trade_date = @dateStr AND broker = @broker",
-            new { eid = exchangeId, pat = productId + "%", dateStr = date.ToString("yyyyMMdd"), broker });
+            WHERE exchange = @eid AND symbol ~ @pat AND trade_date = @dateStr AND broker = @broker",
+            new { eid = exchangeId, pat = "^" + productId + "[0-9]", dateStr = date.ToString("yyyyMMdd"), broker });
     }
 
     /// <summary>计算连续同方向变化的天数（从最近往前数）</summary>
