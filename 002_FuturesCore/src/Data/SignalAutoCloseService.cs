@@ -186,7 +186,14 @@ namespace Futures.Core.Data
             {
                 // The semaphore is released only on the path that acquired it. The early return
                 // above happens before the try block, so it never releases.
-                _semaphore.Release();
+                try
+                {
+                    _semaphore.Release();
+                }
+                catch (ObjectDisposedException)
+                {
+                    // The service was disposed while this cycle was still running.
+                }
             }
         }
 
@@ -265,7 +272,8 @@ namespace Futures.Core.Data
         public void Dispose()
         {
             // Stop runs before the timer is disposed so that no new cycle begins. A cycle already
-            // in flight may still call Release on the semaphore after it has been disposed.
+            // in flight may still call Release on the semaphore after it has been disposed; that
+            // cycle ignores the ObjectDisposedException.
             Stop();
             _timer?.Dispose();
             _semaphore.Dispose();
