@@ -111,12 +111,14 @@ public class SignalHistoryService : ISignalHistoryService
 
         // 查同一合约同一天是否已有同向信号
         long? existingId = null;
-        // This lookup uses the same key as FindSignalIdAsync: day, product, source and direction.
+        // This lookup uses the same key as FindSignalIdAsync: day, product, source and direction,
+        // but it only matches records that are not yet closed.
         // ORDER BY id picks the earliest row when duplicates exist.
         await using var qCmd = new NpgsqlCommand(@"
             SELECT id FROM signal_history
             WHERE entry_time::date = @day AND product_id = @pid
               AND source = @src AND direction = @dir
+              AND is_closed = false
             ORDER BY id LIMIT 1", conn);
         qCmd.Parameters.AddWithValue("@day", day);
         qCmd.Parameters.AddWithValue("@pid", record.ProductId);
