@@ -346,6 +346,7 @@ public partial class SimulatedBrokerService : IBrokerService
         try { var ord = reader.GetOrdinal("stop_loss_rule"); if (!reader.IsDBNull(ord)) order.StopLossRule = reader.GetString(ord); } catch { }
         try { var ord = reader.GetOrdinal("commission"); if (!reader.IsDBNull(ord)) order.Commission = reader.GetDecimal(ord); } catch { }
         try { var ord = reader.GetOrdinal("frozen_margin"); if (!reader.IsDBNull(ord)) order.FrozenMargin = reader.GetDecimal(ord); } catch { }
+        try { var ord = reader.GetOrdinal("fund_required"); if (!reader.IsDBNull(ord)) order.FundRequired = reader.GetDecimal(ord); } catch { }
 
         return order;
     }
