@@ -27,7 +27,7 @@ namespace Futures.Core.Data
             // A missing or inactive order returns false before any transaction is opened.
             if (order == null || !order.IsActive) return false;
             var account = await GetAccountAsync();
-            // The unfilled volume comes from the order read before the transaction.
+            // The unfilled volume is taken again inside the transaction once the order row is locked.
             int remainVolume = order.Volume - order.FilledVolume;
             await using var tx = await conn.BeginTransactionAsync();
 
@@ -52,6 +52,9 @@ namespace Futures.Core.Data
             // the transaction, for example by a fill or another cancel. Rolling back then returns
             // false and leaves frozen untouched.
             if (rows <= 0) { await tx.RollbackAsync(); return false; }
+            // The update holds the order row lock, so this read sees the final filled volume.
+            order = await GetOrderByIdAsync(conn, orderId);
+            remainVolume = order.Volume - order.FilledVolume;
 
             decimal releaseAmount = BrokerMarginAccounting.ReleaseFrozenOnCancel(
                 currentFrozen, order.FrozenMargin, remainVolume, order.Volume);
