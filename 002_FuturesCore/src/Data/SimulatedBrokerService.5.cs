@@ -310,10 +310,12 @@ public class SimulatedBrokerService : IBrokerService
         await cmd2.ExecuteNonQueryAsync();
 
         // Unfreeze funds
-        await UnfreezeFunds(conn, order.Volume * filledPrice);
+        await UnfreezeFunds(conn, order.Volume * (order.Price > 0 ? order.Price : 4000m));
 
-        // 确定开平方向：使用已有持仓判断，如果order.Direction为空则默认为开仓
-        var tradeDir = order.Direction ?? "shouling";
+        // 确定开平方向：使用已有持仓判断，如果order.Direction为空则买入默认为开仓、卖出默认为平仓
+        var tradeDir = string.IsNullOrEmpty(order.Direction) && order.Side == OrderSide.Sell
+            ? "shouling"
+            : order.Direction ?? "shouling";
 
         // Insert into trades
         await using var cmd3 = new NpgsqlCommand(@"INSERT INTO trades (external_trade_id, order_id, symbol, product_id,
