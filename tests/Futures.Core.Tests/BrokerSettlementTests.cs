@@ -32,7 +32,8 @@ public class BrokerSettlementTests
     {
         var pp = new ProductParamService(db);
         var risk = new RiskControlService(null!, null!, () => null!, null!, db);
-        return new SimulatedBrokerService(positions, risk, db, pp, new ContractParamService(db, pp), new OpenMarket(), null!);
+        return new SimulatedBrokerService(positions, risk, db, pp, new ContractParamService(db, pp), new OpenMarket(),
+            new SavedStrategyService(db, new RealtimePriceCache(db)));
     }
 
     private const string OpenPosition = @"INSERT INTO trading_positions

@@ -123,11 +123,11 @@ public partial class SimulatedBrokerService : IBrokerService
         }
 
         // ── 期权策略:未平策略占用资金计入 margin,已平权利金 PnL 计入 total_pnl ──
-        // 异常容错:策略服务挂掉时跳过,期货账户仍能正确刷新(不阻塞主流程)。
+        // 异常处理:策略服务挂掉时放弃本次对账,不写入缺少策略金额的账户数据。
         try
         {
-            // A failure here leaves the futures-only totals in place, so margin and PnL are
-            // written without the strategy amounts rather than aborting the reconciliation.
+            // A failure here aborts the reconciliation rather than writing margin and PnL
+            // without the strategy amounts.
             var openStrategies = await _savedStrategyService.GetOpenPlacedStrategiesAsync();
             newMargin += openStrategies.Sum(s => s.HeldFund);
             newTotal += await _savedStrategyService.GetClosedRealizedPnLAsync();
@@ -135,6 +135,7 @@ public partial class SimulatedBrokerService : IBrokerService
         catch (Exception ex)
         {
             Trace.WriteLine($"[SimulatedBroker] 账户对账: 读取期权策略资金台账失败: {ex.Message}");
+            return 0;
         }
 
         // Rounded again after the strategy PnL is added, so the values written and compared
