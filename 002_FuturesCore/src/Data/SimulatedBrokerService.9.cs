@@ -51,9 +51,10 @@ public partial class SimulatedBrokerService : IBrokerService
                 }
                 catch (Exception ex)
                 {
-                    // A failed backfill is logged and skipped; that order then adds its original
-                    // nonpositive margin to the total.
+                    // A failed backfill is logged and the reconciliation is abandoned, since the
+                    // order total cannot be known.
                     System.Diagnostics.Trace.WriteLine($"[SimulatedBroker] 回填订单 #{order.Id} 冻结保证金失败: {ex.Message}");
+                    return 0;
                 }
             }
 
