@@ -78,10 +78,15 @@ public class SpreadPairConfigService : ISpreadPairConfigService
 
     private static readonly object FileLock = new object();
 
+    /// <summary>当前线程最近一次 LoadStore 是否读取失败（失败时不写回默认值）</summary>
+    [ThreadStatic]
+    private static bool _lastLoadFailed;
+
     // ==================== 文件读写 ====================
 
     private SpreadPairConfigStore LoadStore()
     {
+        _lastLoadFailed = false;
         try
         {
             // The lock is static, so it serializes file access across all instances in the
@@ -102,6 +107,7 @@ public class SpreadPairConfigService : ISpreadPairConfigService
             // Any read or parse error is logged and swallowed. The caller then gets an empty
             // store, the same as when no file exists.
             _logger.LogWarning(ex, $"加载失败: {ex.Message}");
+            _lastLoadFailed = true;
         }
         return new SpreadPairConfigStore();
     }
@@ -133,11 +139,12 @@ public class SpreadPairConfigService : ISpreadPairConfigService
     {
         var store = LoadStore();
         // An empty list is treated as "never configured", so the defaults are written back. This
-        // also happens after every pair has been deleted or the file fails to load.
+        // also happens after every pair has been deleted; when the file fails to load the defaults
+        // are returned but not saved.
         if (store.Pairs.Count == 0)
         {
             store.Pairs.AddRange(DefaultPairs);
-            SaveStore(store);
+            if (!_lastLoadFailed) SaveStore(store);
         }
         // The list is sorted by remark, then product, giving a stable display order independent of
         // file order.
@@ -228,7 +235,7 @@ public class SpreadPairConfigService : ISpreadPairConfigService
         if (store.Pairs.Count == 0)
         {
             store.Pairs.AddRange(DefaultPairs);
-            SaveStore(store);
+            if (!_lastLoadFailed) SaveStore(store);
         }
         return store.Pairs
             .Where(p => p.IsActive)
@@ -246,7 +253,7 @@ public class SpreadPairConfigService : ISpreadPairConfigService
         if (store.Pairs.Count == 0)
         {
             store.Pairs.AddRange(DefaultPairs);
-            SaveStore(store);
+            if (!_lastLoadFailed) SaveStore(store);
         }
         var map = new Dictionary<string, SpreadPairConfig>(StringComparer.OrdinalIgnoreCase);
         foreach (var pair in store.Pairs.Where(p => p.IsActive))
@@ -267,7 +274,7 @@ public class SpreadPairConfigService : ISpreadPairConfigService
         if (store.Pairs.Count == 0)
         {
             store.Pairs.AddRange(DefaultPairs);
-            SaveStore(store);
+            if (!_lastLoadFailed) SaveStore(store);
         }
         return Task.CompletedTask;
     }
