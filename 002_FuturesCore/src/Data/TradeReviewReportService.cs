@@ -512,7 +512,8 @@ public class TradeReviewReportService : ITradeReviewReportService
         }
 
         // 2. 实盘胜率低（绝对值）
-        foreach (var snap in snapshots.Where(s => s.LiveTrades >= 3 && s.LiveWinRate < 40))
+        foreach (var snap in snapshots.Where(s => s.LiveTrades >= 3 && s.LiveWinRate < 40
+                                                  && (s.LiveWinRate > 0 || s.LiveAvgPnLPercent < 0)))
         {
             Add("中", "策略", $"策略「{snap.StrategyName}」实盘胜率偏低",
                  $"实盘 {snap.LiveTrades} 笔，胜率 {snap.LiveWinRate:F1}%，平均单笔 {snap.LiveAvgPnLPercent:+0.00;-0.00;0.00}%",
