@@ -571,7 +571,7 @@ public class TradingOpportunityService : ITradingOpportunityService
         opp.FuturesConfidence = voteResult.Confidence;
         // 方向分（权重 4）
         if (Math.Abs(voteResult.WeightedNet) >= 1.0m)
-            score += (double)voteResult.WeightedNet * 4;
+            score += (double)Math.Abs(voteResult.WeightedNet) * 4;
 
         if (availableSources < 3)
             reasoningParts.Add($"⚠ 仅有 {availableSources} 个数据源可用，结论置信度低");
