@@ -44,9 +44,10 @@ public class UserMacroEntryService : IUserMacroEntryService
         }
         catch (Exception ex)
         {
-            // A read or parse failure is logged and treated as an empty store. The next save then
-            // overwrites the file with only the new records.
+            // A read or parse failure is logged and rethrown, so no later save overwrites the
+            // existing file.
             _logger.LogWarning(ex, $"加载失败: {ex.Message}");
+            throw;
         }
         return new StoreData();
     }
@@ -65,9 +66,10 @@ public class UserMacroEntryService : IUserMacroEntryService
         }
         catch (Exception ex)
         {
-            // Save failures are only logged, so callers are never told that their change was not
+            // Save failures are logged and rethrown, so callers are told that their change was not
             // written.
             _logger.LogWarning(ex, $"保存失败: {ex.Message}");
+            throw;
         }
     }
 
