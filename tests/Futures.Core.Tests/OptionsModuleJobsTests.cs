@@ -80,8 +80,8 @@ public class OptionsModuleJobsTests
 
         Assert.Equal("cu", product);
         Assert.Equal(("2703", "SHFE.cu2703", 70100m, 1.01m), (row.ContractMonth, row.UnderlyingSymbol, row.FuturesPrice, row.FuturesChangePercent));
-        // ATM 70000: (20 + 21) / 2 = 20.5, against yesterday's call IV 19.
-        Assert.Equal((20.5m, 1.5m), (row.AtmIv, row.IvDailyChange));
+        // ATM 70000: (20 + 21) / 2 = 20.5, against yesterday's (19 + 20) / 2 = 19.5.
+        Assert.Equal((20.5m, 1.0m), (row.AtmIv, row.IvDailyChange));
         // The view-model finds the curve of a row by its contract month.
         Assert.Equal(row.ContractMonth, curve.ContractMonth);
         var atmCall = curve.Points.Single(p => p.StrikePrice == 70000m && p.OptionType == "C");

@@ -292,9 +292,17 @@ public class VolatilityAnalysisService : IVolatilityAnalysisService
         decimal? ivDailyChange = null;
         if (atmIv.HasValue)
         {
-            // The previous-day IV is looked up for the nearest call only, and the daily change is
+            // The previous-day IV is built from the same sides as atmIv, and the daily change is
             // atmIv minus that value in percentage points.
-            var prevIv = await GetPreviousIvAsync(conn, bestCall.Symbol);
+            decimal? prevCallIv = callIv.HasValue ? await GetPreviousIvAsync(conn, bestCall.Symbol) : (decimal?)null;
+            decimal? prevPutIv = putIv.HasValue ? await GetPreviousIvAsync(conn, bestPut.Symbol) : (decimal?)null;
+            decimal? prevIv = null;
+            if (callIv.HasValue && putIv.HasValue)
+            {
+                if (prevCallIv.HasValue && prevPutIv.HasValue)
+                    prevIv = Math.Round((prevCallIv.Value + prevPutIv.Value) / 2, 2);
+            }
+            else prevIv = prevCallIv ?? prevPutIv;
             if (prevIv.HasValue)
             {
                 ivDailyChange = Math.Round(atmIv.Value - prevIv.Value, 2);
@@ -375,10 +383,11 @@ public class VolatilityAnalysisService : IVolatilityAnalysisService
                 OR (option_type = 'P' AND strike_price <= @putStrike))
               AND (expiry_date IS NULL OR expiry_date >= CURRENT_DATE)
             ORDER BY 
+                ROW_NUMBER() OVER (PARTITION BY option_type ORDER BY
                 CASE 
                     WHEN option_type = 'C' THEN strike_price 
                     ELSE -strike_price 
-                END ASC
+                END ASC) ASC
             LIMIT 10";
 
         await using var cmd = new NpgsqlCommand(otmSql, conn);
