@@ -299,11 +299,11 @@ public class VolatilityCloudService : IVolatilityCloudService
         var cells = new List<VolatilityCloudCell>();
         var labels = DeltaLabels.ToList();
 
-        // Labels are assigned by position, not by delta. The middle sample is meant to land on
+        // Labels are assigned by position, not by delta. The ATM sample is meant to land on
         // "50". With 7 samples the offset is 0 and labels run 20P..20C. With 5 samples the offset
         // is 1, giving 30P, 40P, 50, 40C, 30C. An index outside the label table produces a "?n"
         // label, which matches none of the branches below except the call branch.
-        var atmCount = sampleIndices.Count / 2;
+        var atmCount = sampleIndices.IndexOf(atmStrikeIdx);
         var labelOffset = 3 - atmCount;
 
         for (int i = 0; i < sampleIndices.Count; i++)
@@ -347,12 +347,13 @@ public class VolatilityCloudService : IVolatilityCloudService
             decimal? yIv = null;
             if (label == "50")
             {
-                var ciy = callOpt != null ? yesterdayIvs.GetValueOrDefault(callOpt.Symbol).iv : (decimal?)null;
-                var piy = putOpt != null ? yesterdayIvs.GetValueOrDefault(putOpt.Symbol).iv : (decimal?)null;
-                yIv = ciy.HasValue && piy.HasValue ? Math.Round((ciy.Value + piy.Value) / 2, 2) : ciy ?? piy;
+                var ciy = callOpt != null && yesterdayIvs.TryGetValue(callOpt.Symbol, out var cyq) ? cyq.iv : (decimal?)null;
+                var piy = putOpt != null && yesterdayIvs.TryGetValue(putOpt.Symbol, out var pyq) ? pyq.iv : (decimal?)null;
+                yIv = ciy.HasValue && piy.HasValue ? Math.Round((ciy.Value + piy.Value) / 2, 2)
+                    : callOpt != null && putOpt != null ? null : ciy ?? piy;
             }
+            else if (optType == "P") { if (putOpt != null && yesterdayIvs.TryGetValue(putOpt.Symbol, out var pv)) yIv = pv.iv; }
             else if (callOpt != null && yesterdayIvs.TryGetValue(callOpt.Symbol, out var cy)) yIv = cy.iv;
-            else if (putOpt != null && yesterdayIvs.TryGetValue(putOpt.Symbol, out var py)) yIv = py.iv;
 
             cells.Add(new VolatilityCloudCell
             {
