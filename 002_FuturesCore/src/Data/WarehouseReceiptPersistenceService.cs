@@ -54,14 +54,14 @@ public class WarehouseReceiptPersistenceService : IWarehouseReceiptPersistenceSe
                 exchange = EXCLUDED.exchange";
 
         // Dapper runs the statement once per element of the sequence. Empty strings are sent as
-        // NULL, so the text columns never store "".
+        // NULL, except warehouse and wh_id, which store "" so that a repeated key still conflicts.
         await conn.ExecuteAsync(sql, entries.Select(e => new
         {
             trade_date = e.TradeDate,
             symbol = e.Symbol,
             fut_name = string.IsNullOrEmpty(e.FutName) ? null : e.FutName,
-            warehouse = string.IsNullOrEmpty(e.Warehouse) ? null : e.Warehouse,
-            wh_id = string.IsNullOrEmpty(e.WhId) ? null : e.WhId,
+            warehouse = e.Warehouse ?? "",
+            wh_id = e.WhId ?? "",
             pre_vol = e.PreVol,
             vol = e.Vol,
             vol_chg = e.VolChg,
@@ -105,15 +105,16 @@ public class WarehouseReceiptPersistenceService : IWarehouseReceiptPersistenceSe
         await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
 
-        // Only the symbol is compared case-insensitively. Warehouse and wh_id must match exactly.
+        // Only the symbol is compared case-insensitively. Warehouse and wh_id must match exactly,
+        // with NULL treated as "".
         const string sql = @"
             SELECT id, trade_date, symbol, fut_name, warehouse, wh_id,
                    pre_vol, vol, vol_chg, area, year, grade, brand, place,
                    pd, is_ct, unit, exchange, created_at
             FROM fut_wsr
             WHERE LOWER(symbol) = LOWER(@symbol)
-              AND warehouse = @warehouse
-              AND wh_id = @wh_id
+              AND COALESCE(warehouse, '') = COALESCE(@warehouse, '')
+              AND COALESCE(wh_id, '') = COALESCE(@wh_id, '')
               AND trade_date = @trade_date";
 
         var row = await conn.QueryFirstOrDefaultAsync(sql,
@@ -141,7 +142,7 @@ public class WarehouseReceiptPersistenceService : IWarehouseReceiptPersistenceSe
 
     /// <summary>
     /// Turns NULL text columns back into "" and a NULL pd into 0. This mirrors the save path, which
-    /// writes "" as NULL. The id and volume columns are cast straight to long, so a NULL in any of
+    /// writes "" as NULL except in warehouse and wh_id. The id and volume columns are cast straight to long, so a NULL in any of
     /// them throws. trade_date may arrive as DateOnly or DateTime, and both are accepted. A missing
     /// created_at becomes DateTime's default value.
     /// </summary>
