@@ -594,7 +594,7 @@ namespace Futures.Core.Models
                     Construction="买入较高行权价看涨 + 卖出较低行权价看跌",
                     Scenario="看好标的，类似合成做多但行权价不同",
                     RiskDescription="到期时在两行权价之间无损益，突破后才盈亏。远到期时类似合成期货，下跌风险大。",
-                    MaxProfit="无限（大涨时）", MaxLoss="有限（大跌时上限为行权价差）", BreakEven="依赖于两个行权价",
+                    MaxProfit="无限（大涨时）", MaxLoss="巨大（大跌时）", BreakEven="依赖于两个行权价",
                     BullishWeight=0.8, BearishWeight=0.0, NeutralWeight=0.2,
                     VolUpWeight=0.3, VolDownWeight=0.2, ThetaPosWeight=0.2, ThetaNegWeight=0.4,
                     GammaPosWeight=0.3, GammaNegWeight=0.3,
