@@ -430,16 +430,16 @@ public class StopRule
             // 解析 trailing:激活=X%,回撤=Y%
             decimal? activation = null;
             decimal? distance = null;
-            foreach (var part in legacyRule.Split(','))
+            foreach (var part in legacyRule["trailing:".Length..].Split(','))
             {
                 var p = part.Trim();
                 // Parts that fail to parse are ignored instead of rejected, so "trailing:激活=abc"
                 // falls back to the default activation.
                 if (p.StartsWith("激活=", StringComparison.OrdinalIgnoreCase) &&
-                    decimal.TryParse(p["激活=".Length..], out var act))
+                    decimal.TryParse(p["激活=".Length..].TrimEnd('%'), out var act))
                     activation = act;
                 else if (p.StartsWith("回撤=", StringComparison.OrdinalIgnoreCase) &&
-                         decimal.TryParse(p["回撤=".Length..], out var dist))
+                         decimal.TryParse(p["回撤=".Length..].TrimEnd('%'), out var dist))
                     distance = dist;
             }
             // Missing values default to 2% activation and 1% pullback, e.g. "trailing:激活=5%" gives
