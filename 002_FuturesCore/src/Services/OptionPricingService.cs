@@ -85,14 +85,14 @@ public class OptionPricingService
         {
             delta = df * NormCdf(d1);
             // Theta is divided by 365 to give the change per calendar day rather than per year.
-            theta = (-F * df * pdfD1 * sigma / (2 * sqrtT) - r * K * df * NormCdf(d2)) / 365.0;
-            rho = K * T * df * NormCdf(d2);
+            theta = (-F * df * pdfD1 * sigma / (2 * sqrtT) + r * F * df * NormCdf(d1) - r * K * df * NormCdf(d2)) / 365.0;
+            rho = -T * df * (F * NormCdf(d1) - K * NormCdf(d2));
         }
         else
         {
             delta = df * (NormCdf(d1) - 1);
-            theta = (-F * df * pdfD1 * sigma / (2 * sqrtT) + r * K * df * (1 - NormCdf(d2))) / 365.0;
-            rho = -K * T * df * (1 - NormCdf(d2));
+            theta = (-F * df * pdfD1 * sigma / (2 * sqrtT) + r * K * df * (1 - NormCdf(d2)) - r * F * df * (1 - NormCdf(d1))) / 365.0;
+            rho = -T * df * (K * (1 - NormCdf(d2)) - F * (1 - NormCdf(d1)));
         }
 
         return (delta, gamma, theta, vega, rho);
@@ -307,8 +307,8 @@ public class OptionPricingService
 
         foreach (var leg in legs)
         {
-            // Futures legs are skipped, so the portfolio delta excludes their linear exposure.
-            if (leg.OptionType == 'F') continue;
+            // Futures legs add their full linear delta and carry no other Greeks.
+            if (leg.OptionType == 'F') { totalDelta += (double)leg.Multiplier * leg.Quantity * (leg.Direction == "BUY" ? 1 : -1); continue; }
 
             double F = underlyingPrice;
             double K = (double)leg.StrikePrice;
@@ -478,9 +478,9 @@ public class OptionPricingService
 
             for (double price = startPrice; price <= endPrice + 0.01; price += priceStep)
             {
-                // Each row is computed with intrinsic-value PnL, which ignores targetDate, so
-                // every row of the matrix is the same.
-                double pnl = CalculatePnL(legs, price, currentDate, targetDate);
+                // Each row is computed with theoretical PnL at its targetDate, so the rows show
+                // the effect of time decay.
+                double pnl = CalculateTheoreticalPnL(legs, price, currentDate, targetDate);
                 row.Add(new Models.StrategyPnLPoint
                 {
                     UnderlyingPrice = System.Math.Round(price, 2),
@@ -529,9 +529,9 @@ public class OptionPricingService
                 Legs = { new() { StrikeOffset = 0, OptionType = 'C', Direction = "SELL", Ratio = 1 },
                          new() { StrikeOffset = 1, OptionType = 'C', Direction = "BUY", Ratio = 1 } } },
             new() { Name = "Bull Put Spread", ChineseName = "看跌牛市价差",   Category = "看涨", Outlook = "预期温和上涨",
-                Description = "卖出较低行权价看跌 + 买入较高行权价看跌",
-                Legs = { new() { StrikeOffset = 0, OptionType = 'P', Direction = "SELL", Ratio = 1 },
-                         new() { StrikeOffset = 1, OptionType = 'P', Direction = "BUY", Ratio = 1 } } },
+                Description = "买入较低行权价看跌 + 卖出较高行权价看跌",
+                Legs = { new() { StrikeOffset = 0, OptionType = 'P', Direction = "BUY", Ratio = 1 },
+                         new() { StrikeOffset = 1, OptionType = 'P', Direction = "SELL", Ratio = 1 } } },
 
             // 波动策略
             new() { Name = "Long Straddle", ChineseName = "买入跨式期权",   Category = "趋势", Outlook = "预期大幅波动",
