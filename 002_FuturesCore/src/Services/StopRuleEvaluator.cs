@@ -189,9 +189,10 @@ public static class StopRuleEvaluator
             // 参数不完整 → 不评估（防止 null.Value 异常）
             return new StopRuleEvaluation { IsTriggered = false };
         }
-        // While below activation, the peak is overwritten with the current PnL. Tracking therefore
-        // restarts from scratch each time profit drops under activation.
-        if (pos.PnLPercent < rule.TrailingActivation.Value)
+        // While below activation and not yet activated, the peak is overwritten with the current PnL.
+        // Once a peak at or above activation is recorded, tracking continues even below activation.
+        if (pos.PnLPercent < rule.TrailingActivation.Value
+            && !(PeakCache.TryGetValue(pos.Id, out decimal prevPeak) && prevPeak >= rule.TrailingActivation.Value))
         {
             PeakCache[pos.Id] = pos.PnLPercent;
             return new StopRuleEvaluation
