@@ -193,6 +193,7 @@ namespace Futures.Core.Services
                 var lines = new[]
                 {
                     "@echo off",
+                    "chcp 65001 >nul",
                     "setlocal enabledelayedexpansion",
                     "set STAGING=" + staging,
                     "set APP=" + app,
@@ -221,7 +222,7 @@ namespace Futures.Core.Services
                     "del /F /Q \"%~f0\" 2>nul"
                 };
                 var script = string.Join("\r\n", lines);
-                File.WriteAllText(batPath, script, System.Text.Encoding.UTF8);
+                File.WriteAllText(batPath, script, new System.Text.UTF8Encoding(false));
                 _logger.LogInformation("自更新脚本已生成: {bat}", batPath);
 
                 var psi = new ProcessStartInfo
