@@ -22,6 +22,8 @@ public class EventRadarViewModel : BindableBase
     private static List<EventRadarItem>? _cachedItems;
     private static DateTime _cachedLoadTime;
     private static bool _cachedHasLoaded;
+    private static string _cachedProductId = "";
+    private static int _cachedDaysAhead = 7;
 
     #region 筛选属性
 
@@ -168,6 +170,7 @@ public class EventRadarViewModel : BindableBase
     #region 状态属性
 
     private bool _isLoading;
+    private bool _reloadPending;
     public bool IsLoading
     {
         get => _isLoading;
@@ -235,6 +238,8 @@ public class EventRadarViewModel : BindableBase
         // 优先使用模块级缓存
         if (_cachedHasLoaded && _cachedItems != null)
         {
+            _selectedProductItem = ProductOptions.FirstOrDefault(p => p.ProductId == _cachedProductId) ?? ProductOptions[0];
+            _selectedDaysAhead = _cachedDaysAhead;
             // _allItems refers to the same list as the cache, not to a copy.
             _allItems = _cachedItems;
             UpdateStats();
@@ -254,9 +259,9 @@ public class EventRadarViewModel : BindableBase
 
     private async Task LoadAsync()
     {
-        // A load that starts while another is running returns at once, so a filter change made
-        // during a load does not fetch again.
-        if (IsLoading) return;
+        // A load that starts while another is running returns at once and marks a reload, which
+        // runs when the current load finishes.
+        if (IsLoading) { _reloadPending = true; return; }
         try
         {
             IsLoading = true;
@@ -264,9 +269,10 @@ public class EventRadarViewModel : BindableBase
 
             // An empty ProductId is the "all products" entry and is sent to the service as null.
             var productFilter = SelectedProductItem?.ProductId ?? "";
+            var daysAhead = SelectedDaysAhead;
             var items = await _radarService.GetRadarAsync(
                 productFilter: string.IsNullOrEmpty(productFilter) ? null : productFilter,
-                daysAhead: SelectedDaysAhead);
+                daysAhead: daysAhead);
 
             // The cache is only replaced after a successful fetch; when the call fails, the
             // previous items and cache stay as they were.
@@ -276,6 +282,8 @@ public class EventRadarViewModel : BindableBase
             _cachedItems = items;
             _cachedLoadTime = DateTime.Now;
             _cachedHasLoaded = true;
+            _cachedProductId = productFilter;
+            _cachedDaysAhead = daysAhead;
 
             // UpdateStats runs before ApplyFilters because the counts cover the full list, not the
             // filtered view.
@@ -295,6 +303,11 @@ public class EventRadarViewModel : BindableBase
         {
             // Clearing the flag in finally keeps the refresh command usable after a failure.
             IsLoading = false;
+            if (_reloadPending)
+            {
+                _reloadPending = false;
+                _ = LoadAsync();
+            }
         }
     }
 
