@@ -770,14 +770,25 @@ public class FuturesAnalysisViewModel : BindableBase, IDisposable
                     _selectedContractMonth = match ?? ContractMonths[0];
                     RaisePropertyChanged(nameof(SelectedContractMonth));
                 }
+                else
+                {
+                    _selectedContractMonth = null;
+                    RaisePropertyChanged(nameof(SelectedContractMonth));
+                }
             });
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "LoadMonths error: {Message}", ex.Message);
+            await Application.Current.Dispatcher.InvokeAsync(() =>
+            {
+                ContractMonths.Clear();
+                _selectedContractMonth = null;
+                RaisePropertyChanged(nameof(SelectedContractMonth));
+            });
         }
 
-        // Runs even when the months fetch failed, using whatever month is still selected.
+        // Runs even when the months fetch failed, then with no month selected.
         await LoadDataAsync();
     }
 
@@ -824,6 +835,7 @@ public class FuturesAnalysisViewModel : BindableBase, IDisposable
             // status.
             await Task.WhenAll(rankingTask, termStructTask, warehouseTask, spreadTask, macroTask, spotTask, seatTrendTask,
                 pcrTask, capitalFlowTask, macroEventsTask, macroScoreTask, volCloudTask, srTask, midTermTask, overnightTask);
+            if (version != _loadVersion) return; // superseded by newer load
 
             var rankingData = rankingTask.Result;
             var termStructData = termStructTask.Result;
@@ -935,9 +947,12 @@ public class FuturesAnalysisViewModel : BindableBase, IDisposable
                 suggestion.FuturesStrategyNote = "期货策略匹配失败: " + ex.Message;
             }
 
+            if (version != _loadVersion) return; // superseded by newer load
+
             // Dispatch back to UI thread for ObservableCollection + property updates
             await Application.Current.Dispatcher.InvokeAsync(() =>
             {
+                if (version != _loadVersion) return;
                 UnderlyingPrice = data.UnderlyingPrice;
                 Suggestion = suggestion;
                 RaiseAllSuggestionProperties();
@@ -985,7 +1000,8 @@ public class FuturesAnalysisViewModel : BindableBase, IDisposable
         }
         finally
         {
-            IsLoading = false;
+            if (version == _loadVersion)
+                IsLoading = false;
         }
     }
 
