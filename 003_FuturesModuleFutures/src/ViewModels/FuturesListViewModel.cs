@@ -55,6 +55,7 @@ public class FuturesListViewModel : BindableBase
     private string _statusText = "";
     private bool _isLoading;
     private bool _hasData;
+    private int _loadVersion;
 
     public ExchangeItem? SelectedExchange
     {
@@ -159,6 +160,7 @@ public class FuturesListViewModel : BindableBase
     {
         ProductCards.Clear();
         HasData = false;
+        _loadVersion++;
         // The empty-id entry stands for all exchanges; it loads nothing and leaves the list
         // cleared with a prompt.
         if (_selectedExchange == null || string.IsNullOrEmpty(_selectedExchange.ExchangeId))
@@ -209,6 +211,8 @@ public class FuturesListViewModel : BindableBase
             return;
         }
 
+        var exchangeId = _selectedExchange.ExchangeId;
+        var version = ++_loadVersion;
         IsLoading = true;
         HasData = false;
         StatusText = "加载中...";
@@ -218,7 +222,8 @@ public class FuturesListViewModel : BindableBase
             List<FuturesListRow> rows;
             try
             {
-                rows = await _dataService.GetFuturesListAsync(_selectedExchange.ExchangeId, null, _showExpired);
+                rows = await _dataService.GetFuturesListAsync(exchangeId, null, _showExpired);
+                if (version != _loadVersion) return;
 
                 var groups = rows.GroupBy(r => r.ProductId)
                     .Select(g =>
@@ -227,7 +232,7 @@ public class FuturesListViewModel : BindableBase
                         {
                             ProductId = g.Key,
                             ProductName = g.First().ProductName,
-                            ExchangeId = _selectedExchange.ExchangeId,
+                            ExchangeId = exchangeId,
                         };
                         // The lookup ignores case. A product listed in no sector, or loaded before
                         // the sector filters arrive, gets an empty sector.
@@ -263,6 +268,7 @@ public class FuturesListViewModel : BindableBase
 
     private async Task LoadTermStructureAsync(List<ProductCardDisplay> cards)
     {
+        var version = _loadVersion;
         // Products are analysed one at a time with one awaited call each, so the completion status
         // appears only after the last one.
         foreach (var card in cards)
@@ -290,6 +296,7 @@ public class FuturesListViewModel : BindableBase
             // The cards were updated in place, so this is the same list. Re-running the filters
             // matters because the term-structure filter matches on TermStructureRegime, which is
             // only set by the analysis above.
+            if (version != _loadVersion) return;
             _allCards = cards;  // 更新缓存 (已包含期限结构纸据)
             ApplyFilters();
             StatusText = $"{_allCards.Count} 个品种, 期限结构分析完成";
