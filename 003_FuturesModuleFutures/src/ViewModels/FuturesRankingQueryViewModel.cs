@@ -141,6 +141,7 @@ public class FuturesRankingQueryViewModel : BindableBase
                     // Setting SelectedProduct goes through its setter, which clears Instruments
                     // and starts the instrument load, so any change of exchange or date cascades
                     // down to a data refresh.
+                    _selectedProduct = null;
                     SelectedProduct = Products[0];
                     StatusText = $"已加载 {Products.Count} 个品种，请选择合约";
                 }
@@ -200,12 +201,15 @@ public class FuturesRankingQueryViewModel : BindableBase
         }
     }
 
+    private int _refreshVersion;
+
     private async Task RefreshDataAsync()
     {
         var exchangeId = SelectedExchange?.ExchangeId;
         var productId = GetProductCode(SelectedProduct);
         var instrumentId = SelectedInstrument;
         if (string.IsNullOrEmpty(exchangeId) || string.IsNullOrEmpty(instrumentId)) return;
+        var version = ++_refreshVersion;
 
         IsLoading = true; HasData = false;
         try
@@ -241,6 +245,7 @@ public class FuturesRankingQueryViewModel : BindableBase
 
             await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
             {
+                if (version != _refreshVersion) return;
                 PopulateCards(instrumentData, prevDataMap);
                 HasData = true; TitleText = $"持仓龙虎榜 — {instrumentId}";
                 StatusText = $"{SelectedExchange?.ChineseName} | {instrumentId} | {SelectedDate:yyyy-MM-dd} | 共 {instrumentData.Count} 条记录";
@@ -250,6 +255,7 @@ public class FuturesRankingQueryViewModel : BindableBase
             var analysisResult = ComputeProductAnalysis(allData, productId);
             await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
             {
+                if (version != _refreshVersion) return;
                 AnalysisLongText = analysisResult.LongText;
                 AnalysisShortText = analysisResult.ShortText;
                 AnalysisSummaryText = analysisResult.SummaryText;
@@ -259,8 +265,8 @@ public class FuturesRankingQueryViewModel : BindableBase
                 IsAnalysisExpanded = true;
             });
         }
-        catch (Exception ex) { StatusText = "查询失败: " + ex.Message; }
-        finally { IsLoading = false; }
+        catch (Exception ex) { if (version == _refreshVersion) StatusText = "查询失败: " + ex.Message; }
+        finally { if (version == _refreshVersion) IsLoading = false; }
     }
 
     private async Task CollectDataAsync()
