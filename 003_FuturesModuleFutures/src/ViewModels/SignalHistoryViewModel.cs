@@ -55,7 +55,7 @@ namespace Futures.Module.Futures.ViewModels
 
         // ---- 执行对账（计划 vs 实际）----
         private ExecutionReconciliationStats _executionStats = new();
-        public ExecutionReconciliationStats ExecutionStats { get => _executionStats; set => SetProperty(ref _executionStats, value); }
+        public ExecutionReconciliationStats ExecutionStats { get => _executionStats; set { if (SetProperty(ref _executionStats, value)) RaisePropertyChanged(nameof(ExecutionConclusionText)); } }
         public ObservableCollection<SignalGroupStats> ByExecutionClass { get; } = new();
 
         /// <summary>研判后续参考结论：优先 Conclusion；无快照时给出统一说明，避免空白。</summary>
