@@ -35,6 +35,7 @@ public class SpreadPairConfigViewModel : BindableBase
                 HasSelectedPair = value != null;
                 if (value != null)
                 {
+                    IsAddingNew = false;
                     EditProductId = value.ProductId;
                     EditPairProductId = value.PairProductId;
                     EditTsCodeA = value.TsCodeA;
