@@ -543,7 +543,7 @@ public class TradingOpportunityViewModel : BindableBase, IDisposable
             StatusText = $"扫描完成，发现 {results.Count} 条机会 | 看多{BullishCount} 看空{BearishCount} 强烈关注{HotCount}";
 
             // Evaluate for auto-trading if enabled
-            if (IsAutoTradeEnabled)
+            if (IsAutoTradeEnabled || IsOptionsAutoTradeEnabled)
             {
                 var placed = await EvaluateAutoTradeAsync();
                 if (placed > 0)
