@@ -47,7 +47,7 @@ public partial class FuturesAnalysisView : UserControl
         }
 
         // Reset previously selected card border visual
-        if (_selectedCardBorder != null && _selectedCardBorder != cardBorder)
+        if (_selectedCardBorder != null)
         {
             _selectedCardBorder.BorderBrush = new SolidColorBrush(Color.FromRgb(0x3A, 0x3A, 0x5E)); // #3A3A5E
             _selectedCardBorder.Background = new SolidColorBrush(Color.FromRgb(0x2A, 0x2A, 0x3E)); // #2A2A3E
