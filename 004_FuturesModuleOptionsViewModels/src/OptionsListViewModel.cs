@@ -63,6 +63,7 @@ public class OptionsListViewModel : BindableBase, IDisposable
     /// </summary>
     private bool _suppressUnderlyingLoad;  // 防止 OnExchangeChangedAsync 设置 null 时级联触发 OnUnderlyingChangedAsync
     private bool _showExpired;
+    private int _loadVersion;
 
     /// <summary>
     /// The underlying is prefixed with the exchange when one is selected: exchange "EX" and
@@ -349,6 +350,7 @@ public class OptionsListViewModel : BindableBase, IDisposable
         RaisePropertyChanged(nameof(SelectedUnderlying));
         RaisePropertyChanged(nameof(SelectedExpiryMonth));
         _suppressUnderlyingLoad = false;
+        _loadVersion++;
         ClearData();
 
         if (_selectedExchange == null || string.IsNullOrEmpty(_selectedExchange.ExchangeId))
@@ -382,6 +384,7 @@ public class OptionsListViewModel : BindableBase, IDisposable
         ExpiryMonths.Clear();
         _selectedExpiryMonth = null;
         RaisePropertyChanged(nameof(SelectedExpiryMonth));
+        _loadVersion++;
         ClearData();
 
         var underlying = _selectedUnderlying;
@@ -404,6 +407,7 @@ public class OptionsListViewModel : BindableBase, IDisposable
             // The price and the row list are requested concurrently. Both results are read only
             // after both tasks have finished.
             await Task.WhenAll(priceTask, rowsTask);
+            if (underlying != _selectedUnderlying) return;
             var price = priceTask.Result;
             var rows = rowsTask.Result;
             await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
@@ -459,6 +463,7 @@ public class OptionsListViewModel : BindableBase, IDisposable
             return;
         }
 
+        var version = ++_loadVersion;
         IsLoading = true;
         HasData = false;
         StatusText = "加载中...";
@@ -469,11 +474,13 @@ public class OptionsListViewModel : BindableBase, IDisposable
             // and "P" are passed through unchanged.
             var optionType = _selectedOptionType?.Value == "" ? null : _selectedOptionType?.Value;
             var rows = await _dataService.GetOptionsListAsync(_selectedExchange?.ExchangeId, underlying, optionType, _showExpired);
+            if (version != _loadVersion) return;
             _allRows = rows;
             _priceTimer.Start();
             _chartRefreshTimer.Start();
             ApplyFilter();
             await LoadIntradayChartsAsync();
+            if (version != _loadVersion) return;
             StatusText = $"共 {rows.Count} 个合约";
             HasData = rows.Count > 0;
         }
@@ -831,6 +838,7 @@ public class OptionsListViewModel : BindableBase, IDisposable
 
                 await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
                 {
+                    if (underlying != _selectedUnderlying) return;
                     UnderlyingChartSeries = result.Series;
                     UnderlyingXAxes = result.XAxes;
                     UnderlyingYAxes = result.YAxes;
@@ -880,6 +888,7 @@ public class OptionsListViewModel : BindableBase, IDisposable
 
                     await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
                     {
+                        if (underlying != _selectedUnderlying) return;
                         OptionChartSeries = optResult.Series;
                         OptionXAxes = optResult.XAxes;
                         OptionYAxes = optResult.YAxes;
