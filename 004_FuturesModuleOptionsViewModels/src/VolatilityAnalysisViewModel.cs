@@ -26,6 +26,7 @@ public class VolatilityAnalysisViewModel : BindableBase, Futures.Module.Shared.N
     private List<IvCurveData> _allCurveData = new();
     private IvCurveData? _selectedCurveData;
     private string? _pendingProductId;
+    private int _loadVersion;
 
     public ObservableCollection<ProductDisplayItem> Products { get; } = [];
     public ObservableCollection<SectorFilterItem> SectorFilters { get; } = [];
@@ -37,8 +38,8 @@ public class VolatilityAnalysisViewModel : BindableBase, Futures.Module.Shared.N
         set
         {
             // A data load starts only on an actual change to a non-null product. The task is not
-            // awaited, so two loads can overlap, and the one that finishes last sets the rows and
-            // curves.
+            // awaited, so two loads can overlap; only the most recently started one sets the rows
+            // and curves.
             if (SetProperty(ref _selectedProduct, value) && value != null)
             {
                 _ = LoadDataAsync();
@@ -294,6 +295,7 @@ public class VolatilityAnalysisViewModel : BindableBase, Futures.Module.Shared.N
     {
         var productId = _selectedProduct?.ProductId;
         if (string.IsNullOrEmpty(productId)) return;
+        var version = ++_loadVersion;
 
         IsLoading = true;
         StatusText = $"加载 {productId} 波动率数据...";
@@ -306,6 +308,7 @@ public class VolatilityAnalysisViewModel : BindableBase, Futures.Module.Shared.N
         {
             // 加载合约月份摘要
             var data = await _service.GetAnalysisAsync(productId);
+            if (version != _loadVersion) return;
 
             // The curve query starts before the summary rows are pushed to the UI, so both
             // requests overlap; it is awaited only after the rows are shown.
@@ -315,6 +318,7 @@ public class VolatilityAnalysisViewModel : BindableBase, Futures.Module.Shared.N
             // this continuation may not run on the UI thread.
             await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
             {
+                if (version != _loadVersion) return;
                 Rows.Clear();
                 foreach (var row in data)
                     Rows.Add(row);
@@ -327,12 +331,14 @@ public class VolatilityAnalysisViewModel : BindableBase, Futures.Module.Shared.N
 
             // 继续等待已运行的曲线查询
             var curves = await curveTask;
+            if (version != _loadVersion) return;
             // Curve data must be in place before SelectContractMonth runs below, since that method
             // looks up the curve for the selected month in _allCurveData.
             _allCurveData = curves;
 
             await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
             {
+                if (version != _loadVersion) return;
                 // 默认选择第一个合约月份
                 if (Rows.Count > 0)
                 {
@@ -342,8 +348,8 @@ public class VolatilityAnalysisViewModel : BindableBase, Futures.Module.Shared.N
                 }
                 else
                 {
-                    // With no rows, _selectedCurveData is left unchanged, so BuildChart either
-                    // clears the chart or redraws the previously selected curve.
+                    // With no rows, no curve is selected, so BuildChart clears the chart.
+                    _selectedCurveData = null;
                     BuildChart();
                     var displayName = ProductChineseName.GetShortDisplayLabel(productId);
                     ChartTitle = $"{displayName} 隐波曲线";
