@@ -39,18 +39,18 @@ public static class IntradayChartBuilder
             var lastDate = ticks[^1].Datetime.Date;
             sessionEnd = lastDate.AddHours(15);
 
-            if ((ticks[0].Datetime.Hour >= 18 || ticks[0].Datetime.Hour < 9))
+            if (ticks[0].Datetime.Hour >= 18)
             {
-                sessionStart = ticks[0].Datetime.Date.AddHours(21).AddDays(-1);
+                sessionStart = ticks[0].Datetime.Date.AddHours(21);
             }
             else
             {
                 sessionStart = ticks[0].Datetime.Date.AddHours(21).AddDays(-1);
             }
 
-            // The session runs from 21:00 on the day before the first tick's date to 15:00 on that
-            // date. For example, a first tick at 10:30 on day D gives D-1 21:00 to D 15:00, a span
-            // of 18 hours.
+            // The session runs from the 21:00 that opens the first tick's trading day to 15:00 on
+            // the following date. For example, a first tick at 10:30 on day D gives D-1 21:00 to
+            // D 15:00, a span of 18 hours, and a first tick at 21:30 on day D gives D 21:00 to D+1 15:00.
             sessionEnd = sessionStart.Date.AddDays(1).AddHours(15);
         }
 
