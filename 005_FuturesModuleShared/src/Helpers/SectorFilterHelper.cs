@@ -49,10 +49,12 @@ public static class SectorFilterHelper
     public static string ToBaseCode(string dbProductId, string exchangeId)
     {
         if (string.IsNullOrWhiteSpace(dbProductId)) return "";
-        // For CZCE only a single trailing C or P is removed, compared case-insensitively, and no
-        // underscore splitting is done.
+        // For CZCE only a single trailing C or P is removed from IDs longer than two characters
+        // (option products), compared case-insensitively, and no underscore splitting is done.
         if (string.Equals(exchangeId, "CZCE", StringComparison.OrdinalIgnoreCase))
-            return Regex.Replace(dbProductId, @"[CP]$", "", RegexOptions.IgnoreCase).ToUpperInvariant();
+            return (dbProductId.Length > 2
+                ? Regex.Replace(dbProductId, @"[CP]$", "", RegexOptions.IgnoreCase)
+                : dbProductId).ToUpperInvariant();
         // Any other exchange drops a trailing _o, then keeps the text after the last underscore;
         // an ID with no underscore is returned whole, uppercased.
         var stripped = Regex.Replace(dbProductId, @"_o$", "", RegexOptions.IgnoreCase);
