@@ -70,10 +70,10 @@ public class StockListViewModel : BindableBase, INavigationAware
 
     private async Task RefreshWatchlistAsync()
     {
-        // If loading fails, the previous set of codes stays in place and the list is not filtered
-        // again.
+        // If loading fails, the previous set of codes stays in place and the list is filtered
+        // again with it.
         try { var items = await _watchlistService.GetAllAsync(); _watchlistCodes = items.Select(w => w.TsCode).ToHashSet(); ApplyFilters(); }
-        catch (Exception ex) { _logger.LogError(ex, "Watchlist load error: " + ex.Message); }
+        catch (Exception ex) { _logger.LogError(ex, "Watchlist load error: " + ex.Message); ApplyFilters(); StatusText += " | 自选加载失败: " + ex.Message; }
     }
 
     private void ApplyFilters()
