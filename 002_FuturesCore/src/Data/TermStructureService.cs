@@ -257,7 +257,7 @@ public class TermStructureService : ITermStructureService
 
             // 按交易日建立 主力symbol 序列（取每个交易日最新映射）
             var perDateMain = new Dictionary<DateTime, string>();
-            var symbols = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var symbols = new HashSet<string>(StringComparer.Ordinal);
             foreach (var r in history.OrderBy(x => x.TradeDate))
             {
                 if (string.IsNullOrEmpty(r.MappingTsCode))
