@@ -1977,11 +1977,11 @@ public class CombinedAnalysisViewModel : BindableBase, IDisposable
 
                 // Select the best match: same-month if available, otherwise first available
                 string resolved;
-                // 远月 and 买入 are tested before 近月 and 卖出. A leg text containing both 买入 and 近月
-                // therefore takes the last symbol.
+                // 远月 and 买入 are tested before 近月 and 卖出, except that a leg text containing both
+                // 买入 and 近月 takes the first symbol.
                 if (symbols.Count == 1)
                     resolved = symbols[0];
-                else if (legText.Contains("远月") || legText.Contains("买入"))
+                else if (legText.Contains("远月") || (legText.Contains("买入") && !legText.Contains("近月")))
                 {
                     // For spreads, prefer the later expiry or broader strike for spread legs
                     resolved = symbols[^1]; // last in sorted list = farthest expiry
