@@ -195,8 +195,8 @@ public class SeatTrendService : ISeatTrendService
     {
         // The lookup ignores case, which means "AU" and "au" both map to SHFE. An unknown product
         // falls through to an empty string.
-        var shfe = new[] { "au", "ag", "cu", "al", "zn", "pb", "ni", "sn", "rb", "hc", "ss", "wr", "ru", "bu", "fu", "sp", "ao", "br", "sc", "lu", "nr", "bc", "ec" };
-        var ine = Array.Empty<string>();
+        var shfe = new[] { "au", "ag", "cu", "al", "zn", "pb", "ni", "sn", "rb", "hc", "ss", "wr", "ru", "bu", "fu", "sp", "ao", "br" };
+        var ine = new[] { "sc", "lu", "nr", "bc", "ec" };
         var dce = new[] { "a", "b", "m", "y", "p", "c", "cs", "jd", "lh", "i", "j", "jm", "l", "pp", "v", "eg", "eb", "pg", "rr", "fb", "bb" };
         var czce = new[] { "sr", "cf", "cy", "ta", "ma", "fg", "sa", "rm", "oi", "rs", "wh", "pm", "jr", "lr", "ri", "sf", "sm", "zc", "ur", "ap", "cj", "pf", "pk", "px", "sh" };
         var gfex = new[] { "si", "lc", "gf" };
