@@ -101,6 +101,15 @@ public class DesktopJobsTests1
     }
 
     [Fact]
+    public async Task ParamPages_SeededIndexFuturesFee_IsChargedPerLot()
+    {
+        var db = await TestDb.CreateAsync();
+        var fee = await new ProductParamService(db).GetFeeAsync("if");
+        // The default 沪深300 fee is 23 yuan a lot, not 23 basis points of a 4000 × 300 contract.
+        Assert.Equal(23m, fee!.CalculateFeePerLot(4000m * 300));
+    }
+
+    [Fact]
     public async Task Maintenance_CleanupPreviewCountsRowsPastKeepDays_ExecuteDeletesThem()
     {
         var db = await TestDb.CreateAsync();
