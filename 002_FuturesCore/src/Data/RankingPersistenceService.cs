@@ -124,9 +124,9 @@ public class RankingPersistenceService : IRankingPersistenceService
             "FROM fut_holding_records " +
             "WHERE exchange = @eid AND trade_date = @dateStr");
 
-        // The product filter is a prefix match on the symbol, so "I" matches IF, IC, IM and IO
-        // contracts alike. Matching depends on case, while ExtractProductId reports products in
-        // upper case.
+        // The product filter is a prefix match on the symbol; symbols whose letters continue past
+        // the product code are dropped below, so "P" does not match PG or PP contracts. Matching
+        // depends on case, while ExtractProductId reports products in upper case.
         if (!string.IsNullOrEmpty(productId))
             sql.Append(" AND symbol LIKE @pat");
 
@@ -151,7 +151,7 @@ public class RankingPersistenceService : IRankingPersistenceService
             LongChg = r.long_chg as long?,
             ShortHld = r.short_hld as long?,
             ShortChg = r.short_chg as long?
-        }).ToList();
+        }).Where(r => string.IsNullOrEmpty(productId) || r.Symbol.Length == productId.Length || !char.IsLetter(r.Symbol[productId.Length])).ToList();
     }
 
     private static List<CffexRankingEntry> ConvertToCffexEntries(
