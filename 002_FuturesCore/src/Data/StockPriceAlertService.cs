@@ -228,8 +228,9 @@ public class StockPriceAlertService : IStockPriceAlertService, IDisposable
         finally
         {
             // Released in finally so an exception while loading alerts does not leave future
-            // checks permanently skipped.
-            _checkLock.Release();
+            // checks permanently skipped. Dispose may have run while this check was awaiting.
+            try { _checkLock.Release(); }
+            catch (ObjectDisposedException) { }
         }
 
         return triggers;
