@@ -102,6 +102,21 @@ public class DataCollectionTests : IDisposable
     }
 
     [Fact]
+    public async Task StockDaily_AStockSavedUpToYesterday_GetsTodaysBar()
+    {
+        var stocks = new StockService(await TestDb.CreateAsync());
+        await stocks.SaveStocksAsync([new StockInfo { TsCode = "000001.SZ", Symbol = "000001", Name = "平安银行", ListStatus = "L" }]);
+        await stocks.SaveStockDailyAsync([new StockDailyRecord { TsCode = "000001.SZ", TradeDate = Day(1), Close = 10.1m }]);
+        Data("daily", new { ts_code = "000001.SZ", trade_date = Day(0), close = 10.5m });
+
+        var (saved, error) = await new StockDailyCollectionTask(Client(), stocks).ExecuteAsync();
+
+        Assert.Null(error);
+        Assert.Equal(1, saved);
+        Assert.Equal((Day(0), 10.5m), (await stocks.GetStockDailyAsync("000001.SZ")).Select(d => (d.TradeDate, d.Close)).Max());
+    }
+
+    [Fact]
     public async Task StockFinancial_OnAFreshDatabase_SavesEveryStockWithTheDocumentedFields()
     {
         string[] codes = ["000001.SZ", "000002.SZ", "000004.SZ", "000005.SZ", "000006.SZ"];
