@@ -26,7 +26,8 @@ public class StrategyPerformanceSnapshot
 
 	/// <summary>信号过拟合警告：回测胜率比实盘高 15pp 以上且实盘样本 ≥ 3</summary>
 	public bool HasSignificantGap =>
-		LiveTrades >= 3 && BacktestTrades >= 5 && WinRateGap > 15;
+		LiveTrades >= 3 && BacktestTrades >= 5 && WinRateGap > 15
+		&& (LiveWinRate > 0 || LiveAvgPnLPercent < 0);
 
 	/// <summary>对比文本（UI 用）</summary>
 	public string LiveWinRateText => LiveTrades > 0 ? $"{LiveWinRate:F1}%" : "--";
