@@ -163,6 +163,28 @@ public class DataServicesTests
     }
 
     [Fact]
+    public async Task SavedStrategy_TrailingTakeProfitFiresWhenProfitFallsBelowActivation()
+    {
+        const string quote = "INSERT INTO quotes_option_realtime (symbol, datetime, last_price) VALUES ('SHFE.cu2601C80000', @now, @price)";
+        var db = await DbAsync(quote, new { now = DateTime.Now.AddSeconds(-1), price = 130m });
+        var svc = new SavedStrategyService(db, new RealtimePriceCache(db));
+        await svc.SaveAsync(new SavedStrategy
+        {
+            Name = "买权", Legs = { new() { Symbol = "SHFE.cu2601C80000", OptionType = 'C', EntryPrice = 100, Multiplier = 10 } },
+            TakeProfitSpec = new TypedRuleSpec { Condition = "trailing_pnl_percent", TrailingActivation = 20, TrailingDistance = 5 },
+        });
+        await svc.RefreshPricesAsync(await svc.GetOpenStrategiesAsync());
+
+        // Profit falls from the +30 % peak to +10 %: under the 20 % activation, 20 points off the peak.
+        await Exec(db, quote, new { now = DateTime.Now, price = 110m });
+        svc = new SavedStrategyService(db, new RealtimePriceCache(db)); // past the price cache's lifetime
+        await svc.RefreshPricesAsync(await svc.GetOpenStrategiesAsync());
+
+        var s = (await svc.GetOpenStrategiesAsync()).Single();
+        Assert.Equal((10m, true), (s.PnLPercent, s.IsTakeProfitTriggered));
+    }
+
+    [Fact]
     public async Task MainContractMapping_LatestAndHistory_UnknownCodeIsNull()
     {
         var svc = new FuturesMappingPersistenceService(await DbAsync());
