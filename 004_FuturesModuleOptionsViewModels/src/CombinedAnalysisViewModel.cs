@@ -648,14 +648,25 @@ public class CombinedAnalysisViewModel : BindableBase, IDisposable
                     // its own LoadDataAsync. The single load runs at the end of this method.
                     RaisePropertyChanged(nameof(SelectedContractMonth));
                 }
+                else
+                {
+                    _selectedContractMonth = null;
+                    RaisePropertyChanged(nameof(SelectedContractMonth));
+                }
             });
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "LoadMonths error: " + ex.Message);
+            await Application.Current!.Dispatcher.InvokeAsync(() =>
+            {
+                ContractMonths.Clear();
+                _selectedContractMonth = null;
+                RaisePropertyChanged(nameof(SelectedContractMonth));
+            });
         }
 
-        // This still runs when the month query failed, using whatever month is currently selected.
+        // This still runs when the month query failed, then with no month selected.
         await LoadDataAsync();
     }
 
@@ -779,7 +790,7 @@ public class CombinedAnalysisViewModel : BindableBase, IDisposable
             StatusText = "错误: " + ex.Message;
             _logger.LogError(ex, $"Load error: {ex}");
         }
-        finally { IsLoading = false; }
+        finally { if (version == _loadVersion) IsLoading = false; }
     }
 
     /// <summary>
