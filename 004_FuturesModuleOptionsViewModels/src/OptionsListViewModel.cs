@@ -361,7 +361,9 @@ public class OptionsListViewModel : BindableBase, IDisposable
 
         try
         {
-            var symbols = await _dataService.GetOptionsUnderlyingSymbolsAsync(_selectedExchange.ExchangeId);
+            var exchangeId = _selectedExchange.ExchangeId;
+            var symbols = await _dataService.GetOptionsUnderlyingSymbolsAsync(exchangeId);
+            if (exchangeId != _selectedExchange?.ExchangeId) return;
             await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
             {
                 _allUnderlyingSymbols = symbols;
