@@ -511,16 +511,18 @@ public class AutoTradeExecutionService : IAutoTradeExecutionService, IDisposable
             var equity = account.Balance + account.Margin;
             var allOpenPlaced = await _savedStrategyService.GetOpenPlacedStrategiesAsync();
             var currentHeld = allOpenPlaced.Sum(s => s.HeldFund);
-            // This uses the plan's per-leg quantities scaled by SuggestedVolume, as placed. A BUY leg
-            // costs price × multiplier × quantity. A SELL leg takes the larger of that premium and
-            // underlying × multiplier × margin rate × quantity. Example: a SELL leg at 20 with
+            // This uses the plan's per-leg quantities scaled by SuggestedVolume, as placed. A futures
+            // leg, long or short, takes its margin. A BUY option leg costs price × multiplier ×
+            // quantity. A SELL option leg takes the larger of that premium and underlying ×
+            // multiplier × margin rate × quantity. Example: a SELL leg at 20 with
             // multiplier 10 and quantity 1 has a premium of 200. With underlying 3000 and margin
             // rate 0.1, the margin is 3000 × 10 × 0.1 × 1 = 3000, so the leg counts as 3000.
             var newFund = plan.Legs.Sum(l =>
             {
                 var pv = (decimal)l.EntryPrice * (decimal)l.Multiplier * (decimal)(l.Quantity * plan.SuggestedVolume);
-                if (l.Direction == "BUY") return pv;
                 var uv = plan.UnderlyingPrice * (decimal)l.Multiplier * plan.MarginRate * (decimal)(l.Quantity * plan.SuggestedVolume);
+                if (l.OptionType == 'F') return uv;
+                if (l.Direction == "BUY") return pv;
                 return Math.Max(pv, uv);
             });
             // Example: with equity 100,000 the cap is 50,000. If 45,000 is already held and the
