@@ -80,11 +80,12 @@ public class FuturesModuleJobsTests : IDisposable
     {
         var db = await DbAsync();
         var date = DateOnly.FromDateTime(Today.AddDays(-1));
-        FutHoldingRecord Row(string sym, string broker, long lng, long sht) => new()
+        FutHoldingRecord Row(string sym, string broker, long lng, long sht, string exchange = "SHFE") => new()
         {
-            TradeDate = date.ToString("yyyyMMdd"), Symbol = sym, Broker = broker, Exchange = "SHFE", Vol = lng + sht, LongHld = lng, ShortHld = sht,
+            TradeDate = date.ToString("yyyyMMdd"), Symbol = sym, Broker = broker, Exchange = exchange, Vol = lng + sht, LongHld = lng, ShortHld = sht,
         };
         await new FutHoldingPersistenceService(db).SaveAsync([Row("CU2601", "甲期货", 900, 100), Row("CU2601", "乙期货", 300, 800), Row("CU2602", "甲期货", 50, 10)]);
+        await new FutHoldingPersistenceService(db).SaveAsync([Row("P2601", "甲期货", 10, 5, "DCE"), Row("PP2601", "甲期货", 20, 5, "DCE")]);
         var svc = new TushareExchangeRankingService(new RankingPersistenceService(db));
 
         var exchanges = await svc.GetExchangesByAssetAsync(AssetType.Futures);
@@ -95,6 +96,7 @@ public class FuturesModuleJobsTests : IDisposable
         Assert.Contains(exchanges, e => e.ExchangeId == "SHFE");
         Assert.Equal(["CU"], products);
         Assert.Equal(["CU2601", "CU2602"], instruments);
+        Assert.Equal(["P2601"], await svc.GetInstrumentsAsync("DCE", date, "P", isFutures: true));
         Assert.Equal(["甲期货", "乙期货"], ranks.Where(e => e.DataTypeId == 1).OrderBy(e => e.RankNo).Select(e => e.ShortName));
         Assert.Equal(["乙期货", "甲期货"], ranks.Where(e => e.DataTypeId == 2).OrderBy(e => e.RankNo).Select(e => e.ShortName));
     }
