@@ -597,7 +597,7 @@ public class AutoTradeExecutionService : IAutoTradeExecutionService, IDisposable
             UpdateTime = DateTime.Now
         };
 
-        // 先持久化，再下单（方案B）—— 服务端一次下单 strategy.Legs 全部腿
+        // 先持久化，再下单 —— 服务端一次下单 strategy.Legs 全部腿
         int strategyId;
         // The strategy is saved before placing, so its id can be attached as PositionId to the
         // reject, place and fill rows. It is also the key the close hook receives later.

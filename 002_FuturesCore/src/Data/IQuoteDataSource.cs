@@ -30,6 +30,6 @@ public interface IQuoteDataSource
     /// <summary>启动优先级（数值小 = 优先尝试）</summary>
     int Priority { get; }
 
-    /// <summary>获取标的物最新价格（用于 Phase 3 的价格联动）</summary>
+    /// <summary>获取标的物最新价格（用于价格联动）</summary>
     Task<decimal?> GetLastPriceAsync(string symbol);
 }

@@ -3,8 +3,8 @@ using Futures.Core.Models;
 namespace Futures.Core.Data;
 
 /// <summary>
-/// 期现基差分析服务（方向一 Phase 3 阶段 2）。
-/// 基于 Phase 2 方案 A：用 CNOOC 动态均价化工品替代 SHFE 原油 Bloomberg 报价。
+/// 期现基差分析服务。
+/// 用 CNOOC 动态均价化工品替代 SHFE 原油 Bloomberg 报价。
 /// </summary>
 public interface ISpotBasisService
 {

@@ -3,7 +3,7 @@ using Futures.Core.Models;
 namespace Futures.Core.Data;
 
 /// <summary>
-/// 跨品种价差分析服务（方向一 Phase 3 阶段 5）。
+/// 跨品种价差分析服务。
 /// 名称从 OilSpreadAnalysisService 改为 Spread，同时将 BZ09/WTI-BRENT 的静态配置
 /// 提取到 SeedDataLoader 的 spread_pair_config 种子中。
 /// </summary>

@@ -92,7 +92,7 @@ public class SignalHistoryService : ISignalHistoryService
         return record;
     }
 
-    // ==================== 记录进场信号 (Issue 2) ====================
+    // ==================== 记录进场信号 ====================
 
     /// <summary>
     /// 记录进场信号 — 去重模式

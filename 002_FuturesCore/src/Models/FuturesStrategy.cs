@@ -33,7 +33,7 @@ public class FuturesStrategy
     public double SeatBullishWeight { get; set; }   // 席位连续增净多权重
     public double SeatBearishWeight { get; set; }   // 席位连续增净空权重
 
-    // 宏观因子权重 (Phase 2.4)
+    // 宏观因子权重
     public double MacroWeight { get; set; }         // 宏观事件策略权重
 
     // 策略复杂度 (0=极简, 1=简单, 2=中等, 3=复杂, 4=高级, 5=专家级)

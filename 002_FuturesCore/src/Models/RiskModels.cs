@@ -1,7 +1,7 @@
 namespace Futures.Core.Models;
 
 /// <summary>
-/// 风控规则（数据库 TimescaleDB，#13 扩展）
+/// 风控规则（数据库 TimescaleDB）
 /// </summary>
 public class RiskRule
 {

@@ -55,7 +55,7 @@ public class SavedStrategy
     public int Volume { get; set; } = 1;
     public decimal Multiplier { get; set; } = 1;
 
-    // === 盈亏跟踪（#8）===
+    // === 盈亏跟踪 ===
     public decimal EntryPrice { get; set; } = 0;
     /// <summary>
     /// Every getter below is recomputed on each read and none of them caches a value.

@@ -20,7 +20,7 @@ public class ScoredStrategy
     public double ThetaScore { get; set; }       // Theta 收益可行性 0~10
     public double GammaScore { get; set; }       // Gamma 风险管控 0~10
     public double ComplexityBonus { get; set; }  // 复杂度加分 -10~5
-    public bool IsQuadrantStrategy { get; set; }  // #7 象限分析策略标记
+    public bool IsQuadrantStrategy { get; set; }  // 象限分析策略标记
 
     /// <summary>评分进度条（5格）</summary>
     public string ScoreBar

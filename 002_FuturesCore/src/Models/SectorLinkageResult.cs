@@ -1,7 +1,7 @@
 namespace Futures.Core.Models;
 
 /// <summary>
-/// 联动分析结果（#7 跨品种联动）
+/// 联动分析结果（跨品种联动）
 /// </summary>
 public class SectorLinkageResult
 {

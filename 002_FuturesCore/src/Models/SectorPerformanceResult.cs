@@ -1,7 +1,7 @@
 namespace Futures.Core.Models;
 
 /// <summary>
-/// 板块区间业绩结果（#6 + #7 复用）
+/// 板块区间业绩结果
 /// </summary>
 public class SectorPerformanceResult
 {

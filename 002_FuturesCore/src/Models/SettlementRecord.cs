@@ -1,7 +1,7 @@
 namespace Futures.Core.Models;
 
 /// <summary>
-/// 日结算记录（#14 历史延伸）
+/// 日结算记录
 /// 每日结算时自动生成，记录账户盘中盈亏
 /// </summary>
 public class SettlementRecord

@@ -165,7 +165,7 @@ public class SignalHistoryRecord
     /// <summary>是否有 AI 计划入场价（用于「按计划执行 offset 记账」）。</summary>
     public bool HasPlan => PlanEntryPrice > 0;
 
-    /// <summary>方案 X 入场归类（无 plan/无入场价 = NoPlan）。</summary>
+    /// <summary>入场归类（无 plan/无入场价 = NoPlan）。</summary>
     public ExecutionClassKind ExecutionClass => ExecutionClassifier.Classify(this);
 
     /// <summary>归类芯片文本：按计划 / 追价 / 更好价格 / （空=非执行关联）。</summary>
@@ -323,7 +323,7 @@ public class StrategyReliability
 }
 
 /// <summary>
-/// 方案 X「执行偏差记账」分类器 —— 纯函数，可单测。
+/// 「执行偏差记账」分类器 —— 纯函数，可单测。
 /// </summary>
 public static class ExecutionClassifier
 {
@@ -331,7 +331,7 @@ public static class ExecutionClassifier
     public const double TolerancePercent = 0.25;
 
     /// <summary>用于归类的有效入场价：优先实际成交价（<see cref="SignalHistoryRecord.ActualEntryPrice"/>），
-    /// 未绑定真实成交则回退 AI 形状入场价 <see cref="SignalHistoryRecord.EntryPrice"/>（方案 Y 实盘反馈闭环）。</summary>
+    /// 未绑定真实成交则回退 AI 形状入场价 <see cref="SignalHistoryRecord.EntryPrice"/>（实盘反馈闭环）。</summary>
     public static decimal EffectiveEntryPrice(SignalHistoryRecord r)
         => r != null && r.ActualEntryPrice > 0 ? r.ActualEntryPrice : (r?.EntryPrice ?? 0);
 
@@ -373,7 +373,7 @@ public static class ExecutionClassifier
     }
 }
 
-/// <summary>方案 X 聚合统计（只读投影）。</summary>
+/// <summary>聚合统计（只读投影）。</summary>
 public class ExecutionReconciliationStats
 {
     public int TotalPlanned { get; set; }                 // 有 plan 的已平仓总数

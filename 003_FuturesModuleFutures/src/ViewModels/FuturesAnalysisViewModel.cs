@@ -524,7 +524,7 @@ public class FuturesAnalysisViewModel : BindableBase, IDisposable
     public DelegateCommand CopySelectedStrategyCommand { get; }
     public DelegateCommand NavigateToRiskDashboardCommand { get; }
 
-    // ── FuturesStrategies (PR-1) ──
+    // ── FuturesStrategies ──
 
     public ObservableCollection<ScoredFuturesStrategy> FuturesStrategies { get; } = new();
 
