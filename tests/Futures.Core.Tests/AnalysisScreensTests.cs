@@ -5,7 +5,7 @@ using Futures.Core.Models;
 namespace Futures.Core.Tests;
 
 /// <summary>
-/// The analysis screens (issue 17) through the core services their view-models call, with the
+/// The analysis screens through the core services their view-models call, with the
 /// arguments they pass, on rows each test writes.
 /// </summary>
 public class AnalysisScreensTests

@@ -5,7 +5,7 @@ using Futures.Core.Services;
 namespace Futures.Core.Tests;
 
 /// <summary>
-/// AutoStop (issue 14) with the simulated broker and the risk control joined as the desktop joins them.
+/// AutoStop with the simulated broker and the risk control joined as the desktop joins them.
 /// </summary>
 public class AutoStopTests
 {

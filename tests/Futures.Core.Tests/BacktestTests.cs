@@ -5,7 +5,7 @@ using Futures.Core.Models;
 namespace Futures.Core.Tests;
 
 /// <summary>
-/// Backtests (issues 16 and 22): futures templates through IStrategyBacktestService with the
+/// Backtests: futures templates through IStrategyBacktestService with the
 /// config the Backtest page builds, and the options backtest, on daily quotes the test writes.
 /// </summary>
 public class BacktestTests

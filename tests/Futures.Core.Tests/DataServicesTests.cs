@@ -5,7 +5,7 @@ using Futures.Core.Services;
 
 namespace Futures.Core.Tests;
 
-/// <summary>The data services behind the screens (issue 4), on rows each test writes.</summary>
+/// <summary>The data services behind the screens, on rows each test writes.</summary>
 public class DataServicesTests
 {
     private static readonly DateTime D1 = DateTime.Today.AddDays(-2), D2 = DateTime.Today.AddDays(-1);

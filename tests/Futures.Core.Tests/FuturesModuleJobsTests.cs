@@ -6,7 +6,7 @@ using Futures.Core.Services;
 namespace Futures.Core.Tests;
 
 /// <summary>
-/// The futures module's jobs (issue 8) through the core services its view-models call, with the
+/// The futures module's jobs through the core services its view-models call, with the
 /// arguments they pass, on rows each test writes.
 /// </summary>
 public class FuturesModuleJobsTests : IDisposable

@@ -5,10 +5,10 @@ using Futures.Core.Models;
 namespace Futures.Core.Tests;
 
 /// <summary>
-/// Desktop jobs (issue 7, first share): each through the core service its view-model calls, with
+/// Desktop jobs: each through the core service its view-model calls, with
 /// the arguments the view-model passes, on rows the test writes.
 /// </summary>
-public class DesktopJobsTests1
+public class DesktopToolPagesTests
 {
     private static async Task Exec(IDbConnectionFactory db, string sql, object? args = null)
     {

@@ -7,10 +7,10 @@ using Futures.Core.Services;
 namespace Futures.Core.Tests;
 
 /// <summary>
-/// Desktop jobs (issue 7, second share): each through the core service its view-model calls, with
+/// Desktop jobs: each through the core service its view-model calls, with
 /// the arguments the view-model passes, on rows the test writes.
 /// </summary>
-public class DesktopJobsTests2
+public class DesktopMonitoringPagesTests
 {
     private static async Task Exec(IDbConnectionFactory db, string sql, object? args = null)
     {
