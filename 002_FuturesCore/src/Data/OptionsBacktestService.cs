@@ -252,29 +252,29 @@ public class OptionsBacktestService : IOptionsBacktestService
         if (strategyId is >= 11 and <= 16 && farChain == null) return new();
 
         // ── 横截面查询辅助 ──
-        List<BacktestLeg>? sc(char type, decimal strike, string dir)          // 单腿
+        List<BacktestLeg>? singleLeg(char type, decimal strike, string dir)          // 单腿
         {
             var c = FindContract(chain, type, strike);
             return c != null ? new() { MakeLeg(c, dir, mult) } : null;
         }
-        List<BacktestLeg>? dm(char t1, decimal s1, string d1, char t2, decimal s2, string d2)   // 双腿
+        List<BacktestLeg>? twoLegs(char t1, decimal s1, string d1, char t2, decimal s2, string d2)   // 双腿
         {
             var c1 = FindContract(chain, t1, s1); var c2 = FindContract(chain, t2, s2);
             return c1 != null && c2 != null ? new() { MakeLeg(c1, d1, mult), MakeLeg(c2, d2, mult) } : null;
         }
-        List<BacktestLeg>? dmV(char t1, decimal s1, string d1, List<OptionContract>? ch2, char t2, decimal s2, string d2)
+        List<BacktestLeg>? calendarLegs(char t1, decimal s1, string d1, List<OptionContract>? ch2, char t2, decimal s2, string d2)
         {
             var c1 = FindContract(chain, t1, s1);
             var c2 = FindContract(ch2 ?? new(), t2, s2);
             return c1 != null && c2 != null ? new() { MakeLeg(c1, d1, mult), MakeLeg(c2, d2, mult) } : null;
         }
-        List<BacktestLeg>? dmW(char t1, decimal s1, string d1, char t2, decimal s2, string d2, int qty2)
+        List<BacktestLeg>? ratioLegs(char t1, decimal s1, string d1, char t2, decimal s2, string d2, int qty2)
         {
             var c1 = FindContract(chain, t1, s1); var c2 = FindContract(chain, t2, s2);
             return c1 != null && c2 != null ? new() { MakeLeg(c1, d1, mult, 1), MakeLeg(c2, d2, mult, qty2) } : null;
         }
         List<BacktestLeg> orEmpty(List<BacktestLeg>? legs) => legs ?? new();
-        List<BacktestLeg>? qm(List<(char Type, decimal Strike, string Dir)> specs)  // 任意腿
+        List<BacktestLeg>? multiLegs(List<(char Type, decimal Strike, string Dir)> specs)  // 任意腿
         {
             var result = new List<BacktestLeg>();
             foreach (var (type, strike, dir) in specs)
@@ -288,8 +288,8 @@ public class OptionsBacktestService : IOptionsBacktestService
 
         switch (strategyId)
         {
-            case 1: return orEmpty(sc('C', up, "BUY"));                              // 买认购
-            case 2: return orEmpty(sc('P', down, "BUY"));                            // 买认沽
+            case 1: return orEmpty(singleLeg('C', up, "BUY"));                              // 买认购
+            case 2: return orEmpty(singleLeg('P', down, "BUY"));                            // 买认沽
             case 3:                                                                  // Covered Call（勾兑式）：多期货上卖虚值Call
             {
                 var c = FindContract(chain, 'C', otmCall);
@@ -302,44 +302,44 @@ public class OptionsBacktestService : IOptionsBacktestService
                 if (c == null) return new();
                 return new() { FuturesLeg(futSymbol, "SELL", mult), MakeLeg(c, "BUY", mult) };
             }
-            case 5: return orEmpty(sc('P', down, "SELL"));                            // 卖认沽
-            case 6: return orEmpty(sc('C', up, "SELL"));                              // 卖认购
-            case 7: return orEmpty(dm('C', atm, "BUY", 'C', up, "SELL"));             // 牛市Call价差
-            case 8: return orEmpty(dm('C', atm, "SELL", 'C', up, "BUY"));            // 熊市Call价差
-            case 9: return orEmpty(dm('P', atm, "SELL", 'P', down, "BUY"));          // 牛市Put价差
-            case 10: return orEmpty(dm('P', atm, "BUY", 'P', down, "SELL"));         // 熊市Put价差
-            case 11: return orEmpty(dmV('C', atm, "SELL", farChain, 'C', snapFar(atm), "BUY")); // Calendar Call
-            case 12: return orEmpty(dmV('P', atm, "SELL", farChain, 'P', snapFar(atm), "BUY")); // Calendar Put
-            case 13: return orEmpty(dmV('C', atm, "BUY", farChain, 'C', snapFar(atm), "SELL"));  // 反向Calendar Call
-            case 14: return orEmpty(dmV('P', atm, "BUY", farChain, 'P', snapFar(atm), "SELL"));  // 反向Calendar Put
-            case 15: return orEmpty(dmV('C', atm, "SELL", farChain, 'C', snapFar(down), "BUY")); // Diagonal Call
-            case 16: return orEmpty(dmV('P', atm, "SELL", farChain, 'P', snapFar(up), "BUY"));   // Diagonal Put
+            case 5: return orEmpty(singleLeg('P', down, "SELL"));                            // 卖认沽
+            case 6: return orEmpty(singleLeg('C', up, "SELL"));                              // 卖认购
+            case 7: return orEmpty(twoLegs('C', atm, "BUY", 'C', up, "SELL"));             // 牛市Call价差
+            case 8: return orEmpty(twoLegs('C', atm, "SELL", 'C', up, "BUY"));            // 熊市Call价差
+            case 9: return orEmpty(twoLegs('P', atm, "SELL", 'P', down, "BUY"));          // 牛市Put价差
+            case 10: return orEmpty(twoLegs('P', atm, "BUY", 'P', down, "SELL"));         // 熊市Put价差
+            case 11: return orEmpty(calendarLegs('C', atm, "SELL", farChain, 'C', snapFar(atm), "BUY")); // Calendar Call
+            case 12: return orEmpty(calendarLegs('P', atm, "SELL", farChain, 'P', snapFar(atm), "BUY")); // Calendar Put
+            case 13: return orEmpty(calendarLegs('C', atm, "BUY", farChain, 'C', snapFar(atm), "SELL"));  // 反向Calendar Call
+            case 14: return orEmpty(calendarLegs('P', atm, "BUY", farChain, 'P', snapFar(atm), "SELL"));  // 反向Calendar Put
+            case 15: return orEmpty(calendarLegs('C', atm, "SELL", farChain, 'C', snapFar(down), "BUY")); // Diagonal Call
+            case 16: return orEmpty(calendarLegs('P', atm, "SELL", farChain, 'P', snapFar(up), "BUY"));   // Diagonal Put
             case 17:                                                                 // Collar（领式）：多期货+买虚值Put+卖虚值Call
             {
                 var p = FindContract(chain, 'P', down); var c = FindContract(chain, 'C', up);
                 if (p == null || c == null) return new();
                 return new() { FuturesLeg(futSymbol, "BUY", mult), MakeLeg(p, "BUY", mult), MakeLeg(c, "SELL", mult) };
             }
-            case 18: return orEmpty(dm('C', atm, "BUY", 'P', atm, "BUY"));           // Straddle
-            case 19: return orEmpty(dm('C', up, "BUY", 'P', down, "BUY"));           // Strangle
-            case 20: return orEmpty(dm('C', atm, "SELL", 'P', atm, "SELL"));         // Short Straddle
-            case 21: return orEmpty(dm('C', up, "SELL", 'P', down, "SELL"));         // Short Strangle
-            case 22: return orEmpty(qm(new() { ('P', otmPut, "BUY"), ('P', atm, "SELL"), ('C', atm, "SELL"), ('C', otmCall, "BUY") })); // Iron Condor
-            case 23: return orEmpty(qm(new() { ('P', fOtmPut, "BUY"), ('P', otmPut, "SELL"), ('C', otmCall, "SELL"), ('C', fOtmCall, "BUY") }));
-            case 24: return orEmpty(qm(new() { ('C', down, "SELL"), ('C', atm, "BUY"), ('C', atm, "BUY"), ('C', up, "SELL") })); // Call Fly
-            case 25: return orEmpty(qm(new() { ('P', up, "SELL"), ('P', atm, "BUY"), ('P', atm, "BUY"), ('P', down, "SELL") })); // Put Fly
-            case 26: return orEmpty(dmW('C', atm, "BUY", 'C', up, "SELL", 2));       // Call Ratio
-            case 27: return orEmpty(dmW('C', atm, "SELL", 'C', up, "BUY", 2));      // Call Ratio Back
-            case 28: return orEmpty(dmW('P', atm, "SELL", 'P', down, "BUY", 2));    // Put Ratio
-            case 29: return orEmpty(dmW('P', atm, "BUY", 'P', down, "SELL", 2));    // Put Ratio Back
-            case 30: return orEmpty(dmW('C', atm, "SELL", 'C', up, "BUY", 2));      // Call Ratio Spread
-            case 31: return orEmpty(dmW('P', atm, "SELL", 'P', down, "BUY", 2));    // Put Ratio Spread
-            case 32: return orEmpty(qm(new() { ('C', down, "BUY"), ('C', otmPut, "SELL"), ('C', otmCall, "SELL"), ('C', up, "BUY") })); // Broken Wing
-            case 33: return orEmpty(qm(new() { ('C', down, "SELL"), ('C', atm, "BUY"), ('C', atm, "BUY"), ('C', up, "SELL") }));
-            case 34: return orEmpty(qm(new() { ('P', up, "BUY"), ('P', otmCall, "SELL"), ('P', otmPut, "SELL"), ('P', down, "BUY") }));
-            case 35: return orEmpty(qm(new() { ('P', up, "SELL"), ('P', atm, "BUY"), ('P', atm, "BUY"), ('P', down, "SELL") }));
+            case 18: return orEmpty(twoLegs('C', atm, "BUY", 'P', atm, "BUY"));           // Straddle
+            case 19: return orEmpty(twoLegs('C', up, "BUY", 'P', down, "BUY"));           // Strangle
+            case 20: return orEmpty(twoLegs('C', atm, "SELL", 'P', atm, "SELL"));         // Short Straddle
+            case 21: return orEmpty(twoLegs('C', up, "SELL", 'P', down, "SELL"));         // Short Strangle
+            case 22: return orEmpty(multiLegs(new() { ('P', otmPut, "BUY"), ('P', atm, "SELL"), ('C', atm, "SELL"), ('C', otmCall, "BUY") })); // Iron Condor
+            case 23: return orEmpty(multiLegs(new() { ('P', fOtmPut, "BUY"), ('P', otmPut, "SELL"), ('C', otmCall, "SELL"), ('C', fOtmCall, "BUY") }));
+            case 24: return orEmpty(multiLegs(new() { ('C', down, "SELL"), ('C', atm, "BUY"), ('C', atm, "BUY"), ('C', up, "SELL") })); // Call Fly
+            case 25: return orEmpty(multiLegs(new() { ('P', up, "SELL"), ('P', atm, "BUY"), ('P', atm, "BUY"), ('P', down, "SELL") })); // Put Fly
+            case 26: return orEmpty(ratioLegs('C', atm, "BUY", 'C', up, "SELL", 2));       // Call Ratio
+            case 27: return orEmpty(ratioLegs('C', atm, "SELL", 'C', up, "BUY", 2));      // Call Ratio Back
+            case 28: return orEmpty(ratioLegs('P', atm, "SELL", 'P', down, "BUY", 2));    // Put Ratio
+            case 29: return orEmpty(ratioLegs('P', atm, "BUY", 'P', down, "SELL", 2));    // Put Ratio Back
+            case 30: return orEmpty(ratioLegs('C', atm, "SELL", 'C', up, "BUY", 2));      // Call Ratio Spread
+            case 31: return orEmpty(ratioLegs('P', atm, "SELL", 'P', down, "BUY", 2));    // Put Ratio Spread
+            case 32: return orEmpty(multiLegs(new() { ('C', down, "BUY"), ('C', otmPut, "SELL"), ('C', otmCall, "SELL"), ('C', up, "BUY") })); // Broken Wing
+            case 33: return orEmpty(multiLegs(new() { ('C', down, "SELL"), ('C', atm, "BUY"), ('C', atm, "BUY"), ('C', up, "SELL") }));
+            case 34: return orEmpty(multiLegs(new() { ('P', up, "BUY"), ('P', otmCall, "SELL"), ('P', otmPut, "SELL"), ('P', down, "BUY") }));
+            case 35: return orEmpty(multiLegs(new() { ('P', up, "SELL"), ('P', atm, "BUY"), ('P', atm, "BUY"), ('P', down, "SELL") }));
             case 36:
-            case 37: return orEmpty(qm(new() { ('C', atm, "BUY"), ('P', atm, "BUY"), ('P', down, "SELL"), ('C', up, "SELL") })); // Jade Lizard
+            case 37: return orEmpty(multiLegs(new() { ('C', atm, "BUY"), ('P', atm, "BUY"), ('P', down, "SELL"), ('C', up, "SELL") })); // Jade Lizard
             case 38:                                                                 // Straddle Pin (1/2 ATM)
             {
                 var p = FindContract(chain, 'P', atm); var c = FindContract(chain, 'C', atm);
@@ -352,12 +352,12 @@ public class OptionsBacktestService : IOptionsBacktestService
                 if (p == null || c == null) return new();
                 return new() { MakeLeg(p, "BUY", mult, 2), MakeLeg(c, "BUY", mult, 1) };
             }
-            case 40: return orEmpty(dm('C', atm, "BUY", 'P', atm, "SELL"));          // Synthetic Long
-            case 41: return orEmpty(dm('C', atm, "SELL", 'P', atm, "BUY"));          // Synthetic Short
-            case 42: return orEmpty(dm('P', otmPut, "SELL", 'C', otmCall, "BUY"));  // Risk Reversal
-            case 43: return orEmpty(dm('C', otmCall, "SELL", 'P', otmPut, "BUY"));  // Risk Reversal (inv)
-            case 44: return orEmpty(dmW('C', atm, "BUY", 'C', up, "SELL", 2));      // Call Backspread
-            case 45: return orEmpty(dmW('P', atm, "BUY", 'P', down, "SELL", 2));    // Put Backspread
+            case 40: return orEmpty(twoLegs('C', atm, "BUY", 'P', atm, "SELL"));          // Synthetic Long
+            case 41: return orEmpty(twoLegs('C', atm, "SELL", 'P', atm, "BUY"));          // Synthetic Short
+            case 42: return orEmpty(twoLegs('P', otmPut, "SELL", 'C', otmCall, "BUY"));  // Risk Reversal
+            case 43: return orEmpty(twoLegs('C', otmCall, "SELL", 'P', otmPut, "BUY"));  // Risk Reversal (inv)
+            case 44: return orEmpty(ratioLegs('C', atm, "BUY", 'C', up, "SELL", 2));      // Call Backspread
+            case 45: return orEmpty(ratioLegs('P', atm, "BUY", 'P', down, "SELL", 2));    // Put Backspread
             default: return new();
         }
     }
