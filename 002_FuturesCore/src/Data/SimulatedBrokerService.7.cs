@@ -106,21 +106,21 @@ public partial class SimulatedBrokerService : IBrokerService
 
         var value = fillPrice.Value * mult;
         var marginRate = await GetMarginRateAsync(symbol, productId);
-        var orderMargin = value * marginRate;
-        // Despite its name, estimatedFee is the margin for the whole order and not a commission.
-        // With price 4000, multiplier 10 and rate 0.1, each lot needs 4000 and 5 lots need 20000.
-        var estimatedFee = orderMargin * volume;
+        var lotMargin = value * marginRate;
+        // The margin for the whole order: with price 4000, multiplier 10 and rate 0.1, each lot
+        // needs 4000 and 5 lots need 20000.
+        var estimatedMargin = lotMargin * volume;
         var feeConfig = await GetFeeConfigAsync(symbol, productId);
 
         // Market orders are rejected when the simulated account cannot cover the required margin.
-        if (type == BrokerOrderType.Market && account.Available < estimatedFee)
+        if (type == BrokerOrderType.Market && account.Available < estimatedMargin)
         {
             return new BrokerOrder
             {
                 Symbol = symbol, ProductId = productId, Side = side, Type = type, Volume = volume,
                 Price = fillPrice.Value, Direction = direction, StrategyName = strategyName,
                 Status = BrokerOrderStatus.Rejected,
-                RejectReason = $"可用资金不足: 需 {estimatedFee:N2}, 可用 {account.Available:N2}",
+                RejectReason = $"可用资金不足: 需 {estimatedMargin:N2}, 可用 {account.Available:N2}",
                 CreateTime = DateTime.Now
             };
         }
@@ -137,13 +137,13 @@ public partial class SimulatedBrokerService : IBrokerService
             if (!await _sessionService.IsTradingTimeAsync(DateTime.Now, productId))
             {
                 // Outside trading hours a market order is stored as pending at the reference
-                // price: the third argument moves estimatedFee into the frozen amount, and the
+                // price: the third argument moves estimatedMargin into the frozen amount, and the
                 // second adds nothing to margin.
-                await UpdateAccountMarginAsync(conn, account.Id, 0m, estimatedFee);
+                await UpdateAccountMarginAsync(conn, account.Id, 0m, estimatedMargin);
                 var pendingOrder = await InsertOrderAsync(
                     conn, symbol, productId, side, type, volume, 0, fillPrice.Value, 0m,
                     direction, strategyName, BrokerOrderStatus.Pending, takeProfitRule, stopLossRule, 0m,
-                    estimatedFee, 0m);
+                    estimatedMargin, 0m);
                 Trace.WriteLine($"[SimulatedBroker] 非交易时段市价单转挂单 #{pendingOrder.Id} {productId} {side} ×{volume}手 @{fillPrice:N2}");
                 return pendingOrder;
             }
@@ -159,24 +159,24 @@ public partial class SimulatedBrokerService : IBrokerService
                 fillPriceValue = fillPrice.Value;
 
             var actualValue = fillPriceValue * mult;
-            var actualFee = actualValue * marginRate * volume;
+            var actualMargin = actualValue * marginRate * volume;
 
             // Check fund (with slippage)
-            if (account.Available < actualFee)
+            if (account.Available < actualMargin)
             {
                 return new BrokerOrder
                 {
                     Symbol = symbol, ProductId = productId, Side = side, Type = type, Volume = volume,
                     Price = fillPriceValue, Direction = direction, StrategyName = strategyName,
                     Status = BrokerOrderStatus.Rejected,
-                    RejectReason = $"可用资金不足(含滑点): 需 {actualFee:N2}, 可用 {account.Available:N2}",
+                    RejectReason = $"可用资金不足(含滑点): 需 {actualMargin:N2}, 可用 {account.Available:N2}",
                     CreateTime = DateTime.Now
                 };
             }
 
             // The margin is committed before the commission is deducted and before the order row
             // is written; these steps run on one connection without a shared transaction.
-            await UpdateAccountMarginAsync(conn, account.Id, actualFee, 0m);
+            await UpdateAccountMarginAsync(conn, account.Id, actualMargin, 0m);
             var commission = await ComputeFeeAsync(feeConfig, fillPriceValue, mult, volume);
             if (commission > 0)
                 await DeductCommissionAsync(conn, account.Id, commission, null);
@@ -222,13 +222,13 @@ public partial class SimulatedBrokerService : IBrokerService
         else
         {
             // Limit orders are persisted only as pending simulated orders.
-            await UpdateAccountMarginAsync(conn, account.Id, 0m, estimatedFee);
+            await UpdateAccountMarginAsync(conn, account.Id, 0m, estimatedMargin);
             // The stored price is the caller's price, which may be null. The live price is used
             // only for the reserved margin amount.
             var order = await InsertOrderAsync(
                 conn, symbol, productId, side, type, volume, 0, price,
                 0m, direction, strategyName, BrokerOrderStatus.Pending, takeProfitRule, stopLossRule, 0m,
-                estimatedFee, 0m);
+                estimatedMargin, 0m);
 
             return order;
         }
