@@ -14,7 +14,7 @@ namespace Futures.Core.Data
         /// 仿真平仓：按市价±最小变动单位成交，记录平仓委托，释放保证金并结算盈亏与手续费。
         /// 非交易时段直接返回拒绝单。
         /// </summary>
-        public async Task<BrokerOrder> SimulatedOrderAsync(TradingPosition position)
+        public async Task<BrokerOrder> SimulateCloseAsync(TradingPosition position)
         {
             var symbol = position.Symbol;
             var productId = position.ProductId;
@@ -100,14 +100,14 @@ namespace Futures.Core.Data
             var posEntryPrice = position.EntryPrice > 0 ? position.EntryPrice : price;
             // Margin is released at the entry price times the margin rate. With entry 3400,
             // multiplier 10 and rate 0.1, that is 3400 per lot, or 6800 for 2 lots.
-            var contractValue = posEntryPrice * feeMultiplier * marginRate;
-            var marginToRelease = contractValue * volume;
-            var posEntryMargin = position.EntryPrice * feeMultiplier * volume;
-            var posExitMargin = price * feeMultiplier * volume;
-            var direction2 = direction is "看多" or "BUY" ? 1m : -1m;
+            var lotMarginToRelease = posEntryPrice * feeMultiplier * marginRate;
+            var marginToRelease = lotMarginToRelease * volume;
+            var entryNotional = position.EntryPrice * feeMultiplier * volume;
+            var exitNotional = price * feeMultiplier * volume;
+            var directionSign = direction is "看多" or "BUY" ? 1m : -1m;
             // Long positions use +1 and shorts −1. For example, a long of 2 lots at entry 3400
             // with multiplier 10, exited at 3499, gives (69980 − 68000) × 1 = 1980.
-            var accountPnl = (posExitMargin - posEntryMargin) * direction2;
+            var accountPnl = (exitNotional - entryNotional) * directionSign;
 
             var acct = await GetAccountAsync();
             decimal currentMargin;

@@ -632,8 +632,8 @@ public partial class SimulatedBrokerService : IBrokerService
 
     public async Task<BrokerOrder> ClosePositionAsync(TradingPosition position)
     {
-        // 平仓走仿真平仓：平掉该持仓、释放保证金并结算盈亏与手续费（见 SimulatedOrderAsync）
-        return await SimulatedOrderAsync(position);
+        // 平仓走仿真平仓：平掉该持仓、释放保证金并结算盈亏与手续费（见 SimulateCloseAsync）
+        return await SimulateCloseAsync(position);
     }
 
     // ==================== 内部方法 ====================
