@@ -240,8 +240,7 @@ public class PlanBacktestService : IPlanBacktestService
         string exitReason, int volume, string note)
     {
         var direction = request.Direction == "看空" ? -1 : 1;
-        // Despite the name, this is the total PnL in money for the volume: price move × multiplier.
-        var pnlPerUnit = (exitPrice - entry) * volume * direction * (request.Multiplier > 0 ? request.Multiplier : 1);
+        var grossPnl = (exitPrice - entry) * volume * direction * (request.Multiplier > 0 ? request.Multiplier : 1);
         var commission = CalcRoundTripCommission(request, entry, volume);
         trades.Add(new BacktestTrade
         {
@@ -251,7 +250,7 @@ public class PlanBacktestService : IPlanBacktestService
             EntryPrice = entry,
             ExitPrice = exitPrice,
             Volume = volume,
-            PnL = pnlPerUnit - commission,
+            PnL = grossPnl - commission,
             PnLPercent = entry > 0 ? (exitPrice - entry) / entry * 100m * direction : 0m,
             StrategyName = request.StrategyName,
             ExitReason = exitReason,
