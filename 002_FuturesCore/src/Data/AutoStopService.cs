@@ -159,13 +159,13 @@ public class AutoStopService : IAutoStopService, IDisposable
                 await _savedStrategyService.RefreshPricesAsync(strategies);
 
                 // 临近到期的已执行策略 → 平仓
-                var closed0 = strategies
+                var expiringStrategies = strategies
                     .Where(s => s.IsPlaced && !s.IsTakeProfitTriggered && !s.IsStopLossTriggered
                              && IsNearExpiry(s))
                     .ToList();
                 // Triggered strategies are left out of the expiry close so the next loop settles
                 // them under their own stop_loss or take_profit reason.
-                foreach (var expStrategy in closed0)
+                foreach (var expStrategy in expiringStrategies)
                 {
                     try
                     {
@@ -173,10 +173,10 @@ public class AutoStopService : IAutoStopService, IDisposable
                             "自动平仓 策略#{strategyId} 临近到期（剩余≤{days}天） 品种={productName}",
                             expStrategy.Id, 21, expStrategy.ProductName);
                         var broker = _brokerServiceFactory();
-                        var settle0 = await broker.SettleStrategyCloseAsync(expStrategy.Id, "expiry");
+                        var settlement = await broker.SettleStrategyCloseAsync(expStrategy.Id, "expiry");
                         _logger.LogInformation(
                             "临近到期平仓结算 释放占用 {released:N2} 已实现盈亏 {realized:N2}",
-                            settle0.ReleasedFund, settle0.RealizedPnL);
+                            settlement.ReleasedFund, settlement.RealizedPnL);
                         closedStrategyIds.Add(expStrategy.Id);
                         OnAutoClose?.Invoke(expStrategy.Id, "expiry", true);
                     }
