@@ -824,10 +824,10 @@ public class StrategyBacktestService : IStrategyBacktestService
         if (!isBullish && currentPrice >= entryPrice * (decimal.One + stopPct))
             return (true, "stop_loss", currentPrice);
 
-        decimal tpPct2 = config.FixedTakeProfitPct;
-        if (isBullish && currentPrice >= entryPrice * (decimal.One + tpPct2))
+        decimal takeProfitPct = config.FixedTakeProfitPct;
+        if (isBullish && currentPrice >= entryPrice * (decimal.One + takeProfitPct))
             return (true, "take_profit", currentPrice);
-        if (!isBullish && currentPrice <= entryPrice * (decimal.One - tpPct2))
+        if (!isBullish && currentPrice <= entryPrice * (decimal.One - takeProfitPct))
             return (true, "take_profit", currentPrice);
 
         if (bestScore < threshold - 2)
