@@ -969,49 +969,49 @@ namespace Futures.Core.Data
             catch { /* multiplier 列在旧版 DB 中不存在，保持 init 默认值 1 */ }
             try
             {
-                int o2 = reader.GetOrdinal("capital_direction");
-                if (!reader.IsDBNull(o2))
-                    p.CapitalDirection = reader.GetString(o2);
+                int ordinal = reader.GetOrdinal("capital_direction");
+                if (!reader.IsDBNull(ordinal))
+                    p.CapitalDirection = reader.GetString(ordinal);
             }
             catch { }
             try
             {
-                int o3 = reader.GetOrdinal("close_price");
-                if (!reader.IsDBNull(o3))
-                    p.ClosePrice = reader.GetDecimal(o3);
+                int ordinal = reader.GetOrdinal("close_price");
+                if (!reader.IsDBNull(ordinal))
+                    p.ClosePrice = reader.GetDecimal(ordinal);
             }
             catch { }
             try
             {
-                int o4 = reader.GetOrdinal("underlying_price");
-                if (!reader.IsDBNull(o4))
-                    p.UnderlyingPrice = reader.GetDecimal(o4);
+                int ordinal = reader.GetOrdinal("underlying_price");
+                if (!reader.IsDBNull(ordinal))
+                    p.UnderlyingPrice = reader.GetDecimal(ordinal);
             }
             catch { }
             try
             {
-                int o5 = reader.GetOrdinal("margin_rate");
-                if (!reader.IsDBNull(o5))
-                    p.MarginRate = reader.GetDecimal(o5);
+                int ordinal = reader.GetOrdinal("margin_rate");
+                if (!reader.IsDBNull(ordinal))
+                    p.MarginRate = reader.GetDecimal(ordinal);
             }
             catch { }
             // 交易费用
             try
             {
-                int o6 = reader.GetOrdinal("open_fee");
-                if (!reader.IsDBNull(o6)) p.OpenFee = reader.GetDecimal(o6);
+                int ordinal = reader.GetOrdinal("open_fee");
+                if (!reader.IsDBNull(ordinal)) p.OpenFee = reader.GetDecimal(ordinal);
             }
             catch { }
             try
             {
-                int o7 = reader.GetOrdinal("close_fee");
-                if (!reader.IsDBNull(o7)) p.CloseFee = reader.GetDecimal(o7);
+                int ordinal = reader.GetOrdinal("close_fee");
+                if (!reader.IsDBNull(ordinal)) p.CloseFee = reader.GetDecimal(ordinal);
             }
             catch { }
             try
             {
-                int o8 = reader.GetOrdinal("net_pnl");
-                if (!reader.IsDBNull(o8)) p.NetPnL = reader.GetDecimal(o8);
+                int ordinal = reader.GetOrdinal("net_pnl");
+                if (!reader.IsDBNull(ordinal)) p.NetPnL = reader.GetDecimal(ordinal);
             }
             catch { }
 
