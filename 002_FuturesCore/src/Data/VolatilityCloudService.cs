@@ -347,10 +347,10 @@ public class VolatilityCloudService : IVolatilityCloudService
             decimal? yIv = null;
             if (label == "50")
             {
-                var ciy = callOpt != null && yesterdayIvs.TryGetValue(callOpt.Symbol, out var cyq) ? cyq.iv : (decimal?)null;
-                var piy = putOpt != null && yesterdayIvs.TryGetValue(putOpt.Symbol, out var pyq) ? pyq.iv : (decimal?)null;
-                yIv = ciy.HasValue && piy.HasValue ? Math.Round((ciy.Value + piy.Value) / 2, 2)
-                    : callOpt != null && putOpt != null ? null : ciy ?? piy;
+                var callIvYesterday = callOpt != null && yesterdayIvs.TryGetValue(callOpt.Symbol, out var cyq) ? cyq.iv : (decimal?)null;
+                var putIvYesterday = putOpt != null && yesterdayIvs.TryGetValue(putOpt.Symbol, out var pyq) ? pyq.iv : (decimal?)null;
+                yIv = callIvYesterday.HasValue && putIvYesterday.HasValue ? Math.Round((callIvYesterday.Value + putIvYesterday.Value) / 2, 2)
+                    : callOpt != null && putOpt != null ? null : callIvYesterday ?? putIvYesterday;
             }
             else if (optType == "P") { if (putOpt != null && yesterdayIvs.TryGetValue(putOpt.Symbol, out var pv)) yIv = pv.iv; }
             else if (callOpt != null && yesterdayIvs.TryGetValue(callOpt.Symbol, out var cy)) yIv = cy.iv;
