@@ -136,15 +136,15 @@ public static class ContractSymbolCodec
         }
 
         // 连字符格式：AP2603-P-7600.CZC
-        var czm = Regex.Match(normalized,
+        var hyphenMatch = Regex.Match(normalized,
             @"^([A-Za-z]+)(\d+)-([A-Za-z])-(\d+)(\.[A-Za-z]+)?$");
-        if (czm.Success)
+        if (hyphenMatch.Success)
         {
-            var productId = czm.Groups[1].Value;
-            var period = czm.Groups[2].Value;
-            var optType = czm.Groups[3].Value[0];
-            var strikeStr = czm.Groups[4].Value;
-            var suffix = czm.Groups[5].Value;
+            var productId = hyphenMatch.Groups[1].Value;
+            var period = hyphenMatch.Groups[2].Value;
+            var optType = hyphenMatch.Groups[3].Value[0];
+            var strikeStr = hyphenMatch.Groups[4].Value;
+            var suffix = hyphenMatch.Groups[5].Value;
 
             var exchange = suffix.Length > 0 && SuffixToExchange.TryGetValue(suffix.TrimStart('.'), out var ex)
                 ? ex : "";
@@ -222,13 +222,13 @@ public static class ContractSymbolCodec
         }
 
         // 郑州格式：CF2604-C-13000
-        var czm = Regex.Match(normalized, @"^([A-Za-z]+)(\d+)-([A-Za-z])-(\d+)$");
-        if (czm.Success)
+        var hyphenMatch = Regex.Match(normalized, @"^([A-Za-z]+)(\d+)-([A-Za-z])-(\d+)$");
+        if (hyphenMatch.Success)
         {
-            var productId = czm.Groups[1].Value;
-            var period = czm.Groups[2].Value;
-            var optType = czm.Groups[3].Value[0];
-            decimal.TryParse(czm.Groups[4].Value, out var strike);
+            var productId = hyphenMatch.Groups[1].Value;
+            var period = hyphenMatch.Groups[2].Value;
+            var optType = hyphenMatch.Groups[3].Value[0];
+            decimal.TryParse(hyphenMatch.Groups[4].Value, out var strike);
             return BuildOption(exchange, productId, period, optType, strike);
         }
 
