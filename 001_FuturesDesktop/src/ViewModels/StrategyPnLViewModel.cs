@@ -303,16 +303,16 @@ public class StrategyPnLViewModel : BindableBase, IDisposable
             }
             else
             {
-                var oq = await _dataService.GetLatestOptionQuoteAsync(savedLeg.Symbol);
-                if (oq != null && oq.LastPrice.HasValue) currentPrice = (double)oq.LastPrice.Value;
+                var optionQuote = await _dataService.GetLatestOptionQuoteAsync(savedLeg.Symbol);
+                if (optionQuote != null && optionQuote.LastPrice.HasValue) currentPrice = (double)optionQuote.LastPrice.Value;
                 // An option leg fetches the underlying future only while no price is known yet. So
                 // the first price found is used by the later legs, while earlier legs may have
                 // used their own entry price as S.
                 if (underlyingPrice <= 0 && !string.IsNullOrEmpty(savedLeg.UnderlyingSymbol))
                 {
                     var futureSymbol = $"{savedLeg.ExchangeId}.{savedLeg.UnderlyingSymbol}";
-                    var ufp = await _dataService.GetLatestFuturesPriceAsync(futureSymbol);
-                    if (ufp.HasValue) underlyingPrice = (double)ufp.Value;
+                    var underlyingFuturesPrice = await _dataService.GetLatestFuturesPriceAsync(futureSymbol);
+                    if (underlyingFuturesPrice.HasValue) underlyingPrice = (double)underlyingFuturesPrice.Value;
                 }
             }
 
@@ -394,17 +394,17 @@ public class StrategyPnLViewModel : BindableBase, IDisposable
         row.RhoExposure = portfolioRho;
 
         // Portfolio-level PnL attribution
-        var us0 = underlyingPrice > 0 ? underlyingPrice : 100.0;
+        var spot = underlyingPrice > 0 ? underlyingPrice : 100.0;
         // The portfolio figures use the same 1% move as the legs. Because they are linear, they
         // equal the sum of the leg figures.
-        row.DeltaPnL = portfolioDelta * us0 * 0.01;
-        row.GammaPnL = 0.5 * portfolioGamma * Math.Pow(us0 * 0.01, 2);
+        row.DeltaPnL = portfolioDelta * spot * 0.01;
+        row.GammaPnL = 0.5 * portfolioGamma * Math.Pow(spot * 0.01, 2);
         row.ThetaPnL = portfolioTheta * 1.0;
         row.VegaPnL = portfolioVega * 0.01;
         row.RhoPnL = portfolioRho * 0.01;
 
         // Actual PnL attribution: based on actual market changes
-        var dS = us0 - (prevUp > 0 ? prevUp : us0);
+        var dS = spot - (prevUp > 0 ? prevUp : spot);
         // dT is measured in calendar days since the last refresh, about 30/86400 days between
         // timer ticks.
         var dT = hasPrev && prev!.Timestamp != default
