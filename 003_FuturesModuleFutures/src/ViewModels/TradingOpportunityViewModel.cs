@@ -470,7 +470,7 @@ public class TradingOpportunityViewModel : BindableBase, IDisposable
             _ = ScanAsync();
         }
 
-        // 15-min audo refresh timer
+        // 15-min auto refresh timer
         _autoRefreshTimer = new System.Windows.Threading.DispatcherTimer
         {
             Interval = AutoRefreshInterval
