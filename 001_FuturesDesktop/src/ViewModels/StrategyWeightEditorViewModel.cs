@@ -56,7 +56,7 @@ public class StrategyWeightEditorViewModel : BindableBase
                 LoadSelectedStrategy(value);
                 RaisePropertyChanged(nameof(IsCustomSelected));
                 RaisePropertyChanged(nameof(IsBuiltinSelected));
-                ((DelegateCommand)DeleteCustomCommand).RaiseCanExecuteChanged();
+                DeleteCustomCommand.RaiseCanExecuteChanged();
                 SaveChangesCommand.RaiseCanExecuteChanged();
             }
         }
@@ -209,7 +209,7 @@ public class StrategyWeightEditorViewModel : BindableBase
         // empty. Null leaves the edit fields holding their last values.
         SelectedStrategy = Strategies.Count > 0 ? Strategies[0] : null;
         StatusText = $"🗑️ 已删除自定义策略: {name}";
-        ((DelegateCommand)DeleteCustomCommand).RaiseCanExecuteChanged();
+        DeleteCustomCommand.RaiseCanExecuteChanged();
     }
 
     /// <summary>

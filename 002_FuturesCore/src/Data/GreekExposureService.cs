@@ -660,10 +660,10 @@ public class GreekExposureService : IGreekExposureService
         using var reader = await cmd.ExecuteReaderAsync();
         if (await reader.ReadAsync())
         {
-            result.CallVolume = (long)(reader.GetInt64(0));
-            result.PutVolume = (long)(reader.GetInt64(1));
-            result.CallOI = (long)(reader.GetInt64(2));
-            result.PutOI = (long)(reader.GetInt64(3));
+            result.CallVolume = reader.GetInt64(0);
+            result.PutVolume = reader.GetInt64(1);
+            result.CallOI = reader.GetInt64(2);
+            result.PutOI = reader.GetInt64(3);
         }
 
         return result;

@@ -647,7 +647,7 @@ public class TradeReviewReportService : ITradeReviewReportService
         cmd.Parameters.AddWithValue("@win", s.WinCount);
         // Win rates are rounded to 3 places and money-like values to 4 to fit the DECIMAL(8,3) and
         // DECIMAL(20,4) columns.
-        cmd.Parameters.AddWithValue("@winrate", (double)Math.Round(s.WinRate, 3));
+        cmd.Parameters.AddWithValue("@winrate", Math.Round(s.WinRate, 3));
         cmd.Parameters.AddWithValue("@totalpnl", Math.Round(s.TotalPnLPercent, 4));
         cmd.Parameters.AddWithValue("@avgpnl", Math.Round(s.AvgPnLPercent, 4));
         cmd.Parameters.AddWithValue("@slippage", Math.Round(s.AvgSlippagePercent, 4));
@@ -675,14 +675,14 @@ public class TradeReviewReportService : ITradeReviewReportService
             sCmd.Parameters.AddWithValue("@rid", id);
             sCmd.Parameters.AddWithValue("@sname", snap.StrategyName);
             sCmd.Parameters.AddWithValue("@lt", snap.LiveTrades);
-            sCmd.Parameters.AddWithValue("@lwr", (double)Math.Round(snap.LiveWinRate, 3));
+            sCmd.Parameters.AddWithValue("@lwr", Math.Round(snap.LiveWinRate, 3));
             sCmd.Parameters.AddWithValue("@lap", Math.Round(snap.LiveAvgPnLPercent, 4));
             sCmd.Parameters.AddWithValue("@lpf", Math.Round(snap.LiveProfitFactor, 4));
             sCmd.Parameters.AddWithValue("@bt", snap.BacktestTrades);
-            sCmd.Parameters.AddWithValue("@bwr", (double)Math.Round(snap.BacktestWinRate, 3));
+            sCmd.Parameters.AddWithValue("@bwr", Math.Round(snap.BacktestWinRate, 3));
             sCmd.Parameters.AddWithValue("@bap", Math.Round(snap.BacktestAvgPnLPercent, 4));
             sCmd.Parameters.AddWithValue("@bpf", Math.Round(snap.BacktestProfitFactor, 4));
-            sCmd.Parameters.AddWithValue("@wgap", (double)Math.Round(snap.WinRateGap, 3));
+            sCmd.Parameters.AddWithValue("@wgap", Math.Round(snap.WinRateGap, 3));
             sCmd.Parameters.AddWithValue("@pgap", Math.Round(snap.AvgPnLGap, 4));
             sCmd.Parameters.AddWithValue("@note", snap.Note);
             await sCmd.ExecuteNonQueryAsync();
