@@ -1195,8 +1195,7 @@ public class AutoTradeExecutionService : IAutoTradeExecutionService, IDisposable
 
             if (!_strategyToExecution.TryGetValue(strategyId, out var executionId))
             {
-                var lookupId = await FindExecutionByStrategyAsync(strategyId);
-                executionId = lookupId;
+                executionId = await FindExecutionByStrategyAsync(strategyId);
             }
 
             var signalId = await FindSignalIdByExecutionAsync(executionId);

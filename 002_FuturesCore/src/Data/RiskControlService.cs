@@ -732,7 +732,7 @@ public class RiskControlService : IRiskControlService
 
     private static RiskAlert ReadAlert(NpgsqlDataReader reader)
     {
-        var alert = new RiskAlert
+        return new RiskAlert
         {
             Id = reader.GetInt64(reader.GetOrdinal("id")),
             RuleId = reader.GetInt32(reader.GetOrdinal("rule_id")),
@@ -746,6 +746,5 @@ public class RiskControlService : IRiskControlService
             CreateTime = reader.GetDateTime(reader.GetOrdinal("create_time")),
             ResolveTime = reader.IsDBNull(reader.GetOrdinal("resolve_time")) ? null : reader.GetDateTime(reader.GetOrdinal("resolve_time")),
         };
-        return alert;
     }
 }

@@ -170,12 +170,11 @@ namespace Futures.Core.Data
         {
             await EnsureTablesAsync();
             await using var conn = _db.CreateConnection();
-            var id = await conn.ExecuteScalarAsync<int>(
+            return await conn.ExecuteScalarAsync<int>(
                 @"INSERT INTO custom_sectors (name, description, sort_order, asset_type, created_at, updated_at)
                      VALUES (@name, @desc, @order, @atype, NOW(), NOW())
                      RETURNING id",
                 new { name, desc = description, order = sortOrder, atype = assetType });
-            return id;
         }
 
         /// <summary>

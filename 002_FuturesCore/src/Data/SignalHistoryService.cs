@@ -722,7 +722,7 @@ public class SignalHistoryService : ISignalHistoryService
     /// </summary>
     private static SignalHistoryRecord ReadRecord(NpgsqlDataReader reader)
     {
-        var r = new SignalHistoryRecord
+        return new SignalHistoryRecord
         {
             Id = reader.GetInt64(reader.GetOrdinal("id")),
             ProductId = reader.GetString(reader.GetOrdinal("product_id")),
@@ -763,7 +763,6 @@ public class SignalHistoryService : ISignalHistoryService
             ActualVolume = HasColumn(reader, "actual_volume") && !reader.IsDBNull(reader.GetOrdinal("actual_volume"))
                 ? reader.GetInt32(reader.GetOrdinal("actual_volume")) : 0,
         };
-        return r;
     }
 
     /// <summary>

@@ -57,8 +57,7 @@ namespace Futures.Core.Data
             var tick = TickSizes.GetValueOrDefault(productId, 1m);
             // Exits cross the market by one tick: a long exits by selling one tick below and a
             // short by buying one tick above. At 3500 with tick 1, a long fills at 3499.
-            var price1 = price + (side == BrokerOrderSide.SELL ? -tick : tick);
-            price = price1;
+            price = price + (side == BrokerOrderSide.SELL ? -tick : tick);
             if (price <= 0)
                 price = position.CurrentPrice;
 

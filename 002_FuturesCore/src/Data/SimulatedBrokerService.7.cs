@@ -225,12 +225,10 @@ public partial class SimulatedBrokerService : IBrokerService
             await UpdateAccountMarginAsync(conn, account.Id, 0m, estimatedMargin);
             // The stored price is the caller's price, which may be null. The live price is used
             // only for the reserved margin amount.
-            var order = await InsertOrderAsync(
+            return await InsertOrderAsync(
                 conn, symbol, productId, side, type, volume, 0, price,
                 0m, direction, strategyName, BrokerOrderStatus.Pending, takeProfitRule, stopLossRule, 0m,
                 estimatedMargin, 0m);
-
-            return order;
         }
     }
 

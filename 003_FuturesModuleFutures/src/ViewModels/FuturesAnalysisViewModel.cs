@@ -1471,8 +1471,7 @@ public class FuturesAnalysisViewModel : BindableBase, IDisposable
             if (deltaAvg > 1.5m) { volSignal++; bullishSignals++; weightedBullish += 1.0m; reasonings.Add("   → IV普遍上升(+1偏多)"); }
             else if (deltaAvg < -1.5m) { volSignal--; bearishSignals++; weightedBearish += 1.0m; reasonings.Add("   → IV普遍下降(-1偏空)"); }
 
-            var volNote2 = volNote + " | 信号: " + (volSignal > 0 ? "偏多" : volSignal < 0 ? "偏空" : "中性");
-            s.VolCloudNote = volNote2;
+            s.VolCloudNote = volNote + " | 信号: " + (volSignal > 0 ? "偏多" : volSignal < 0 ? "偏空" : "中性");
             s.VolCloudSignal = volSignal;
         }
         else
