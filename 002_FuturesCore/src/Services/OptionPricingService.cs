@@ -178,7 +178,7 @@ public class OptionPricingService
 
     /// <summary>计算目标日期的理论损益</summary>
     public static double CalculateTheoreticalPnL(List<StrategyLeg> legs, double underlyingPrice,
-        DateTime currentDate, DateTime targetDate, double sigma = 0.2, double riskFreeRate = 0.02)
+        DateTime currentDate, DateTime targetDate, double sigma = 0.2, double riskFreeRate = RISK_FREE_RATE)
     {
         double pnl = 0;
         foreach (var leg in legs)
