@@ -811,10 +811,10 @@ public class OptionsBacktestService : IOptionsBacktestService
         public int Qty { get; set; } = 1;
         public decimal EntryPrice { get; set; }
         /// <summary>
-        /// The default matches FallbackSigma, so a leg that was never priced still gets a usable
+        /// The default is FallbackSigma, so a leg that was never priced still gets a usable
         /// volatility.
         /// </summary>
-        public double IV { get; set; } = 0.25;
+        public double IV { get; set; } = FallbackSigma;
         public List<OptionDailyQuote>? Quotes { get; set; }
 
         public string Display => OptionType == 'F'
