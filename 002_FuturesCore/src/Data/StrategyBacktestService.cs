@@ -500,7 +500,7 @@ public class StrategyBacktestService : IStrategyBacktestService
         var atr = ComputeAtr(highs, lows, closes, config.AtrPeriod);
         // The 20-bar average of closes is passed as volumeMa. DeriveEnhancedScores receives it but
         // never reads it.
-        var volumeMa = SimpleMovingAverage(closes.Select(c => (decimal)c).ToList(), 20);
+        var volumeMa = SimpleMovingAverage(closes.Select(c => c).ToList(), 20);
 
         double threshold = config.MultiFactorThreshold;
 
@@ -824,10 +824,10 @@ public class StrategyBacktestService : IStrategyBacktestService
         if (!isBullish && currentPrice >= entryPrice * (decimal.One + stopPct))
             return (true, "stop_loss", currentPrice);
 
-        decimal tpPct2 = config.FixedTakeProfitPct;
-        if (isBullish && currentPrice >= entryPrice * (decimal.One + tpPct2))
+        decimal takeProfitPct = config.FixedTakeProfitPct;
+        if (isBullish && currentPrice >= entryPrice * (decimal.One + takeProfitPct))
             return (true, "take_profit", currentPrice);
-        if (!isBullish && currentPrice <= entryPrice * (decimal.One - tpPct2))
+        if (!isBullish && currentPrice <= entryPrice * (decimal.One - takeProfitPct))
             return (true, "take_profit", currentPrice);
 
         if (bestScore < threshold - 2)
