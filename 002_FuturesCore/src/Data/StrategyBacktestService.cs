@@ -500,7 +500,7 @@ public class StrategyBacktestService : IStrategyBacktestService
         var atr = ComputeAtr(highs, lows, closes, config.AtrPeriod);
         // The 20-bar average of closes is passed as volumeMa. DeriveEnhancedScores receives it but
         // never reads it.
-        var volumeMa = SimpleMovingAverage(closes.Select(c => c).ToList(), 20);
+        var volumeMa = SimpleMovingAverage(closes, 20);
 
         double threshold = config.MultiFactorThreshold;
 
