@@ -78,15 +78,14 @@ public class SpreadPairConfigService : ISpreadPairConfigService
 
     private static readonly object FileLock = new object();
 
-    /// <summary>当前线程最近一次 LoadStore 是否读取失败（失败时不写回默认值）</summary>
-    [ThreadStatic]
-    private static bool _lastLoadFailed;
-
     // ==================== 文件读写 ====================
 
-    private SpreadPairConfigStore LoadStore()
+    private SpreadPairConfigStore LoadStore() => LoadStore(out _);
+
+    /// <summary>loadFailed 表示读取失败（失败时调用方不写回默认值）</summary>
+    private SpreadPairConfigStore LoadStore(out bool loadFailed)
     {
-        _lastLoadFailed = false;
+        loadFailed = false;
         try
         {
             // The lock is static, so it serializes file access across all instances in the
@@ -107,7 +106,7 @@ public class SpreadPairConfigService : ISpreadPairConfigService
             // Any read or parse error is logged and swallowed. The caller then gets an empty
             // store, the same as when no file exists.
             _logger.LogWarning(ex, $"加载失败: {ex.Message}");
-            _lastLoadFailed = true;
+            loadFailed = true;
         }
         return new SpreadPairConfigStore();
     }
@@ -137,14 +136,14 @@ public class SpreadPairConfigService : ISpreadPairConfigService
 
     public Task<List<SpreadPairConfig>> GetAllAsync()
     {
-        var store = LoadStore();
+        var store = LoadStore(out var loadFailed);
         // An empty list is treated as "never configured", so the defaults are written back. This
         // also happens after every pair has been deleted; when the file fails to load the defaults
         // are returned but not saved.
         if (store.Pairs.Count == 0)
         {
             store.Pairs.AddRange(DefaultPairs);
-            if (!_lastLoadFailed) SaveStore(store);
+            if (!loadFailed) SaveStore(store);
         }
         // The list is sorted by remark, then product, giving a stable display order independent of
         // file order.
@@ -231,11 +230,11 @@ public class SpreadPairConfigService : ISpreadPairConfigService
 
     public List<string> GetSupportedProductIds()
     {
-        var store = LoadStore();
+        var store = LoadStore(out var loadFailed);
         if (store.Pairs.Count == 0)
         {
             store.Pairs.AddRange(DefaultPairs);
-            if (!_lastLoadFailed) SaveStore(store);
+            if (!loadFailed) SaveStore(store);
         }
         return store.Pairs
             .Where(p => p.IsActive)
@@ -247,13 +246,13 @@ public class SpreadPairConfigService : ISpreadPairConfigService
 
     public Task<Dictionary<string, SpreadPairConfig>> GetActivePairMapAsync()
     {
-        var store = LoadStore();
+        var store = LoadStore(out var loadFailed);
         // This uses the same default seeding as GetAllAsync, so the map is never built from an
         // empty store.
         if (store.Pairs.Count == 0)
         {
             store.Pairs.AddRange(DefaultPairs);
-            if (!_lastLoadFailed) SaveStore(store);
+            if (!loadFailed) SaveStore(store);
         }
         var map = new Dictionary<string, SpreadPairConfig>(StringComparer.OrdinalIgnoreCase);
         foreach (var pair in store.Pairs.Where(p => p.IsActive))
@@ -270,11 +269,11 @@ public class SpreadPairConfigService : ISpreadPairConfigService
 
     public Task InitializeDefaultsAsync()
     {
-        var store = LoadStore();
+        var store = LoadStore(out var loadFailed);
         if (store.Pairs.Count == 0)
         {
             store.Pairs.AddRange(DefaultPairs);
-            if (!_lastLoadFailed) SaveStore(store);
+            if (!loadFailed) SaveStore(store);
         }
         return Task.CompletedTask;
     }
