@@ -151,7 +151,7 @@ public class RankingPersistenceService : IRankingPersistenceService
             LongChg = r.long_chg as long?,
             ShortHld = r.short_hld as long?,
             ShortChg = r.short_chg as long?
-        }).Where(r => string.IsNullOrEmpty(productId) || r.Symbol.Length == productId.Length || !char.IsLetter(r.Symbol[productId.Length])).ToList();
+        }).Where(r => string.IsNullOrEmpty(productId) || IsContractOfProduct(r.Symbol, productId)).ToList();
     }
 
     private static List<CffexRankingEntry> ConvertToCffexEntries(
@@ -271,10 +271,17 @@ public class RankingPersistenceService : IRankingPersistenceService
             pat = productId + "%"
         });
 
-        return result.Where(s => s.Length == productId.Length || !char.IsLetter(s[productId.Length])).ToList();
+        return result.Where(s => IsContractOfProduct(s, productId)).ToList();
     }
 
     // ── 辅助 ──
+
+    /// <summary>
+    /// A symbol matched by the product's prefix belongs to it unless its letters run on past the
+    /// product code: "P2601" is a P contract, "PP2601" is not.
+    /// </summary>
+    private static bool IsContractOfProduct(string symbol, string productId) =>
+        symbol.Length == productId.Length || !char.IsLetter(symbol[productId.Length]);
 
     private static string ExtractProductId(string symbol)
     {
