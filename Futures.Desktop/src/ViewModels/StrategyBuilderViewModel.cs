@@ -921,13 +921,11 @@ namespace Futures.Desktop.ViewModels
             {
                 var saved = await _savedStrategyService.GetByIdAsync(SelectedSavedStrategy.Id);
                 if (saved == null) { StatusText = "未找到策略"; return; }
-                // This assignment is overwritten by ClearLegs below. The saved id survives only
-                // through the later SaveAsync return value.
-                _loadedStrategyId = saved.Id;
                 SavedStrategyName = saved.Name;
-                // Clears any legs and resets the id to 0. That is why _loadedStrategyId is
-                // assigned again after a successful save, not from this call.
+                // Clears any legs and resets the id to 0, so the loaded id is set after it and a
+                // later save updates this record.
                 ClearLegs();
+                _loadedStrategyId = saved.Id;
                 if (Products.Count == 0) await LoadProductsAsync();
                 var match = Products.FirstOrDefault(p => p.ProductId == saved.ProductId);
                 if (match != null)
