@@ -1520,9 +1520,10 @@ namespace Futures.Desktop.ViewModels
                 {
                     StrategyLegs.Add(leg);
                     // Preset legs arrive one by one from separate async lookups, so the chart,
-                    // name and price refresh run once, when the leg count reaches the sum of
-                    // preset ratios. A leg whose lookup returns nothing keeps the count short, and
-                    // this block then never runs for that preset.
+                    // name and price refresh run once, when the leg count reaches the number of
+                    // preset legs (each adds one leg, with its ratio as quantity). A leg whose
+                    // lookup returns nothing keeps the count short, and this block then never runs
+                    // for that preset.
                     if (StrategyLegs.Count == GetExpectedLegCount())
                     {
                         UpdatePnLChart();
@@ -1535,13 +1536,13 @@ namespace Futures.Desktop.ViewModels
         }
 
         /// <summary>
-        /// Counts expected legs as the sum of ratios across the preset's legs, which is what the
-        /// comparison in AddLegFromPresetAsync checks against.
+        /// Counts expected legs as the number of the preset's legs, one strategy leg each, which is
+        /// what the comparison in AddLegFromPresetAsync checks against.
         /// </summary>
         private int GetExpectedLegCount()
         {
             var preset = SelectedPreset;
-            return preset?.Legs.Sum(l => l.Ratio) ?? 0;
+            return preset?.Legs.Count ?? 0;
         }
 
         /// <summary>
