@@ -707,9 +707,10 @@ public class CombinedAnalysisViewModel : BindableBase, IDisposable
             var srTask = _srService.GetSupportResistanceAsync(productId, data.UnderlyingPrice);
             var midTermTask = _midTermService.GetSignalAsync(productId, data.UnderlyingPrice);
 
-            // If any task faults, WhenAll rethrows and the whole load ends in the outer catch. The
-            // previous screen contents then stay in place.
-            await Task.WhenAll(pcrTask, volTask, capFlowTask, hedgeTask, oiTask, rankingTask, termStructTask, warehouseTask, spreadTask, macroTask, spotTask, seatTrendTask, volCloudTask, srTask, midTermTask);
+            // If any of these tasks faults, WhenAll rethrows and the whole load ends in the outer
+            // catch. The previous screen contents then stay in place. The support/resistance and
+            // mid-term tasks are left out, as each is awaited below in its own fallback catch.
+            await Task.WhenAll(pcrTask, volTask, capFlowTask, hedgeTask, oiTask, rankingTask, termStructTask, warehouseTask, spreadTask, macroTask, spotTask, seatTrendTask, volCloudTask);
 
             var pcr = await pcrTask;
             var volData = await volTask;

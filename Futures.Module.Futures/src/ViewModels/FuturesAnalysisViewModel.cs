@@ -832,9 +832,10 @@ public class FuturesAnalysisViewModel : BindableBase, IDisposable
             _ = UpdateStatTestingAsync(productId, version);
 
             // If any of these fails, the whole analysis stops in the outer catch with an error
-            // status.
+            // status. Support/resistance and the mid-term signal are awaited below in their own
+            // fallback catches instead.
             await Task.WhenAll(rankingTask, termStructTask, warehouseTask, spreadTask, macroTask, spotTask, seatTrendTask,
-                pcrTask, capitalFlowTask, macroEventsTask, macroScoreTask, volCloudTask, srTask, midTermTask, overnightTask);
+                pcrTask, capitalFlowTask, macroEventsTask, macroScoreTask, volCloudTask, overnightTask);
             if (version != _loadVersion) return; // superseded by newer load
 
             var rankingData = rankingTask.Result;
@@ -852,10 +853,10 @@ public class FuturesAnalysisViewModel : BindableBase, IDisposable
             SupportResistanceResult? srResult = null;
             // A result without HasData is treated as absent, so the level fallbacks use fixed
             // percentages instead of ATR.
-            try { if (srTask.Result is { HasData: true } r) srResult = r; }
+            try { if (await srTask is { HasData: true } r) srResult = r; }
             catch (Exception ex) { _logger.LogWarning(ex, "ATR数据获取失败: {Message}", ex.Message); }
             MidTermSignal? midTermSignal = null;
-            try { midTermSignal = midTermTask.Result; }
+            try { midTermSignal = await midTermTask; }
             catch (Exception ex) { _logger.LogWarning(ex, "中线信号获取失败: {Message}", ex.Message); }
             var overnightItems = overnightTask.Result;
 
