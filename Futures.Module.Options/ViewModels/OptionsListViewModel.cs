@@ -875,16 +875,19 @@ public class OptionsListViewModel : BindableBase, IDisposable
                     }
                 }
 
-                _logger.LogInformation($"Option ticks: {optionTicks.Count}, baselinePrice={baselinePrice}");
+                // The option's baseline is its own first positive tick price, as no option daily
+                // quote is loaded here. The underlying's baseline is a futures price.
+                var optionBaseline = (double)(optionTicks.FirstOrDefault(t => t.LastPrice is > 0)?.LastPrice ?? 0);
+                _logger.LogInformation($"Option ticks: {optionTicks.Count}, baselinePrice={optionBaseline}");
 
-                if (optionTicks.Count > 0 && baselinePrice > 0)
+                if (optionTicks.Count > 0 && optionBaseline > 0)
                 {
                     // The display symbol falls back to the full contract symbol when no short name
                     // exists.
                     var displaySymbol = string.IsNullOrEmpty(atmOptionDisplay) ? atmOptionSymbol : atmOptionDisplay;
-                    var optionQualifiedSymbol = $"期权·{displaySymbol} {dayLabel} {dayStart:MM/dd} ({baselineKind}:{baselinePrice:F2})";
+                    var optionQualifiedSymbol = $"期权·{displaySymbol} {dayLabel} {dayStart:MM/dd} (开盘价:{optionBaseline:F2})";
                     var optResult = IntradayChartBuilder.BuildFromOptions(
-                        optionTicks, baselinePrice, optionQualifiedSymbol,
+                        optionTicks, optionBaseline, optionQualifiedSymbol,
                         displaySymbol,
                         dayStart, dayEnd);
 
@@ -896,13 +899,13 @@ public class OptionsListViewModel : BindableBase, IDisposable
                         OptionYAxes = optResult.YAxes;
                         OptionVolumeSeries = optResult.VolumeSeries;
                         OptionVolumeYAxes = optResult.VolumeYAxes;
-                        OptionBaseline = (decimal)baselinePrice;
+                        OptionBaseline = (decimal)optionBaseline;
                     });
                     _logger.LogInformation($"Option chart built: {optResult.Series.Length} series, vol={optResult.VolumeSeries.Length} bars");
                 }
                 else
                 {
-                    _logger.LogWarning($"Skipping option chart: ticks={optionTicks.Count}, baseline={baselinePrice}");
+                    _logger.LogWarning($"Skipping option chart: ticks={optionTicks.Count}, baseline={optionBaseline}");
                 }
             }
         }
