@@ -146,6 +146,7 @@ public class DesktopMonitoringPagesTests
         var summary = await stats.ComputeSummaryStatsAsync(quotes);
         var aligned = await stats.FetchAlignedQuotesAsync(["rb", "hc", "zz"], from, to);
         var matrix = await stats.ComputeCorrelationMatrixAsync(new() { ["rb"] = aligned["rb"], ["hc"] = aligned["hc"] });
+        var season = await stats.DecomposeSeasonalAsync(quotes, 5);
 
         // A random walk is not stationary; hc = 2 × rb + 100 correlates fully.
         Assert.False(adf.IsStationary, adf.Summary);
@@ -155,6 +156,8 @@ public class DesktopMonitoringPagesTests
         Assert.Equal((40, (double)rb.Min(), (double)rb.Max()), (summary.SampleSize, summary.Min, summary.Max));
         Assert.Empty(aligned["zz"]);
         Assert.Equal(1.0, matrix.Single(c => c.ProductIdA == "rb" && c.ProductIdB == "hc").Correlation, 9);
+        // A random walk is mostly trend, with no weekly pattern to speak of.
+        Assert.True(season.TrendStrength > 0.9 && season.SeasonalityStrength < 0.5, $"{season.TrendStrength} {season.SeasonalityStrength}");
     }
 
     [Fact]

@@ -391,11 +391,13 @@ namespace Futures.Core.Data
             // Residual
             var residual = orderedPrices.Select((p, i) => p - trend[i] - seasonal[i]).ToList();
 
-            // Trend strength: 1 - Var(residual) / Var(detrended)
+            // Trend strength: 1 - Var(residual) / Var(trend + residual)
             double varResidual = residual.Sum(r => r * r) / (n - 1);
-            double varDetrended = detrended.Sum(d => d * d) / (n - 1);
-            double trendStrength = varDetrended > 1e-12
-                ? Math.Max(0, Math.Min(1, 1 - varResidual / varDetrended)) : 0;
+            var trendPlusResidual = trend.Zip(residual, (t, r) => t + r).ToList();
+            double meanTrendResidual = trendPlusResidual.Average();
+            double varTrendResidual = trendPlusResidual.Sum(x => (x - meanTrendResidual) * (x - meanTrendResidual)) / (n - 1);
+            double trendStrength = varTrendResidual > 1e-12
+                ? Math.Max(0, Math.Min(1, 1 - varResidual / varTrendResidual)) : 0;
 
             // Seasonality strength: 1 - Var(residual) / Var(seasonal + residual)
             var seasonalPlusResidual = seasonal.Zip(residual, (s, r) => s + r).ToList();
