@@ -853,9 +853,9 @@ public class TradingOpportunityService : ITradingOpportunityService
             return (10, "优", false, "");
         if (pullbackPoints >= 1)
             return (8, "良", false, "");
-        // Chase only wins when there is no pullback point, and a single chase point is not enough;
-        // with at most one zone check and no ATR double count, this branch needs two chase points.
-        if (chasePoints >= 2)
+        // Chase only wins when there is no pullback point; one chase point (far from the zone, or
+        // beyond 1.5 × ATR14) is enough.
+        if (chasePoints >= 1)
             return (2, "慎", true, "⚠ 当前价格已偏离GEX关键支撑位，追涨杀跌风险高");
         return (6, "良", false, "");
     }
