@@ -105,4 +105,17 @@ public class AnalysisScreensTests
         Assert.Equal(["01-20", "07-20"], Days("测试月份列表"));
         Assert.Equal(["01-20", "02-20", "03-20", "11-20", "12-20"], Days("测试月份季节"));
     }
+
+    [Fact]
+    public async Task MacroCalendar_MonthEndReleaseKeepsItsTime()
+    {
+        var db = await TestDb.CreateAsync();
+        await new MacroDbInitializer(db.CreateConnection().ConnectionString).InitializeAsync();
+        // The daily view of next month's last day; PCE comes out at 20:30.
+        var lastDay = new DateTime(Today.Year, Today.Month, 1).AddMonths(2).AddDays(-1);
+
+        var events = await new DbMacroCalendarService(db).GetEventsByProductAsync("", (lastDay - Today).Days + 1);
+
+        Assert.Contains(events, e => e.Title == "美国 PCE (个人消费支出)" && e.EventTime == lastDay.AddHours(20.5));
+    }
 }

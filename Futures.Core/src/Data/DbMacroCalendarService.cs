@@ -195,7 +195,7 @@ public class DbMacroCalendarService : IMacroCalendarService
 
                 // 只保留在请求范围内且在当月内的事件
                 if (eventTime >= now && eventTime <= endDate &&
-                    eventTime >= monthStart && eventTime <= monthEnd)
+                    eventTime >= monthStart && eventTime.Date <= monthEnd)
                 {
                     events.Add(new MacroCalendarEvent
                     {
