@@ -107,6 +107,21 @@ public class AnalysisScreensTests
     }
 
     [Fact]
+    public async Task MacroCalendar_DayListAndWeeklyRulesOnEachOfTheirDays()
+    {
+        var db = await TestDb.CreateAsync();
+        await new MacroDbInitializer(db.CreateConnection().ConnectionString).InitializeAsync();
+        // The daily view of next month's 10th and of its last Wednesday, never its first.
+        var tenth = new DateTime(Today.Year, Today.Month, 10).AddMonths(1);
+        var wednesday = new DateTime(Today.Year, Today.Month, 1).AddMonths(2).AddDays(-1);
+        while (wednesday.DayOfWeek != DayOfWeek.Wednesday) wednesday = wednesday.AddDays(-1);
+
+        foreach (var calendar in new IMacroCalendarService[] { new DbMacroCalendarService(db), new MacroCalendarService() })
+            foreach (var (date, title) in new[] { (tenth, "ITS/Amspec 船运数据"), (wednesday, "EIA 原油库存周报") })
+                Assert.Contains(await calendar.GetEventsByProductAsync("", (date - Today).Days + 1), e => e.Title == title && e.EventTime.Date == date);
+    }
+
+    [Fact]
     public async Task MacroCalendar_MonthEndReleaseKeepsItsTime()
     {
         var db = await TestDb.CreateAsync();

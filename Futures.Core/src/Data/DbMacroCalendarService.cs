@@ -124,7 +124,10 @@ public class DbMacroCalendarService : IMacroCalendarService
                 if (rule.Title == "美联储利率决议 (FOMC)") continue;
 
                 // 每日事件特殊处理：每天生成一次
-                if (rule.DayRule.Contains("每日"))
+                // Weekly rules and day lists such as "每月1/5/10/15/20/25日" fall on several days a
+                // month, so they take the same walk and keep each day that the rule resolves to.
+                var severalDays = Regex.IsMatch(rule.DayRule, @"每周[一二三四五六日]|每月\d+(?:/\d+)+");
+                if (rule.DayRule.Contains("每日") || severalDays)
                 {
                     // Daily rules expand over the part of the window in this month, so a window
                     // spanning two months adds each day once.
@@ -132,6 +135,8 @@ public class DbMacroCalendarService : IMacroCalendarService
                     {
                         // 检查是否在当前季节内
                         if (!IsWithinSeason(rule.DayRule, day.Month))
+                            continue;
+                        if (severalDays && ResolveDayRule(rule.DayRule, day, year, month) != day)
                             continue;
 
                         var dailyEventTime = day;
@@ -433,9 +438,9 @@ public class DbMacroCalendarService : IMacroCalendarService
 
             if (days.Count > 0)
             {
-                // Picks the first listed day not before fromDate; fromDate is always the 1st here,
-                // so this is the smallest listed day. Days beyond the month length are clamped,
-                // e.g. 31 in February becomes 28 or 29.
+                // Picks the first listed day not before fromDate, or the smallest listed day when
+                // none is left. Days beyond the month length are clamped, e.g. 31 in February
+                // becomes 28 or 29.
                 var day = days.FirstOrDefault(d => d >= fromDate.Day);
                 if (day == 0) day = days[0];
                 return new DateTime(fromDate.Year, fromDate.Month,

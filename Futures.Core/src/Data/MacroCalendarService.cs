@@ -173,8 +173,17 @@ public class MacroCalendarService : IMacroCalendarService
                 if (rule.Title == "美联储利率决议 (FOMC)")
                     continue;
 
-                // The only caller passes monthStart as fromDate, so every rule resolves relative
-                // to day 1 of the month.
+                // Weekly rules and day lists such as "每月1/5/10/15/20/25日" fall on several days a
+                // month: each day of the window in this month that the rule resolves to is added.
+                if (Regex.IsMatch(rule.DayRule, @"每周[一二三四五六日]|每月\d+(?:/\d+)+"))
+                {
+                    for (var day = today > monthStart ? today : monthStart; day <= end && day <= monthEnd; day = day.AddDays(1))
+                        if (ResolveDayRule(rule.DayRule, day, year, month) == day && DbMacroCalendarService.IsInMonthList(rule.DayRule, month) != false)
+                            results.Add(CreateEvent(rule.Title, day, rule.Importance, rule.Description, rule.RelevantProducts, rule.ImpactHint, rule.DataSource));
+                    continue;
+                }
+
+                // Other rules resolve relative to day 1 of the month.
                 var eventDate = ResolveDayRule(rule.DayRule, monthStart, year, month);
                 // 对于每周规则，顺延到今天及以后的第一个匹配日
                 if (rule.DayRule.Contains("每周"))
@@ -193,8 +202,8 @@ public class MacroCalendarService : IMacroCalendarService
                     continue;
 
                 // The date must fall in the requested window and inside the month being processed.
-                // Each rule can therefore add at most one event per month, and a window that spans
-                // two months can add one event from each month.
+                // Each of these rules can therefore add at most one event per month, and a window
+                // that spans two months can add one event from each month.
                 if (eventDate >= today && eventDate <= end && eventDate >= monthStart && eventDate <= monthEnd)
                     results.Add(CreateEvent(rule.Title, eventDate, rule.Importance, rule.Description, rule.RelevantProducts, rule.ImpactHint, rule.DataSource));
             }
@@ -299,8 +308,8 @@ public class MacroCalendarService : IMacroCalendarService
             };
             if (weekMap.TryGetValue(weekMatch.Groups[1].Value, out var target))
             {
-                // Because fromDate is day 1 of the month, the catch-up loop below does not move
-                // the date. The caller does the advancing to today.
+                // The catch-up loop below moves the date to the first matching weekday on or
+                // after fromDate.
                 var first = new DateTime(fromDate.Year, fromDate.Month, 1);
                 while (first.DayOfWeek != target) first = first.AddDays(1);
                 while (first < fromDate) first = first.AddDays(7);
@@ -322,8 +331,8 @@ public class MacroCalendarService : IMacroCalendarService
                 // 选择不早于起始日的第一个日期
                 var todayDay = fromDate.Day;
                 // The day list is filtered to 1–31, so 0 from FirstOrDefault means no day matched.
-                // With fromDate on day 1 the first listed day is always chosen, so
-                // "1/5/10/15/20/25" gives the 1st.
+                // The first listed day not before fromDate is chosen: from the 3rd,
+                // "1/5/10/15/20/25" gives the 5th.
                 int targetDay = days.FirstOrDefault(d => d >= todayDay);
                 if (targetDay == 0) targetDay = days[0]; // 没有匹配时取最早的一个
                 var daysInMonth = DateTime.DaysInMonth(fromDate.Year, fromDate.Month);
