@@ -19,7 +19,7 @@ namespace Futures.Core.Data
             // symbol has no dot, which skips step 1.
             var exchangePrefix = symbol.Contains('.') ? symbol.Substring(0, symbol.IndexOf('.')) + "." : "";
 
-            // 1) 带交易所后缀的代码：先精确匹配，再按前缀 + 交易所后缀匹配当天最新价格
+            // 1) 带交易所后缀的代码：先精确匹配（本代码及其候选代码），再按前缀 + 交易所后缀匹配当天最新价格
             if (!string.IsNullOrEmpty(exchangePrefix))
             {
                 await using var cmdExact = new NpgsqlCommand(
@@ -31,6 +31,22 @@ namespace Futures.Core.Data
                 var exactResult = await cmdExact.ExecuteScalarAsync();
                 if (exactResult is decimal dExact && dExact > 0)
                     return dExact;
+
+                // 候选代码精确匹配当天最新价：在下面各步的模糊匹配之前，免得取到别的合约的价格
+                var candidates = TradingPositionService.GenerateCandidateSymbols(symbol);
+                foreach (var candidate in candidates)
+                {
+                    // The symbol itself was already tried exactly, so an equal candidate, ignoring
+                    // case, is skipped.
+                    if (string.Equals(candidate, symbol, StringComparison.OrdinalIgnoreCase)) continue;
+                    await using var cmdCand = new NpgsqlCommand(
+                        "SELECT last_price FROM quotes_realtime WHERE symbol = @cand AND datetime >= @today ORDER BY datetime DESC LIMIT 1", conn);
+                    cmdCand.Parameters.AddWithValue("@cand", candidate);
+                    cmdCand.Parameters.AddWithValue("@today", today);
+                    var candResult = await cmdCand.ExecuteScalarAsync();
+                    if (candResult is decimal dCand && dCand > 0)
+                        return dCand;
+                }
 
                 // Everything after the first dot; for "ab.cd" this is "cd", so the second query
                 // matches symbols starting "ab." and ending "cd".
@@ -91,22 +107,6 @@ namespace Futures.Core.Data
                 var prodSubstrResult = await cmdProdSubstr.ExecuteScalarAsync();
                 if (prodSubstrResult is decimal dProdSubstr && dProdSubstr > 0)
                     return dProdSubstr;
-            }
-
-            // 5) 候选代码精确匹配当天最新价
-            var candidates = TradingPositionService.GenerateCandidateSymbols(symbol);
-            foreach (var candidate in candidates)
-            {
-                // The symbol itself was already tried exactly, so an equal candidate, ignoring
-                // case, is skipped.
-                if (string.Equals(candidate, symbol, StringComparison.OrdinalIgnoreCase)) continue;
-                await using var cmdCand = new NpgsqlCommand(
-                    "SELECT last_price FROM quotes_realtime WHERE symbol = @cand AND datetime >= @today ORDER BY datetime DESC LIMIT 1", conn);
-                cmdCand.Parameters.AddWithValue("@cand", candidate);
-                cmdCand.Parameters.AddWithValue("@today", today);
-                var candResult = await cmdCand.ExecuteScalarAsync();
-                if (candResult is decimal dCand && dCand > 0)
-                    return dCand;
             }
 
             // 6) 去掉最后一个点之后的部分，按代码后缀匹配
