@@ -62,4 +62,16 @@ public class BrokerAccountTests
         Assert.Equal((4_993_200m, 6800m, 0m), held);
         Assert.Equal((5_000_000m, 0m, 0m), await FiguresAsync(broker));
     }
+
+    [Fact]
+    public async Task SubmittedLimitOrderWithoutRules_PendingAndFrozen()
+    {
+        var broker = await BrokerAsync();
+
+        var order = await broker.SubmitOrderAsync("SHFE.rb2601", "rb", BrokerOrderSide.BUY, BrokerOrderType.Limit, 2, 3400m, "看多", "趋势");
+
+        // 3400 × 10 × 0.10 × 2 = 6800 moves from the balance into frozen.
+        Assert.Equal(BrokerOrderStatus.Pending, order.Status);
+        Assert.Equal((4_993_200m, 6800m, 0m), await FiguresAsync(broker));
+    }
 }

@@ -138,8 +138,9 @@ public partial class SimulatedBrokerService : IBrokerService
         cmd.Parameters.AddWithValue("@dir", direction);
         cmd.Parameters.AddWithValue("@sname", strategyName);
         cmd.Parameters.AddWithValue("@status", status.ToString());
-        cmd.Parameters.AddWithValue("@tpr", takeProfitRule);
-        cmd.Parameters.AddWithValue("@slr", stopLossRule);
+        // SubmitOrderAsync passes its rules through, null when not given; they are stored empty.
+        cmd.Parameters.AddWithValue("@tpr", takeProfitRule ?? "");
+        cmd.Parameters.AddWithValue("@slr", stopLossRule ?? "");
         cmd.Parameters.AddWithValue("@fm", frozenMargin);
         cmd.Parameters.AddWithValue("@fund", fundRequired);
 
