@@ -74,4 +74,20 @@ public class BrokerAccountTests
         Assert.Equal(BrokerOrderStatus.Pending, order.Status);
         Assert.Equal((4_993_200m, 6800m, 0m), await FiguresAsync(broker));
     }
+
+    [Fact]
+    public async Task OrdersBeyondTheBalance_Rejected_NothingFrozen()
+    {
+        // rb closed at any hour and quoted at 3500.
+        var broker = await BrokerAsync(@"INSERT INTO product_trading_hours (product_id, exchange_id, session_type_id, start_time, end_time)
+            VALUES ('rb', 'SHFE', 1, '00:00', '00:00');
+            INSERT INTO latest_market_data (symbol, price) VALUES ('SHFE.rb2601', 3500)");
+
+        // 3500 × 10 × 0.10 × 2000 = 7,000,000 is more than the 5,000,000 balance.
+        var market = await broker.PlaceOrderAsync("SHFE.rb2601", "rb", BrokerOrderSide.BUY, BrokerOrderType.Market, 2000, null, "看多", "趋势");
+        var limit = await broker.SubmitOrderAsync("SHFE.rb2601", "rb", BrokerOrderSide.BUY, BrokerOrderType.Limit, 2000, 3500m, "看多", "趋势");
+
+        Assert.Equal((BrokerOrderStatus.Rejected, BrokerOrderStatus.Rejected), (market.Status, limit.Status));
+        Assert.Equal((5_000_000m, 0m, 0m), await FiguresAsync(broker));
+    }
 }

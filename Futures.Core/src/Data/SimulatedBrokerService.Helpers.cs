@@ -182,15 +182,15 @@ public partial class SimulatedBrokerService : IBrokerService
     }
 
     /// <summary>
-    /// 更新账户保证金占用与可用余额
+    /// 更新账户保证金占用与可用余额；资金不足时返回 false
     /// </summary>
-    private static async Task UpdateAccountMarginAsync(
+    private static async Task<bool> UpdateAccountMarginAsync(
         NpgsqlConnection conn, long accountId,
         decimal marginAdd, decimal frozenAdd)
     {
         // Both the margin and the frozen amount are taken out of the balance, and the whole row
         // update is conditional on balance >= @margin + @frozen. If funds are short, neither margin
-        // nor frozen moves. The affected-row count is not read.
+        // nor frozen moves, and false is returned.
         var sql = @"
             UPDATE broker_account
             SET balance = balance - @margin - @frozen,
@@ -203,7 +203,7 @@ public partial class SimulatedBrokerService : IBrokerService
         cmd.Parameters.AddWithValue("@margin", marginAdd);
         cmd.Parameters.AddWithValue("@frozen", frozenAdd);
         cmd.Parameters.AddWithValue("@aid", accountId);
-        await cmd.ExecuteNonQueryAsync();
+        return await cmd.ExecuteNonQueryAsync() > 0;
     }
 
     /// <summary>

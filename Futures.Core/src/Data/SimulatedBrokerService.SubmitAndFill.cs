@@ -221,8 +221,17 @@ public partial class SimulatedBrokerService : IBrokerService
         }
         else
         {
-            // Limit orders are persisted only as pending simulated orders.
-            await UpdateAccountMarginAsync(conn, account.Id, 0m, estimatedMargin);
+            // Limit orders are persisted only as pending simulated orders; one the balance cannot
+            // freeze for is rejected, unstored.
+            if (!await UpdateAccountMarginAsync(conn, account.Id, 0m, estimatedMargin))
+                return new BrokerOrder
+                {
+                    Symbol = symbol, ProductId = productId, Side = side, Type = type, Volume = volume,
+                    Price = price, Direction = direction, StrategyName = strategyName,
+                    Status = BrokerOrderStatus.Rejected,
+                    RejectReason = $"可用资金不足: 需 {estimatedMargin:N2}, 可用 {account.Available:N2}",
+                    CreateTime = DateTime.Now
+                };
             // The stored price is the caller's price, which may be null. The live price is used
             // only for the reserved margin amount.
             return await InsertOrderAsync(
@@ -270,7 +279,11 @@ public partial class SimulatedBrokerService : IBrokerService
         if (!await _sessionService.IsTradingTimeAsync(DateTime.Now, order.ProductId))
         {
             var frozen = refPrice.Value * mult * marginRate * order.Volume;
-            await UpdateAccountMarginAsync(conn, account.Id, 0m, frozen);
+            if (!await UpdateAccountMarginAsync(conn, account.Id, 0m, frozen))
+            {
+                await RejectAsync($"可用资金不足: 需 {frozen:N2}, 可用 {account.Available:N2}");
+                return;
+            }
             await using var pendCmd = new NpgsqlCommand(@"
                 UPDATE broker_orders SET price = @price, frozen_margin = @fm, update_time = CURRENT_TIMESTAMP
                 WHERE id = @id", conn);
