@@ -93,6 +93,17 @@ public class DesktopMonitoringPagesTests
     }
 
     [Fact]
+    public async Task LatestPrice_OptionQuotedTenMinutesAgo_ReadUnderItsOwnSymbol()
+    {
+        var db = await TestDb.CreateAsync();
+        var positions = await PositionsAsync(db);
+        // Older than the cache's five-minute option window.
+        await Exec(db, "INSERT INTO quotes_option_realtime (symbol, datetime, last_price) VALUES ('SHFE.cu2601C80000', @t, 120)", new { t = DateTime.Now.AddMinutes(-10) });
+
+        Assert.Equal(120m, await positions.GetLatestPriceAsync("SHFE.cu2601C80000"));
+    }
+
+    [Fact]
     public async Task StrategyPnL_OpenStrategyLegPricedAndChartedAtExpiry()
     {
         var db = await TestDb.CreateAsync();

@@ -573,11 +573,11 @@ namespace Futures.Core.Data
                 await using var conn = _db.CreateConnection();
                 await conn.OpenAsync();
 
-                // Option quotes are searched before futures quotes. Each table tries the exact
-                // variants first, then a suffix match.
+                // Option quotes are searched before futures quotes. Each table tries the symbol
+                // itself and its exact variants first, then a suffix match.
                 foreach (var table in new[] { "quotes_option_realtime", "quotes_realtime" })
                 {
-                    foreach (var candidate in candidates)
+                    foreach (var candidate in candidates.Prepend(symbol))
                     {
                         await using var cmd = new NpgsqlCommand($"SELECT last_price FROM {table} WHERE symbol = @sym ORDER BY datetime DESC LIMIT 1", conn);
                         cmd.Parameters.AddWithValue("@sym", candidate);
