@@ -3,6 +3,7 @@ using Futures.Core.Data;
 using Futures.Core.Data.Scheduling;
 using Futures.Core.Models;
 using Futures.Core.Services;
+using Npgsql;
 
 namespace Futures.Core.Tests;
 
@@ -101,6 +102,30 @@ public class DesktopMonitoringPagesTests
         await Exec(db, "INSERT INTO quotes_option_realtime (symbol, datetime, last_price) VALUES ('SHFE.cu2601C80000', @t, 120)", new { t = DateTime.Now.AddMinutes(-10) });
 
         Assert.Equal(120m, await positions.GetLatestPriceAsync("SHFE.cu2601C80000"));
+    }
+
+    /// <summary>A database out of reach: nothing listens on port 1.</summary>
+    private sealed class DownDb : IDbConnectionFactory
+    {
+        public NpgsqlConnection CreateConnection() => new("Host=127.0.0.1;Port=1;Username=postgres;Timeout=2");
+        public Task<NpgsqlConnection> CreateConnectionReadyAsync() => Task.FromResult(CreateConnection());
+    }
+
+    [Fact]
+    public async Task PositionRefresh_DatabaseDown_CachedPriceStillApplied()
+    {
+        var db = await TestDb.CreateAsync();
+        await Exec(db, "INSERT INTO quotes_realtime (symbol, datetime, last_price) VALUES ('SHFE.rb2601', @now, 3600)", new { now = DateTime.Now });
+        var cache = new RealtimePriceCache(db);
+        await cache.GetLastPriceAsync("SHFE.rb2601");
+        // The cache holds 3600 for five seconds while the database is out of reach.
+        var down = new DownDb();
+        var positions = new TradingPositionService(new ProductParamService(down), new ConfigService(Path.Combine(Path.GetTempPath(), "futures_" + Guid.NewGuid().ToString("N"))), down, cache);
+        var p = new TradingPosition { Symbol = "SHFE.rb2601", Direction = "BUY", EntryPrice = 3500, Volume = 2, Multiplier = 10 };
+
+        await positions.RefreshPricesAsync([p]);
+
+        Assert.Equal((3600m, 2000m), (p.CurrentPrice, p.PnLAbsolute));
     }
 
     [Fact]

@@ -639,6 +639,7 @@ namespace Futures.Core.Data
 
             // Step 2: 缓存未命中的品种从 PostgreSQL 兜底获取
             await using var conn = _db.CreateConnection();
+            bool connected = true;
             try
             {
                 await conn.OpenAsync();
@@ -646,13 +647,13 @@ namespace Futures.Core.Data
             catch (Exception ex)
             {
                 OnError?.Invoke($"PostgreSQL 连接失败: {ex.Message}");
-                // If the connection fails, the list comes back with no price, P&L, multiplier or
-                // trigger updates. Prices found in the cache are not applied either.
-                return positions; // 连接失败，保留原始价格
+                // If the connection fails, the prices found in the cache are still applied, with
+                // P&L and triggers, in memory only: no database lookup, multiplier fix or write.
+                connected = false;
             }
 
             // 只查询 Step 1 缓存中未命中的品种，减少 PostgreSQL 压力
-            var missingSymbols = distinctSymbols.Where(s => !priceMap.ContainsKey(s)).ToList();
+            var missingSymbols = connected ? distinctSymbols.Where(s => !priceMap.ContainsKey(s)).ToList() : new List<string>();
             foreach (var fullSymbol in missingSymbols)
             {
                 // === A1: 行情价格主查询：优先尝试 quotes_realtime（期货）==========
@@ -783,7 +784,7 @@ namespace Futures.Core.Data
 
             // multiplier <= 1 → 从产品参数表自愈
             var badMult = positions.Where(p => p.Multiplier <= 1m).ToList();
-            if (badMult.Count > 0)
+            if (connected && badMult.Count > 0)
             {
                 var badPids = badMult.Select(p => p.ProductId).Distinct().Where(id => !string.IsNullOrEmpty(id)).ToList();
                 foreach (var pid in badPids)
@@ -858,6 +859,8 @@ namespace Futures.Core.Data
                     }
                 }
             }
+
+            if (!connected) return positions;
 
             // 批量更新当前价格
             foreach (var p in positions)
