@@ -38,6 +38,9 @@ public class UpdateServiceTests
                 (update.LatestVersion, update.DownloadUrl, update.Sha256, update.ReleaseNotes));
             Assert.False(same.HasUpdate);
             Assert.Equal(current, same.LatestVersion);
+            // A package whose metadata leaves the hash empty is not downloaded for install.
+            File.WriteAllText(Path.Combine(folder, "app.zip"), "package");
+            Assert.Equal("", await new UpdateService(config).DownloadUpdateAsync($"http://127.0.0.1:{port}/app.zip", ""));
         }
         finally
         {

@@ -14,8 +14,8 @@ public interface IUpdateService
 
     /// <summary>
     /// 下载更新包到临时目录，返回已下载文件的绝对路径。
-    /// 下载完成后做 SHA256 校验（sha256 非空时）；
-    /// 校验失败删除文件并抛出 InvalidOperationException。
+    /// 下载完成后做 SHA256 校验；sha256 为空时拒绝下载，
+    /// 校验失败删除文件，两者均返回空字符串。
     /// </summary>
     /// <param name="downloadUrl">更新包下载 URL</param>
     /// <param name="sha256">更新包 SHA256 哈希值（用于校验完整性）</param>

@@ -95,6 +95,11 @@ namespace Futures.Core.Services
         {
             try
             {
+                if (string.IsNullOrEmpty(sha256))
+                {
+                    _logger.LogWarning("更新包缺少 SHA256，拒绝下载: {url}", downloadUrl);
+                    return "";
+                }
                 Directory.CreateDirectory(DownloadDir);
                 var fileName = Path.GetFileName(new Uri(downloadUrl).LocalPath);
                 if (string.IsNullOrEmpty(fileName))
