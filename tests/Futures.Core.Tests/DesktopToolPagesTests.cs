@@ -145,6 +145,23 @@ public class DesktopToolPagesTests
     }
 
     [Fact]
+    public async Task DataPackage_IntoADatabaseWithoutTheTable_CreatesItFromTheSchemaFile()
+    {
+        var source = await TestDb.CreateAsync();
+        await Exec(source, "INSERT INTO calendar_memos (memo_date, memo_text) VALUES ('2026-01-05', 'a'), ('2026-01-06', 'b')");
+        var package = await new DatabaseMaintenanceService(source).CreateDataPackageAsync(
+            Path.Combine(Path.GetTempPath(), "futures_" + Guid.NewGuid().ToString("N")), [new DataPackageSelectionItem { TableName = "calendar_memos", IsSelected = true }]);
+        var target = await TestDb.CreateAsync();
+        await Exec(target, "DROP TABLE calendar_memos");
+
+        var imported = await new DatabaseMaintenanceService(target).ImportDataPackageAsync(package.FilePath);
+
+        Assert.Empty(imported.Warnings);
+        await using var conn = target.CreateConnection();
+        Assert.Equal(2, await conn.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM calendar_memos"));
+    }
+
+    [Fact]
     public async Task LogCentre_QueriesLocalDayRangeBySourceAndLevel()
     {
         var db = await TestDb.CreateAsync();

@@ -1036,9 +1036,10 @@ public class DatabaseMaintenanceService : IDatabaseMaintenanceService
     /// <summary>从 schema.sql 中提取并执行目标表的 CREATE TABLE（及其后的 ALTER TABLE 约束）</summary>
     private static async Task ExecuteDdlForTableAsync(NpgsqlConnection conn, string schemaSql, string tableName)
     {
-        // 按语句（;）拆分，找出 CREATE TABLE "<tableName>" 及其后、下一个 CREATE TABLE 前的 ALTER TABLE 语句
+        // 按语句（;）拆分（去掉 -- 注释行，如文件头），找出 CREATE TABLE "<tableName>" 及其后、下一个 CREATE TABLE 前的 ALTER TABLE 语句
         var stmts = schemaSql.Split(';', StringSplitOptions.RemoveEmptyEntries)
-                             .Select(s => s.Trim()).Where(s => !string.IsNullOrEmpty(s)).ToList();
+                             .Select(s => string.Join("\n", s.Split('\n').Where(l => !l.TrimStart().StartsWith("--"))).Trim())
+                             .Where(s => !string.IsNullOrEmpty(s)).ToList();
         string? createStmt = null;
         var alterStmts = new List<string>();
         bool collecting = false;
