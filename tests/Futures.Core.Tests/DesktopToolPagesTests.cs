@@ -145,7 +145,7 @@ public class DesktopToolPagesTests
     }
 
     [Fact]
-    public async Task DataPackage_IntoADatabaseWithoutTheTable_CreatesItFromTheSchemaFile()
+    public async Task DataPackage_IntoADatabaseWithoutTheTable_CreatesItAndNewRowsFollowTheImportedIds()
     {
         var source = await TestDb.CreateAsync();
         await Exec(source, "INSERT INTO calendar_memos (memo_date, memo_text) VALUES ('2026-01-05', 'a'), ('2026-01-06', 'b')");
@@ -159,6 +159,8 @@ public class DesktopToolPagesTests
         Assert.Empty(imported.Warnings);
         await using var conn = target.CreateConnection();
         Assert.Equal(2, await conn.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM calendar_memos"));
+        // The imported ids 1 and 2 are past the new table's sequence; the next memo takes 3.
+        Assert.Equal(3, await conn.ExecuteScalarAsync<int>("INSERT INTO calendar_memos (memo_date, memo_text) VALUES ('2026-01-07', 'c') RETURNING id"));
     }
 
     [Fact]

@@ -1006,6 +1006,24 @@ public class DatabaseMaintenanceService : IDatabaseMaintenanceService
                     }
 
                     var rows = await ImportTableFromCsvAsync(conn, entry.TableName, csvFile);
+                    // CSV 带显式 id 导入不推进序列 → 将自增序列推进到表内最大值，之后的正常插入不撞主键
+                    var serials = new List<(string Col, string Seq)>();
+                    await using (var sq = new NpgsqlCommand(@"
+                        SELECT column_name, pg_get_serial_sequence(quote_ident(table_schema) || '.' || quote_ident(table_name), column_name)
+                        FROM information_schema.columns WHERE table_schema='public' AND table_name=@t", conn))
+                    {
+                        sq.Parameters.AddWithValue("@t", entry.TableName);
+                        await using var sr = await sq.ExecuteReaderAsync();
+                        while (await sr.ReadAsync())
+                            if (!sr.IsDBNull(1)) serials.Add((sr.GetString(0), sr.GetString(1)));
+                    }
+                    foreach (var (col, seq) in serials)
+                    {
+                        await using var sv = new NpgsqlCommand(
+                            $"SELECT setval(@s::regclass, GREATEST(MAX({QuoteIdent(col)}), pg_sequence_last_value(@s::regclass))) FROM {QuoteIdent(entry.TableName)}", conn);
+                        sv.Parameters.AddWithValue("@s", seq);
+                        await sv.ExecuteNonQueryAsync();
+                    }
                     result.TablesImported++;
                     result.TotalRowsImported += rows;
                     result.Report.Add($"{entry.TableName}: 导入 {rows:N0} 行");
