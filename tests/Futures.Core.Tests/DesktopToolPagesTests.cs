@@ -145,6 +145,22 @@ public class DesktopToolPagesTests
     }
 
     [Fact]
+    public async Task DataPackage_EmptyStringImportsAsEmptyString_WhenTheTargetLacksAPackagedColumn()
+    {
+        var source = await TestDb.CreateAsync();
+        await Exec(source, "ALTER TABLE calendar_memos ADD COLUMN note TEXT; INSERT INTO calendar_memos (memo_date, memo_text) VALUES ('2026-01-05', '')");
+        var package = await new DatabaseMaintenanceService(source).CreateDataPackageAsync(
+            Path.Combine(Path.GetTempPath(), "futures_" + Guid.NewGuid().ToString("N")), [new DataPackageSelectionItem { TableName = "calendar_memos", IsSelected = true }]);
+        var target = await TestDb.CreateAsync();
+
+        var imported = await new DatabaseMaintenanceService(target).ImportDataPackageAsync(package.FilePath);
+
+        Assert.Empty(imported.Warnings);
+        await using var conn = target.CreateConnection();
+        Assert.Equal("", await conn.ExecuteScalarAsync<string>("SELECT memo_text FROM calendar_memos"));
+    }
+
+    [Fact]
     public async Task DataPackage_IntoADatabaseWithoutTheTable_CreatesItAndNewRowsFollowTheImportedIds()
     {
         var source = await TestDb.CreateAsync();

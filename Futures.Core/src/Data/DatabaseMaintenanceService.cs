@@ -1184,14 +1184,14 @@ public class DatabaseMaintenanceService : IDatabaseMaintenanceService
                 if (first) { first = false; continue; }
                 if (string.IsNullOrWhiteSpace(line)) continue;
                 var cells = SplitCsvLine(line, csvColumns.Count);
-                var out2 = indices.Select(i => i >= 0 && i < cells.Count ? cells[i] : "").Select(EscapeCsv);
+                var out2 = indices.Select(i => i >= 0 && i < cells.Count ? cells[i] : "");
                 writer.WriteLine(string.Join(",", out2));
             }
         }
         return alignedFile;
     }
 
-    /// <summary>RFC4180 风格拆分一行 CSV（正确处理 "" 引号内的逗号）</summary>
+    /// <summary>RFC4180 风格拆分一行 CSV（正确处理 "" 引号内的逗号；单元格保留原引号，"" 空串与裸空 NULL 不混淆）</summary>
     private static List<string> SplitCsvLine(string line, int expectedColumns)
     {
         var result = new List<string>();
@@ -1202,13 +1202,13 @@ public class DatabaseMaintenanceService : IDatabaseMaintenanceService
             char ch = line[i];
             if (inQuotes)
             {
-                if (ch == '"' && i + 1 < line.Length && line[i + 1] == '"') { sb.Append('"'); i++; }
-                else if (ch == '"') inQuotes = false;
+                if (ch == '"' && i + 1 < line.Length && line[i + 1] == '"') { sb.Append("\"\""); i++; }
+                else if (ch == '"') { inQuotes = false; sb.Append(ch); }
                 else sb.Append(ch);
             }
             else
             {
-                if (ch == '"') inQuotes = true;
+                if (ch == '"') { inQuotes = true; sb.Append(ch); }
                 else if (ch == ',') { result.Add(sb.ToString()); sb.Clear(); }
                 else sb.Append(ch);
             }
