@@ -161,6 +161,22 @@ public class DesktopToolPagesTests
     }
 
     [Fact]
+    public async Task DataPackage_TimestampsKeepTheirInstantAndMilliseconds()
+    {
+        var source = await TestDb.CreateAsync();
+        await Exec(source, "INSERT INTO system_logs (ts, message) VALUES ('2026-01-05 09:30:15.5+08', 'x')");
+        var package = await new DatabaseMaintenanceService(source).CreateDataPackageAsync(
+            Path.Combine(Path.GetTempPath(), "futures_" + Guid.NewGuid().ToString("N")), [new DataPackageSelectionItem { TableName = "system_logs", IsSelected = true }]);
+        var target = await TestDb.CreateAsync();
+
+        var imported = await new DatabaseMaintenanceService(target).ImportDataPackageAsync(package.FilePath);
+
+        Assert.Empty(imported.Warnings);
+        await using var conn = target.CreateConnection();
+        Assert.True(await conn.ExecuteScalarAsync<bool>("SELECT ts = '2026-01-05 09:30:15.5+08' FROM system_logs"));
+    }
+
+    [Fact]
     public async Task DataPackage_IntoADatabaseWithoutTheTable_CreatesItAndNewRowsFollowTheImportedIds()
     {
         var source = await TestDb.CreateAsync();

@@ -876,7 +876,10 @@ public class DatabaseMaintenanceService : IDatabaseMaintenanceService
                     else
                     {
                         // 非 NULL 的空字符串同样写带引号的 ""，COPY 读回空字符串而非 NULL
-                        var v = Convert.ToString(dataReader.GetValue(i)) ?? "";
+                        // 时间写 ISO 格式带微秒，UTC（timestamptz）带 Z，COPY 读回同一时刻
+                        var v = dataReader.GetValue(i) is DateTime dt
+                            ? dt.ToString("yyyy-MM-dd HH:mm:ss.ffffffK", System.Globalization.CultureInfo.InvariantCulture)
+                            : Convert.ToString(dataReader.GetValue(i)) ?? "";
                         vals[i] = v.Length == 0 ? "\"\"" : EscapeCsv(v);
                     }
                 }
