@@ -46,10 +46,13 @@ public class StockPriceAlertService : IStockPriceAlertService, IDisposable
         // Repeated starts are ignored, so only one timer is ever created per start cycle.
         if (_isMonitoring) return;
         _isMonitoring = true;
-        // The async lambda is async void: an exception escaping CheckAndTriggerAsync, such as a
-        // database failure while loading alerts, is not caught by the timer.
-        _timer = new Timer(async _ => await CheckAndTriggerAsync(), null,
-            TimeSpan.FromSeconds(5), CheckInterval);
+        // The async lambda is async void, so an exception escaping CheckAndTriggerAsync, such as a
+        // database failure while loading alerts, is caught and logged here; the next tick retries.
+        _timer = new Timer(async _ =>
+        {
+            try { await CheckAndTriggerAsync(); }
+            catch (Exception ex) { _logger.LogWarning(ex, "检查预警失败: " + ex.Message); }
+        }, null, TimeSpan.FromSeconds(5), CheckInterval);
         _logger.LogInformation("启动 — 每30秒监控价格预警");
     }
 
