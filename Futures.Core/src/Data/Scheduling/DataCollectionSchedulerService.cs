@@ -19,6 +19,8 @@ public class DataCollectionSchedulerService : IDataCollectionSchedulerService, I
     private System.Threading.Timer? _timer;
     private readonly object _lock = new();
     private bool _disposed;
+    /// <summary>The timer was armed for a slot already passed (it went by during the previous run).</summary>
+    private bool _overdue;
 
     public bool IsRunning { get; private set; }
     public DateTime? LastCollectionTime { get; private set; }
@@ -73,6 +75,7 @@ public class DataCollectionSchedulerService : IDataCollectionSchedulerService, I
         NextScheduledTime = nextRun;
         // A target already passed runs at once instead of giving the timer a negative delay.
         var delayMs = (nextRun - DateTime.Now).TotalMilliseconds;
+        _overdue = delayMs < 0;
         if (delayMs < 0) delayMs = 0;
 
         Log($"调度器启动，下次执行: {nextRun:yyyy-MM-dd HH:mm:ss}");
@@ -140,9 +143,14 @@ public class DataCollectionSchedulerService : IDataCollectionSchedulerService, I
 
     private async Task RunScheduledAsync()
     {
+        // A slot that went by during the previous run is served at its own time, and the next slot
+        // is sought after this run's slot (or its start), not its end, so a long run skips no slot.
+        var started = DateTime.Now;
+        var slot = NextScheduledTime ?? started;
+        var from = _overdue || slot > started ? slot : started;
         try
         {
-            await ExecuteScheduledTasksAsync();
+            await ExecuteScheduledTasksAsync(_overdue ? slot : started);
         }
         catch (Exception ex)
         {
@@ -153,9 +161,10 @@ public class DataCollectionSchedulerService : IDataCollectionSchedulerService, I
             // Re-arm only while running, so Stop during a run leaves the timer stopped.
             if (IsRunning)
             {
-                var nextRun = GetNextRunTime();
+                var nextRun = GetNextRunTime(from);
                 NextScheduledTime = nextRun;
                 var delayMs = (nextRun - DateTime.Now).TotalMilliseconds;
+                _overdue = delayMs < 0;
                 if (delayMs < 0) delayMs = 0;
                 _timer?.Change((long)delayMs, -1);
                 Log($"下次执行: {nextRun:yyyy-MM-dd HH:mm:ss}");
@@ -163,9 +172,8 @@ public class DataCollectionSchedulerService : IDataCollectionSchedulerService, I
         }
     }
 
-    private async Task ExecuteScheduledTasksAsync()
+    private async Task ExecuteScheduledTasksAsync(DateTime now)
     {
-        var now = DateTime.Now;
         // Config is reloaded on each tick so edits to days and times take effect without
         // restarting.
         var config = _configService.LoadConfig();
@@ -259,13 +267,13 @@ public class DataCollectionSchedulerService : IDataCollectionSchedulerService, I
     }
 
     /// <summary>
-    /// Takes the earliest upcoming time over all enabled configured tasks; unparsable time strings
-    /// are skipped.
+    /// Takes the earliest time after <paramref name="after"/> (default now) over all enabled
+    /// configured tasks; unparsable time strings are skipped.
     /// </summary>
-    private DateTime GetNextRunTime()
+    private DateTime GetNextRunTime(DateTime? after = null)
     {
         var config = _configService.LoadConfig();
-        var now = DateTime.Now;
+        var now = after ?? DateTime.Now;
 
         var allCandidates = new List<DateTime>();
 
