@@ -126,7 +126,7 @@ public class DbMacroCalendarService : IMacroCalendarService
                 // 每日事件特殊处理：每天生成一次
                 // Weekly rules and day lists such as "每月1/5/10/15/20/25日" fall on several days a
                 // month, so they take the same walk and keep each day that the rule resolves to.
-                var severalDays = Regex.IsMatch(rule.DayRule, @"每周[一二三四五六日]|每月\d+(?:/\d+)+");
+                var severalDays = FallsOnSeveralDays(rule.DayRule);
                 if (rule.DayRule.Contains("每日") || severalDays)
                 {
                     // Daily rules expand over the part of the window in this month, so a window
@@ -345,6 +345,9 @@ public class DbMacroCalendarService : IMacroCalendarService
 
         return productLabel + result;
     }
+
+    /// <summary>A weekly rule naming its weekday, or a day list such as "每月1/5/10/15/20/25日".</summary>
+    internal static bool FallsOnSeveralDays(string rule) => Regex.IsMatch(rule, @"每周[一二三四五六日]|每月\d+(?:/\d+)+");
 
     /// <summary>
     /// A month list such as "(1/4/7/10月)" accepts only the listed months; null when the rule has

@@ -175,7 +175,7 @@ public class MacroCalendarService : IMacroCalendarService
 
                 // Weekly rules and day lists such as "每月1/5/10/15/20/25日" fall on several days a
                 // month: each day of the window in this month that the rule resolves to is added.
-                if (Regex.IsMatch(rule.DayRule, @"每周[一二三四五六日]|每月\d+(?:/\d+)+"))
+                if (DbMacroCalendarService.FallsOnSeveralDays(rule.DayRule))
                 {
                     for (var day = today > monthStart ? today : monthStart; day <= end && day <= monthEnd; day = day.AddDays(1))
                         if (ResolveDayRule(rule.DayRule, day, year, month) == day && DbMacroCalendarService.IsInMonthList(rule.DayRule, month) != false)
