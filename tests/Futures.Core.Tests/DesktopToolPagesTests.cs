@@ -128,16 +128,20 @@ public class DesktopToolPagesTests
         Assert.Equal(3m, await conn.ExecuteScalarAsync<decimal>("SELECT SUM(last_price) FROM quotes_realtime"));
     }
 
+    /// <summary>A data package of one table of the source, as the maintenance page writes it.</summary>
+    private static async Task<string> PackageAsync(IDbConnectionFactory source, string table) =>
+        (await new DatabaseMaintenanceService(source).CreateDataPackageAsync(
+            Path.Combine(Path.GetTempPath(), "futures_" + Guid.NewGuid().ToString("N")), [new DataPackageSelectionItem { TableName = table, IsSelected = true }])).FilePath;
+
     [Fact]
     public async Task DataPackage_EmptyStringInANotNullColumnImportsAsEmptyString()
     {
         var source = await TestDb.CreateAsync();
         await new ContractParamService(source, new ProductParamService(source)).SaveAsync(new ContractParam { ContractId = "DCE.zz2705", ProductId = "zz", ContractName = "" });
-        var package = await new DatabaseMaintenanceService(source).CreateDataPackageAsync(
-            Path.Combine(Path.GetTempPath(), "futures_" + Guid.NewGuid().ToString("N")), [new DataPackageSelectionItem { TableName = "contract_params", IsSelected = true }]);
+        var package = await PackageAsync(source, "contract_params");
         var target = await TestDb.CreateAsync();
 
-        var imported = await new DatabaseMaintenanceService(target).ImportDataPackageAsync(package.FilePath);
+        var imported = await new DatabaseMaintenanceService(target).ImportDataPackageAsync(package);
 
         Assert.Empty(imported.Warnings);
         await using var conn = target.CreateConnection();
@@ -149,11 +153,10 @@ public class DesktopToolPagesTests
     {
         var source = await TestDb.CreateAsync();
         await Exec(source, "ALTER TABLE calendar_memos ADD COLUMN note TEXT; INSERT INTO calendar_memos (memo_date, memo_text) VALUES ('2026-01-05', '')");
-        var package = await new DatabaseMaintenanceService(source).CreateDataPackageAsync(
-            Path.Combine(Path.GetTempPath(), "futures_" + Guid.NewGuid().ToString("N")), [new DataPackageSelectionItem { TableName = "calendar_memos", IsSelected = true }]);
+        var package = await PackageAsync(source, "calendar_memos");
         var target = await TestDb.CreateAsync();
 
-        var imported = await new DatabaseMaintenanceService(target).ImportDataPackageAsync(package.FilePath);
+        var imported = await new DatabaseMaintenanceService(target).ImportDataPackageAsync(package);
 
         Assert.Empty(imported.Warnings);
         await using var conn = target.CreateConnection();
@@ -165,11 +168,10 @@ public class DesktopToolPagesTests
     {
         var source = await TestDb.CreateAsync();
         await Exec(source, "INSERT INTO system_logs (ts, message) VALUES ('2026-01-05 09:30:15.5+08', 'x')");
-        var package = await new DatabaseMaintenanceService(source).CreateDataPackageAsync(
-            Path.Combine(Path.GetTempPath(), "futures_" + Guid.NewGuid().ToString("N")), [new DataPackageSelectionItem { TableName = "system_logs", IsSelected = true }]);
+        var package = await PackageAsync(source, "system_logs");
         var target = await TestDb.CreateAsync();
 
-        var imported = await new DatabaseMaintenanceService(target).ImportDataPackageAsync(package.FilePath);
+        var imported = await new DatabaseMaintenanceService(target).ImportDataPackageAsync(package);
 
         Assert.Empty(imported.Warnings);
         await using var conn = target.CreateConnection();
@@ -181,12 +183,11 @@ public class DesktopToolPagesTests
     {
         var source = await TestDb.CreateAsync();
         await Exec(source, "INSERT INTO calendar_memos (memo_date, memo_text) VALUES ('2026-01-05', 'a'), ('2026-01-06', 'b')");
-        var package = await new DatabaseMaintenanceService(source).CreateDataPackageAsync(
-            Path.Combine(Path.GetTempPath(), "futures_" + Guid.NewGuid().ToString("N")), [new DataPackageSelectionItem { TableName = "calendar_memos", IsSelected = true }]);
+        var package = await PackageAsync(source, "calendar_memos");
         var target = await TestDb.CreateAsync();
         await Exec(target, "DROP TABLE calendar_memos");
 
-        var imported = await new DatabaseMaintenanceService(target).ImportDataPackageAsync(package.FilePath);
+        var imported = await new DatabaseMaintenanceService(target).ImportDataPackageAsync(package);
 
         Assert.Empty(imported.Warnings);
         await using var conn = target.CreateConnection();
