@@ -1919,9 +1919,10 @@ public class FuturesAnalysisViewModel : BindableBase, IDisposable
                 // Each leg gets half the suggested volume, with a minimum of 1. Example: 5 gives 2
                 // per leg; 1 gives 1.
                 var arbVolume = strategy.SuggestedVolume > 0 ? Math.Max(1, strategy.SuggestedVolume / 2) : 1;
-                // Both legs are sent with the same planned price: the parsed entry, or the current
-                // price.
-                var arbPlanPrice = TryParseEntryPrice(strategy.EntryZone) ?? UnderlyingPrice;
+                // A spread has no single entry price: each leg is limited at its own contract's
+                // current price, else at that contract's price in the term structure.
+                var priceA = await _priceCache.GetLastPriceAsync(ts.MainContract) ?? ts.MainPrice;
+                var priceB = await _priceCache.GetLastPriceAsync(ts.SubContract) ?? ts.SubPrice;
 
                 // Contango (远>近): 买远月/卖近月；Backwardation (近>远): 买近月/卖远月
                 BrokerOrderSide legA, legB;
@@ -1946,7 +1947,7 @@ public class FuturesAnalysisViewModel : BindableBase, IDisposable
                 var orderA = _brokerService.PlaceOrderAsync(
                     symbol: ts.MainContract, productId: productId,
                     side: legA, type: BrokerOrderType.Limit, volume: arbVolume,
-                    price: arbPlanPrice, direction: greekA,
+                    price: priceA, direction: greekA,
                     strategyName: $"{strategy.Strategy.Name}({ts.MainContract})",
                     entryDescription: strategy.EntryZone,
                     slippageTicks: 1m, takeProfitRule: strategy.TakeProfitRule ?? strategy.TakeProfit,
@@ -1955,7 +1956,7 @@ public class FuturesAnalysisViewModel : BindableBase, IDisposable
                 var orderB = _brokerService.PlaceOrderAsync(
                     symbol: ts.SubContract, productId: productId,
                     side: legB, type: BrokerOrderType.Limit, volume: arbVolume,
-                    price: arbPlanPrice, direction: greekB,
+                    price: priceB, direction: greekB,
                     strategyName: $"{strategy.Strategy.Name}({ts.SubContract})",
                     entryDescription: strategy.EntryZone,
                     slippageTicks: 1m, takeProfitRule: strategy.TakeProfitRule ?? strategy.TakeProfit,
@@ -1974,9 +1975,9 @@ public class FuturesAnalysisViewModel : BindableBase, IDisposable
                 ShowFuturesPendingOrderSuccess = true;
                 FuturesPendingOrderSuccessMessage =
                     $"📌 套利挂单\n" +
-                    $"  ① {greekA} {ts.MainContract} @ {arbPlanPrice:F2} × {arbVolume}手 {statusA}\n" +
-                    $"  ② {greekB} {ts.SubContract} @ {arbPlanPrice:F2} × {arbVolume}手 {statusB}";
-                StatusText = $"套利挂单已提交: {greekA}-{ts.MainContract} + {greekB}-{ts.SubContract} @ {arbPlanPrice:F2}";
+                    $"  ① {greekA} {ts.MainContract} @ {priceA:F2} × {arbVolume}手 {statusA}\n" +
+                    $"  ② {greekB} {ts.SubContract} @ {priceB:F2} × {arbVolume}手 {statusB}";
+                StatusText = $"套利挂单已提交: {greekA}-{ts.MainContract} @ {priceA:F2} + {greekB}-{ts.SubContract} @ {priceB:F2}";
                 // ContinueWith runs off the UI thread, so hiding the banner is marshalled through
                 // the dispatcher.
                 _ = Task.Delay(8000).ContinueWith(_ => Application.Current.Dispatcher.Invoke(() => ShowFuturesPendingOrderSuccess = false));
@@ -2041,6 +2042,10 @@ public class FuturesAnalysisViewModel : BindableBase, IDisposable
                 }
 
                 var arbVolume = strategy.SuggestedVolume > 0 ? Math.Max(1, strategy.SuggestedVolume / 2) : 1;
+                // Each leg is priced from its own contract: its current price, else its price in
+                // the term structure.
+                var legPriceA = await _priceCache.GetLastPriceAsync(ts.MainContract) ?? ts.MainPrice;
+                var legPriceB = await _priceCache.GetLastPriceAsync(ts.SubContract) ?? ts.SubPrice;
 
                 // Contango (远>近): 买远月/卖近月；Backwardation (近>远): 买近月/卖远月
                 BrokerOrderSide legA, legB;
@@ -2065,7 +2070,7 @@ public class FuturesAnalysisViewModel : BindableBase, IDisposable
                 var orderA = _brokerService.PlaceOrderAsync(
                     symbol: ts.MainContract, productId: productId,
                     side: legA, type: BrokerOrderType.Market, volume: arbVolume,
-                    price: UnderlyingPrice, direction: greekA,
+                    price: legPriceA, direction: greekA,
                     strategyName: $"{strategy.Strategy.Name}({ts.MainContract})",
                     entryDescription: strategy.EntryZone,
                     slippageTicks: 1m, takeProfitRule: strategy.TakeProfitRule ?? strategy.TakeProfit,
@@ -2074,7 +2079,7 @@ public class FuturesAnalysisViewModel : BindableBase, IDisposable
                 var orderB = _brokerService.PlaceOrderAsync(
                     symbol: ts.SubContract, productId: productId,
                     side: legB, type: BrokerOrderType.Market, volume: arbVolume,
-                    price: UnderlyingPrice, direction: greekB,
+                    price: legPriceB, direction: greekB,
                     strategyName: $"{strategy.Strategy.Name}({ts.SubContract})",
                     entryDescription: strategy.EntryZone,
                     slippageTicks: 1m, takeProfitRule: strategy.TakeProfitRule ?? strategy.TakeProfit,
@@ -2087,9 +2092,9 @@ public class FuturesAnalysisViewModel : BindableBase, IDisposable
                               arbA.Status == BrokerOrderStatus.Rejected ? "❌" + arbA.RejectReason : "⏳已提交";
                 var statusB = arbB.Status == BrokerOrderStatus.Filled ? "✅已成交" :
                               arbB.Status == BrokerOrderStatus.Rejected ? "❌" + arbB.RejectReason : "⏳已提交";
-                // A leg without a positive fill price shows the current price instead.
-                var priceA = arbA.FilledPrice > 0 ? arbA.FilledPrice : UnderlyingPrice;
-                var priceB = arbB.FilledPrice > 0 ? arbB.FilledPrice : UnderlyingPrice;
+                // A leg without a positive fill price shows its own contract's price instead.
+                var priceA = arbA.FilledPrice > 0 ? arbA.FilledPrice : legPriceA;
+                var priceB = arbB.FilledPrice > 0 ? arbB.FilledPrice : legPriceB;
 
                 ShowFuturesBuySuccess = true;
                 FuturesBuySuccessMessage =
