@@ -2017,6 +2017,8 @@ public class CombinedAnalysisViewModel : BindableBase, IDisposable
             }
             catch (Exception ex)
             {
+                // A leg whose lookup failed is unresolved too, so buying and sizing stay blocked.
+                _hasUnresolvedLegs = true;
                 var errMsg = $"解析合约符号失败 (leg{i + 1}): {ex.Message}";
                 _logger.LogInformation(errMsg);
                 StatusText = errMsg;
