@@ -629,6 +629,8 @@ public class CombinedAnalysisViewModel : BindableBase, IDisposable
         try
         {
             var months = await _greekService.GetContractMonthsAsync(productId);
+            // A product chosen meanwhile has started its own load, so this one's months are stale.
+            if (productId != _selectedProduct?.ProductId) return;
             await Application.Current!.Dispatcher.InvokeAsync(() =>
             {
                 ContractMonths.Clear();
@@ -658,6 +660,7 @@ public class CombinedAnalysisViewModel : BindableBase, IDisposable
         catch (Exception ex)
         {
             _logger.LogError(ex, "LoadMonths error: " + ex.Message);
+            if (productId != _selectedProduct?.ProductId) return;
             await Application.Current!.Dispatcher.InvokeAsync(() =>
             {
                 ContractMonths.Clear();

@@ -751,6 +751,8 @@ public class FuturesAnalysisViewModel : BindableBase, IDisposable
         try
         {
             var months = await _dataService.GetFuturesContractMonthsByProductAsync(exchangeId, productId);
+            // A product chosen meanwhile has started its own load, so this one's months are stale.
+            if (productId != _selectedProduct?.ProductId) return;
             // Dispatch back to UI thread for ObservableCollection + property updates
             await Application.Current.Dispatcher.InvokeAsync(() =>
             {
@@ -780,6 +782,7 @@ public class FuturesAnalysisViewModel : BindableBase, IDisposable
         catch (Exception ex)
         {
             _logger.LogError(ex, "LoadMonths error: {Message}", ex.Message);
+            if (productId != _selectedProduct?.ProductId) return;
             await Application.Current.Dispatcher.InvokeAsync(() =>
             {
                 ContractMonths.Clear();
