@@ -407,7 +407,7 @@ public class DbMacroCalendarService : IMacroCalendarService
             return first;
         }
 
-        var weekMatch = Regex.Match(rule, @"每周([一二三四五六日])");
+        var weekMatch = Regex.Match(rule, @"每周([一二三四五六日](?:/[一二三四五六日])*)");
         if (weekMatch.Success)
         {
             var dayMap = new Dictionary<string, DayOfWeek>
@@ -417,7 +417,9 @@ public class DbMacroCalendarService : IMacroCalendarService
                 ["五"] = DayOfWeek.Friday, ["六"] = DayOfWeek.Saturday,
                 ["日"] = DayOfWeek.Sunday
             };
-            if (dayMap.TryGetValue(weekMatch.Groups[1].Value, out var dow))
+            // "每周一/四" names two weekdays; the one that comes first on or after fromDate is taken.
+            var soonest = weekMatch.Groups[1].Value.Split('/').MinBy(w => ((int)dayMap[w] - (int)fromDate.DayOfWeek + 7) % 7)!;
+            if (dayMap.TryGetValue(soonest, out var dow))
             {
                 // Finds the first matching weekday in the month, then steps by weeks to reach
                 // fromDate.

@@ -296,9 +296,9 @@ public class MacroCalendarService : IMacroCalendarService
         if (rule.Contains("FOMC")) return fromDate;
 
         // 周几规则 "每周X"
-        var weekMatch = Regex.Match(rule, @"每周([一二三四五六日])");
-        // Only the first weekday character after "每周" is read. "每周一/四" resolves to Monday only,
-        // and "每周三凌晨" resolves to Wednesday.
+        var weekMatch = Regex.Match(rule, @"每周([一二三四五六日](?:/[一二三四五六日])*)");
+        // Each weekday listed after "每周" counts: "每周一/四" resolves to whichever of Monday and
+        // Thursday comes first on or after fromDate, and "每周三凌晨" resolves to Wednesday.
         if (weekMatch.Success)
         {
             var weekMap = new Dictionary<string, DayOfWeek>
@@ -306,7 +306,8 @@ public class MacroCalendarService : IMacroCalendarService
                 ["一"]=DayOfWeek.Monday,["二"]=DayOfWeek.Tuesday,["三"]=DayOfWeek.Wednesday,
                 ["四"]=DayOfWeek.Thursday,["五"]=DayOfWeek.Friday,["六"]=DayOfWeek.Saturday,["日"]=DayOfWeek.Sunday
             };
-            if (weekMap.TryGetValue(weekMatch.Groups[1].Value, out var target))
+            var soonest = weekMatch.Groups[1].Value.Split('/').MinBy(w => ((int)weekMap[w] - (int)fromDate.DayOfWeek + 7) % 7)!;
+            if (weekMap.TryGetValue(soonest, out var target))
             {
                 // The catch-up loop below moves the date to the first matching weekday on or
                 // after fromDate.
