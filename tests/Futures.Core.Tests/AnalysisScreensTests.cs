@@ -123,6 +123,17 @@ public class AnalysisScreensTests
     }
 
     [Fact]
+    public async Task MacroCalendar_FedMeetingDatesOnlyInTheirYear()
+    {
+        var db = await TestDb.CreateAsync();
+        await new MacroDbInitializer(db.CreateConnection().ConnectionString).InitializeAsync();
+
+        // The meeting table holds 2025's dates; a year ahead of today lists none of them in another year.
+        foreach (var calendar in new IMacroCalendarService[] { new DbMacroCalendarService(db), new MacroCalendarService() })
+            Assert.DoesNotContain(await calendar.GetEventsByProductAsync("", 366), e => e.Title == "美联储利率决议 (FOMC)" && e.EventTime.Year != 2025);
+    }
+
+    [Fact]
     public async Task MacroCalendar_MonthEndReleaseKeepsItsTime()
     {
         var db = await TestDb.CreateAsync();

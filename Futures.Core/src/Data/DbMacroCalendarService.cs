@@ -92,10 +92,11 @@ public class DbMacroCalendarService : IMacroCalendarService
             // FOMC 会议特殊处理
             foreach (var (fomcMonth, fomcDay) in FedMeetings)
             {
-                if (fomcMonth != month) continue;
+                // The table holds 2025's meetings alone, so other years list no FOMC decision.
+                if (fomcMonth != month || year != FedMeetingsYear) continue;
 
                 // The table holds the first day of each meeting; the decision time is the next day
-                // at 02:00, e.g. (3, 18) gives 03-19 02:00 of the requested year.
+                // at 02:00, e.g. (3, 18) gives 2025-03-19 02:00.
                 var meetingDate = new DateTime(year, fomcMonth, fomcDay)
                     .AddDays(1)
                     .Add(new TimeSpan(2, 0, 0));
@@ -490,8 +491,9 @@ public class DbMacroCalendarService : IMacroCalendarService
     // ==================== 美联储议息会议日期 ====================
 
     /// <summary>
-    /// 美联储议息会议日期（月, 日）
+    /// 美联储议息会议日期（月, 日）of 2025, each the Tuesday a meeting opens; other years meet on other days.
     /// </summary>
+    private const int FedMeetingsYear = 2025;
     private static readonly (int month, int day)[] FedMeetings = new[]
     {
         (1, 28),    // 1月

@@ -153,9 +153,10 @@ public class MacroCalendarService : IMacroCalendarService
             var monthEnd = new DateTime(year, month, DateTime.DaysInMonth(year, month));
 
             // FOMC 特殊处理：按会议日期表生成，决议于会议次日凌晨公布
+            // The table holds one year's dates, so other years list no FOMC decision.
             foreach (var (meetingMonth, meetingDay) in FedMeetings)
             {
-                if (meetingMonth != month)
+                if (meetingMonth != month || year != FedMeetingsYear)
                     continue;
 
                 // The decision is listed at 02:00 on the day after the meeting. Today and end are
@@ -213,8 +214,9 @@ public class MacroCalendarService : IMacroCalendarService
     }
 
     /// <summary>
-    /// FOMC 会议日期（月, 日）
+    /// FOMC 会议日期（月, 日）of 2025, each the Tuesday a meeting opens; other years meet on other days.
     /// </summary>
+    private const int FedMeetingsYear = 2025;
     private static readonly (int Month, int Day)[] FedMeetings =
     {
         (1, 28), (3, 18), (5, 6), (6, 17), (7, 29), (9, 16), (11, 4), (12, 16),
