@@ -111,14 +111,14 @@ public class AnalysisScreensTests
     {
         var db = await TestDb.CreateAsync();
         await new MacroDbInitializer(db.CreateConnection().ConnectionString).InitializeAsync();
-        // The daily view of next month's 10th and of its last Wednesday, never its first, and of the
-        // Thursday after it, the second weekday of "每周一/四".
+        // The daily view of next month's 10th and 16th (the second range of "1-2日/16-17日"), of its
+        // last Wednesday, never its first, and of the Thursday after it, the second weekday of "每周一/四".
         var tenth = new DateTime(Today.Year, Today.Month, 10).AddMonths(1);
         var wednesday = new DateTime(Today.Year, Today.Month, 1).AddMonths(2).AddDays(-1);
         while (wednesday.DayOfWeek != DayOfWeek.Wednesday) wednesday = wednesday.AddDays(-1);
 
         foreach (var calendar in new IMacroCalendarService[] { new DbMacroCalendarService(db), new MacroCalendarService() })
-            foreach (var (date, title) in new[] { (tenth, "ITS/Amspec 船运数据"), (wednesday, "EIA 原油库存周报"), (wednesday.AddDays(1), "中国电解铝社会库存") })
+            foreach (var (date, title) in new[] { (tenth, "ITS/Amspec 船运数据"), (tenth.AddDays(6), "巴西 Unica 双周报"), (wednesday, "EIA 原油库存周报"), (wednesday.AddDays(1), "中国电解铝社会库存") })
                 Assert.Contains(await calendar.GetEventsByProductAsync("", (date - Today).Days + 1), e => e.Title == title && e.EventTime.Date == date);
     }
 

@@ -347,8 +347,11 @@ public class DbMacroCalendarService : IMacroCalendarService
         return productLabel + result;
     }
 
-    /// <summary>A weekly rule naming its weekday, or a day list such as "每月1/5/10/15/20/25日".</summary>
-    internal static bool FallsOnSeveralDays(string rule) => Regex.IsMatch(rule, @"每周[一二三四五六日]|每月\d+(?:/\d+)+");
+    /// <summary>
+    /// A weekly rule naming its weekday, a day list such as "每月1/5/10/15/20/25日", or two day ranges
+    /// such as "1-2日/16-17日".
+    /// </summary>
+    internal static bool FallsOnSeveralDays(string rule) => Regex.IsMatch(rule, @"每周[一二三四五六日]|每月\d+(?:/\d+)+|\d+[-~]\d+日/\d+");
 
     /// <summary>
     /// A month list such as "(1/4/7/10月)" accepts only the listed months; null when the rule has
@@ -454,10 +457,12 @@ public class DbMacroCalendarService : IMacroCalendarService
             }
         }
 
-        // For a day range such as "10-15" the first day is used.
+        // For a day range such as "10-15" the first day is used; of two ranges, as in "1-2日/16-17日",
+        // the first not starting before fromDate.
         var rangeMatch = Regex.Match(rule, @"(\d+)[-~](\d+)");
         if (rangeMatch.Success)
         {
+            while (int.Parse(rangeMatch.Groups[1].Value) < fromDate.Day && rangeMatch.NextMatch() is { Success: true } next) rangeMatch = next;
             var day = int.Parse(rangeMatch.Groups[1].Value);
             return new DateTime(fromDate.Year, fromDate.Month,
                 Math.Min(day, DateTime.DaysInMonth(fromDate.Year, fromDate.Month)));

@@ -347,11 +347,13 @@ public class MacroCalendarService : IMacroCalendarService
 
         // "16-18日" 格式
         var rangeMatch = Regex.Match(rule, @"(\d+)[-~](\d+)");
-        // Only the first number of the first range is used. "9-12日" gives the 9th.
+        // Only the first number of a range is used. "9-12日" gives the 9th.
         // "15-18日(1/4/7/10月)" gives the 15th; the caller keeps it only in the listed months.
-        // "1-2日/16-17日" gives the 1st.
+        // Of two ranges the first not starting before fromDate is taken: "1-2日/16-17日" gives the
+        // 1st from the 1st and the 16th from the 2nd on.
         if (rangeMatch.Success)
         {
+            while (int.Parse(rangeMatch.Groups[1].Value) < fromDate.Day && rangeMatch.NextMatch() is { Success: true } next) rangeMatch = next;
             var start = int.Parse(rangeMatch.Groups[1].Value);
             // The start day is clamped to the month length so that no invalid DateTime is created.
             return new DateTime(fromDate.Year, fromDate.Month, Math.Min(start, DateTime.DaysInMonth(fromDate.Year, fromDate.Month)));
