@@ -149,10 +149,10 @@ public class DesktopToolPagesTests
     }
 
     [Fact]
-    public async Task DataPackage_EmptyStringImportsAsEmptyString_WhenTheTargetLacksAPackagedColumn()
+    public async Task DataPackage_EmptyAndMultiLineStringsImportIntact_WhenTheTargetLacksAPackagedColumn()
     {
         var source = await TestDb.CreateAsync();
-        await Exec(source, "ALTER TABLE calendar_memos ADD COLUMN note TEXT; INSERT INTO calendar_memos (memo_date, memo_text) VALUES ('2026-01-05', '')");
+        await Exec(source, "ALTER TABLE calendar_memos ADD COLUMN note TEXT; INSERT INTO calendar_memos (memo_date, memo_text) VALUES ('2026-01-05', ''), ('2026-01-06', E'a\\nb')");
         var package = await PackageAsync(source, "calendar_memos");
         var target = await TestDb.CreateAsync();
 
@@ -160,7 +160,8 @@ public class DesktopToolPagesTests
 
         Assert.Empty(imported.Warnings);
         await using var conn = target.CreateConnection();
-        Assert.Equal("", await conn.ExecuteScalarAsync<string>("SELECT memo_text FROM calendar_memos"));
+        Assert.Equal("", await conn.ExecuteScalarAsync<string>("SELECT memo_text FROM calendar_memos WHERE memo_date = '2026-01-05'"));
+        Assert.Equal("a\nb", await conn.ExecuteScalarAsync<string>("SELECT memo_text FROM calendar_memos WHERE memo_date = '2026-01-06'"));
     }
 
     [Fact]

@@ -1186,6 +1186,8 @@ public class DatabaseMaintenanceService : IDatabaseMaintenanceService
             {
                 if (first) { first = false; continue; }
                 if (string.IsNullOrWhiteSpace(line)) continue;
+                // 引号未闭合 → 值内含换行，接上后续行，凑成完整一条记录
+                while (line.Count(c => c == '"') % 2 == 1 && reader.ReadLine() is { } next) line += "\n" + next;
                 var cells = SplitCsvLine(line, csvColumns.Count);
                 var out2 = indices.Select(i => i >= 0 && i < cells.Count ? cells[i] : "");
                 writer.WriteLine(string.Join(",", out2));
