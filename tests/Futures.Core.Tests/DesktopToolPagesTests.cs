@@ -165,6 +165,20 @@ public class DesktopToolPagesTests
     }
 
     [Fact]
+    public async Task DataPackage_ATableWhoseExportFailsMidwayIsNotImported()
+    {
+        var source = await TestDb.CreateAsync();
+        await Exec(source, "ALTER TABLE calendar_memos ADD COLUMN amount NUMERIC; INSERT INTO calendar_memos (memo_date, memo_text, amount) VALUES ('2026-01-05', 'a', 1), ('2026-01-06', 'b', 1e30)");
+        var package = await PackageAsync(source, "calendar_memos");
+        var target = await TestDb.CreateAsync();
+
+        var imported = await new DatabaseMaintenanceService(target).ImportDataPackageAsync(package);
+
+        Assert.False(imported.Success);
+        Assert.Equal(0, imported.TablesImported);
+    }
+
+    [Fact]
     public async Task DataPackage_TimestampsKeepTheirInstantAndMilliseconds()
     {
         var source = await TestDb.CreateAsync();

@@ -764,6 +764,7 @@ public class DatabaseMaintenanceService : IDatabaseMaintenanceService
                 catch (Exception ex)
                 {
                     _logger.LogWarning(ex, "导出表 {table} 失败: {msg}", sel.TableName, ex.Message);
+                    File.Delete(Path.Combine(workDir, entry.FileName));  // 半截 CSV 不进包，导入时按数据文件缺失跳过
                     entry.RowCount = -1;
                     manifest.Tables.Add(entry);
                 }
