@@ -128,6 +128,18 @@ public class DesktopToolPagesTests
         Assert.Equal(3m, await conn.ExecuteScalarAsync<decimal>("SELECT SUM(last_price) FROM quotes_realtime"));
     }
 
+    [Fact]
+    public async Task Maintenance_StructureBackupRestoresArrayAndEnumColumns()
+    {
+        var db = await TestDb.CreateAsync();
+        await Exec(db, "CREATE TYPE memo_kind AS ENUM ('plan', 'review'); ALTER TABLE calendar_memos ADD COLUMN tags TEXT[], ADD COLUMN kind memo_kind");
+        var backup = await new DatabaseMaintenanceService(db).BackupStructureAsync(Path.Combine(Path.GetTempPath(), "futures_" + Guid.NewGuid().ToString("N")));
+
+        await Exec(db, await File.ReadAllTextAsync(backup.FilePath));
+
+        await Exec(db, "INSERT INTO calendar_memos (memo_date, memo_text, tags, kind) VALUES ('2026-01-05', 'a', '{x}', 'plan')");
+    }
+
     /// <summary>A data package of one table of the source, as the maintenance page writes it.</summary>
     private static async Task<string> PackageAsync(IDbConnectionFactory source, string table) =>
         (await new DatabaseMaintenanceService(source).CreateDataPackageAsync(

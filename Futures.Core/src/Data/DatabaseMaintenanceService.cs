@@ -240,8 +240,9 @@ public class DatabaseMaintenanceService : IDatabaseMaintenanceService
 
         var columns = new List<(string Name, string DataType, string Default, bool NotNull)>();
         await using (var cmd = new NpgsqlCommand(@"
-            SELECT column_name, data_type, COALESCE(column_default,''), is_nullable
+            SELECT column_name, format_type(a.atttypid, a.atttypmod), COALESCE(column_default,''), is_nullable
             FROM information_schema.columns
+            JOIN pg_attribute a ON a.attrelid = ('public.' || quote_ident(table_name))::regclass AND a.attname = column_name
             WHERE table_schema='public' AND table_name=@t
             ORDER BY ordinal_position", conn))
         {
