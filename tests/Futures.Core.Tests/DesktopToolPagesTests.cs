@@ -129,15 +129,16 @@ public class DesktopToolPagesTests
     }
 
     [Fact]
-    public async Task Maintenance_StructureBackupRestoresArrayAndEnumColumns()
+    public async Task Maintenance_StructureBackupRestoresArrayAndEnumColumnsAndUniqueIndexes()
     {
         var db = await TestDb.CreateAsync();
-        await Exec(db, "CREATE TYPE memo_kind AS ENUM ('plan', 'review'); ALTER TABLE calendar_memos ADD COLUMN tags TEXT[], ADD COLUMN kind memo_kind");
+        await Exec(db, "CREATE TYPE memo_kind AS ENUM ('plan', 'review'); ALTER TABLE calendar_memos ADD COLUMN tags TEXT[], ADD COLUMN kind memo_kind; CREATE UNIQUE INDEX ux_calendar_memos_text ON calendar_memos (memo_text)");
         var backup = await new DatabaseMaintenanceService(db).BackupStructureAsync(Path.Combine(Path.GetTempPath(), "futures_" + Guid.NewGuid().ToString("N")));
 
         await Exec(db, await File.ReadAllTextAsync(backup.FilePath));
 
         await Exec(db, "INSERT INTO calendar_memos (memo_date, memo_text, tags, kind) VALUES ('2026-01-05', 'a', '{x}', 'plan')");
+        await Assert.ThrowsAsync<Npgsql.PostgresException>(() => Exec(db, "INSERT INTO calendar_memos (memo_date, memo_text) VALUES ('2026-01-06', 'a')"));
     }
 
     /// <summary>A data package of one table of the source, as the maintenance page writes it.</summary>

@@ -315,14 +315,15 @@ public class DatabaseMaintenanceService : IDatabaseMaintenanceService
             JOIN pg_class t ON t.oid = idx.indrelid
             JOIN pg_namespace n ON n.oid = t.relnamespace
             WHERE n.nspname='public' AND t.relname=@t
-              AND NOT idx.indisprimary AND NOT idx.indisunique
+              AND NOT idx.indisprimary
+              AND NOT EXISTS (SELECT 1 FROM pg_constraint con WHERE con.conindid = idx.indexrelid AND con.contype = 'u')
             ORDER BY i.relname", conn);
         cmd.Parameters.AddWithValue("@t", table);
         await using var reader = await cmd.ExecuteReaderAsync();
         while (await reader.ReadAsync())
         {
             var def = reader.GetString(1);
-            if (def.StartsWith("CREATE INDEX"))
+            if (def.StartsWith("CREATE INDEX") || def.StartsWith("CREATE UNIQUE INDEX"))
             {
                 sb.AppendLine(def + ";");
             }
