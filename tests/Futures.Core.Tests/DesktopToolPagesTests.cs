@@ -141,6 +141,20 @@ public class DesktopToolPagesTests
         await Assert.ThrowsAsync<Npgsql.PostgresException>(() => Exec(db, "INSERT INTO calendar_memos (memo_date, memo_text) VALUES ('2026-01-06', 'a')"));
     }
 
+    [Fact]
+    public async Task Maintenance_SqlExportRestoresTimestampsAtTheirInstant()
+    {
+        var source = await TestDb.CreateAsync();
+        await Exec(source, "INSERT INTO system_logs (ts, message) VALUES ('2026-01-05 09:30:15.123456+08', 'x')");
+        var export = await new DatabaseMaintenanceService(source).ExportTableAsync("system_logs", Path.Combine(Path.GetTempPath(), "futures_" + Guid.NewGuid().ToString("N")));
+        var target = await TestDb.CreateAsync();
+
+        await Exec(target, await File.ReadAllTextAsync(export.FilePath));
+
+        await using var conn = target.CreateConnection();
+        Assert.True(await conn.ExecuteScalarAsync<bool>("SELECT ts = '2026-01-05 09:30:15.123456+08' FROM system_logs"));
+    }
+
     /// <summary>A data package of one table of the source, as the maintenance page writes it.</summary>
     private static async Task<string> PackageAsync(IDbConnectionFactory source, string table) =>
         (await new DatabaseMaintenanceService(source).CreateDataPackageAsync(

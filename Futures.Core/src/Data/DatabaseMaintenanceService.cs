@@ -498,7 +498,7 @@ public class DatabaseMaintenanceService : IDatabaseMaintenanceService
         {
             bool b => b ? "true" : "false",
             byte[] bytes => "'\\x" + Convert.ToHexString(bytes) + "'",
-            DateTime dt => $"'{dt:yyyy-MM-dd HH:mm:ss.fff}'",
+            DateTime dt => $"'{dt:yyyy-MM-dd HH:mm:ss.ffffffK}'",
             DateTimeOffset dto => $"'{dto:yyyy-MM-dd HH:mm:ss.fff zzz}'",
             DateOnly d => $"'{d:yyyy-MM-dd}'",
             TimeOnly t => $"'{t:HH:mm:ss}'",
