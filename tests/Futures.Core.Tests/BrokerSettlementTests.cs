@@ -83,6 +83,21 @@ public class BrokerSettlementTests
     }
 
     [Fact]
+    public async Task CloseWhosePositionFailsToClose_RejectedNoFilledOrderKept()
+    {
+        var db = await TestDb.CreateAsync();
+        await Exec(db, "INSERT INTO latest_market_data (symbol, price) VALUES ('SHFE.rb2601', 3600)");
+        // The position table is made by the position service's first read: before it, closing throws.
+        var broker = Broker(db, Positions(db));
+
+        var close = await broker.ClosePositionAsync(new TradingPosition
+            { Id = 1, Symbol = "SHFE.rb2601", ProductId = "rb", Direction = "BUY", Volume = 2, EntryPrice = 3500, Multiplier = 10, MarginRate = 0.10m });
+
+        Assert.Equal(BrokerOrderStatus.Rejected, close!.Status);
+        Assert.Empty(await broker.GetOrdersAsync(BrokerOrderStatus.Filled));
+    }
+
+    [Fact]
     public async Task MarketOrder_PriceOnlyInRealtimeQuotes_FillsAtIt()
     {
         var db = await TestDb.CreateAsync();

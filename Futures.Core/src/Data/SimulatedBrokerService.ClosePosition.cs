@@ -72,7 +72,8 @@ namespace Futures.Core.Data
             var fee = await ComputeFeeAsync(config, price, feeMultiplier, volume);
 
             // The filled close order is written before the position is closed, so it stays
-            // recorded and is returned even when closing fails or closes nothing.
+            // recorded and is returned even when closing closes nothing; when closing fails it is
+            // turned into a rejected order.
             var order = await InsertOrderAsync(conn,
                 symbol, productId, side, BrokerOrderType.Market,
                 volume, volume, price,
@@ -89,6 +90,15 @@ namespace Futures.Core.Data
             catch (Exception ex)
             {
                 Trace.WriteLine($"[SimulatedBroker] Close position failed: {ex.Message}");
+                await using var rejectCmd = new NpgsqlCommand(@"
+                UPDATE broker_orders SET status = @status, reject_reason = @reason, update_time = CURRENT_TIMESTAMP
+                WHERE id = @id", conn);
+                rejectCmd.Parameters.AddWithValue("@status", BrokerOrderStatus.Rejected.ToString());
+                rejectCmd.Parameters.AddWithValue("@reason", ex.Message);
+                rejectCmd.Parameters.AddWithValue("@id", order.Id);
+                await rejectCmd.ExecuteNonQueryAsync();
+                order.Status = BrokerOrderStatus.Rejected;
+                order.RejectReason = ex.Message;
                 return order;
             }
             // Account booking runs only when at least one position row was actually closed.
