@@ -102,6 +102,22 @@ public class FuturesModuleJobsTests : IDisposable
     }
 
     [Fact]
+    public async Task SeatTrend_SeatMissingFromAnEarlierRankingIsNoSwing()
+    {
+        var db = await DbAsync();
+        FutHoldingRecord Row(int daysAgo, string broker, long lng) => new()
+        {
+            TradeDate = Today.AddDays(-daysAgo).ToString("yyyyMMdd"), Symbol = "RB2601", Broker = broker, Exchange = "SHFE", Vol = lng, LongHld = lng, ShortHld = 0,
+        };
+        // 甲 is out of the ranking three days ago, then holds 2000 and 2010 net long: no trend.
+        await new FutHoldingPersistenceService(db).SaveAsync([Row(3, "乙期货", 500), Row(2, "乙期货", 500), Row(1, "乙期货", 500), Row(2, "甲期货", 2000), Row(1, "甲期货", 2010)]);
+
+        var signal = await new SeatTrendService(db).GetTrendSignalAsync("rb");
+
+        Assert.Equal((0, true), (signal.Signal, signal.HasData));
+    }
+
+    [Fact]
     public async Task WarehouseReceipts_DailyTotalsAndPilingUpIsBearish()
     {
         var db = await DbAsync();

@@ -71,10 +71,10 @@ public class SeatTrendService : ISeatTrendService
                 foreach (var dt in tradingDates)
                 {
                     var net = await GetBrokerNetAsync(conn, exchangeId, pid, dt, broker);
-                    dailyNets.Add((dt, net));
+                    if (net.HasValue) dailyNets.Add((dt, net.Value));
                 }
 
-                // With a single trading date there are no changes to measure, so the seat is
+                // With a single ranked date there are no changes to measure, so the seat is
                 // skipped.
                 if (dailyNets.Count < 2) continue; // 至少需要2天数据才能判断趋势
 
@@ -161,12 +161,12 @@ public class SeatTrendService : ISeatTrendService
     }
 
     /// <summary>获取某个席位在某个交易日的净持仓</summary>
-    private static async Task<long> GetBrokerNetAsync(NpgsqlConnection conn, string exchangeId, string productId, DateTime date, string broker)
+    private static async Task<long?> GetBrokerNetAsync(NpgsqlConnection conn, string exchangeId, string productId, DateTime date, string broker)
     {
-        // A broker with no row on a given date yields 0 here. Gaps therefore show up as large
-        // swings that count toward the trend.
-        return await conn.ExecuteScalarAsync<long>(@"
-            SELECT COALESCE(SUM(COALESCE(long_hld, 0) - COALESCE(short_hld, 0)), 0)::bigint AS net_long
+        // A broker with no row on a given date yields null here, so a gap is not read as a swing
+        // to 0 and back.
+        return await conn.ExecuteScalarAsync<long?>(@"
+            SELECT SUM(COALESCE(long_hld, 0) - COALESCE(short_hld, 0))::bigint AS net_long
             FROM fut_holding_records
             WHERE exchange = @eid AND symbol ~ @pat AND trade_date = @dateStr AND broker = @broker",
             new { eid = exchangeId, pat = "^" + productId + "[0-9]", dateStr = date.ToString("yyyyMMdd"), broker });
