@@ -187,8 +187,12 @@ public class DesktopMonitoringPagesTests
         // A random walk is not stationary; hc = 2 × rb + 100 correlates fully.
         Assert.False(adf.IsStationary, adf.Summary);
         // A series flipping around zero is as stationary as can be: its p-value must be small.
-        var flip = await stats.RunAdfTestAsync(Enumerable.Range(0, 40).Select(i => new FuturesDailyQuote { TradeDate = start.AddDays(i), Close = (i % 2 == 0 ? 10 : -10) + noise.Next(-3, 4) }).ToList());
+        var flips = Enumerable.Range(0, 40).Select(i => (i % 2 == 0 ? 10 : -10) + noise.Next(-3, 4)).ToList();
+        var flip = await stats.RunAdfTestAsync(flips.Select((c, i) => new FuturesDailyQuote { TradeDate = start.AddDays(i), Close = c }).ToList());
         Assert.True(flip.IsStationary && flip.PValue < 0.05 && adf.PValue > flip.PValue, flip.Summary);
+        // The same flips around 3500 test the same: the regression has its constant.
+        var flip3500 = await stats.RunAdfTestAsync(flips.Select((c, i) => new FuturesDailyQuote { TradeDate = start.AddDays(i), Close = 3500 + c }).ToList());
+        Assert.Equal(flip.TestStatistic, flip3500.TestStatistic, 6);
         Assert.Equal((40, (double)rb.Min(), (double)rb.Max()), (summary.SampleSize, summary.Min, summary.Max));
         Assert.Empty(aligned["zz"]);
         Assert.Equal(1.0, matrix.Single(c => c.ProductIdA == "rb" && c.ProductIdB == "hc").Correlation, 9);

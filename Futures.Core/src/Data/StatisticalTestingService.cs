@@ -118,16 +118,18 @@ namespace Futures.Core.Data
                 // Starting at idx=lags keeps dy[idx-1-l] at index 0 or above for every lag.
                 int idx = i + lags;
                 y[i] = dy[idx];
-                x[i] = new double[1 + lags];
-                // There is no intercept column. Column 0 holds the lagged level, whose coefficient
-                // gamma is tested, and columns 1..lags hold the lagged differences.
+                x[i] = new double[2 + lags];
+                // Column 0 holds the lagged level, whose coefficient gamma is tested, columns
+                // 1..lags hold the lagged differences and the last column the intercept, as the
+                // constant-included critical values below assume.
                 x[i][0] = yLag[idx];
                 for (int l = 0; l < lags; l++)
                     x[i][1 + l] = dy[idx - 1 - l];
+                x[i][1 + lags] = 1.0;
             }
 
             // OLS: β = (X'X)^{-1} X'y
-            int k = 1 + lags;
+            int k = 2 + lags;
             var xtx = new double[k, k];
             var xty = new double[k];
             for (int i = 0; i < rows; i++)
@@ -154,11 +156,10 @@ namespace Futures.Core.Data
                 ssr += residuals[i] * residuals[i];
             }
 
-            // The standard error takes the reciprocal of the diagonal X'X entry from
-            // InvertElement. rows-k stays positive because rows is at least 10 and lags is at most
-            // n/4.
+            // The standard error takes the (0,0) entry of the inverse of X'X from InvertElement.
+            // rows-k stays positive because rows is at least 10 and lags is at most n/4.
             double sigma = Math.Sqrt(ssr / (rows - k) * InvertElement(xtx, k, 0, 0));
-            // A near-zero standard error gives a statistic of 0, which maps to a p-value of 0.5.
+            // A near-zero standard error gives a statistic of 0, which maps to a p-value of 0.96.
             double tStat = sigma > 1e-12 ? gamma / sigma : 0.0;
 
             // In the code shown, the p-value depends only on tStat; n is passed but not read.
@@ -910,24 +911,27 @@ namespace Futures.Core.Data
 
         private static double InvertElement(double[,] a, int n, int row, int col)
         {
-            // Approximates the inverse element by the reciprocal of the diagonal entry
-            return 1.0 / Math.Max(a[col, col], 1e-12);
+            // The inverse's column col solves a·v = e_col; its entry row is the element.
+            var e = new double[n];
+            e[col] = 1.0;
+            return SolveLinear(a, e, n)[row];
         }
 
         /// <summary>
-        /// ADF p-value approximation (logistic curve around the MacKinnon coefficients)
+        /// ADF p-value approximation (MacKinnon 1994, constant included, as the critical values)
         /// </summary>
         private static double ComputeAdfPValue(double stat, int n)
         {
             double tau = stat;
-            // A statistic of 0 or above returns 0.5 without using the curve.
-            if (tau >= 0)
-                return 0.5;
+            // Above 2.74 the approximation no longer holds and the p-value is 1.
+            if (tau > 2.74)
+                return 1.0;
 
-            var coef = new[] { -3.463, -5.998, -29.670 };
-            // A logistic curve in tau. At tau = -3.463 it gives 0.5, and more negative statistics
-            // give smaller p-values.
-            double pval = 1.0 / (1.0 + Math.Exp(2.0 * (tau - coef[0]) / coef[1]));
+            // The normal CDF of a polynomial in tau: one up to tau = -1.61, another above it. At
+            // the 5% critical value -2.86 it gives 0.05, and more negative statistics give smaller
+            // p-values.
+            var coef = tau <= -1.61 ? new[] { 2.1659, 1.4412, 0.038269 } : new[] { 1.7339, 0.93202, -0.12745, -0.010368 };
+            double pval = Services.OptionPricingService.NormCdf(coef.Select((c, i) => c * Math.Pow(tau, i)).Sum());
             // The p-value is kept between 1e-10 and 1, so it never reaches exactly 0.
             return Math.Max(0.0000000001, Math.Min(1.0, pval));
         }

@@ -15,7 +15,7 @@ public class OptionPricingService
     // ========== 标准正态分布 ==========
 
     /// <summary>标准正态分布 CDF（Abramowitz-Stegun）</summary>
-    private static double NormCdf(double x)
+    internal static double NormCdf(double x)
     {
         // Beyond eight standard deviations the tail is treated as exactly 0 or 1, which also keeps
         // the polynomial away from extreme inputs.
