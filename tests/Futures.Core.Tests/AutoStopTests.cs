@@ -1,5 +1,6 @@
 using Dapper;
 using Futures.Core.Data;
+using Futures.Core.Models;
 using Futures.Core.Services;
 
 namespace Futures.Core.Tests;
@@ -9,6 +10,14 @@ namespace Futures.Core.Tests;
 /// </summary>
 public class AutoStopTests
 {
+    /// <summary>The market open at any hour, so the close doesn't depend on when the test runs.</summary>
+    private sealed class OpenMarket : IProductSessionService
+    {
+        public Task<bool> IsTradingTimeAsync(DateTime time, string productId) => Task.FromResult(true);
+        public Task<bool> HasNightSessionAsync(string productId) => Task.FromResult(true);
+        public Task RefreshAsync() => Task.CompletedTask;
+    }
+
     [Fact]
     public async Task StopTriggeredWhileSessionShut_CloseRejected_NotReportedClosed()
     {
@@ -33,12 +42,45 @@ public class AutoStopTests
 
         // rb's only session is empty, so the −2.86 % stop meets a shut market.
         var closes = new TaskCompletionSource<(string, bool)>();
-        autoStop.OnAutoClose += (_, reason, success) => closes.TrySetResult((reason, success));
+        autoStop.OnAutoClose += (_, reason, success, _) => closes.TrySetResult((reason, success));
         autoStop.Start();
         var reported = await closes.Task.WaitAsync(TimeSpan.FromSeconds(30));
         autoStop.Stop();
 
         Assert.Equal(("stop_loss", false), reported);
         Assert.Single(await positions.GetOpenPositionsAsync());
+    }
+
+    [Fact]
+    public async Task FuturesStopBesideAutoOptionsStrategyOfSameId_LoggedAsFuturesExit()
+    {
+        var db = await TestDb.CreateAsync();
+        var pp = new ProductParamService(db);
+        var positions = new TradingPositionService(pp, new ConfigService(Path.Combine(Path.GetTempPath(), "futures_" + Guid.NewGuid().ToString("N"))), db, new RealtimePriceCache(db));
+        await positions.GetOpenPositionsAsync();
+        // Auto futures position #1 meets its stop; auto options strategy #1 is open, untriggered.
+        await using (var conn = db.CreateConnection())
+            await conn.ExecuteAsync(@"
+                INSERT INTO trading_positions (product_id, symbol, strategy_id, strategy_name, direction, entry_price, volume, multiplier, margin_rate, status, sl_condition, sl_operator, sl_threshold)
+                  VALUES ('rb', 'SHFE.rb2601', 0, '反转·AUTO', 'SELL', 3500, 2, 10, 0.12, 'open', 'pnl_percent', 'lte', -2);
+                INSERT INTO quotes_realtime (symbol, datetime, last_price) VALUES ('SHFE.rb2601', @now, 3600);
+                INSERT INTO saved_strategies (name, product_id) VALUES ('铜 牛市价差·期权AUTO', 'cu');", new { now = DateTime.Now });
+        var saved = new SavedStrategyService(db, new RealtimePriceCache(db));
+        IBrokerService broker = null!;
+        var risk = new RiskControlService(new PortfolioService(positions, saved), saved, () => broker, null!, db);
+        broker = new SimulatedBrokerService(positions, risk, db, pp, new ContractParamService(db, pp), new OpenMarket(), saved);
+        var autoStop = new AutoStopService(positions, saved, () => broker, () => risk);
+        var auto = new AutoTradeExecutionService(db, broker, positions, autoStop, new FuturesMappingPersistenceService(db),
+            new SignalHistoryService(db, new ContractParamService(db, pp)), new OpenMarket(), saved) { IsEnabled = true };
+
+        var logged = new TaskCompletionSource<AutoTradeLogEntry>();
+        auto.OnExecutionLogAdded += e => logged.TrySetResult(e);
+        auto.Start();
+        autoStop.Start();
+        var exit = await logged.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        autoStop.Stop();
+        auto.Stop();
+
+        Assert.Equal(("futures", 1, "sl_exit", "成功"), (exit.AssetType, exit.PositionId, exit.Action, exit.Status));
     }
 }

@@ -23,7 +23,7 @@ public class AutoStopService : IAutoStopService, IDisposable
     private readonly SemaphoreSlim _semaphore = new(1, 1);
     private volatile bool _isRunning;
 
-    public event Action<int, string, bool>? OnAutoClose; // positionId/strategyId, reason, success
+    public event Action<int, string, bool, bool>? OnAutoClose; // positionId/strategyId, reason, success, isStrategy
     public event Action<string>? OnMonitorError;
 
     public string? LastError { get; private set; }
@@ -136,19 +136,19 @@ public class AutoStopService : IAutoStopService, IDisposable
                         if (order?.Status == BrokerOrderStatus.Rejected)
                         {
                             _logger.LogWarning("❌ 自动{reason}被拒 #{posId}: {rejectReason}", reasonDisplay, pos.Id, order.RejectReason);
-                            OnAutoClose?.Invoke(pos.Id, reason, false);
+                            OnAutoClose?.Invoke(pos.Id, reason, false, false);
                             continue;
                         }
                         // The ID is recorded only after the broker call succeeds. A position whose
                         // close failed or was rejected stays in the portfolio passed to the risk rules.
                         closedFuturesIds.Add(pos.Id);
-                        OnAutoClose?.Invoke(pos.Id, reason, true);
+                        OnAutoClose?.Invoke(pos.Id, reason, true, false);
                         _logger.LogInformation("✅ 自动{reason}成功 #{posId}", reasonDisplay, pos.Id);
                     }
                     catch (Exception ex)
                     {
                         _logger.LogError(ex, "❌ 自动{reason}失败 #{posId}", reasonDisplay, pos.Id);
-                        OnAutoClose?.Invoke(pos.Id, reason, false);
+                        OnAutoClose?.Invoke(pos.Id, reason, false, false);
                     }
                 }
             }
@@ -178,12 +178,12 @@ public class AutoStopService : IAutoStopService, IDisposable
                             "临近到期平仓结算 释放占用 {released:N2} 已实现盈亏 {realized:N2}",
                             settlement.ReleasedFund, settlement.RealizedPnL);
                         closedStrategyIds.Add(expStrategy.Id);
-                        OnAutoClose?.Invoke(expStrategy.Id, "expiry", true);
+                        OnAutoClose?.Invoke(expStrategy.Id, "expiry", true, true);
                     }
                     catch (Exception ex)
                     {
                         _logger.LogError(ex, "❌ 临近到期平仓失败 策略#{strategyId}", expStrategy.Id);
-                        OnAutoClose?.Invoke(expStrategy.Id, "expiry", false);
+                        OnAutoClose?.Invoke(expStrategy.Id, "expiry", false, true);
                     }
                 }
                 // Strategies settled for expiry are dropped here so the stop/take-profit loop
@@ -222,13 +222,13 @@ public class AutoStopService : IAutoStopService, IDisposable
                         // A strategy whose settlement threw is not recorded, so it is still
                         // evaluated by the risk rules below.
                         closedStrategyIds.Add(strategy.Id);
-                        OnAutoClose?.Invoke(strategy.Id, reason, true);
+                        OnAutoClose?.Invoke(strategy.Id, reason, true, true);
                         _logger.LogInformation("✅ 自动{reason}成功 策略#{strategyId}", reasonDisplay, strategy.Id);
                     }
                     catch (Exception ex)
                     {
                         _logger.LogError(ex, "❌ 自动{reason}失败 策略#{strategyId}", reasonDisplay, strategy.Id);
-                        OnAutoClose?.Invoke(strategy.Id, reason, false);
+                        OnAutoClose?.Invoke(strategy.Id, reason, false, true);
                     }
                 }
             }

@@ -1044,7 +1044,7 @@ public class AutoTradeExecutionService : IAutoTradeExecutionService, IDisposable
     /// 仅处理自动执行关联的持仓，写入 tp_exit/sl_exit 出场日志。
     /// 手动持仓或非 TP/SL 触发均忽略。
     /// </summary>
-    private async void OnAutoClose(int positionId, string reason, bool success)
+    private async void OnAutoClose(int positionId, string reason, bool success, bool isStrategy)
     {
         // 自动执行总开关关闭时，不写出场日志、不推实时流，也不回填信号 exit*（停自动 ⇒ 停所有自动）。
         // AutoStop 的平仓保护常驻生效；关闭后此处静默，重启沿用。
@@ -1054,10 +1054,11 @@ public class AutoTradeExecutionService : IAutoTradeExecutionService, IDisposable
         {
             if (reason != "take_profit" && reason != "stop_loss") return;
 
-            // 期权自动策略（名含「·期权AUTO」）走策略通道
-            if (await IsAutoOptionsStrategyAsync(positionId))
+            // 策略平仓走策略通道（仅期权自动策略，名含「·期权AUTO」，写日志）；持仓与策略各自编号，id 不互相匹配
+            if (isStrategy)
             {
-                await LogOptionsStrategyCloseAsync(positionId, reason, success);
+                if (await IsAutoOptionsStrategyAsync(positionId))
+                    await LogOptionsStrategyCloseAsync(positionId, reason, success);
                 return;
             }
 

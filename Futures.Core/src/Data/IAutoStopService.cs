@@ -9,9 +9,9 @@ namespace Futures.Core.Data
     public interface IAutoStopService
     {
         /// <summary>
-        /// 触发条件达成时触发（参数：tradeId, 状态(Win/Loss), 是否为亚式期权）
+        /// 触发条件达成时触发（参数：持仓或策略 id, 原因, 是否成功, 是否为期权策略）
         /// </summary>
-        event Action<int, string, bool>? OnAutoClose;
+        event Action<int, string, bool, bool>? OnAutoClose;
         
         /// <summary>
         /// 监控异常时触发（参数：异常信息）
