@@ -90,15 +90,7 @@ namespace Futures.Core.Data
             catch (Exception ex)
             {
                 Trace.WriteLine($"[SimulatedBroker] Close position failed: {ex.Message}");
-                await using var rejectCmd = new NpgsqlCommand(@"
-                UPDATE broker_orders SET status = @status, reject_reason = @reason, update_time = CURRENT_TIMESTAMP
-                WHERE id = @id", conn);
-                rejectCmd.Parameters.AddWithValue("@status", BrokerOrderStatus.Rejected.ToString());
-                rejectCmd.Parameters.AddWithValue("@reason", ex.Message);
-                rejectCmd.Parameters.AddWithValue("@id", order.Id);
-                await rejectCmd.ExecuteNonQueryAsync();
-                order.Status = BrokerOrderStatus.Rejected;
-                order.RejectReason = ex.Message;
+                await RejectOrderAsync(conn, order, ex.Message);
                 return order;
             }
             // Account booking runs only when at least one position row was actually closed.

@@ -181,6 +181,20 @@ public partial class SimulatedBrokerService : IBrokerService
         };
     }
 
+    /// <summary>Marks a stored order rejected with the reason, in its row and on the order itself.</summary>
+    private static async Task RejectOrderAsync(NpgsqlConnection conn, BrokerOrder order, string reason)
+    {
+        await using var rejectCmd = new NpgsqlCommand(@"
+            UPDATE broker_orders SET status = @status, reject_reason = @reason, update_time = CURRENT_TIMESTAMP
+            WHERE id = @id", conn);
+        rejectCmd.Parameters.AddWithValue("@status", BrokerOrderStatus.Rejected.ToString());
+        rejectCmd.Parameters.AddWithValue("@reason", reason);
+        rejectCmd.Parameters.AddWithValue("@id", order.Id);
+        await rejectCmd.ExecuteNonQueryAsync();
+        order.Status = BrokerOrderStatus.Rejected;
+        order.RejectReason = reason;
+    }
+
     /// <summary>
     /// 更新账户保证金占用与可用余额；资金不足时返回 false
     /// </summary>

@@ -253,18 +253,7 @@ public partial class SimulatedBrokerService : IBrokerService
         await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
 
-        async Task RejectAsync(string reason)
-        {
-            await using var rejectCmd = new NpgsqlCommand(@"
-                UPDATE broker_orders SET status = @status, reject_reason = @reason, update_time = CURRENT_TIMESTAMP
-                WHERE id = @id", conn);
-            rejectCmd.Parameters.AddWithValue("@status", BrokerOrderStatus.Rejected.ToString());
-            rejectCmd.Parameters.AddWithValue("@reason", reason);
-            rejectCmd.Parameters.AddWithValue("@id", order.Id);
-            await rejectCmd.ExecuteNonQueryAsync();
-            order.Status = BrokerOrderStatus.Rejected;
-            order.RejectReason = reason;
-        }
+        Task RejectAsync(string reason) => RejectOrderAsync(conn, order, reason);
 
         var refPrice = order.Price ?? await GetMarketPriceAsync(conn, order.Symbol);
         if (refPrice == null || refPrice <= 0)
