@@ -10,14 +10,6 @@ namespace Futures.Core.Tests;
 /// </summary>
 public class AutoStopTests
 {
-    /// <summary>The market open at any hour, so the close doesn't depend on when the test runs.</summary>
-    private sealed class OpenMarket : IProductSessionService
-    {
-        public Task<bool> IsTradingTimeAsync(DateTime time, string productId) => Task.FromResult(true);
-        public Task<bool> HasNightSessionAsync(string productId) => Task.FromResult(true);
-        public Task RefreshAsync() => Task.CompletedTask;
-    }
-
     [Fact]
     public async Task StopTriggeredWhileSessionShut_CloseRejected_NotReportedClosed()
     {
@@ -68,10 +60,10 @@ public class AutoStopTests
         var saved = new SavedStrategyService(db, new RealtimePriceCache(db));
         IBrokerService broker = null!;
         var risk = new RiskControlService(new PortfolioService(positions, saved), saved, () => broker, null!, db);
-        broker = new SimulatedBrokerService(positions, risk, db, pp, new ContractParamService(db, pp), new OpenMarket(), saved);
+        broker = new SimulatedBrokerService(positions, risk, db, pp, new ContractParamService(db, pp), new BrokerSettlementTests.OpenMarket(), saved);
         var autoStop = new AutoStopService(positions, saved, () => broker, () => risk);
         var auto = new AutoTradeExecutionService(db, broker, positions, autoStop, new FuturesMappingPersistenceService(db),
-            new SignalHistoryService(db, new ContractParamService(db, pp)), new OpenMarket(), saved) { IsEnabled = true };
+            new SignalHistoryService(db, new ContractParamService(db, pp)), new BrokerSettlementTests.OpenMarket(), saved) { IsEnabled = true };
 
         var logged = new TaskCompletionSource<AutoTradeLogEntry>();
         auto.OnExecutionLogAdded += e => logged.TrySetResult(e);

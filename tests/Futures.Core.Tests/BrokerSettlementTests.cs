@@ -12,7 +12,7 @@ namespace Futures.Core.Tests;
 public class BrokerSettlementTests
 {
     /// <summary>The market open at any hour, so fills and closes don't depend on when the test runs.</summary>
-    private sealed class OpenMarket : IProductSessionService
+    internal sealed class OpenMarket : IProductSessionService
     {
         public Task<bool> IsTradingTimeAsync(DateTime time, string productId) => Task.FromResult(true);
         public Task<bool> HasNightSessionAsync(string productId) => Task.FromResult(true);
